@@ -1,0 +1,10 @@
+namespace Cyvidex
+{
+    public interface IPlayerControllerObserver
+    {
+        /// <summary>
+        /// Notifies when the player switches to another channel.
+        /// </summary>
+        void OnChannelChanged(ProgramChannel programChannel);
+    }
+}

@@ -1,0 +1,8 @@
+namespace MediaLib
+{
+    enum MmsEventType
+    {
+        MmsTimerEvent = 0,
+        MmsOtherEvent = 1
+    }
+}

@@ -1,0 +1,7 @@
+namespace Pelbeza.Handlers.Javascript
+{
+	/// <summary>
+	/// Summary description for JSHandlers.
+	/// </summary>
+	public delegate void JSDelegate();
+}
