@@ -120,7 +120,7 @@ namespace Pelbeza.Configuration
                 // Only the first match changes; the value is set as markup, so characters such as
                 // "<" are parsed as XML rather than kept as text.
                 nodes[0].InnerXml = value;
-                xml.Save(xml.BaseURI.Substring(8));
+                xml.Save(new Uri(xml.BaseURI).LocalPath);
             }
         }
 
@@ -146,7 +146,7 @@ namespace Pelbeza.Configuration
                 {
                     nodes[0].Attributes[attribute].Value = value;
                 }
-                xml.Save(xml.BaseURI.Substring(8));
+                xml.Save(new Uri(xml.BaseURI).LocalPath);
             }
         }
 
@@ -547,7 +547,7 @@ namespace Pelbeza.Configuration
                 (tempNode as XmlElement).InnerXml = newNode.InnerXml;
 
                 nodes[0].AppendChild(tempNode);
-                xml.Save(xml.BaseURI.Substring(8));
+                xml.Save(new Uri(xml.BaseURI).LocalPath);
             }
         }
 
@@ -568,7 +568,7 @@ namespace Pelbeza.Configuration
                 // is saved.
                 if (nodes[0].ParentNode != null) {
                     nodes[0].ParentNode.RemoveChild(nodes[0]);
-                    xml.Save(xml.BaseURI.Substring(8));
+                    xml.Save(new Uri(xml.BaseURI).LocalPath);
                 }
             }
         }
@@ -606,15 +606,15 @@ namespace Pelbeza.Configuration
         private XmlNodeList GetNodes(string basePath, string path, out XmlDocument theXml)
         {
             // Resolves a slash path to nodes by walking folders under basePath. Each segment is
-            // tried as "<dir>\<segment>.xml" (or ".developer.xml" in developer mode); the first
-            // file found ends the walk, and the rest of the path is queried inside it. Example:
-            // "welrolia/evritor/tail" under C:\App tries C:\App\welrolia.xml, then
-            // C:\App\welrolia\evritor.xml when C:\App\welrolia is a folder. Returns null when no
+            // tried as "<dir>/<segment>.xml" with the platform's separator (or ".developer.xml" in
+            // developer mode); the first file found ends the walk, and the rest of the path is
+            // queried inside it. Example: "welrolia/evritor/tail" under /app tries /app/welrolia.xml,
+            // then /app/welrolia/evritor.xml when /app/welrolia is a folder. Returns null when no
             // file is reached.
             XmlDocument xml = null;
             XmlNodeList nodes = null;
             // The path must already have its leading slash trimmed by the caller, or the first
-            // segment is empty and the first file tried is "<basePath>\.xml".
+            // segment is empty and the first file tried is "<basePath>/.xml".
             string[] splits = path.Split(new char[] { '/' });
             StringBuilder sb = new StringBuilder();
             // sb2 holds the segments consumed as folder names; its length is cut from the front of
@@ -625,7 +625,7 @@ namespace Pelbeza.Configuration
             sb.Append(basePath);
             for (int i = 0; i < splits.Length; i++)
             {
-                sb.Append(@"\" + splits[i]);
+                sb.Append(Path.DirectorySeparatorChar + splits[i]);
                 
                 // Developer mode changes the file name, so developer and normal files are cached
                 // under different keys and never mixed.
