@@ -1,12 +1,5 @@
-using AnnealingStream.Link;
-using AnnealingStream.Message;
-using AnnealingStream.Order;
-using AnnealingStream.Output;
-using AnnealingStream.Punch;
 using AnnealingStream.ParentFindingStrategy;
 using AnnealingStream.Metrics;
-using AnnealingStream.Spamtracker;
-using AnnealingStream.Tree;
 using Pelbeza.Sys;
 using Pelbeza.Sys.FastSerializer;
 

@@ -23,6 +23,11 @@ public class NodeId:System.IComparable, IFastSerializable {
 	/// </summary>
 	private static uint mask = (1u << b) - 1;
 
+	/// <summary>
+	/// Bytes of an id on the wire (ToByteArray of the 128-bit id).
+	/// </summary>
+	public const int ByteLength = 16;
+
     private static SHA1CryptoServiceProvider md = new SHA1CryptoServiceProvider();
     private static ulong counter = 0;
 

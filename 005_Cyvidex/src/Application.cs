@@ -15,7 +15,6 @@ using System.Threading;
 using System.Runtime.InteropServices;
 using log4net;
 using AnnealingStream;
-using AnnealingStreamObservers;
 using Pelbeza.Configuration;
 using Pelbeza.Sys.OS;
 using Pelbeza.Sys.OS.Interop;

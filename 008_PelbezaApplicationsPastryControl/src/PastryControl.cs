@@ -146,7 +146,7 @@ namespace Pelbeza.Applications.PastryControl {
         public void sendControlMessage(PastryControlMessage message) {
             PastryControlMessageEvent evt = new PastryControlMessageEvent();
             evt.Message = message;
-            // The event goes to this node's own bind.
+            // Without SENDTO or DELIVERTO the event goes to this node's own bind.
             NodeIdAddressBind trg = node.NodeIdAddressBind;
             string rtoString = null;
 
@@ -169,15 +169,13 @@ namespace Pelbeza.Applications.PastryControl {
             if (rtoString == null) 
                 rtoString = (string) message.parameters[PastryControlMessage.DELIVERTO_KEY];
 
-            // A message carrying SENDTO_KEY or DELIVERTO_KEY always throws here. Only messages
-            // with neither are sent.
-            if (rtoString != null) {
-                // This should no longer happen
-                throw new Exception("Can no longer 'route' messages");
-            } else {
-                node.SendEventNode(trg, evt, this);
-                if (log.IsDebugEnabled) log.Debug("delivering to: " + trg);
+            // A message naming another node goes straight to it; the comms layer finds the node
+            // by its id.
+            if (rtoString != null && !node.NodeId.Equals(NodeId.Parse(rtoString))) {
+                trg = new NodeIdAddressBind(null, NodeId.Parse(rtoString));
             }
+            node.SendEventNode(trg, evt, this);
+            if (log.IsDebugEnabled) log.Debug("delivering to: " + trg.NodeId);
         }
 
         /// <summary>

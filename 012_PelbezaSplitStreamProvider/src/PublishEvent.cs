@@ -5,14 +5,11 @@ using log4net;
 using Pelbeza.Sys;
 using Pelbeza.Sys.FastSerializer;
 using Pelbeza.Services.Routing;
-using Pelbeza.AnnealingStream.Transport;
 using Configuration;
 using ChannelCodec;
 using Pelbeza.SplitStreamInterfaces;
 using Pelbeza.StatisticsInterfaces;
-using Pelbeza.AnnealingStream;
-using Pelbeza.AnnealingStream.Transport.Leafset;
-using Pelbeza.AnnealingStream.Messaging;
+using AnnealingStream;
 
 namespace Pelbeza.SplitStream.Provider
 {
@@ -21,7 +18,7 @@ namespace Pelbeza.SplitStream.Provider
     /// be a SplitStreamProvider.
     /// </summary>
     [Serializable]
-    public class PublishEvent : Pelbeza.AnnealingStream.Event, IFastSerializable
+    public class PublishEvent : AnnealingStream.Event, IFastSerializable
     {
         public TopicId topic;
         private Object payload;

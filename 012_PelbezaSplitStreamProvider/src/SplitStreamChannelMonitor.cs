@@ -3,7 +3,7 @@ using System.Collections;
 using System.Reflection;
 using log4net;
 using ChannelCodec;
-using Pelbeza.AnnealingStream;
+using AnnealingStream;
 
 namespace Pelbeza.SplitStream.Provider
 {

@@ -1,6 +1,6 @@
 using System.Reflection;
 using log4net;
-using Pelbeza.AnnealingStream;
+using AnnealingStream;
 
 namespace Pelbeza.SplitStream.Provider
 {

@@ -1,10 +1,6 @@
 using System;
 using Pelbeza.Sys;
 
-using Pelbeza.Sys.Table;
-using Pelbeza.Sys.RoutingTable.LeafSet.CircularNumericArc;
-using Pelbeza.Sys.NumericUtils;
-
 namespace AnnealingStream.CDNStrategy{
 	/// <summary>
 	/// Reply that switches a topic to HTTP delivery from the given URL.

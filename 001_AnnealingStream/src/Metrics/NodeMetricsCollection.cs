@@ -88,10 +88,8 @@ namespace AnnealingStream.Metrics {
             long time = stripeJunction.state.TimeNow - Consts.METRICS_NAT_CHECK_INTERVAL;
             ArrayList toRemove = new ArrayList();
             foreach (NodeMetric nodeMetric in nodeMetrics) {
-                // The condition removes metrics whose node still has a relationship, the opposite
-                // of what the log message says.
                 if ((nodeMetric.expireTime < time) &&
-                    (stripeJunction.Topics.HasAnyRelationship(nodeMetric.node))) {
+                    (!stripeJunction.Topics.HasAnyRelationship(nodeMetric.node))) {
                     log.Debug("Expired node metric found which is not in a current relationship");
 
                     toRemove.Add(nodeMetric.node);

@@ -9,8 +9,6 @@ using log4net;
 using Pelbeza.Sys.Net.Resolver;
 using Pelbeza.Sys.FastSerializer;
 
-using AnnealingStream.Utils;
-
 namespace AnnealingStream.AdvertisingStrategy.PoolServer
 {
 	/// <summary>
