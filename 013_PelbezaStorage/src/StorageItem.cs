@@ -218,9 +218,8 @@ namespace Pelbeza.Storage
 							{
 								// String values are cut to the declared length, so a key longer
 								// than its column still matches the stored, truncated value.
-								// Example: with VARCHAR(5), "abcdefg" becomes "abcde". The cast
-								// and .Length require the field to be a non-null string.
-								string sp = (string)field.GetValue(item);
+								// Example: with VARCHAR(5), "abcdefg" becomes "abcde".
+								string sp = (string)field.GetValue(item) ?? string.Empty;
 								// StringLength is 0 when the type has no "(n)". In that case any
 								// non-empty string is cut to "".
 								if ( sp.Length > attributes[0].StringLength ) sp = sp.Remove(attributes[0].StringLength,sp.Length - attributes[0].StringLength);
@@ -259,7 +258,7 @@ namespace Pelbeza.Storage
 					{
 						if ( attributes[0].DBType == DbType.String || attributes[0].DBType == DbType.StringFixedLength )
 						{
-							string sp = (string)field.GetValue(item);
+							string sp = (string)field.GetValue(item) ?? string.Empty;
 							if ( sp.Length > attributes[0].StringLength ) sp = sp.Remove(attributes[0].StringLength,sp.Length - attributes[0].StringLength);
 							s.Append(attributes[0].Name+"='"+sp.Replace("'","''") + (i == k? "'": "' and "));
 						}
@@ -331,7 +330,7 @@ namespace Pelbeza.Storage
 						if ( attributes[0].IsStringFormat && para.DbType != DbType.DateTime)
 						{
 							string sp = (string)field.GetValue(item);
-							if ( sp.Length > attributes[0].StringLength ) sp = sp.Remove(attributes[0].StringLength,sp.Length - attributes[0].StringLength);
+							if ( sp != null && sp.Length > attributes[0].StringLength ) sp = sp.Remove(attributes[0].StringLength,sp.Length - attributes[0].StringLength);
 							para.Value = sp;
 						}
 						else
@@ -355,7 +354,7 @@ namespace Pelbeza.Storage
 					{
 						if ( attributes[0].DBType == DbType.String || attributes[0].DBType == DbType.StringFixedLength )
 						{
-							string sp = (string)field.GetValue(item);
+							string sp = (string)field.GetValue(item) ?? string.Empty;
 							if ( sp.Length > attributes[0].StringLength ) sp = sp.Remove(attributes[0].StringLength,sp.Length - attributes[0].StringLength);
 							s.Append(attributes[0].Name+"='"+sp.Replace("'","''") + (i == k? "'": "' and "));
 						}
@@ -395,7 +394,7 @@ namespace Pelbeza.Storage
 						{
 							if ( attributes[0].DBType == DbType.String || attributes[0].DBType == DbType.StringFixedLength )
 							{
-								string sp = (string)field.GetValue(item);
+								string sp = (string)field.GetValue(item) ?? string.Empty;
 								if ( sp.Length > attributes[0].StringLength ) sp = sp.Remove(attributes[0].StringLength,sp.Length - attributes[0].StringLength);
 								// Each condition ends in "' and" with no trailing space; the three
 								// characters " and" minus its space, that is "and", are cut off
@@ -479,7 +478,7 @@ namespace Pelbeza.Storage
 					{
 						if ( attributes[0].DBType == DbType.String || attributes[0].DBType == DbType.StringFixedLength )
 						{
-							string sp = (string)field.GetValue(item);
+							string sp = (string)field.GetValue(item) ?? string.Empty;
 							if ( sp.Length > attributes[0].StringLength ) sp = sp.Remove(attributes[0].StringLength,sp.Length - attributes[0].StringLength);
 							s.Append("'"+sp.Replace("'","''")+"',");
 						}
@@ -539,7 +538,7 @@ namespace Pelbeza.Storage
 					if ( attributes[0].IsStringFormat  && para.DbType != DbType.DateTime)
 					{
 						string sp = (string)field.GetValue(item);
-						if ( sp.Length > attributes[0].StringLength ) sp = sp.Remove(attributes[0].StringLength,sp.Length - attributes[0].StringLength);
+						if ( sp != null && sp.Length > attributes[0].StringLength ) sp = sp.Remove(attributes[0].StringLength,sp.Length - attributes[0].StringLength);
 						para.Value = sp;
 					}
 					else
