@@ -11,7 +11,7 @@ using System.Runtime.InteropServices;
 using Pelbeza.SplitStream.Interfaces;
 using Pelbeza.SplitStream.Provider;
 using Pelbeza.SplitStream.StreamPipe;
-using Sk.StatisticsInterfaces;
+using Pelbeza.StatisticsInterfaces;
 using Pelbeza.Sys.Net;
 using Pelbeza.Sys.Net.TCP;
 using Pelbeza.Sys.IO;

@@ -13,7 +13,7 @@ using Pelbeza.Applications;
 
 using AnnealingStream;
 using Pelbeza.SplitStream;
-using Sk.StatisticsInterfaces;
+using Pelbeza.StatisticsInterfaces;
 using Pelbeza.SplitStream.Provider;
 using System.Windows.Forms;
 

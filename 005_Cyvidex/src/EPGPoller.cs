@@ -9,7 +9,7 @@ using System.Xml;
 using log4net;
 using System.Reflection;
 using System.Collections.Generic;
-using Sk.Statistics.Interfaces;
+using Pelbeza.StatisticsInterfaces;
 using Pelbeza.Services.ChannelManager.Interfaces;
 using Pelbeza.Services.ChannelManager.Schedulers;
 

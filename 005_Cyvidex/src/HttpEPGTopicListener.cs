@@ -10,7 +10,7 @@ using System.Reflection;
 using Pelbeza.Sys.Net;
 using Pelbeza.Services.ChannelManager.Interfaces;
 using Pelbeza.Services.ChannelManager.Schedulers;
-using Sk.Statistics.Interfaces;
+using Pelbeza.StatisticsInterfaces;
 
 
 namespace Cyvidex

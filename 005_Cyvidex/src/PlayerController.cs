@@ -12,7 +12,7 @@ using Pelbeza.SplitStream.Interfaces;
 
 using Pelbeza.SplitStream.Provider;
 using Pelbeza.SplitStream.Provider.Assemblers;
-using Sk.StatisticsInterfaces;
+using Pelbeza.StatisticsInterfaces;
 using AnnealingStream;
 using Pelbeza.Services.Statistics;
 using Pelbeza.Sys.Runtime;

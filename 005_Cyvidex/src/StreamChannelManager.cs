@@ -2,7 +2,7 @@ using System;
 using AnnealingStream;
 using System.Net.Sockets;
 using log4net;
-using Sk.StatisticsInterfaces;
+using Pelbeza.StatisticsInterfaces;
 
 namespace Cyvidex
 {

@@ -5,7 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.IO;
 using Pelbeza.Sys.Net;
-using Sk.StatisticsInterfaces;
+using Pelbeza.StatisticsInterfaces;
 using Pelbeza.Sys;
 using Pelbeza.Sys.FastSerializer;
 using log4net;
