@@ -13,7 +13,7 @@ using System.Threading;
 using SHDocVw;
 using AxSHDocVw;
 using MsHtmHstInterop;
-using SplitStreamInterfaces;
+using Pelbeza.SplitStream.Interfaces;
 using Microsoft.Win32;
 
 using Pelbeza.Sys.OS;

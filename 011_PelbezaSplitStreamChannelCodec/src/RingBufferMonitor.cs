@@ -132,7 +132,6 @@ namespace Pelbeza.SplitStream.ChannelCodec
 			if (packet == null)
 				return;
 			UpdateStripeCounts (packet);
-			UpdateTotalStripeCounts (packet);
 			UpdateLatencies (packet);
 		}
 
@@ -165,16 +164,19 @@ namespace Pelbeza.SplitStream.ChannelCodec
 				switch (pktIndex [i]) {
 				case VMCodec.VM_MISSING:
 					totalLost ++;
+					totalStripesLost ++;
 					Interlocked.Increment (ref listStripesLost [i]);
 					listConsecutiveLostCounter [i] ++;
 					break;
 				case VMCodec.VM_DROPPED:
 					totalDropped ++;
+					totalStripesDropped ++;
 					Interlocked.Increment (ref listStripesDropped [i]);
 					listConsecutiveDroppedCounter [i] ++;
 					break;
 				case VMCodec.VM_NEW:
 					totalReceived ++;
+					totalStripesReceived ++;
 					int consLostPublish = listConsecutiveLostCounter [i];
 					listConsecutiveLostCounter [i] = 0;
 					
@@ -192,6 +194,7 @@ namespace Pelbeza.SplitStream.ChannelCodec
 					break;
 				case VMCodec.VM_GENERATED:
 					totalRecovered ++;
+					totalStripesRecovered ++;
 					break;
 
 				default:
@@ -201,30 +204,20 @@ namespace Pelbeza.SplitStream.ChannelCodec
 					if (pktIndex [i] > VMCodec.VM_DROPPED) {
 						int index = pktIndex [i] - VMCodec.VM_DROPPED;
 						totalDropped ++;
+						totalStripesDropped ++;
 						Interlocked.Increment (ref listStripesDropped [i]);
 						// Uncorrectly count the recovered packets as dropped
 						// A bit hacky but works: I know the packet number wrt the
 						// interstripe delay, so I check here...
 						if (VMCodec.VM_GENERATED == index) {
 							totalRecovered ++;
+							totalStripesRecovered ++;
 						}
 					}
 					break;
 				}
 			}
 			totalInterDelay += (int)Packet.InterStripesDelay.TotalMilliseconds;
-		}
-
-		/// <summary>
-		/// Adds the interval counters, not just this packet's counts, so each packet adds
-		/// everything gathered since the last refresh.
-		/// </summary>
-		private void UpdateTotalStripeCounts (PacketBuffer Packet)
-		{
-			totalStripesReceived += totalReceived;
-			totalStripesRecovered += totalRecovered;
-			totalStripesLost += totalLost;
-			totalStripesDropped += totalDropped;
 		}
 
 		public double[] AverageStripeLatencies {

@@ -29,8 +29,8 @@ public class SplitStreamPacketizer
 		buffer = new byte[bufferSize];
 		stripes = new byte[bufferSize];
 		
-		// Indexed by priority, so valid priorities run from 0 to stripesCount - 1.
-		this.priorityPacketizer = new PriorityPacketizer[stripesCount];		
+		// Indexed by priority, which runs from 1 to stripesCount.
+		this.priorityPacketizer = new PriorityPacketizer[stripesCount + 1];		
 	}
 
 	public PriorityPacketizer GetPriorityPacketizer(int priority)
@@ -48,7 +48,7 @@ public class SplitStreamPacketizer
 		
 		// Pending bytes are re-chunked to this priority's payload size. A move can complete a
 		// block and notify observers before the caller's own data is written.
-		for(int i = 0; i < stripesCount; i++)
+		for(int i = 0; i <= stripesCount; i++)
 		{
 			PriorityPacketizer waste = priorityPacketizer[i];
 			if(waste != null)

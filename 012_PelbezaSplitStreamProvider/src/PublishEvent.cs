@@ -8,7 +8,7 @@ using Pelbeza.Services.Routing;
 using Pelbeza.AnnealingStream.Transport;
 using Configuration;
 using ChannelCodec;
-using Pelbeza.SplitStreamInterfaces;
+using Pelbeza.SplitStream.Interfaces;
 using Pelbeza.StatisticsInterfaces;
 using Pelbeza.AnnealingStream;
 using Pelbeza.AnnealingStream.Transport.Leafset;

@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 using System.Diagnostics;
 using System.Xml;
 
-using Pelbeza.SplitStreamInterfaces;
+using Pelbeza.SplitStream.Interfaces;
 using Pelbeza.SplitStream.ChannelCodec;
 
 namespace Pelbeza.SplitStream.StreamPipe
