@@ -7,7 +7,7 @@ using Pelbeza.Sys.FastSerializer;
 using Pelbeza.Services.Routing;
 using Configuration;
 using ChannelCodec;
-using Pelbeza.SplitStreamInterfaces;
+using Pelbeza.SplitStream.Interfaces;
 using Pelbeza.StatisticsInterfaces;
 using AnnealingStream;
 
