@@ -57,7 +57,7 @@ namespace Cyvidex.Tests
             net.down.Add(p.NodeId);
             net.Run(Consts.LinkCheckBeatTimeout);
             Assert.Null(T(c).CurrentParent);
-            Assert.Contains(p.NodeId, T(c).GetClonedBlockList);
+            Assert.True(T(c).GetClonedBlockList.Contains(p.NodeId));
             Assert.False(T(p).ContainsFullChild(c.NodeIdAddressBind));
         }
 
@@ -114,6 +114,7 @@ namespace Cyvidex.Tests
             Assert.Equal("7: pp reply [7] from " + b.NodeIdAddressBind, reply);
         }
 
+        /// <summary>PastryControlMessageEvent crosses the wire in PingGetsItsPong.</summary>
         [Fact]
         public void EveryWireClassRoundTrips()
         {
@@ -121,15 +122,13 @@ namespace Cyvidex.Tests
             bind.Url = "http://cdn/";
             ArrayList blocked = new ArrayList();
             blocked.Add(NodeId.Parse(P1));
-            PastryControlMessageEvent control = new PastryControlMessageEvent();
-            control.Message = new PastryControlMessage("ping");
             object[] all = {
                 new AcceptedAsChildEvent(topic), new AcceptedAsPotentialChildEvent(topic), new ConfirmAsParentEvent(topic),
                 new DropCurrentPeerParentEvent(topic), new DropFullChildEvent(topic), new DropPotentialChildEvent(topic),
                 new DropPotentialPeerParentEvent(topic), new ProvisionalSubscribeEvent(topic), new RefusedAsChildEvent(topic),
                 new RefusedAsParentEvent(topic), new RefusedAsPotentialChildEvent(topic), new RequestParentUpgradeEvent(topic),
                 new SubscribeEvent(topic), new HeartbeatEvent(), new HeartbeatTimerEvent(), new PoolServerAckEvent(),
-                new PossibleParentReplyEvent(9, bind, topic), control,
+                new PossibleParentReplyEvent(9, bind, topic),
                 new RequestParentData(topic, bind, blocked), new CapacityRegistrationData(topic, bind, 4, 30000) };
             foreach (object o in all)
             {
