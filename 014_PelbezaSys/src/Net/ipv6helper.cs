@@ -55,6 +55,9 @@ namespace Pelbeza.Sys.Net
 		// check for native IPv6 connectivity
 		public IPAddress GetPublicAddress()
 		{
+			// netsh exists only on Windows; elsewhere there is no IPv6 address to report.
+			if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+				return null;
 			Process netshProcess = new Process();
 			netshProcess.StartInfo.CreateNoWindow = true;
 			netshProcess.StartInfo.UseShellExecute = false;
@@ -82,9 +85,9 @@ namespace Pelbeza.Sys.Net
 					// The address is taken as the last space-separated word of the line, so a
 					// trailing space yields an empty string.
 					adr = words[words.Length-1];
-					// ensure the address we are getting isn't a 2001 or 2002 addr
-					// those are 6to4 and Teredo addrs thus not regular IPv6
-					if (!adr.StartsWith("2001") && !adr.StartsWith("2002"))
+					// ensure the address we are getting isn't a Teredo (2001:0::/32) or 6to4 (2002::/16) addr
+					// those are not regular IPv6
+					if (!IsTeredo(adr) && !adr.StartsWith("2002"))
 					{
 						found = true;
 					}
@@ -100,6 +103,9 @@ namespace Pelbeza.Sys.Net
 		// check for 6to4 connectivity
 		public IPAddress Get6to4Address()
 		{
+			// netsh exists only on Windows; elsewhere there is no IPv6 address to report.
+			if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+				return null;
 			Process netshProcess = new Process();
 			netshProcess.StartInfo.CreateNoWindow = true;
 			netshProcess.StartInfo.UseShellExecute = false;
@@ -173,6 +179,9 @@ namespace Pelbeza.Sys.Net
 		// check for MS Teredo connectivity, 2001 addr space
 		public IPAddress GetTeredoAddress()
 		{
+			// netsh exists only on Windows; elsewhere there is no IPv6 address to report.
+			if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+				return null;
 			Process netshProcess = new Process();
 			netshProcess.StartInfo.CreateNoWindow = true;
 			netshProcess.StartInfo.UseShellExecute = false;
@@ -195,8 +204,8 @@ namespace Pelbeza.Sys.Net
 					char[] delims = {' '};
 					string[] words = lines[i].Split(delims);
 					adr = words[words.Length-1];
-					// ensure the address we are getting is 2001 - Teredo addrs
-					if (adr.StartsWith("2001"))
+					// ensure the address we are getting is 2001:0::/32 - Teredo addrs
+					if (IsTeredo(adr))
 					{
 						found = true;
 					}
@@ -207,6 +216,12 @@ namespace Pelbeza.Sys.Net
 				return IPAddress.Parse(adr);
 			else 
 				return null;
+		}
+
+		private static bool IsTeredo(string adr)
+		{
+			IPAddress address;
+			return IPAddress.TryParse(adr, out address) && address.IsIPv6Teredo;
 		}
 
 		public bool InstallIPv6()

@@ -45,7 +45,7 @@ namespace Pelbeza.Sys.Net.Resolver
                     {
                         if (++jumps > requestInput.Length)
                             throw new InvalidDataException("DNS name compression pointers form a loop");
-                        offset = currReader.ReadByte();
+                        offset = ((countChars & 0x3F) << 8) | currReader.ReadByte();
                         textMemoryStream.Seek(offset, SeekOrigin.Begin);
                         countChars2 = textBinaryReader.ReadByte();
                         currReader = textBinaryReader;
@@ -85,7 +85,7 @@ namespace Pelbeza.Sys.Net.Resolver
                     {
                         if (++jumps > requestInput.Length)
                             throw new InvalidDataException("DNS name compression pointers form a loop");
-                        offset = currReader.ReadByte();
+                        offset = ((countChars & 0x3F) << 8) | currReader.ReadByte();
                         textMemoryStream.Seek(offset, SeekOrigin.Begin);
                         countChars2 = textBinaryReader.ReadByte();
                         currReader = textBinaryReader;
@@ -131,7 +131,7 @@ namespace Pelbeza.Sys.Net.Resolver
                     {
                         if (++jumps > requestInput.Length)
                             throw new InvalidDataException("DNS name compression pointers form a loop");
-                        offset = currReader.ReadByte();
+                        offset = ((countChars & 0x3F) << 8) | currReader.ReadByte();
                         textMemoryStream.Seek(offset, SeekOrigin.Begin);
                         countChars2 = textBinaryReader.ReadByte();
                         currReader = textBinaryReader;
@@ -177,7 +177,7 @@ namespace Pelbeza.Sys.Net.Resolver
                     {
                         if (++jumps > requestInput.Length)
                             throw new InvalidDataException("DNS name compression pointers form a loop");
-                        offset = currReader.ReadByte();
+                        offset = ((countChars & 0x3F) << 8) | currReader.ReadByte();
                         textMemoryStream.Seek(offset, SeekOrigin.Begin);
                         countChars2 = textBinaryReader.ReadByte();
                         currReader = textBinaryReader;
