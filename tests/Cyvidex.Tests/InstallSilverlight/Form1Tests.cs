@@ -1,0 +1,74 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Windows.Forms;
+using InstallSilverlight;
+using Pelbeza.Sys.Net;
+using Xunit;
+
+namespace Cyvidex.Tests
+{
+    /// <summary>
+    /// Form1's own handlers. The download goes through a loopback proxy that refuses it, so no
+    /// test reaches the vendor's host.
+    /// </summary>
+    public class Form1Tests
+    {
+        private static void Click(Form1 form, string handler)
+        {
+            typeof(Form1).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(form, new object[] { form, EventArgs.Empty });
+        }
+
+        [Fact]
+        public void InstallEndsInTheErrorTextWhenTheDownloadFails()
+        {
+            HttpServer proxy = new HttpServer();
+            string asked = null;
+            proxy.onRequest += delegate(object sender, HttpHeader headers)
+            {
+                asked = headers.Method + " " + headers.UrlRequest;
+                ((Socket)sender).Send(Encoding.ASCII.GetBytes("HTTP/1.1 502 Bad Gateway\r\nContent-Length: 0\r\n\r\n"));
+                proxy.RemoveClient(sender);
+            };
+            proxy.Start(0);
+            IWebProxy systemProxy = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + proxy.ListenPort);
+            try
+            {
+                using (Form1 form = new Form1())
+                {
+                    Label status = (Label)form.Controls["StatusLabel"];
+                    Button install = (Button)form.Controls["Install"];
+                    Click(form, "Install_Click");
+                    Assert.False(install.Enabled);
+                    DateTime end = DateTime.Now.AddSeconds(10);
+                    while (!install.Enabled && DateTime.Now < end)
+                        Application.DoEvents();
+
+                    Assert.True(install.Enabled);
+                    Assert.NotEqual("status", status.Text);
+                    Assert.Equal("CONNECT www.microsoft.com:443", asked);
+                }
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = systemProxy;
+                proxy.Stop();
+            }
+        }
+
+        [Fact]
+        public void CancelClosesWhenNothingIsDownloading()
+        {
+            using (Form1 form = new Form1())
+            {
+                Click(form, "Cancel_Click");
+
+                Assert.Equal(DialogResult.Cancel, form.DialogResult);
+            }
+        }
+    }
+}
