@@ -83,7 +83,7 @@ namespace Pelbeza.Sys.Net
 				socket.Bind(new IPEndPoint(IPAddress.Any, port));
 				socket.Listen(100);
 			}
-			catch (SocketException e)
+			catch (Exception e)
 			{
 				log.Warn("Could not listen on port " + port, e);
 				socket.Close();
