@@ -105,7 +105,7 @@ namespace Cyvidex
             if (channelStats != null) Interlocked.Increment(ref refCounter);
 
             skinkerStreamStats = StatisticsLog.Create("/skinkerStream", new StatsXmlConfig());
-            SplitStreamProvider.SkinkersStreamStats = skinkerStreamStats;
+            SplitStreamProvider.WelroliaStreamStats = skinkerStreamStats;
             if (skinkerStreamStats != null) Interlocked.Increment(ref refCounter);
             
             commsStats = StatisticsLog.Create("/comms", new StatsXmlConfig());

@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Reflection;
 using log4net;
-using ChannelCodec;
+using Pelbeza.SplitStream.ChannelCodec;
 using AnnealingStream;
 
 namespace Pelbeza.SplitStream.Provider

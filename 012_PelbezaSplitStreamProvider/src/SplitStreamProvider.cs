@@ -300,7 +300,7 @@ namespace Pelbeza.SplitStream.Provider
 			ev.priority = (byte)priority;
 			ev.payload = payload;
 
-			Forward(null, ev);
+			Forward(channel.GetStripeId(stripeId), ev);
 		}
 
 
