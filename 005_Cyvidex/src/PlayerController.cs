@@ -332,13 +332,13 @@ namespace Cyvidex
 
 			switch(streamingType)
 			{
-				case (StreamingType.StreamingProvider):
+				case (StreamingType.P2PStreaming):
 					streamProvider.JoinChannel(channelName, treeServer, cdnUrl, poolUrl, mediaProfile, exponent);
 					break;
-				case (StreamingType.MediaServerProvider):
+				case (StreamingType.DirectMMSStreaming):
 					mmsProvider.JoinChannel(channelName, newProgramChannel.GetMMSServerURL, mediaProfile);
 					break;
-				case (StreamingType.FileProvider):
+				case (StreamingType.FileStreaming):
 					// For example, channel "News" plays "Silverlight/Demo/Video/News.wmv".
 					fileProvider.JoinChannel(channelName, "Silverlight/Demo/Video/" + channelName + ".wmv", mediaProfile);
 					break;

@@ -275,7 +275,8 @@ namespace Pelbeza.SplitStream.StreamPipe
                 if (reader != null)
                 {
                     reader.Close();
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(reader);
+                    if (System.Runtime.InteropServices.Marshal.IsComObject(reader))
+                        System.Runtime.InteropServices.Marshal.ReleaseComObject(reader);
                     reader = null;
                 }
             }

@@ -110,10 +110,9 @@ namespace Pelbeza.SplitStream.StreamPipe
                         totalBytesSent = 0;
                         lastSend = DateTime.MinValue;
 
-                        // Milliseconds per packet: 392000 bps with 1300-byte packets gives 392000
-                        // / 10400 = 37 packets/s and 1000 / 37 = 27 ms. A bitrate under one packet
-                        // per second divides by zero.
-                        interval = 1000 / ((maxBitrate / (maxPacketSize * 8)));
+                        // Milliseconds per packet: 1300-byte packets at 392000 bps give
+                        // 1300 * 8000 / 392000 = 26 ms.
+                        interval = (int)((long)maxPacketSize * 8000 / maxBitrate);
                     }
                     byte[] buffer = new byte[maxPacketSize];
                     int bytesRead = stream.Read(buffer, 0, maxPacketSize);

@@ -162,7 +162,7 @@ namespace Pelbeza.SplitStream.StreamPipe
                 doc.XmlResolver = null;
                 doc.LoadXml(mediaProfile);
                 XmlNodeList profileNodes = doc.GetElementsByTagName("profile");
-                XmlNodeList metaDataNodes = doc.GetElementsByTagName("metadata");
+                XmlNodeList metaDataNodes = doc.GetElementsByTagName("Metadata");
                 XmlNodeList packetSizeNodes = doc.GetElementsByTagName("packetSize");
                 XmlNodeList codecInfoNodes = doc.GetElementsByTagName("codecInfo");
 

@@ -846,7 +846,7 @@ namespace Pelbeza.SplitStream.StreamPipe
         {
 			// The header bytes go through a COM-style stream because WMAsf.HeaderToXml reads from
 			// one.
-			PushUCOMIStream stream = new PushUCOMIStream(new ByteBufferPool(2, 0x4000), 2, headerBytes.Length);
+			PushUCOMIStream stream = new PushUCOMIStream(new ByteBufferPool(2, 0x4000), headerBytes.Length / 0x4000 + 1, headerBytes.Length);
 			try
 			{
 				int size = 0;

@@ -121,7 +121,7 @@ namespace Pelbeza.SplitStream.StreamPipe
             byte[] changedProfile = null;
             // The header written to the file is the patched copy in changedProfile, not asfHeader
             // itself.
-            MediaLib.AsfHeaderPatcher.PatchVideoStreamInfo(profile[0].OuterXml, asfHeader, ref changedProfile);
+            MediaLib.AsfHeaderPatcher.PatchVideoStreamInfo(profile[0].OuterXml, asfHeader, out changedProfile);
 
             // The header goes at the current file position, so each channel change adds a new
             // header between the data written before and after it.
