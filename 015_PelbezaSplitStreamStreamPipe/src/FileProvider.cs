@@ -153,7 +153,6 @@ namespace Pelbeza.SplitStream.StreamPipe
                         }
                     }
                     notServing = false;
-                    DateTime now = DateTime.Now;
                     if (lastSend != DateTime.MinValue)
                     {
                         // Intervals over 100 ms are kept by polling the clock in 2 ms steps;
@@ -170,7 +169,7 @@ namespace Pelbeza.SplitStream.StreamPipe
                             Thread.Sleep(interval);
                         }
                     }
-                    lastSend = now;
+                    lastSend = DateTime.Now;
                 }
                 else
                 {
