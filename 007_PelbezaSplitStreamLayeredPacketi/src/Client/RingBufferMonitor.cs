@@ -163,7 +163,6 @@ namespace Pelbeza.SplitStream.LayeredPacketizer.Client
                 return;
 
             UpdateStripeCounts(Packet);
-            UpdateTotalStripeCounts(Packet);
             UpdateLatencies(Packet);
         }
         public long TotalStripesReceived { get { return totalStripesReceived; } }
@@ -186,18 +185,21 @@ namespace Pelbeza.SplitStream.LayeredPacketizer.Client
                     // as VM_NEW, so a run still open at shutdown is never reported.
                     case VMCodec.VM_MISSING:
                         totalLost++;
+                        totalStripesLost++;
                         Interlocked.Increment(ref listStripesLost[i]); // stats
                         listConsecutiveLostCounter[i]++;
                         break;
 
                     case VMCodec.VM_DROPPED:
                         totalDropped++;
+                        totalStripesDropped++;
                         Interlocked.Increment(ref listStripesDropped[i]); // stats
                         listConsecutiveDroppedCounter[i]++;
                         break;
 
                     case VMCodec.VM_NEW:
                         totalReceived++;
+                        totalStripesReceived++;
 
                         int consLost = listConsecutiveLostCounter[i];
                         listConsecutiveLostCounter[i] = 0;
@@ -216,6 +218,7 @@ namespace Pelbeza.SplitStream.LayeredPacketizer.Client
 
                     case VMCodec.VM_GENERATED:
                         totalRecovered++;
+                        totalStripesRecovered++;
                         break;
 
                     // Codes above VM_DROPPED count as dropped; exactly VM_DROPPED + 1 also counts
@@ -225,11 +228,13 @@ namespace Pelbeza.SplitStream.LayeredPacketizer.Client
                         {
                             int diff = pktIndex[i] - VMCodec.VM_DROPPED;
                             totalDropped++;
+                            totalStripesDropped++;
                             Interlocked.Increment(ref listStripesDropped[i]); // stats
 
                             if (1 == diff)
                             {
                                 totalRecovered++;
+                                totalStripesRecovered++;
                             }
                         }
                         break;
@@ -239,19 +244,6 @@ namespace Pelbeza.SplitStream.LayeredPacketizer.Client
             // Summed per packet and divided by nRingos in RefreshValues to give the mean
             // inter-stripe delay.
             totalInterDelay += (int)Packet.InterStripesDelay.TotalMilliseconds;
-        }
-
-        /// <summary>
-        /// Adds the current window's running totals rather than this packet's counts, so each
-        /// packet re-adds everything since the last refresh: with 3 packets of 10 received, the
-        /// long total grows by 10+20+30=60.
-        /// </summary>
-        void UpdateTotalStripeCounts(PacketBuffer Packet)
-        {
-            totalStripesReceived += totalReceived;
-            totalStripesRecovered += totalRecovered;
-            totalStripesLost += totalLost;
-            totalStripesDropped += totalDropped;
         }
 
         // Latencies stuff

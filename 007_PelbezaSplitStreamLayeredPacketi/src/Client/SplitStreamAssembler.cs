@@ -446,7 +446,7 @@ namespace Pelbeza.SplitStream.LayeredPacketizer.Client
                         byte[] ToRecover = buckets[i].Payload;
                         int[] pktIndex_ToRecover = new int[16];
                         System.Array.Copy(pktIndex, pktIndex_ToRecover, 16);
-                        if (VMCodec.vm_decode_single_block(buckets[i].vmcHandle, ToRecover, pktIndex_ToRecover, ToRecover.Length / 16) != 0)
+                        if (VMCodec.vm_decode_single_block(buckets[i].vmcHandle, ToRecover, pktIndex_ToRecover, ToRecover.Length / 16) == 0)
                         {
                             System.Console.WriteLine("Packet recovery failed! ");
 
@@ -846,25 +846,29 @@ namespace Pelbeza.SplitStream.LayeredPacketizer.Client
         {
             if (profileManager != null)
             {
-                Marshal.ReleaseComObject(profileManager);
+                if (Marshal.IsComObject(profileManager))
+                    Marshal.ReleaseComObject(profileManager);
                 profileManager = null;
             }
 
             if (profile != null)
             {
-                Marshal.ReleaseComObject(profile);
+                if (Marshal.IsComObject(profile))
+                    Marshal.ReleaseComObject(profile);
                 profile = null;
             }
 
             if (advWriter != null)
             {
-                Marshal.ReleaseComObject(advWriter);
+                if (Marshal.IsComObject(advWriter))
+                    Marshal.ReleaseComObject(advWriter);
                 advWriter = null;
             }
 
             if (asfWriter != null)
             {
-                Marshal.ReleaseComObject(asfWriter);
+                if (Marshal.IsComObject(asfWriter))
+                    Marshal.ReleaseComObject(asfWriter);
                 asfWriter = null;
             }
         }

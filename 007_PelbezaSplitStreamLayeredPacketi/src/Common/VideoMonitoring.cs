@@ -87,15 +87,18 @@ namespace Pelbeza.SplitStream.LayeredPacketizer.Common
         {
             if (null != profile)
             {
-                Marshal.ReleaseComObject(profile);
+                if (Marshal.IsComObject(profile))
+                    Marshal.ReleaseComObject(profile);
             }
             if (null != advReader)
             {
-                Marshal.ReleaseComObject(advReader);
+                if (Marshal.IsComObject(advReader))
+                    Marshal.ReleaseComObject(advReader);
             }
             if (null != reader)
             {
-                Marshal.ReleaseComObject(reader);
+                if (Marshal.IsComObject(reader))
+                    Marshal.ReleaseComObject(reader);
             }
         }
 
