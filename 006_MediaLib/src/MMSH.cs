@@ -1,5 +1,3 @@
-using Pelbeza.Sys.Net.Http;
-using Pelbeza.Sys.Net.Http.Pipeline;
 using log4net;
 
 namespace MediaLib
@@ -8,6 +6,19 @@ namespace MediaLib
 	{
 		MMSH_CLIENT,
 		MMSH_SERVER
+	}
+
+	/// <summary>
+	/// Common base of the MMSH client and server.
+	/// </summary>
+	public abstract class MMSH
+	{
+		protected MMSHType mmshType;
+
+		protected MMSH(MMSHType mmshType)
+		{
+			this.mmshType = mmshType;
+		}
 	}
 
 	public enum AsfChunkType

@@ -397,9 +397,10 @@ namespace MediaLib
                 {
                     if (info.type != MMSHConstants.AsfStreamType.AsfStreamUnknown)
                     {
-                        streamEntry.Add(info.streamNumber, (int)info.offset);
+                        streamEntry.Add((int)info.streamNumber, (int)info.offset);
                     }
                 }
+                streamCount = streamEntry.Count;
                 return asfHead;
             }
             catch (Exception exc)

@@ -6,7 +6,6 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Text;
 using WindowsMediaLib;
-using WindowsMediaLib.Defs;
 using Pelbeza.Sys.Net;
 
 namespace MediaLib

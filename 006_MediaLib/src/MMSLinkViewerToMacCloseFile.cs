@@ -19,6 +19,12 @@ namespace MediaLib
 			openFileId = br.ReadUInt32();
 		}
 
+		public MMSLinkViewerToMacCloseFile(uint openFileId, uint playIncarnation) : base(0)
+		{
+			this.openFileId = openFileId;
+			this.playIncarnation = playIncarnation;
+		}
+
 		protected int chunkLen;
 		protected int MID = 0x0003000D;
 		protected uint playIncarnation;

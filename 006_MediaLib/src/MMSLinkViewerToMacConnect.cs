@@ -15,7 +15,7 @@ namespace MediaLib
 		/// </summary>
 		public MMSLinkViewerToMacConnect(Stream stream) :  base(stream)
 		{
-			BinaryReader br = new BinaryReader(stream);
+			BinaryReader br = new BinaryReader(stream, Encoding.Unicode);
 
 			chunkLen = br.ReadInt32();
 			MID = br.ReadInt32();
@@ -30,7 +30,7 @@ namespace MediaLib
 			char c;
 			do
 			{
-				// ReadChar decodes using the reader's default encoding and stops at a NUL or when
+				// ReadChar decodes one UTF-16 code unit; the loop stops at a NUL or when
 				// the counted body bytes run out.
 				c = br.ReadChar();
 				sb.Append(c);
@@ -43,6 +43,12 @@ namespace MediaLib
 			{
 				br.ReadByte();
 			}
+		}
+
+		public MMSLinkViewerToMacConnect(uint playIncarnation, string subscriberName) : base(0)
+		{
+			this.playIncarnation = playIncarnation;
+			this.subscriberName = subscriberName;
 		}
 
 		public const uint MmsDisablePacketPair=0xF0F0F0EF;

@@ -14,7 +14,7 @@ namespace MediaLib
 		/// </summary>
 		public MMSLinkViewerToMacConnectFunnel(Stream stream) :  base(stream)
 		{
-			BinaryReader br = new BinaryReader(stream);
+			BinaryReader br = new BinaryReader(stream, Encoding.Unicode);
 			chunkLen = br.ReadInt32();
 			MID = br.ReadInt32();
 			playIncarnation = br.ReadUInt32();
@@ -40,6 +40,12 @@ namespace MediaLib
 			{
 				br.ReadByte();
 			}
+		}
+
+		public MMSLinkViewerToMacConnectFunnel(uint playIncarnation, string funnelName) : base(0)
+		{
+			this.playIncarnation = playIncarnation;
+			this.funnelName = funnelName;
 		}
 
 		protected int chunkLen;

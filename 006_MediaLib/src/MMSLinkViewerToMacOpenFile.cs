@@ -28,6 +28,14 @@ namespace MediaLib
 			}
 		}
 
+		public MMSLinkViewerToMacOpenFile(uint playIncarnation, byte[] tokenData, string fileName) : base(0)
+		{
+			this.playIncarnation = playIncarnation;
+			this.tokenData = tokenData;
+			this.fileName = fileName;
+			cbToken = tokenData == null ? 0 : (uint)tokenData.Length;
+		}
+
 		protected int chunkLen;
 		protected int MID = 0x00030005;
 		protected uint playIncarnation = 0x00000001;

@@ -33,6 +33,12 @@ namespace MediaLib
 				br.ReadByte();
 			}
 		}
+		public MMSLinkViewerToMacReadBlock(uint openFileId, uint playIncarnation) : base(0)
+		{
+			this.openFileId = openFileId;
+			this.playIncarnation = playIncarnation;
+		}
+
 		protected int chunkLen;
 		protected int MID = 0x00030015;
 		protected uint openFileId;

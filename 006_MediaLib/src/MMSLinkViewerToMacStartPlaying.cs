@@ -28,6 +28,15 @@ namespace MediaLib
 				br.ReadByte();
 			}
 		}
+		public MMSLinkViewerToMacStartPlaying(uint openFileId, double position, uint asfOffset, uint locationId, uint playIncarnation) : base(0)
+		{
+			this.openFileId = openFileId;
+			this.position = position;
+			this.asfOffset = asfOffset;
+			this.locationId = locationId;
+			this.playIncarnation = playIncarnation;
+		}
+
 		protected int chunkLen;
 		protected int MID = 0x00030007;
 		protected uint openFileId;

@@ -25,6 +25,11 @@ namespace MediaLib
         public MmsLinkViewerToMacStreamSwitch(Stream stream) : base(stream)
         {
         }
+
+        public MmsLinkViewerToMacStreamSwitch(IList<StreamSwitchEntry> entries) : base(0)
+        {
+            this.entries = entries;
+        }
         
         public override void GetObjectData(System.IO.Stream stream)
         {
@@ -78,6 +83,11 @@ namespace MediaLib
         protected int chunkLen;
         protected UInt32 dwParam1;
         protected UInt32 dwParam2;
+
+        public MmsLinkViewerToMacPong()
+            : base(0)
+        {
+        }
 
         public MmsLinkViewerToMacPong(Stream stream)
             : base(stream)

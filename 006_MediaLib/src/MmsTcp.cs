@@ -403,7 +403,7 @@ namespace MediaLib
 			                         		remove_stream.Seq = messageSequence++;
 			                         		MemoryStream outputStream = new MemoryStream();
 			                         		remove_stream.GetObjectData(outputStream);
-			                         		transport.SendMessage(serverUrl, outputStream.ToArray());
+			                         		transport.SendMessage(serverUrl, outputStream.ToArray(), false);
 
 			                         		ResetSession();
 			                         	};

@@ -3,8 +3,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Diagnostics;
 using DirectShowLib;
-using DirectShowLib.DMO;
-using DirectShowLib.Dvd;
 using WindowsMediaLib;
 using Microsoft.Win32;
 using System.Runtime.InteropServices.ComTypes;
@@ -95,8 +93,10 @@ namespace MediaLib
 			string content = ProcessHeader(reader);
 
 			// Release com objects
-			Marshal.ReleaseComObject(advReader);
-			Marshal.ReleaseComObject(reader);
+			if (Marshal.IsComObject(advReader))
+				Marshal.ReleaseComObject(advReader);
+			if (Marshal.IsComObject(reader))
+				Marshal.ReleaseComObject(reader);
 
 			return content;
 		}
@@ -112,7 +112,8 @@ namespace MediaLib
 			string content = ProcessHeader(reader);
 
 			// Release com objects
-			Marshal.ReleaseComObject(reader);
+			if (Marshal.IsComObject(reader))
+				Marshal.ReleaseComObject(reader);
 
 			return content;
 		}
@@ -201,23 +202,23 @@ namespace MediaLib
 			strBuilder.Append(AsfCodecInfo.ToString(asfCodecData));
 
 			// release IWMHeaderInfo
-			if (pHeader3 != null)
+			if (pHeader3 != null && Marshal.IsComObject(pHeader3))
 				Marshal.ReleaseComObject(pHeader3);
 
 			// release IWMHeaderInfo
-			if (pHeader != null)
+			if (pHeader != null && Marshal.IsComObject(pHeader))
 				Marshal.ReleaseComObject(pHeader);
 
 			// release IWMProfileManager
-			if (pManager != null)
+			if (pManager != null && Marshal.IsComObject(pManager))
 				Marshal.ReleaseComObject(pManager);
 
 			// release IWMProfile
-			if (pProfile != null)
+			if (pProfile != null && Marshal.IsComObject(pProfile))
 				Marshal.ReleaseComObject(pProfile);
 
 			// release IWMReaderAdvanced
-			if (reaAdvanced != null)
+			if (reaAdvanced != null && Marshal.IsComObject(reaAdvanced))
 				Marshal.ReleaseComObject(reaAdvanced);
 
 			return strBuilder.ToString();
@@ -385,15 +386,15 @@ namespace MediaLib
 			}
 
 			// Release com objects
-			if (h3 != null)
+			if (h3 != null && Marshal.IsComObject(h3))
 				Marshal.ReleaseComObject(h3);
-			if (h != null)
+			if (h != null && Marshal.IsComObject(h))
 				Marshal.ReleaseComObject(h);
-			if (pm != null)
+			if (pm != null && Marshal.IsComObject(pm))
 				Marshal.ReleaseComObject(pm);
-			if (p != null)
+			if (p != null && Marshal.IsComObject(p))
 				Marshal.ReleaseComObject(p);
-			if (writer != null)
+			if (writer != null && Marshal.IsComObject(writer))
 				Marshal.ReleaseComObject(writer);
 
 			return bufferData;

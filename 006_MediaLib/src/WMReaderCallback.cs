@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using WindowsMediaLib;
-using WindowsMediaLib.Defs;
 
 namespace MediaLib
 {

@@ -365,7 +365,8 @@ namespace MediaLib
                 hr = httpSink.Close();
                 DsError.ThrowExceptionForHR(hr);
 
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(httpSink);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(httpSink))
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(httpSink);
                 httpSink = null;
             }
         }

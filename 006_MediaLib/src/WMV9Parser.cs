@@ -101,7 +101,9 @@ namespace MediaLib
             BinaryReader reader = new BinaryReader(stream);
 
             // to determine main/simple profile from advanced, first two bits set in the profile must be 11
-            UInt32 firstTwoBitsProf = (UInt32)(IPAddress.NetworkToHostOrder((Int16)reader.PeekChar()) << 16)
+            byte firstByte = reader.ReadByte();
+            stream.Position--;
+            UInt32 firstTwoBitsProf = (UInt32)(IPAddress.NetworkToHostOrder((Int16)firstByte) << 16)
                 & 0xC0000000;
 
             switch (firstTwoBitsProf)
