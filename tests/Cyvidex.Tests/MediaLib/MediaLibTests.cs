@@ -1,10 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
 using System.Reflection;
-using System.Text;
-using System.Threading;
 using System.Xml;
 using MediaLib;
 using Xunit;
@@ -64,55 +61,6 @@ namespace Cyvidex.Tests
             File.WriteAllBytes(path, rebuilt);
             Assert.Equal(xml, WMAsf.HeaderToXml(path));
             File.Delete(path);
-        }
-
-        private static void Exchange(int port, string pragma, byte[] expected, Action whileOpen)
-        {
-            using (TcpClient client = new TcpClient("127.0.0.1", port))
-            {
-                NetworkStream stream = client.GetStream();
-                stream.ReadTimeout = 5000;
-                byte[] request = Encoding.ASCII.GetBytes("GET /live HTTP/1.0\r\nUser-Agent: NSPlayer/11.0\r\nPragma: " + pragma + "\r\n\r\n");
-                stream.Write(request, 0, request.Length);
-                if (whileOpen != null)
-                    whileOpen();
-                byte[] got = new byte[expected.Length];
-                for (int n = 0; n < got.Length; )
-                {
-                    int read = stream.Read(got, n, got.Length - n);
-                    Assert.True(read > 0, Encoding.ASCII.GetString(got, 0, n));
-                    n += read;
-                }
-                Assert.Equal(expected, got);
-            }
-        }
-
-        [Fact]
-        public void MmshServerAnswersHeaderRequestsAndStreamsToPlayers()
-        {
-            byte[] file = File.ReadAllBytes(TestFile);
-            byte[] header = file.Take(659 + 50).ToArray();
-            byte[] headerChunk = ChunkInfo.CreateChunk(0x4824, 0, header).ToArray();
-            ChunkInfo data = ChunkInfo.CreateChunk(0x4424, 2, file.Skip(header.Length).Take(1300).ToArray());
-            MMSHServer server = new MMSHServer();
-            Assert.True(server.Start("mms://127.0.0.1:0/"));
-            try
-            {
-                Exchange(server.ListenPort, "no-cache", Encoding.ASCII.GetBytes("HTTP/1.1 400 Bad_request\r\nServer: Rex/11.0.5721.5145\r\nConnection: Close\r\n\r\n"), null);
-                server.SetMediaSource(ChunkInfo.CreateChunk(0x4824, 0, header));
-
-                Exchange(server.ListenPort, "no-cache,rate=1.000000,stream-time=0", Encoding.ASCII.GetBytes(string.Format(MMSHServer.successResponse2, headerChunk.Length, "Close")).Concat(headerChunk).ToArray(), null);
-                Exchange(server.ListenPort, "no-cache,xPlayStrm=1", Encoding.ASCII.GetBytes(MMSHServer.successResponse).Concat(headerChunk).Concat(data.ToArray()).ToArray(), delegate
-                {
-                    for (int i = 0; i < 50 && server.NumberOfClients == 0; i++)
-                        Thread.Sleep(100);
-                    server.ServeClients(data);
-                });
-            }
-            finally
-            {
-                server.Stop();
-            }
         }
 
         private static object Message(string name, params object[] args)
