@@ -67,7 +67,7 @@ namespace WindowsMediaLib
 
         public int WriteStreamSample(short wStreamNum, long cnsSampleTime, int msSampleSendTime, long cnsSampleDuration, WriteFlags dwFlags, INSSBuffer pSample)
         {
-            if (wStreamNum < 1 || wStreamNum > 127 || pSample == null)
+            if (wStreamNum < 1 || wStreamNum > 127 || pSample == null || packetSize <= PacketHeaderSize + PayloadHeaderSize)
                 return WMUtils.E_INVALIDARG;
             byte[] data = NSSBuffer.ToArray(pSample);
             uint presentation = (uint)(cnsSampleTime / 10000 + preroll);
