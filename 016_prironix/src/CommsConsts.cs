@@ -107,6 +107,19 @@ namespace prironix
 		/// from 1 to 254 because GetFreeNumber stops below this value.
 		/// </summary>
 		public const int MAX_REF_NUMBER = 255; //Now 255, as only 1 byte sent with channelid
+
+		public const int VERSION_NUMBER = VersionCommsConsts.COMMS_VERSION_NUMBER;
+		public const int LENGTH_COMMON_PACKET_HEADER = VersionCommsConsts.COMMON_HEADER_LENGTH / 8;
+		/// <summary>
+		/// Lengths of an obfuscated IPv6 and IPv4 endpoint in a relay's hello reply.
+		/// </summary>
+		public const int ENCRYPTED_206_LEN = 20;
+		public const int ENCRYPTED_204_LEN = 8;
+		public const int RS_TYPE_CLIENT_HELLO = VersionCommsConsts.TYPE_SP_RELAY_REQUEST;
+		public const int CONNECTION_ATTEMPT_TIME = 3000; //ms
+		public const int CONNECTION_ATTEMPT_SLEEP = 100; //ms
+		public const int PORT = TRAFFIC_RELAY_PORT;
+		public const int MANAGER_PORT = BOOTSTRAP_PORT;
 		
 	}
 }

@@ -178,6 +178,20 @@ namespace prironix
         internal bool newRelaySuccess = false;
 
         /// <summary>
+        /// The states of CommsFailureWatchDogMessage's relay recovery.
+        /// </summary>
+        public class CommsFailureStates
+        {
+            public const int NoCommFailure = 0;
+            public const int NewFailureDetected = 1;
+            public const int WaitingForServerRestart = 2;
+            public const int RestartingClient = 3;
+            public const int Restarting = 4;
+            public const int WaitingForNewRelay = 5;
+            public const int NewRelayFound = 6;
+        }
+
+        /// <summary>
         /// Initialises a new instance of CommsManager with the given cloud number.
         /// This is the constructor that should always be used as it guarantees that
         /// the communications layer will not interfere with applications outside
@@ -584,7 +598,7 @@ namespace prironix
             log.Debug("End RegisterWithTrafficRelay");
 
             this.commsSeeder = seeder;
-            if (!developerMode && ((URIAddress)localNode.Address).IPv4LocalEndPoint != null && ((URIAddress)localNode.Address).IPv4LocalEndPoint != ((URIAddress)localNode.Address).IPv4PublicEndPoint)
+            if (!developerMode && ((URIAddress)localNode.Address).IPv4LocalEndPoint != null && !((URIAddress)localNode.Address).IPv4LocalEndPoint.Equals(((URIAddress)localNode.Address).IPv4PublicEndPoint))
             {
                 byte[] broadCastHeader = PacketHelper.CreateCommonHeader(localNode.NodeId.ToString(), null, 200, false);
                 MemoryStream broadCastStream = new MemoryStream();
@@ -711,10 +725,9 @@ namespace prironix
                 MemoryStream helloPacket = new MemoryStream();
                 BinaryWriter helloWriter = new BinaryWriter(helloPacket);
                 helloPacket.Write(helloHeader, 0, helloHeader.Length);
-                //protocol version
-                helloWriter.Write((UInt32)CommsConsts.RS_PROTOCOL_VERSION);
-                //node ID size
-                helloWriter.Write((Int32)CommsConsts.NODE_ID_HEX_SIZE);
+                //heartbeat interval and allowed misses, as the relay reads them
+                helloWriter.Write((UInt32)CommsConsts.RELAY_HEARTBEAT_INTERVAL);
+                helloWriter.Write((byte)CommsConsts.RELAY_HEARTBEAT_ALLOW_MISS);
 
                 /*This loop tries to register with a server three times.*/
                 for (int i = 0; i < 3 && !relayAgreed; i++)
@@ -734,7 +747,7 @@ namespace prironix
                             timeWaited += CommsConsts.CONNECTION_ATTEMPT_SLEEP;
                             // Crude: but effective for making sure that comms messages get onto the network
                             // when driving new tech.
-                            Application.DoEvents();
+                            System.Windows.Forms.Application.DoEvents();
                         }
                     }
                 }
@@ -991,7 +1004,7 @@ namespace prironix
                                     }
 
                                     if (((URIAddress)commsLocalNode.Address).IPv4LocalEndPoint != null
-                                         && ((URIAddress)commsLocalNode.Address).IPv4LocalEndPoint != ((URIAddress)commsLocalNode.Address).IPv4PublicEndPoint)
+                                         && !((URIAddress)commsLocalNode.Address).IPv4LocalEndPoint.Equals(((URIAddress)commsLocalNode.Address).IPv4PublicEndPoint))
                                     {
                                         byte[] informReplyHeader = PacketHelper.CreateCommonHeader(commsLocalNode.NodeId.ToString(), null, PacketHelper.TYPE_SP_MANAGER_REPLY_TO_INFORM_BROADCAST, false);
 

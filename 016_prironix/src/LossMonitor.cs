@@ -19,6 +19,10 @@ namespace prironix
 		private ArrayList lowerSequences;
 		private ArrayList higherSequences;
 		private int firstSinceReset;
+		/// <summary>
+		/// Percentage of lost packets from which a channel counts as congested.
+		/// </summary>
+		public const double MAX_LOSS_ALLOWED_FOR_CONGESTION = CommsConsts.CHANNEL_MAX_FAILURE_PERCENT;
 
 		public LossMonitor()
 		{

@@ -33,6 +33,12 @@ namespace prironix
         #region Constants
         //Channel states when only IPv6 or only IPv4 is supported locally
         private const int STATE_TRY_NOTHING = 0;
+        public const int STATE_NEW = STATE_TRY_NOTHING;
+        /// <summary>
+        /// Comms failure states: after joining, and once the relay stops answering.
+        /// </summary>
+        public const int NOWHERE_NAT = CommsManager.CommsFailureStates.WaitingForServerRestart;
+        public const int RELAY_FAILED_NAT = CommsManager.CommsFailureStates.RestartingClient;
         private const int STATE_TUNNEL_IPV6 = 1;
         private const int STATE_TRYING_IPV6 = 2;
         private const int STATE_IMPROVED_IPV6 = 3;
@@ -1239,7 +1245,7 @@ namespace prironix
                 if (obj.GetType() == typeof(PublishEvent))
                 {
                     SplitEvent e = (SplitEvent)((PublishEvent)obj).Payload;
-                    logstr = e.stripenum + ":" + e.time + ":" + overrideSendToEP.ToString();
+                    logstr = e.stripenum + ":" + e.time + ":" + overrideSendToEP;
                 }
                 if (!isPublisher && (obj.GetType() == typeof(PublishEvent)))
                 {
@@ -1340,7 +1346,7 @@ namespace prironix
                 //Increment and reset the messagenumber
                 messageNumber = (messageNumber + 1) % ushort.MaxValue;
             }
-            if (log.IsDebugEnabled && obj != null && SENDEP != null && (obj.GetType().ToString() != "Sk.SplitStream.Provider.PublishEvent"))
+            if (log.IsDebugEnabled && obj != null && SENDEP != null && (obj.GetType().ToString() != "Pelbeza.SplitStream.Provider.PublishEvent"))
             {
                 if (EPaddressBind != null)
                     log.Debug("Sent: " + obj.GetType().ToString() + " to: " + ((URIAddress)EPaddressBind.GetAddress).AddressURI + " : " + SENDEP.Address.ToString() + ":" + SENDEP.Port);
@@ -1442,7 +1448,7 @@ namespace prironix
                                 //We have fully reconstructed a complete message, pass it upwards.
                                 if (eventType == EVENT_SPLITSTREAM_PUBLISH)
                                 {
-                                    o = specialEventHelper.Reconstruct(payload,EPaddressBind);
+                                    o = specialEventHelper.Reconstruct(payloadComplete,EPaddressBind);
                                 }
                                 else
                                 {
@@ -1499,7 +1505,7 @@ namespace prironix
                 try
                 {
                     o = fft.Deserialize(ms);
-                    if (log.IsDebugEnabled && o != null && (o.GetType().ToString() != "Sk.SplitStream.Provider.PublishEvent"))
+                    if (log.IsDebugEnabled && o != null && (o.GetType().ToString() != "Pelbeza.SplitStream.Provider.PublishEvent"))
                     {
                         log.Debug("Received: " + o.GetType().ToString() + " from: " + ((AnnealingStream.Event)o).Source.GetAddress.ToString());
                     }

@@ -20,6 +20,51 @@ namespace prironix {
     {
     }
 
+    /// <summary>
+    /// Packet types by the names the receive switch uses, valued as in VersionCommsConsts.
+    /// </summary>
+    public const int TYPE_ROUTE = VersionCommsConsts.TYPE_PASTRY_EVENT_MESSAGE;
+    public const int TYPE_PING = VersionCommsConsts.TYPE_SP_MANAGER_PING;
+    public const int TYPE_PINGREPLY = VersionCommsConsts.TYPE_SP_MANAGER_PING_REPLY;
+    public const int TYPE_BEAT = VersionCommsConsts.TYPE_SP_CHANNEL_HEARTBEAT;
+    public const int TYPE_BEAT_REPLY = VersionCommsConsts.TYPE_SP_CHANNEL_HEARTBEAT_REPLY;
+    public const int TYPE_BEAT_ACK = VersionCommsConsts.TYPE_SP_CHANNEL_PACKET_ACK;
+    public const int TYPE_RS_HELLOREPLY = VersionCommsConsts.TYPE_SP_RELAY_REPLY;
+    public const int TYPE_RS_KEEPALIVE_REPLY = VersionCommsConsts.TYPE_SP_RELAY_HEARTBEAT_REPLY;
+    public const int TYPE_CONNECT = VersionCommsConsts.TYPE_SP_CHANNEL_DIRECT_SEND_PW;
+    public const int TYPE_CONNECT_ACK = VersionCommsConsts.TYPE_SP_CHANNEL_DIRECT_ACK_PW;
+    public const int TYPE_BEAT_IPV6 = VersionCommsConsts.TYPE_SP_CHANNEL_DIRECT_SEND_ATTEMPT;
+    public const int TYPE_BEAT_IPV6_REPLY = VersionCommsConsts.TYPE_SP_CHANNEL_DIRECT_REPLY_ATTEMPT;
+    public const int TYPE_BEAT_IPV6_REVERSED = VersionCommsConsts.TYPE_SP_CHANNEL_DIRECT_ATTEMPT_REVERSE;
+    public const int TYPE_BEAT_IPV6_REVERSED_ACK = VersionCommsConsts.TYPE_SP_CHANNEL_DIRECT_CONFIRM_REVERSE;
+    public const int TYPE_CONNECT_IPV4_LAN = VersionCommsConsts.TYPE_SP_CHANNEL_LAN_SEND_PW;
+    public const int TYPE_CONNECT_IPV4_LAN_ACK = VersionCommsConsts.TYPE_SP_CHANNEL_LAN_ACK_PW;
+    public const int TYPE_BEAT_IPV4_LAN = VersionCommsConsts.TYPE_SP_CHANNEL_LAN_SEND_ATTEMPT;
+    public const int TYPE_BEAT_IPV4_LAN_REPLY = VersionCommsConsts.TYPE_SP_CHANNEL_LAN_REPLY_ATTEMPT;
+    public const int TYPE_BEAT_IPV4_LAN_REVERSED = VersionCommsConsts.TYPE_SP_CHANNEL_LAN_ATTEMPT_REVERSE;
+    public const int TYPE_BEAT_IPV4_LAN_REVERSED_ACK = VersionCommsConsts.TYPE_SP_CHANNEL_LAN_CONFIRM_REVERSE;
+    public const int TYPE_CONNECT_IPV4_PUBLIC = VersionCommsConsts.TYPE_SP_CHANNEL_PUBLIC_SEND_PW;
+    public const int TYPE_CONNECT_IPV4_PUBLIC_ACK = VersionCommsConsts.TYPE_SP_CHANNEL_PUBLIC_ACK_PW;
+    public const int TYPE_BEAT_IPV4_PUBLIC = VersionCommsConsts.TYPE_SP_CHANNEL_PUBLIC_SEND_ATTEMPT;
+    public const int TYPE_BEAT_IPV4_PUBLIC_REPLY = VersionCommsConsts.TYPE_SP_CHANNEL_PUBLIC_REPLY_ATTEMPT;
+    public const int TYPE_BEAT_IPV4_PUBLIC_REVERSED = VersionCommsConsts.TYPE_SP_CHANNEL_PUBLIC_ATTEMPT_REVERSE;
+    public const int TYPE_BEAT_IPV4_PUBLIC_REVERSED_ACK = VersionCommsConsts.TYPE_SP_CHANNEL_PUBLIC_CONFIRM_REVERSE;
+    public const int TYPE_CONNECT_IPV4_FULLCONE = VersionCommsConsts.TYPE_SP_CHANNEL_FULLCONE_SEND_PW;
+    public const int TYPE_CONNECT_IPV4_FULLCONE_ACK = VersionCommsConsts.TYPE_SP_CHANNEL_FULLCONE_ACK_PW;
+    public const int TYPE_BEAT_IPV4_FULLCONE = VersionCommsConsts.TYPE_SP_CHANNEL_FULLCONE_SEND_ATTEMPT;
+    public const int TYPE_BEAT_IPV4_FULLCONE_REPLY = VersionCommsConsts.TYPE_SP_CHANNEL_FULLCONE_REPLY_ATTEMPT;
+    public const int TYPE_BEAT_IPV4_FULLCONE_REVERSED = VersionCommsConsts.TYPE_SP_CHANNEL_FULLCONE_ATTEMPT_REVERSE;
+    public const int TYPE_BEAT_IPV4_FULLCONE_REVERSED_ACK = VersionCommsConsts.TYPE_SP_CHANNEL_FULLCONE_CONFIRM_REVERSE;
+    public const int TYPE_PACKAGE_REPLY = VersionCommsConsts.TYPE_SP_RELAY_PING_REPLY;
+    public const int TYPE_LOST_CONNECTION = VersionCommsConsts.TYPE_SP_CHANNEL_QUALITY_PROBLEM;
+    public const int TYPE_SPLITSTREAM_PUBLISH_EVENT = VersionCommsConsts.TYPE_SPLITSTREAM_PUBLISH_EVENT_MESSAGE;
+    public const int TYPE_SPLITSTREAM_AGREE = VersionCommsConsts.TYPE_SPLITSTREAM_PUBLISH_EVENT_AGREE;
+    public const int TYPE_SPLITSTREAM_UNKNOWN = VersionCommsConsts.TYPE_SPLITSTREAM_PUBLISH_EVENT_UNKNOWN;
+    public const int TYPE_DIRECT = VersionCommsConsts.TYPE_DIRECT_EVENT;
+    public const int TYPE_SP_MANAGER_INFORM_BROADCAST = VersionCommsConsts.TYPE_SP_MANAGER_INFORM_BROADCAST;
+    public const int TYPE_SP_MANAGER_REPLY_TO_INFORM_BROADCAST = VersionCommsConsts.TYPE_SP_MANAGER_REPLY_TO_INFORM_BROADCAST;
+    public const int TYPE_SP_MANAGER_INFORM_KEEPALIVE = VersionCommsConsts.TYPE_SP_MANAGER_INFORM_KEEPALIVE;
+
     #region packet construction
     /// <summary>
     /// Creates a byte array which will become a common header when 

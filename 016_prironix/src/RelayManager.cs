@@ -81,6 +81,8 @@ namespace prironix
             {
                 m_RelayThread.Abort();
             }
+            if (myIPv4SocketServer != null) myIPv4SocketServer.Stop();
+            if (myIPv6SocketServer != null) myIPv6SocketServer.Stop();
 		}
 
 		private Thread m_RelayThread = null;
@@ -407,7 +409,10 @@ namespace prironix
 							BinaryWriter bw = new BinaryWriter( ms1 );
 							ms1.Seek( 0, SeekOrigin.Begin );
 							ms1.Write( reply, 0, reply.Length );
-							bw.Write( IPEndPointObfuscator.ObfuscateToBytes( new IPEndPoint( ipv6Helper.LocalPublicIP, myCurrentV6Port ) ) );
+							if( ipv6Helper.LocalPublicIP != null )
+							{
+								bw.Write( IPEndPointObfuscator.ObfuscateToBytes( new IPEndPoint( ipv6Helper.LocalPublicIP, myCurrentV6Port ) ) );
+							}
 							ms1.Seek( reply.Length+(16+2+2), SeekOrigin.Begin );
 							bw.Write( IPEndPointObfuscator.ObfuscateToBytes( new IPEndPoint( ipv4Helper.LocalIP, myCurrentV4Port ) ) );
 							ms1.Seek( reply.Length+28, SeekOrigin.Begin );

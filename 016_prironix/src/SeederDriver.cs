@@ -31,7 +31,7 @@ namespace prironix {
                 // May throw an exception if relayURL==""
                 if ((relayURL != null) && !(relayURL.Equals(""))) {
                     bool success = true;
-                    IPAddress[] tmpIPArray = Pelbeza.Sys.Net.DnsCache.Instance.GetHostByName(relayURL, ref success);
+                    IPAddress[] tmpIPArray = Pelbeza.Sys.Net.DnsCache.Instance.GetHostByName(relayURL, out success);
                     if (!success) {
                         log.Warn("DNS server couldn't resolve host " + relayURL);
                     }

@@ -169,7 +169,8 @@ namespace prironix {
                 connection = new Socket(AddressFamily.InterNetworkV6, SocketType.Dgram, ProtocolType.Udp);
                 // Only the IPv6 socket gets a protection level, and it is set while the socket is
                 // still unbound.
-                connection.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPProtectionLevel, PROTECTION_LEVEL_UNRESTRICTED);
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                    connection.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPProtectionLevel, PROTECTION_LEVEL_UNRESTRICTED);
                 endPoint = new IPEndPoint(IPAddress.IPv6Any, serverPort);
             } else if (addressType == AddressFamily.InterNetwork) {
                 connection = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
@@ -187,7 +188,8 @@ namespace prironix {
             byte[] byTrue = new byte[4];
             byte[] byFalse = new byte[4];
             byFalse[0] = 0;
-            connection.IOControl(unchecked((int)0x9800000C), byTrue, byFalse);
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                connection.IOControl(unchecked((int)0x9800000C), byTrue, byFalse);
 
             // This must follow Bind, because LocalEndPoint carries the chosen port only once the
             // socket is bound. For port 0, this is where GetPort starts returning the real port.
@@ -319,6 +321,7 @@ namespace prironix {
                     // nothing is sent. Broadcast bytes are never added to bytesSent.
                     if (iPHelper.BroadcastAddress != null) {
                         IPEndPoint ep = new IPEndPoint(iPHelper.BroadcastAddress, port);
+                        connection.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, true);
                         connection.SendTo(message, ep);
                     }
                 } catch (Exception exc) {
