@@ -343,7 +343,8 @@ namespace prironix {
         /// </summary>
         #endregion
         public void Stop() {
-            connection.Shutdown(SocketShutdown.Both);
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                connection.Shutdown(SocketShutdown.Both);
             connection.Close();
         } // public void Stop()
 
