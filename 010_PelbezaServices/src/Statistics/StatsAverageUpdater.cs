@@ -37,7 +37,7 @@ namespace Pelbeza.Services.Statistics
 			{
                 int TotalValue = (int)totalValues[valueName] + value;
                 totalValues[valueName] = TotalValue;
-                TimeSpan ts = ((DateTime)firstValueTimes[valueName]) - NTPClockSingleton.Instance.Clock.UTC;
+                TimeSpan ts = NTPClockSingleton.Instance.Clock.UTC - ((DateTime)firstValueTimes[valueName]);
 
                 // The value is scaled by 1000 because the span is in milliseconds, giving a
                 // per-second rate. For example, 50 over 10000 ms gives 5.

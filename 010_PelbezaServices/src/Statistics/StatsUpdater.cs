@@ -22,7 +22,7 @@ namespace Pelbeza.Services.Statistics
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         // Make sure unixEpochBase is in UTC
-        public static readonly DateTime unixEpoch = new DateTime(1970, 1, 1).ToUniversalTime() - 
+        public static readonly DateTime unixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc) - 
             (System.DateTime.Now - Pelbeza.Sys.Net.NTPClockSingleton.Instance.Clock.Now);
 
         private static Pelbeza.Services.ChannelManager.Interfaces.IScheduler scheduler =
@@ -97,11 +97,8 @@ namespace Pelbeza.Services.Statistics
             set { logger = value; }
         }
 
-        public void ISchedulerCallback(Object stateInfo)
+        public static void ReadMainNode()
         {
-            
-            DataSet ds = storage.QueryModule();
-
             // The main node id and address are cached in static fields once found; the lookup
             // repeats on each run while either is still empty.
             if (AppMainNodeId.Equals(string.Empty) || AppMainNodePhysicalAddr.Equals(String.Empty))
@@ -117,6 +114,13 @@ namespace Pelbeza.Services.Statistics
                     AppMainNodePhysicalAddr = (string)tempValues.Tables[0].Rows[0]["strValue"];
                 }
             }
+        }
+
+        public void ISchedulerCallback(Object stateInfo)
+        {
+            
+            DataSet ds = storage.QueryModule();
+            ReadMainNode();
 
             StringBuilder sb = new StringBuilder();
             sb.Append("<statistics>");

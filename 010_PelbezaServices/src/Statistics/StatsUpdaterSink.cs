@@ -24,7 +24,7 @@ namespace Pelbeza.Services.Statistics
         /// Unlike StatsUpdater.unixEpoch, no NTP offset is folded in here; the NTP clock is read on
         /// each publish.
         /// </summary>
-        public static readonly DateTime unixEpoch = new DateTime(1970, 1, 1).ToLocalTime();
+        public static readonly DateTime unixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
 
         public StatsUpdaterSink(string moduleName, string nodeId, string nodePhysicalAddr)
