@@ -32,7 +32,7 @@ namespace Cyvidex.Tests
                 "<counter><filter>StatsCounterFilter</filter><storage>StatsSqliteStorage</storage></counter>" +
                 "<series><filter>StatsTimeseriesFilter</filter><capacity>2</capacity></series>" +
                 "<average><filter>StatsAverageUpdater</filter><timeRange>0.3</timeRange></average>" +
-                "<upload><filter>StatsSimpleInserter</filter><storage>StatsMemoryStorage</storage><logger name='test' status='on'/></upload>" +
+                "<upload><filter>StatsSimpleInserter</filter><storage>StatsSqliteStorage</storage><logger name='test' status='on'/></upload>" +
                 "</test><logger name='test'><type>StatsHttpLogger</type><url>http://127.0.0.1:" +
                 ((System.Net.IPEndPoint)collector.LocalEndpoint).Port + "/</url><schedule>1000</schedule></logger></statsModule>");
             // The epochs are fixed when the types load: load them in a zone away from UTC.
@@ -88,13 +88,17 @@ namespace Cyvidex.Tests
         [Fact]
         public void UpdaterAndStartedLoggerPostStatisticsWithEpochSeconds()
         {
+            string a = "a" + Guid.NewGuid().ToString("N"), b = "b" + Guid.NewGuid().ToString("N");
             StatisticsLog.Create(StatisticsLog.MainNodeModule, new StatsXmlConfig()).Publish("NodeId", "node-7");
             StatisticsLog upload = (StatisticsLog)StatisticsLog.Create("/test/upload", new StatsXmlConfig());
-            upload.Publish("hits", 5);
+            upload.Publish(a, 5);
+            upload.Publish(b, 6);
+            upload.Publish(a, 7);
             try
             {
-                string posted = ReceivePost("^<statistics><nodeId>node-7</nodeId>.*<module name=\"/test/upload\"><item name=\"hits\"><value time=\"\\d+\" dataType=\"int\">5</value>");
-                AssertNow(posted);
+                // One item per name: the rows come grouped by name.
+                AssertNow(ReceivePost("^<statistics><nodeId>node-7</nodeId>.*<module name=\"/test/upload\">.*<item name=\"" + a +
+                    "\"><value time=\"(\\d+)\" dataType=\"int\">5</value><value time=\"\\d+\" dataType=\"int\">7</value></item>"));
             }
             finally
             {
@@ -102,10 +106,9 @@ namespace Cyvidex.Tests
             }
 
             StatisticsLog.StartLogger("/test/upload");
-            upload.Publish("hits", 7);
+            upload.Publish(b, 8);
             StatisticsLog.StopLogger("/test/upload");
-            string sent = ReceivePost("<item name=\"hits\"><value time=\"\\d+\" dataType=\"int\">7</value></item>");
-            AssertNow(sent);
+            AssertNow(ReceivePost("<item name=\"" + b + "\"><value time=\"(\\d+)\" dataType=\"int\">8</value></item>"));
         }
 
         [Fact]
@@ -140,37 +143,43 @@ namespace Cyvidex.Tests
         }
 
         /// <summary>
-        /// The body of the first POST that matches the pattern.
+        /// The first of the next few POSTs whose body matches the pattern.
         /// </summary>
-        private static string ReceivePost(string pattern)
+        private static Match ReceivePost(string pattern)
         {
-            Task<TcpClient> accept = collector.AcceptTcpClientAsync();
-            Assert.True(accept.Wait(10000), "nothing was posted");
-            string body;
-            using (TcpClient client = accept.Result)
+            string body = "";
+            for (int i = 0; i < 5; i++)
             {
-                client.ReceiveTimeout = 5000;
-                StreamReader reader = new StreamReader(client.GetStream(), Encoding.ASCII);
-                int length = 0;
-                for (string line = reader.ReadLine(); line != ""; line = reader.ReadLine())
+                Task<TcpClient> accept = collector.AcceptTcpClientAsync();
+                Assert.True(accept.Wait(10000), "nothing was posted");
+                using (TcpClient client = accept.Result)
                 {
-                    if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
-                        length = int.Parse(line.Substring(15).Trim());
+                    client.ReceiveTimeout = 5000;
+                    StreamReader reader = new StreamReader(client.GetStream(), Encoding.ASCII);
+                    int length = 0;
+                    for (string line = reader.ReadLine(); line != ""; line = reader.ReadLine())
+                    {
+                        if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
+                            length = int.Parse(line.Substring(15).Trim());
+                    }
+                    char[] chars = new char[length];
+                    for (int read = 0; read < length; )
+                        read += reader.Read(chars, read, length - read);
+                    byte[] ok = Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\n\r\n");
+                    client.GetStream().Write(ok, 0, ok.Length);
+                    body = new string(chars);
                 }
-                char[] chars = new char[length];
-                for (int read = 0; read < length; )
-                    read += reader.Read(chars, read, length - read);
-                byte[] ok = Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\n\r\n");
-                client.GetStream().Write(ok, 0, ok.Length);
-                body = new string(chars);
+                Match match = Regex.Match(body, pattern);
+                if (match.Success)
+                    return match;
             }
-            return Regex.IsMatch(body, pattern) ? body : ReceivePost(pattern);
+            throw new Xunit.Sdk.XunitException("No POST matched; the last was " + body);
         }
 
-        private static void AssertNow(string xml)
+        private static void AssertNow(Match posted)
         {
             long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            Assert.InRange(long.Parse(Regex.Match(xml, "time=\"(\\d+)\"").Groups[1].Value), now - 5, now + 1);
+            Assert.InRange(long.Parse(posted.Groups[1].Value), now - 5, now + 1);
         }
     }
 }
