@@ -19,6 +19,7 @@ namespace Pelbeza.Services.ChannelManager
             private ArrayList syncChannels;
             private Hashtable contentTypeHandlers;
             private string pastryNodeId;
+            private ISyncProtocolClient asyncReplyClient = new LogReplyClient();
 
             public ChannelManager()
             {
@@ -104,7 +105,7 @@ namespace Pelbeza.Services.ChannelManager
 
                 // Send the message to every registered handler
                 foreach (IContentTypeHandler handler in h)
-                    handler.HandleContent(e.message, e.isSyncProtocolClient ? (ISyncProtocolClient)sender : null);
+                    handler.HandleContent(e.message, e.isSyncProtocolClient ? (ISyncProtocolClient)sender : asyncReplyClient);
             }
 
             private bool NodeShouldHandleMessage(ControlMessage message)
@@ -154,6 +155,19 @@ namespace Pelbeza.Services.ChannelManager
                 }
 
                 return pass;
+            }
+
+            /// <summary>
+            /// The reply path for messages from async channels, which have none: replies go to the log.
+            /// </summary>
+            private class LogReplyClient : ISyncProtocolClient
+            {
+                public event ControlMessageArrivedEventHandler ControlMessageArrived;
+                public void Reply(ControlMessage data) { log.Info(data.Body); }
+                public void ReplyString(string messageBody) { log.Info(messageBody); }
+                public void StartBackgroundThread() { }
+                public void StartingMultiReply() { }
+                public void FinishedMultiReply() { }
             }
 	}
 }

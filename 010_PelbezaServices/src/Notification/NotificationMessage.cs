@@ -14,7 +14,7 @@ namespace Pelbeza.Services.Notification
 	{
 		#region Types
 		public enum eType { TEXT, FILE, STREAM, SCRIPT, UPDATE, UNKNOWN};
-		public enum eDisplayMethod { NOTIFY, BALLOON, UNKNOWN};
+		public enum eDisplayMethod { POPUP, BALLOON, OSPopup, UNKNOWN};
 		#endregion
 		#region Member Variables
 		protected Guid m_Id;
@@ -245,7 +245,10 @@ namespace Pelbeza.Services.Notification
 				switch(HeaderVal)
 				{
 					case "notify":
-						m_DisplayMethod = eDisplayMethod.NOTIFY;
+						m_DisplayMethod = eDisplayMethod.POPUP;
+					break;
+					case "ospopup":
+						m_DisplayMethod = eDisplayMethod.OSPopup;
 					break;
 					case "balloon":
 						m_DisplayMethod = eDisplayMethod.BALLOON;

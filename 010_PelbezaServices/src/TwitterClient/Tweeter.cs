@@ -4,6 +4,7 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using System.Web;
+using Pelbeza.Configuration;
 
 namespace Pelbeza.Services.TwitterClient
 {
@@ -71,7 +72,8 @@ namespace Pelbeza.Services.TwitterClient
             string tweet = state.tweet;
             bool autoTweet = state.autoTweet;
             string data = HttpUtility.UrlEncode(tweet);
-            string url = UpdateUrl + Format;
+            // Twitter.xml <Twitter><updateUrl> points the updates at another host.
+            string url = AppConfig.GetConfig.ReadString("Twitter/updateUrl", UpdateUrl) + Format;
             HttpWebRequest request = WebRequest.Create(url) as HttpWebRequest;
             request.Credentials = new NetworkCredential(_username, _password);
             request.Proxy = _webProxy;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using Pelbeza.Services.WebService;
 using System.Reflection;
-using Pelbeza.Services.ChannelManager.Events;
 using Pelbeza.Services.ChannelManager.Channels;
 using Pelbeza.Services.ChannelManager.Interfaces;
 using System.Security.Cryptography;
