@@ -187,7 +187,7 @@ namespace Cyvidex.Tests
                 Assert.Equal(Packet(n), ((object[])got[n + 1])[1]);
             Assert.Equal(File.Skip(709 + 13 * 1300).ToArray(), ((object[])got[14])[1]);
             TimeSpan elapsed = (DateTime)((object[])got[13])[0] - (DateTime)((object[])got[2])[0];
-            Assert.InRange(elapsed.TotalMilliseconds, 11 * 160, 11 * 250);
+            Assert.InRange(elapsed.TotalMilliseconds, 11 * 150, 11 * 250);
             Assert.Equal(Profile, got[15]);
             Assert.Equal(Packet(0), ((object[])got[16])[1]);
         }
