@@ -24,7 +24,7 @@ CREATE UNIQUE INDEX ProgramChannelIndex1 ON Channel(epgUrl);
 INSERT INTO Channel VALUES('news', 'News', 'Cyvidex News', 'Placeholder news channel.', 'en',
   'http://127.0.0.1:8090/channels/news', 'News web site', '', 'Cyvidex', 'News', 'SD', '',
   'mms://127.0.0.1:8091/news', '', '', 'http://127.0.0.1:8090/epg/news.xml', NULL, 'online', '',
-  'http://127.0.0.1:8090/tree/news', '', 'TV', 1, '', 'http://127.0.0.1:8090/cdn/news', 5.0,
+  'http://127.0.0.1:8090/tree/news', '', 'TV', 1, '', 'http://127.0.0.1:8090/cdn/news/', 5.0,
   'http://127.0.0.1:8090/pool', 1);
 INSERT INTO Channel VALUES('music', 'Music', 'Cyvidex Music', 'Placeholder music channel.', 'en',
   'http://127.0.0.1:8090/channels/music', 'Music web site', '', 'Cyvidex', 'Music', 'SD', '',
@@ -34,7 +34,7 @@ INSERT INTO Channel VALUES('radio', 'Radio', 'Cyvidex Radio', 'Placeholder radio
   'http://127.0.0.1:8090/channels/radio', 'Radio web site', '', 'Cyvidex', 'Radio', 'SD', '',
   'mms://127.0.0.1:8091/radio', '', '', 'http://127.0.0.1:8090/epg/radio.xml', NULL, 'online', '',
   'http://127.0.0.1:8090/tree/radio', '', 'RADIO', 1, 'http://127.0.0.1:8090/radio/background.xaml',
-  'http://127.0.0.1:8090/cdn/radio', 5.0, 'http://127.0.0.1:8090/pool', 0);
+  'http://127.0.0.1:8090/cdn/radio/', 5.0, 'http://127.0.0.1:8090/pool', 0);
 
 CREATE TABLE Program(channelId CHAR(32), programId CHAR(32), programName VARCHAR(64),
   description VARCHAR(2048), link VARCHAR(255), linktext VARCHAR(255), guid VARCHAR(36),

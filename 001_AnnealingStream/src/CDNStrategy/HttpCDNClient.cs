@@ -25,10 +25,11 @@ namespace AnnealingStream.CDNStrategy
 		private bool failed = false;
 		
 		/// <summary>
-		/// Every split event on the wire is exactly this many bytes. A response of at least this
-		/// size must be a whole multiple of it.
+		/// Every split event on the wire is exactly this many bytes: the FastFormatter bytes of a
+		/// SplitEvent with a 1300-byte payload. A response of at least this size must be a whole
+		/// multiple of it.
 		/// </summary>
-		public const int defaultMessageSize = 1359;
+		public const int defaultMessageSize = 1404;
 		private int minVal = 10000000; 
 		
 		private Node state;
@@ -142,7 +143,7 @@ namespace AnnealingStream.CDNStrategy
 							dt = DateTime.Now;
 							int read = 0;
 							// Reads at most one event's length past bOffset. bOffset stays below
-							// 1359 after each flush, so 1358 + 1359 = 2717 always fits the 4096
+							// 1404 after each flush, so 1403 + 1404 = 2807 always fits the 4096
 							// buffer.
 							read = s.Read(buffer,bOffset, defaultMessageSize);
 
@@ -161,7 +162,7 @@ namespace AnnealingStream.CDNStrategy
 								int eSize = defaultMessageSize;
 								int tempSize = 0;
 								// The loop body runs once per complete event. For example, a
-								// bOffset of 1359 gives one pass, tempSize ends at 1359, and
+								// bOffset of 1404 gives one pass, tempSize ends at 1404, and
 								// nothing is left over.
 								for(tempSize = 0; tempSize <= bOffset - defaultMessageSize; tempSize += eSize)
 								{
@@ -306,8 +307,8 @@ namespace AnnealingStream.CDNStrategy
 
 		/// <summary>
 		/// Chooses a start in whole split events, with a power-law bias set by exponent. For
-		/// example, length 27180 and splitEventLength 1359 give max 10. With exponent 1, x = r *
-		/// 11, so offsetCount is spread over 0..10. Then start = 1359 * k and end = 13590 + start -
+		/// example, length 28080 and splitEventLength 1404 give max 10. With exponent 1, x = r *
+		/// 11, so offsetCount is spread over 0..10. Then start = 1404 * k and end = 14040 + start -
 		/// 1, a half-stripe window.
 		/// </summary>
 		private void CalcOffset()

@@ -54,23 +54,27 @@ namespace Cyvidex.Tests
             long end = now + ms;
             for (object[] next = Next(end); next != null; next = Next(end))
             {
-                timers.Remove(next);
                 now = Math.Max(now, (long)next[0]);
                 ((Node)next[1]).EventManager.ProcessDueEvents();
             }
             now = end;
         }
 
+        /// <summary>Takes the earliest wake-up due by end; timers also come from HTTP reply threads.</summary>
         private object[] Next(long end)
         {
             object[] next = null;
-            foreach (object[] t in timers)
-                if ((long)t[0] <= end && (next == null || (long)t[0] < (long)next[0]))
-                    next = t;
+            lock (timers)
+            {
+                foreach (object[] t in timers)
+                    if ((long)t[0] <= end && (next == null || (long)t[0] < (long)next[0]))
+                        next = t;
+                timers.Remove(next);
+            }
             return next;
         }
 
-        public void RegisterTimer(long time, Node node) { timers.Add(new object[] { time, node }); }
+        public void RegisterTimer(long time, Node node) { lock (timers) timers.Add(new object[] { time, node }); }
         public long TimeNow() { return now; }
 
         public bool Send(NodeIdAddressBind source, NodeIdAddressBind dest, Event msg)

@@ -252,8 +252,18 @@ namespace Pelbeza.Sys.Net.Resolver
 		/// <param name="context"></param>
 		protected void RemoveClientContext(HttpListenerContext context)
 		{
-			string contextRequestId = context.Request.RequestTraceIdentifier.ToString();
+			string contextRequestId = RequestId(context);
 			RemoveClientContext(contextRequestId);
+		}
+
+		/// <summary>
+		/// Mono leaves RequestTraceIdentifier empty for every request; there the client's end
+		/// point tells the requests apart.
+		/// </summary>
+		private static string RequestId(HttpListenerContext context)
+		{
+			Guid id = context.Request.RequestTraceIdentifier;
+			return id == Guid.Empty ? context.Request.RemoteEndPoint.ToString() : id.ToString();
 		}
 
 		protected void RemoveClientContext(string contextRequestId)
@@ -298,7 +308,7 @@ namespace Pelbeza.Sys.Net.Resolver
 
 		protected string AddNewClient(IPEndPoint remoteEp, HttpListenerContext context)
 		{
-			string contextRequestId = context.Request.RequestTraceIdentifier.ToString();
+			string contextRequestId = RequestId(context);
 			log.Debug("Storing context for " + contextRequestId);
 			lock (requestMap)
 			{

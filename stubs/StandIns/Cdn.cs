@@ -1,0 +1,262 @@
+// Stand-in for a channel's CDN (cdnUrl, /cdn/<channel>/ on the web stand-in), which is also the
+// channel's head-end; the exchange is the one written at the top of 001's CDNController and read
+// by its HttpCDNClient. The head-end (HeadEnd) plays the video in a loop with 015's FileProvider,
+// paced to the file's bitrate; 011's SplitStreamPacketizer turns each block of its ASF packets into
+// 16 stripes, and each stripe becomes a SplitEvent (012) serialized with FastFormatter: a record of
+// HttpCDNClient.defaultMessageSize bytes for 1300-byte packets. Each stripe's records are cut into
+// files of EventsPerFile records, <stripe>/<seq>.bin; b/<stripe>/<seq>.bin holds the same records
+// turned by half a file, so the half-file byte range that HttpCDNClient reads from both gives every
+// record of the file once. GET now answers "<seq> <length> 0": the file being written, the length
+// of one file, and its start. A range not written yet waits for the head-end (a b/ file waits for
+// the whole file), and after RequestWait seconds is answered with a short text/plain body, which
+// HttpCDNClient takes as "ask again"; a file no longer kept (FilesKept per stripe) is 404.
+using System;
+using System.Collections;
+using System.IO;
+using System.Net;
+using System.Reflection;
+using log4net;
+using Pelbeza.SplitStream.ChannelCodec;
+using Pelbeza.SplitStream.Provider;
+using Pelbeza.SplitStream.StreamPipe;
+using Pelbeza.Sys.FastSerializer;
+
+namespace StandIns
+{
+	public class Cdn : IDisposable
+	{
+		public int EventsPerFile = 8;
+		public int FilesKept = 32;
+
+		private string video;
+
+		/// <summary>
+		/// Channel name -> HeadEnd, started at the channel's first request.
+		/// </summary>
+		private Hashtable heads = new Hashtable();
+
+		public Cdn(string video)
+		{
+			this.video = video;
+		}
+
+		/// <summary>
+		/// path: "&lt;channel&gt;/now", "&lt;channel&gt;/&lt;stripe&gt;/&lt;seq&gt;.bin" or
+		/// "&lt;channel&gt;/b/&lt;stripe&gt;/&lt;seq&gt;.bin".
+		/// </summary>
+		public void Handle(HttpListenerContext context, string path)
+		{
+			string[] parts = path.Split('/');
+			HeadEnd head;
+			lock (heads)
+			{
+				head = (HeadEnd)heads[parts[0]];
+				if (head == null)
+				{
+					head = new HeadEnd(parts[0], video, EventsPerFile, FilesKept);
+					heads[parts[0]] = head;
+				}
+			}
+			if (parts[1] == "now")
+			{
+				head.Now(context);
+				return;
+			}
+			bool turned = parts[1] == "b";
+			int n = turned ? 2 : 1;
+			head.Serve(context, int.Parse(parts[n]), int.Parse(Path.GetFileNameWithoutExtension(parts[n + 1])), turned);
+		}
+
+		public void Dispose()
+		{
+			lock (heads)
+			{
+				foreach (HeadEnd head in heads.Values)
+				{
+					head.Dispose();
+				}
+			}
+		}
+	}
+
+	/// <summary>
+	/// One channel's head-end: the video packetized into stripe records, kept as they are made.
+	/// </summary>
+	public class HeadEnd : Pelbeza.SplitStream.LayeredPacketizer.Client.ISplitStreamAssemblerSink, ISplitStreamPacketizerSink, IDisposable
+	{
+		private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
+		/// <summary>
+		/// Seconds a request waits for records not made yet (HttpCDNClient gives up after 10).
+		/// </summary>
+		public const int RequestWait = 8;
+
+		private string channel;
+		private int eventsPerFile;
+		private int filesKept;
+		private FileProvider provider = new FileProvider();
+		private SplitStreamPacketizer packetizer;
+
+		/// <summary>
+		/// Per stripe, the records kept; dropped records were made before them.
+		/// </summary>
+		private ArrayList[] records;
+		private long dropped = 0;
+		private long made = 0;
+		private int recordLength = 0;
+
+		public HeadEnd(string channel, string video, int eventsPerFile, int filesKept)
+		{
+			this.channel = channel;
+			this.eventsPerFile = eventsPerFile;
+			this.filesKept = filesKept;
+			int stripes = Pelbeza.SplitStream.Provider.Parameters.defaultNumberOfStripes;
+			records = new ArrayList[stripes];
+			for (int i = 0; i < stripes; i++)
+			{
+				records[i] = new ArrayList();
+			}
+			packetizer = new SplitStreamPacketizer(stripes, Pelbeza.SplitStream.ChannelCodec.Parameters.packetSize);
+			packetizer.AddObserver(this);
+			provider.AddObserver(this);
+			provider.JoinChannel(channel, video, null);
+			log.Info("Head-end " + channel + " plays " + video);
+		}
+
+		public void Now(HttpListenerContext context)
+		{
+			string now = null;
+			lock (this)
+			{
+				if (Wait(null, 0, false))
+				{
+					now = made / eventsPerFile + " " + eventsPerFile * recordLength + " 0";
+				}
+			}
+			log.Info("CDN " + channel + " now: " + now);
+			if (now == null)
+			{
+				context.Response.StatusCode = 503;
+				return;
+			}
+			WebServer.SendText(context, "text/plain", now);
+		}
+
+		public void Serve(HttpListenerContext context, int stripe, int seq, bool turned)
+		{
+			byte[] file = null;
+			bool gone;
+			lock (this)
+			{
+				gone = (long)seq * eventsPerFile < dropped;
+				if (!gone && Wait(context, seq, turned))
+				{
+					file = new byte[eventsPerFile * recordLength];
+					int first = (int)((long)seq * eventsPerFile - dropped);
+					for (int i = 0; i < eventsPerFile; i++)
+					{
+						int at = turned ? (i + eventsPerFile / 2) % eventsPerFile : i;
+						if (first + at >= records[stripe].Count)
+						{
+							continue;
+						}
+						Array.Copy((byte[])records[stripe][first + at], 0, file, i * recordLength, recordLength);
+					}
+				}
+			}
+			if (gone)
+			{
+				context.Response.StatusCode = 404;
+			}
+			else if (file == null)
+			{
+				WebServer.SendText(context, "text/plain", "Not written yet.");
+			}
+			else
+			{
+				WebServer.Send(context, "application/octet-stream", file);
+			}
+		}
+
+		/// <summary>
+		/// Waits, holding the lock, for at most RequestWait seconds until the records a request
+		/// needs are made: the first record for none (Now), the one its range ends in from a file,
+		/// all of a turned file.
+		/// </summary>
+		private bool Wait(HttpListenerContext context, int seq, bool turned)
+		{
+			DateTime end = DateTime.Now.AddSeconds(RequestWait);
+			while (true)
+			{
+				if (recordLength > 0)
+				{
+					long last = ((long)seq + 1) * eventsPerFile - 1;
+					int[] range = context == null || turned ? null : WebServer.Range(context, eventsPerFile * recordLength);
+					if (range != null)
+					{
+						last = (long)seq * eventsPerFile + range[1] / recordLength;
+					}
+					if (context == null || made > last)
+					{
+						return true;
+					}
+				}
+				TimeSpan left = end - DateTime.Now;
+				if (left <= TimeSpan.Zero)
+				{
+					return false;
+				}
+				System.Threading.Monitor.Wait(this, left);
+			}
+		}
+
+		public void OnStripesAvailable(object[] stripes, int priority)
+		{
+			lock (this)
+			{
+				made++;
+				for (int i = 0; i < stripes.Length; i++)
+				{
+					SplitEvent e = new SplitEvent(made, (byte)i);
+					e.priority = (byte)priority;
+					e.payload = (byte[])((byte[])stripes[i]).Clone();
+					MemoryStream ms = new MemoryStream();
+					new FastFormatter().Serialize(ms, e);
+					records[i].Add(ms.ToArray());
+					recordLength = (int)ms.Length;
+					if (records[i].Count > filesKept * eventsPerFile)
+					{
+						records[i].RemoveRange(0, eventsPerFile);
+					}
+				}
+				dropped = made - records[0].Count;
+				System.Threading.Monitor.PulseAll(this);
+			}
+		}
+
+		public void OnPacketReady(Pelbeza.SplitStream.LayeredPacketizer.Client.SplitStreamAssembler source, byte[] packetBuffer, bool checkStream)
+		{
+			packetizer.Write(packetBuffer, packetBuffer.Length);
+		}
+
+		public void OnPacketCompleted(Pelbeza.SplitStream.LayeredPacketizer.Client.SplitStreamAssembler source, Pelbeza.SplitStream.LayeredPacketizer.PacketBuffer packetBuffer, bool checkStream)
+		{
+		}
+
+		public void OnChannelChanged(string newMediaProfile)
+		{
+			log.Debug("Head-end " + channel + " profile: " + newMediaProfile);
+		}
+
+		public void OnError(object sender, string message)
+		{
+			log.Error("Head-end " + channel + ": " + message);
+		}
+
+		public void Dispose()
+		{
+			provider.LeaveChannel();
+			provider.Dispose();
+		}
+	}
+}

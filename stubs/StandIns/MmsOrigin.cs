@@ -1,0 +1,67 @@
+// Stand-in for the MMS origin of the channels' serverUrl (mms://127.0.0.1:8091/<channel>), which
+// the client streams from in StreamMode or when a channel has no tree builder nor CDN: 006's
+// MMSHServer serves the video's ASF header and then its packets as $D chunks, played in a loop by
+// 015's FileProvider, paced to the file's bitrate; every path gets the same stream.
+using System;
+using System.IO;
+using System.Reflection;
+using log4net;
+using MediaLib;
+using Pelbeza.SplitStream.LayeredPacketizer.Client;
+using Pelbeza.SplitStream.StreamPipe;
+
+namespace StandIns
+{
+	public class MmsOrigin : ISplitStreamAssemblerSink, IDisposable
+	{
+		private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
+		private MMSHServer server = new MMSHServer();
+		private FileProvider provider = new FileProvider();
+		private uint sequence = 0;
+
+		public MmsOrigin(string url, string video)
+		{
+			ASFHeader header = new ASFHeader();
+			using (FileStream stream = File.OpenRead(video))
+			{
+				header.ParseHeader(stream);
+			}
+			server.SetMediaSource(header);
+			server.Start(url);
+			provider.AddObserver(this);
+			provider.JoinChannel("origin", video, null);
+			log.Info("MMS origin on port " + server.ListenPort + " plays " + video);
+		}
+
+		public int ListenPort
+		{
+			get { return server.ListenPort; }
+		}
+
+		public void OnPacketReady(SplitStreamAssembler source, byte[] packetBuffer, bool checkStream)
+		{
+			server.ServeClients(ChunkInfo.CreateChunk(0x4424, ++sequence, packetBuffer));
+		}
+
+		public void OnPacketCompleted(SplitStreamAssembler source, Pelbeza.SplitStream.LayeredPacketizer.PacketBuffer packetBuffer, bool checkStream)
+		{
+		}
+
+		public void OnChannelChanged(string newMediaProfile)
+		{
+		}
+
+		public void OnError(object sender, string message)
+		{
+			log.Error("MMS origin: " + message);
+		}
+
+		public void Dispose()
+		{
+			provider.LeaveChannel();
+			provider.Dispose();
+			server.Stop();
+		}
+	}
+}

@@ -1,0 +1,151 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using AnnealingStream;
+using AnnealingStream.AdvertisingStrategy.PoolServer;
+using AnnealingStream.CDNStrategy;
+using AnnealingStream.ParentFindingStrategy.BasicCDNPool;
+using Pelbeza.SplitStream.ChannelCodec;
+using Pelbeza.SplitStream.Provider;
+using Pelbeza.Sys.FastSerializer;
+using StandIns;
+using Xunit;
+
+namespace Cyvidex.Tests
+{
+    /// <summary>
+    /// The overlay's pool and CDN clients (001) on TestNet nodes against the stand-in web server
+    /// (stubs/StandIns) and its data folder.
+    /// </summary>
+    public class StandInsTests : IDisposable
+    {
+        static readonly string Data = Path.Combine(Path.GetDirectoryName(typeof(WebServer).Assembly.Location), "data");
+        TestNet net = new TestNet();
+        string url;
+        WebServer server;
+
+        public StandInsTests()
+        {
+            int port = LoopbackHttp.FreePort();
+            url = "http://127.0.0.1:" + port + "/";
+            server = new WebServer(port, Data, Path.Combine(Data, "channel.wmv"));
+        }
+
+        public void Dispose()
+        {
+            server.Dispose();
+            net.Dispose();
+        }
+
+        /// <summary>
+        /// Runs the net while HTTP replies come in, until done or 30 s: the stripes' "now"
+        /// requests block pool threads, which Mono adds about two a second.
+        /// </summary>
+        private bool Until(Func<bool> done)
+        {
+            for (int i = 0; i < 300 && !done(); i++)
+            {
+                Thread.Sleep(100);
+                net.Run(0);
+            }
+            return done();
+        }
+
+        private static StripeJunction Junction(Node n) { return (StripeJunction)n.GetApplication(new StripeJunction()); }
+
+        [Fact]
+        public void PoolNamesARegisteredNodeAsParent()
+        {
+            TopicId topic = new TopicId("news");
+            topic.SetDomainAtLevel(0, 3);
+            topic.PoolUrl = url + "pool";
+            Node parent = Peer("30000000000000000000000000000001", topic);
+            // The registration that PoolServerStrategy would post 5 s on, awaited.
+            CapactityRegistrationEvent registration = new CapactityRegistrationEvent();
+            ManualResetEvent registered = new ManualResetEvent(false);
+            registration.client.onReplyEvent += delegate { registered.Set(); };
+            parent.InternalEventDelay(registration, 0, Junction(parent));
+            net.Run(0);
+            Assert.True(registered.WaitOne(15000));
+
+            Node child = Peer("50000000000000000000000000000001", topic);
+            Assert.True(Until(() => Junction(child).Topics.GetTopic(topic).CurrentParent != null));
+            Assert.Equal(parent.NodeIdAddressBind, Junction(child).Topics.GetTopic(topic).CurrentParent);
+        }
+
+        private Node Peer(string id, TopicId topic)
+        {
+            Node node = net.AddNode(id);
+            node.RegisterApplication(new StripeJunction());
+            Junction(node).RegisterForStripe(topic);
+            net.Run(0);
+            return node;
+        }
+
+        private class Recorder : ISSProvider, ISplitStreamAssemblerSink
+        {
+            public Queue Events = Queue.Synchronized(new Queue());
+            public ArrayList Completed = new ArrayList();
+
+            public void ReceivedSplitEvent(byte[] serializedSplitEvent, TopicId topicId, string appName)
+            {
+                Events.Enqueue(new FastFormatter().Deserialize(new MemoryStream(serializedSplitEvent)));
+            }
+
+            public void OnPacketCompleted(SplitStreamAssembler source, PacketBuffer packetBuffer, bool checkStream)
+            {
+                byte[] data = new byte[packetBuffer.GetPayloadSize()];
+                packetBuffer.GetPayload(data, 0);
+                Completed.Add(new object[] { packetBuffer.Timestamp, data });
+            }
+
+            public void OnPacketReady(SplitStreamAssembler source, PacketBuffer packetBuffer, bool checkStream) { }
+            public void OnChannelChanged(string newMediaProfile) { }
+            public void OnError(object sender, string message) { }
+        }
+
+        [Fact]
+        public void CdnStripesReassembleIntoTheVideosPackets()
+        {
+            server.Cdn.EventsPerFile = 2;
+            Node node = net.AddNode("30000000000000000000000000000001");
+            StripeJunction junction = new StripeJunction();
+            node.RegisterApplication(junction);
+            Recorder recorder = new Recorder();
+            junction.Provider = recorder;
+            ChannelDescriptionEx channel = new ChannelDescriptionEx("news", "", url + "cdn/news/", "", 5.0);
+            for (int i = 0; i < 16; i++)
+            {
+                TopicId stripe = channel.GetStripeId(i);
+                stripe.CDNUrl = channel.CDNUrl;
+                stripe.Exponent = channel.Exponent;
+                junction.RegisterForStripe(stripe);
+            }
+            net.Run(PoolConsts.POOL_REPLY_NODE_EXPIRY);
+            Assert.True(Until(() => ((CDNController)junction.cdnStrategy).CDNclients.Count == 16));
+
+            SplitStreamAssembler assembler = new SplitStreamAssembler(10, 16, 2);
+            assembler.AddObserver(recorder);
+            for (int i = 0; i < 150 && recorder.Completed.Count < 3; i++)
+            {
+                Thread.Sleep(100);
+                while (recorder.Events.Count > 0)
+                {
+                    SplitEvent e = (SplitEvent)recorder.Events.Dequeue();
+                    assembler.StripePacketReceived(e.stripenum, e.priority, e.time, e.payload);
+                }
+            }
+            byte[] video = File.ReadAllBytes(Path.Combine(Data, "channel.wmv"));
+            // The ASF packets after the 759-byte header and the 50-byte data object header.
+            byte[][] packets = Enumerable.Range(0, (video.Length - 809) / 1300).Select(p => video.Skip(809 + 1300 * p).Take(1300).ToArray()).ToArray();
+            Assert.True(recorder.Completed.Count >= 3);
+            foreach (object[] block in recorder.Completed)
+            {
+                long slot = (long)block[0] - 1;
+                Assert.Equal(Enumerable.Range(0, 11).SelectMany(j => packets[(slot * 11 + j) % packets.Length]), (byte[])block[1]);
+            }
+        }
+    }
+}
