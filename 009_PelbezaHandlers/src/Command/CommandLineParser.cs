@@ -44,19 +44,20 @@ namespace Pelbeza.Handlers.Command
             {
                 if(str[0] == '"')
                 {
-                    // A quoted token ends at the next matching quote not preceded by a backslash;
-                    // the loop skips escaped quotes.
+                    // A quoted token ends at the next matching quote not preceded by a backslash,
+                    // or at the end of the input when the quote is not closed; the loop skips
+                    // escaped quotes.
                     int l = str.IndexOf("\"",1,str.Length-1);
-                    while(str[l-1] == '\\')
+                    while(l > 0 && str[l-1] == '\\')
                         l = str.IndexOf("\"",l+1,str.Length-l-1);
-                    ind = l + 1;
+                    ind = (l == -1) ? len : l + 1;
                 }
                 if(str[0] == '\'')
                 {
                     int l = str.IndexOf("'",1,str.Length-1);
-                    while(str[l-1] == '\\')
+                    while(l > 0 && str[l-1] == '\\')
                         l = str.IndexOf("'",l+1,str.Length-l-1);
-                    ind = l + 1;
+                    ind = (l == -1) ? len : l + 1;
                 }
                 // Outside quotes, ind is the first space, so the token runs up to it; inside
                 // quotes it includes the closing quote.

@@ -133,12 +133,12 @@ namespace Pelbeza.Handlers.Update
 		public static string GetCyvidexVersion()
 		{
 						
-			// Obtain the file version of Livestation.exe
+			// Obtain the file version of Cyvidex.exe in the program's folder
 			FileVersionInfo fileVersion;
 
-			// Getting "Livestation.exe" instead of Argv[0] because in setup Argv[0] is the name of
+			// Getting "Cyvidex.exe" instead of Argv[0] because in setup Argv[0] is the name of
 			// the setup project.
-			fileVersion = FileVersionInfo.GetVersionInfo("Livestation.exe");
+			fileVersion = FileVersionInfo.GetVersionInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Cyvidex.exe"));
 
 
 			return fileVersion.FileVersion;
@@ -184,7 +184,7 @@ namespace Pelbeza.Handlers.Update
 				int b = Int32.Parse(version2[i]);
 				if (a != b) return a - b;
 			}
-			return 0;
+			return version1.Length - version2.Length;
 		}
 
 	}

@@ -1,0 +1,67 @@
+using System;
+using System.IO;
+using System.Text;
+using OrganicBit.Zip;
+using Pelbeza.Handlers.Update;
+using Xunit;
+
+namespace Cyvidex.Tests
+{
+    /// <summary>
+    /// The update helpers: unzipping into the working directory through the OrganicBit.Zip stub,
+    /// and version comparison.
+    /// </summary>
+    public class UpdateTests : IDisposable
+    {
+        private string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        private string cwd = Directory.GetCurrentDirectory();
+
+        public UpdateTests()
+        {
+            Directory.CreateDirectory(dir);
+        }
+
+        public void Dispose()
+        {
+            Directory.SetCurrentDirectory(cwd);
+            Directory.Delete(dir, true);
+        }
+
+        internal static void WriteZip(string path, params string[] nameAndText)
+        {
+            ZipWriter zip = new ZipWriter(path);
+            for (int i = 0; i < nameAndText.Length; i += 2)
+            {
+                byte[] data = Encoding.UTF8.GetBytes(nameAndText[i + 1]);
+                zip.AddEntry(new ZipEntry(nameAndText[i]));
+                zip.Write(data, 0, data.Length);
+            }
+            zip.Close();
+        }
+
+        [Fact]
+        public void UnzipsIntoTheWorkingDirectoryAndSkipsEntriesOutsideIt()
+        {
+            string big = new string('x', 10000);
+            string zip = Path.Combine(dir, "u.zip");
+            WriteZip(zip, "Logs/a.log", big, "top.txt", "top", "../evil.txt", "no");
+            string target = Path.Combine(dir, "target");
+            Directory.CreateDirectory(target);
+            Directory.SetCurrentDirectory(target);
+
+            FileUtils.UnzipIntoCwd(zip);
+
+            Assert.Equal(big, File.ReadAllText(Path.Combine(target, "Logs", "a.log")));
+            Assert.Equal("top", File.ReadAllText(Path.Combine(target, "top.txt")));
+            Assert.False(File.Exists(Path.Combine(dir, "evil.txt")));
+        }
+
+        [Fact]
+        public void ComparesVersionsPartByPart()
+        {
+            Assert.True(FileUtils.CompareVersions("1.2", "1.2.1") < 0);
+            Assert.True(FileUtils.CompareVersions("1.2.1", "1.2") > 0);
+            Assert.Equal(0, FileUtils.CompareVersions("2.0.1beta", "2.0.1"));
+        }
+    }
+}
