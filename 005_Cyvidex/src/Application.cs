@@ -1844,6 +1844,10 @@ namespace Cyvidex
             UpdateContentTypeHandler updateContentTypeHandler = new UpdateContentTypeHandler();
 
             JavascriptContentTypeHandler javascriptServerHandler = new JavascriptContentTypeHandler();
+            if (mainPlayerUI != null)
+            {
+                JavascriptContentTypeHandler.JsExec = new JSExecDelegate(mainPlayerUI.JsExec);
+            }
 
             StatsContentTypeHandler statsHandler = new StatsContentTypeHandler();
 

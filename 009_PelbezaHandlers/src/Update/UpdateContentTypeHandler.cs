@@ -45,6 +45,7 @@ namespace Pelbeza.Handlers.Update
 			{
 				log.Error("Update " + fileName + " does not match its md5sum.");
 				File.Delete(localFile);
+				File.Delete(md5File);
 				return;
 			}
 
