@@ -1,15 +1,18 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Collections;
 using OrganicBit.Zip;
+using Pelbeza.Handlers.Javascript;
 using Pelbeza.Handlers.Update;
+using Pelbeza.Services.ChannelManager;
 using Xunit;
 
 namespace Cyvidex.Tests
 {
     /// <summary>
-    /// The update helpers: unzipping into the working directory through the OrganicBit.Zip stub,
-    /// and version comparison.
+    /// The update and javascript handlers, and the update helpers: unzipping into the working
+    /// directory through the OrganicBit.Zip stub, and version comparison.
     /// </summary>
     public class UpdateTests : IDisposable
     {
@@ -19,6 +22,7 @@ namespace Cyvidex.Tests
         public UpdateTests()
         {
             Directory.CreateDirectory(dir);
+            Directory.SetCurrentDirectory(dir);
         }
 
         public void Dispose()
@@ -45,8 +49,7 @@ namespace Cyvidex.Tests
             string big = new string('x', 10000);
             string zip = Path.Combine(dir, "u.zip");
             WriteZip(zip, "Logs/a.log", big, "top.txt", "top", "../evil.txt", "no");
-            string target = Path.Combine(dir, "target");
-            Directory.CreateDirectory(target);
+            string target = Directory.CreateDirectory(Path.Combine(dir, "target")).FullName;
             Directory.SetCurrentDirectory(target);
 
             FileUtils.UnzipIntoCwd(zip);
@@ -62,6 +65,18 @@ namespace Cyvidex.Tests
             Assert.True(FileUtils.CompareVersions("1.2", "1.2.1") < 0);
             Assert.True(FileUtils.CompareVersions("1.2.1", "1.2") > 0);
             Assert.Equal(0, FileUtils.CompareVersions("2.0.1beta", "2.0.1"));
+        }
+    
+        [Fact]
+        public void JavascriptMessageCallsThePageFunctionsLineByLine()
+        {
+            ArrayList calls = new ArrayList();
+            JavascriptContentTypeHandler.JsExec = delegate(string fcnName, string args) { calls.Add(fcnName + "|" + args); };
+            ControlMessage message = new ControlMessage();
+            message.Body = "ShowText('a(b)');\nReload\n";
+            new JavascriptContentTypeHandler().HandleContent(message, null);
+            JavascriptContentTypeHandler.JsExec = null;
+            Assert.Equal(new object[] { "ShowText|'a(b)'", "Reload|" }, calls.ToArray());
         }
     }
 }

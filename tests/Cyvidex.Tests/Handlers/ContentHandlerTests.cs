@@ -1,0 +1,49 @@
+using System;
+using System.Collections;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using Pelbeza.Handlers.Statistics;
+using Pelbeza.Services.ChannelManager;
+using Pelbeza.Services.Statistics;
+using Xunit;
+
+namespace Cyvidex.Tests
+{
+    /// <summary>
+    /// The notification and statistics handlers, each given a control message as ChannelManager
+    /// hands it on.
+    /// </summary>
+    public class ContentHandlerTests
+    {
+        private static void Stats(string header, string statsMessage)
+        {
+            ControlMessage message = new ControlMessage();
+            message.AddHeader("type", "statistics");
+            message.AddHeader(header, "");
+            message.Body = "<data><![CDATA[<statsMessage>" + statsMessage + "</statsMessage>]]></data>";
+            new StatsContentTypeHandler().HandleContent(message, null);
+        }
+
+        [Fact]
+        public void StatisticsMessagesChangeTheSettingsAndStartAndStopTheLogger()
+        {
+            // The StatsConfig.xml with its /test modules that StatisticsLogTests writes.
+            RuntimeHelpers.RunClassConstructor(typeof(StatisticsLogTests).TypeHandle);
+            StatsXmlConfig config = new StatsXmlConfig();
+            Stats("add", "<item path='test'><handler><filter>StatsCounterFilter</filter></handler></item>");
+            Assert.Equal("StatsCounterFilter", config.ReadModuleValue("/test/handler", "filter", null));
+            Stats("update", "<item path='test/handler/filter'>StatsSimpleInserter</item>");
+            Assert.Equal("StatsSimpleInserter", config.ReadModuleValue("/test/handler", "filter", null));
+            Stats("remove", "<item path='test/handler'/>");
+            Assert.Null(config.ReadModuleValue("/test/handler", "filter", null));
+
+            StatisticsLog.Create(StatisticsLog.MainNodeModule, config);
+            object statsLog = StatisticsLog.Create("/test/handler", config);
+            ArrayList sinks = (ArrayList)typeof(StatisticsLog).GetField("sinks", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(statsLog);
+            Stats("start", "<item>/test/handler</item>");
+            Assert.Single(sinks);
+            Stats("stop", "<item>/test/handler</item>");
+            Assert.Empty(sinks);
+        }
+    }
+}
