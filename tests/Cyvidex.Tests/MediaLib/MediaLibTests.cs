@@ -1,0 +1,158 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Xml;
+using MediaLib;
+using Xunit;
+
+namespace Cyvidex.Tests
+{
+    /// <summary>
+    /// ASF headers (tests/Cyvidex.Tests/Data/test.wmv: wmv2 + wmav2, packets of 1300 bytes, made
+    /// with ffmpeg), the profile XML round trip through the WindowsMediaLib stub, and the MMS/TCP
+    /// messages that the viewer sends.
+    /// </summary>
+    public class MediaLibTests
+    {
+        internal static readonly string TestFile = Path.Combine(Path.GetDirectoryName(typeof(MediaLibTests).Assembly.Location), "Data", "test.wmv");
+
+        [Fact]
+        public void AsfHeaderReadsTheFileAndStopsAtTheFirstPacket()
+        {
+            using (FileStream stream = File.OpenRead(TestFile))
+            {
+                ASFHeader header = new ASFHeader();
+                Assert.Equal(0u, header.MaxPacketSize);
+                header.ParseHeader(stream);
+
+                Assert.Equal(1300u, header.MinPacketSize);
+                Assert.Equal(1300u, header.MaxPacketSize);
+                Assert.Equal(64000u, header.MaxBitrate);
+                Assert.Equal(51640000L, header.PlayDuration);
+                Assert.Equal(new[] { "1:AsfStreamVideo", "2:AsfStreamAudio" },
+                    header.GetStreams.Values.Cast<ASFHeader.StreamInfo>().Select(s => s.streamNumber + ":" + s.type).OrderBy(s => s));
+                Assert.Equal(659 + 50, stream.Position);
+                Assert.Equal(0x82, stream.ReadByte());
+            }
+        }
+
+        [Fact]
+        public void ProfileXmlRebuildsAHeaderWithTheSameStreams()
+        {
+            string xml = WMAsf.HeaderToXml(TestFile);
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml("<mediaProfile>" + xml + "</mediaProfile>");
+            Assert.Equal(2, doc.GetElementsByTagName("codec").Count);
+            Assert.Equal("WMV2", ((XmlElement)doc.GetElementsByTagName("bitmapinfoheader")[0]).GetAttribute("bicompression"));
+
+            byte[] rebuilt = WMAsf.XmlToHeader(doc.GetElementsByTagName("profile")[0].OuterXml,
+                "<Metadata><AspectRatioX>4</AspectRatioX><AspectRatioY>3</AspectRatioY></Metadata>",
+                doc.GetElementsByTagName("codecInfo")[0].OuterXml, 1300);
+            ASFHeader header = new ASFHeader();
+            MemoryStream stream = new MemoryStream(rebuilt);
+            header.ParseHeader(stream);
+            Assert.Equal(rebuilt.Length, stream.Position);
+            Assert.Equal(1300u, header.MaxPacketSize);
+            Assert.Equal(new[] { "1:AsfStreamVideo", "2:AsfStreamAudio" },
+                header.GetStreams.Values.Cast<ASFHeader.StreamInfo>().Select(s => s.streamNumber + ":" + s.type).OrderBy(s => s));
+
+            string path = Path.GetTempFileName();
+            File.WriteAllBytes(path, rebuilt);
+            Assert.Equal(xml, WMAsf.HeaderToXml(path));
+            File.Delete(path);
+        }
+
+        private static void Exchange(int port, string pragma, byte[] expected, Action whileOpen)
+        {
+            using (TcpClient client = new TcpClient("127.0.0.1", port))
+            {
+                NetworkStream stream = client.GetStream();
+                stream.ReadTimeout = 5000;
+                byte[] request = Encoding.ASCII.GetBytes("GET /live HTTP/1.0\r\nUser-Agent: NSPlayer/11.0\r\nPragma: " + pragma + "\r\n\r\n");
+                stream.Write(request, 0, request.Length);
+                if (whileOpen != null)
+                    whileOpen();
+                byte[] got = new byte[expected.Length];
+                for (int n = 0; n < got.Length; )
+                {
+                    int read = stream.Read(got, n, got.Length - n);
+                    Assert.True(read > 0, Encoding.ASCII.GetString(got, 0, n));
+                    n += read;
+                }
+                Assert.Equal(expected, got);
+            }
+        }
+
+        [Fact]
+        public void MmshServerAnswersHeaderRequestsAndStreamsToPlayers()
+        {
+            byte[] file = File.ReadAllBytes(TestFile);
+            byte[] header = file.Take(659 + 50).ToArray();
+            byte[] headerChunk = ChunkInfo.CreateChunk(0x4824, 0, header).ToArray();
+            ChunkInfo data = ChunkInfo.CreateChunk(0x4424, 2, file.Skip(header.Length).Take(1300).ToArray());
+            MMSHServer server = new MMSHServer();
+            Assert.True(server.Start("mms://127.0.0.1:0/"));
+            try
+            {
+                Exchange(server.ListenPort, "no-cache", Encoding.ASCII.GetBytes("HTTP/1.1 400 Bad_request\r\nServer: Rex/11.0.5721.5145\r\nConnection: Close\r\n\r\n"), null);
+                server.SetMediaSource(ChunkInfo.CreateChunk(0x4824, 0, header));
+
+                Exchange(server.ListenPort, "no-cache,rate=1.000000,stream-time=0", Encoding.ASCII.GetBytes(string.Format(MMSHServer.successResponse2, headerChunk.Length, "Close")).Concat(headerChunk).ToArray(), null);
+                Exchange(server.ListenPort, "no-cache,xPlayStrm=1", Encoding.ASCII.GetBytes(MMSHServer.successResponse).Concat(headerChunk).Concat(data.ToArray()).ToArray(), delegate
+                {
+                    for (int i = 0; i < 50 && server.NumberOfClients == 0; i++)
+                        Thread.Sleep(100);
+                    server.ServeClients(data);
+                });
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        private static object Message(string name, params object[] args)
+        {
+            return Activator.CreateInstance(typeof(ASFHeader).Assembly.GetType("MediaLib." + name),
+                BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, args, null);
+        }
+
+        private static byte[] Bytes(object message)
+        {
+            MemoryStream stream = new MemoryStream();
+            message.GetType().GetMethod("GetObjectData").Invoke(message, new object[] { stream });
+            return stream.ToArray();
+        }
+
+        [Fact]
+        public void ViewerMessagesReadBackThroughTheirReadingConstructors()
+        {
+            object[] messages =
+            {
+                Message("MMSLinkViewerToMacConnect", 0xf0f0f0efu, "NSPlayer/4.1.0.3928; {x}; Host: a"),
+                Message("MMSLinkViewerToMacConnectFunnel", 0u, @"\\host\TCP\4545"),
+                Message("MMSLinkViewerToMacOpenFile", 1u, null, "/live"),
+                Message("MMSLinkViewerToMacCloseFile", 5u, 2u),
+                Message("MMSLinkViewerToMacReadBlock", 5u, 2u),
+                Message("MMSLinkViewerToMacStartPlaying", 5u, 1.5, 0xffffffffu, 0xfffffffeu, 2u),
+                Message("MmsLinkViewerToMacPong"),
+            };
+            foreach (object message in messages)
+            {
+                byte[] bytes = Bytes(message);
+                Assert.Equal(BitConverter.ToInt32(bytes, 8) + 16, bytes.Length);
+                MemoryStream stream = new MemoryStream(bytes);
+                object back = Message(message.GetType().Name, stream);
+                Assert.Equal(bytes.Length, stream.Position);
+                for (Type t = back.GetType(); t != typeof(object); t = t.BaseType)
+                    foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                        if (f.GetValue(back) != null)
+                            Assert.Equal(f.GetValue(message), f.GetValue(back));
+            }
+        }
+    }
+}
