@@ -1,9 +1,12 @@
 using System;
 using System.Collections;
+using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using Pelbeza.Handlers.Notification;
 using Pelbeza.Handlers.Statistics;
 using Pelbeza.Services.ChannelManager;
+using Pelbeza.Services.Notification;
 using Pelbeza.Services.Statistics;
 using Xunit;
 
@@ -15,6 +18,25 @@ namespace Cyvidex.Tests
     /// </summary>
     public class ContentHandlerTests
     {
+        [Fact]
+        public void NotificationMessageReachesTheCentreAndIsRaised()
+        {
+            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+            NotificationContentTypeHandler handler = new NotificationContentTypeHandler();
+            handler.NotificationCentre = new NotificationCentre(dir);
+            string shown = null;
+            handler.NotificationCentre.TextMessageEvent += delegate(object sender, NotificationMessageEventArgs e) { shown = e.Message.Body; };
+            ControlMessage message = new ControlMessage();
+            message.AddHeader("type", "notification");
+            message.AddHeader("notification_type", "text");
+            message.Body = "hello";
+
+            handler.HandleContent(message, null);
+
+            Assert.Equal("hello", shown);
+            Directory.Delete(dir, true);
+        }
+    
         private static void Stats(string header, string statsMessage)
         {
             ControlMessage message = new ControlMessage();

@@ -68,6 +68,38 @@ namespace Cyvidex.Tests
         }
     
         [Fact]
+        public void UpdateMessageDownloadsTheZipAndUnpacksItOnlyWithTheRightMd5()
+        {
+            // The program's version is read from Cyvidex.exe beside it; until the tests reference
+            // the program, any assembly stands in for it.
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Cyvidex.exe");
+            if (!File.Exists(exe))
+                File.Copy(typeof(UpdateTests).Assembly.Location, exe);
+            string name = "U" + Guid.NewGuid().ToString("N") + ".99.0.1";
+            WriteZip(name + ".zip", "new.txt", "v99");
+            byte[] zip = File.ReadAllBytes(name + ".zip");
+            string md5 = new string('0', 32);
+            using (LoopbackHttp http = new LoopbackHttp(delegate(System.Net.HttpListenerContext c, string body)
+            {
+                byte[] data = c.Request.Url.AbsolutePath.EndsWith(".md5") ? Encoding.ASCII.GetBytes(md5 + "  " + name + ".zip\n") : zip;
+                c.Response.ContentLength64 = data.Length;
+                c.Response.OutputStream.Write(data, 0, data.Length);
+            }))
+            {
+                ControlMessage message = new ControlMessage();
+                message.AddHeader("url", http.Url + name + ".zip");
+                new UpdateContentTypeHandler().HandleContent(message, null);
+                Assert.False(File.Exists("new.txt"));
+
+                md5 = BitConverter.ToString(System.Security.Cryptography.MD5.Create().ComputeHash(zip)).Replace("-", "").ToLower();
+                new UpdateContentTypeHandler().HandleContent(message, null);
+                Assert.Equal("v99", File.ReadAllText("new.txt"));
+            }
+            File.Delete(Path.Combine(Path.GetTempPath(), name + ".zip"));
+            File.Delete(Path.Combine(Path.GetTempPath(), name + ".md5"));
+        }
+
+        [Fact]
         public void JavascriptMessageCallsThePageFunctionsLineByLine()
         {
             ArrayList calls = new ArrayList();
