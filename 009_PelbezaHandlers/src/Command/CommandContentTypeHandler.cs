@@ -74,6 +74,10 @@ namespace Pelbeza.Handlers.Command
 			{
 				Restart(command, client);
 			}
+			else if("trace".StartsWith(command[0]))
+			{
+				Trace(command, client);
+			}
 			else
 			{
 				Help(command, client);
