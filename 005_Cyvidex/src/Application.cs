@@ -1843,6 +1843,10 @@ namespace Cyvidex
             UpdateContentTypeHandler updateContentTypeHandler = new UpdateContentTypeHandler();
 
             JavascriptContentTypeHandler javascriptServerHandler = new JavascriptContentTypeHandler();
+            if (mainPlayerUI != null)
+            {
+                JavascriptContentTypeHandler.JsExec = new JSExecDelegate(mainPlayerUI.JsExec);
+            }
 
             StatsContentTypeHandler statsHandler = new StatsContentTypeHandler();
 
