@@ -19,7 +19,6 @@ using Pelbeza.Configuration;
 using Pelbeza.Sys.OS;
 using Pelbeza.Sys.OS.Interop;
 using Pelbeza.Sys.Net;
-using Pelbeza.Sys.IO;
 using Pelbeza.Sys.FS;
 using Pelbeza.Storage.SQLite;
 using Pelbeza.Services;
@@ -32,7 +31,6 @@ using Pelbeza.Services.WebService;
 using Pelbeza.Services.TwitterClient;
 using Pelbeza.Services.ChannelManager;
 using Pelbeza.Services.ChannelManager.Channels;
-using Pelbeza.Services.ChannelManager.Commands;
 using Pelbeza.Services.ChannelManager.Interfaces;
 using Pelbeza.Services.ChannelManager.Schedulers;
 using Pelbeza.Services.ChannelManager.Protocols;
@@ -47,6 +45,8 @@ using Pelbeza.Applications.PastryControl;
 using Cyvidex.Forms;
 using Cyvidex.Support;
 using Cyvidex.Statistics;
+using HttpServer = Pelbeza.Sys.Net.HttpServer;
+using VMCodec = Pelbeza.SplitStream.LayeredPacketizer.VMCodec;
 
 namespace Cyvidex
 {

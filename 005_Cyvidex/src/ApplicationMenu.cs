@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
-using SplitStreamPipe;
+using Pelbeza.SplitStream.StreamPipe;
 
 using Cyvidex;
 

@@ -13,8 +13,6 @@ using Pelbeza.SplitStream.Provider;
 using Pelbeza.SplitStream.StreamPipe;
 using Pelbeza.StatisticsInterfaces;
 using Pelbeza.Sys.Net;
-using Pelbeza.Sys.Net.TCP;
-using Pelbeza.Sys.IO;
 
 using Microsoft.Win32;
 

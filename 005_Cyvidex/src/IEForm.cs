@@ -18,13 +18,8 @@ using Microsoft.Win32;
 
 using Pelbeza.Sys.OS;
 using Pelbeza.Handlers.Update;
-using Pelbeza.Storage.Db;
-using Pelbeza.Storage.Sql;
-using Pelbeza.Sys.Runtime;
-using Pelbeza.Sys.Test;
 using Pelbeza.Sys.OS.Interop;
 using Pelbeza.Configuration;
-using Pelbeza.Storage.Properties;
 using Pelbeza.Services.Notification;
 
 using Pelbeza.Storage;
@@ -1005,6 +1000,19 @@ namespace Cyvidex
                     log.Debug("JsExec failed in " + fcnName + " exception: " + e.Message);
 				}
 			}
+		}
+
+		/// <summary>
+		/// The arguments are pasted in as they are, separated by commas.
+		/// </summary>
+		public void JsExec(string fcnName, object[] args)
+		{
+			string[] values = new string[args.Length];
+			for (int i = 0; i < args.Length; i++)
+			{
+				values[i] = Convert.ToString(args[i]);
+			}
+			JsExec(fcnName, string.Join(",", values));
 		}
 
 		private object objectHelper;

@@ -6,6 +6,7 @@ namespace Cyvidex
     public interface IJsProxy
     {
         void JsExec(string fcnName, string args);
+        void JsExec(string fcnName, object[] args);
         void JsRegisterCOMObject(string name, object obj);
         object CurrentCOMObject { get; }
     }

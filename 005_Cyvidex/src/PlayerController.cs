@@ -7,15 +7,12 @@ using System.Runtime.InteropServices;
 
 using prironix;
 using Pelbeza.Services;
-using Pelbeza.Sys.Streaming.MediaServer;
 using Pelbeza.SplitStream.Interfaces;
 
 using Pelbeza.SplitStream.Provider;
-using Pelbeza.SplitStream.Provider.Assemblers;
 using Pelbeza.StatisticsInterfaces;
 using AnnealingStream;
 using Pelbeza.Services.Statistics;
-using Pelbeza.Sys.Runtime;
 
 namespace Cyvidex
 {

@@ -11,7 +11,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 
 using Pelbeza.Services.WebService;
-using Pelbeza.Services.StreamRestriction;
 using Pelbeza.Storage;
 using Pelbeza.Storage.JetDB;
 using Pelbeza.Storage.SQLite;
