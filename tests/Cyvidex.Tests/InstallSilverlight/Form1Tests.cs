@@ -10,6 +10,8 @@ using Xunit;
 
 namespace Cyvidex.Tests
 {
+    using Application = System.Windows.Forms.Application;
+
     /// <summary>
     /// Form1's own handlers. The download goes through a loopback proxy that refuses it, so no
     /// test reaches the vendor's host.

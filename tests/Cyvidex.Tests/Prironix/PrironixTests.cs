@@ -12,6 +12,8 @@ using Xunit;
 
 namespace Cyvidex.Tests
 {
+    using Application = AnnealingStream.Application;
+
     /// <summary>An event carrying a text, which the Inbox it is delivered to keeps.</summary>
     public class Note : Event
     {
