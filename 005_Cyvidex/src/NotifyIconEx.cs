@@ -41,7 +41,9 @@ namespace Cyvidex
 
         public NotifyIconEx()
         {
-            owner.CreateControl();
+            // The hidden window is made here, so that it belongs to the UI thread.
+            owner.Visible = false;
+            IntPtr handle = owner.Handle;
             loadingTimer.Interval = 150;
             loadingTimer.Tick += new EventHandler(loadingTimer_Tick);
             notifyIcon.MouseClick += new MouseEventHandler(notifyIcon_MouseClick);
