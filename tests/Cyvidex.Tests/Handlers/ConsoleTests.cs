@@ -31,6 +31,7 @@ namespace Cyvidex.Tests
 
         public ConsoleTests()
         {
+            EntryAssembly.Ensure();
             Node a = net.AddNode(A), b = net.AddNode(B);
             PastryControl control = new PastryControl(a, net);
             a.RegisterApplication(control);
