@@ -7,6 +7,8 @@ using AnnealingStream;
 using AnnealingStream.AdvertisingStrategy.PoolServer;
 using AnnealingStream.CDNStrategy;
 using AnnealingStream.ParentFindingStrategy.BasicCDNPool;
+using Cyvidex;
+using Pelbeza.Configuration;
 using Pelbeza.SplitStream.ChannelCodec;
 using Pelbeza.SplitStream.Provider;
 using Pelbeza.Sys.FastSerializer;
@@ -23,20 +25,23 @@ namespace Cyvidex.Tests
     {
         static readonly string Data = Path.Combine(Path.GetDirectoryName(typeof(WebServer).Assembly.Location), "data");
         TestNet net = new TestNet();
-        string url;
         WebServer server;
 
-        public StandInsTests()
-        {
-            int port = LoopbackHttp.FreePort();
-            url = "http://127.0.0.1:" + port + "/";
-            server = new WebServer(port, Data, Path.Combine(Data, "channel.wmv"));
-        }
+        public StandInsTests() { EntryAssembly.Ensure(); }
 
         public void Dispose()
         {
-            server.Dispose();
+            if (server != null)
+                server.Dispose();
             net.Dispose();
+        }
+
+        /// <summary>A stand-in web server of the test's own, stopped at its end; its URL.</summary>
+        private string Start()
+        {
+            int port = LoopbackHttp.FreePort();
+            server = new WebServer(port, Data, Path.Combine(Data, "channel.wmv"));
+            return "http://127.0.0.1:" + port + "/";
         }
 
         /// <summary>
@@ -53,11 +58,58 @@ namespace Cyvidex.Tests
             return done();
         }
 
+        static string shared;
+
+        /// <summary>
+        /// One stand-in web server for the program's own settings (TestHost.xml for the test
+        /// domain's entry assembly), which AppConfig keeps once read.
+        /// </summary>
+        private static string Shared()
+        {
+            if (shared == null)
+            {
+                int port = LoopbackHttp.FreePort();
+                new WebServer(port, Data, Path.Combine(Data, "channel.wmv"));
+                shared = "http://127.0.0.1:" + port + "/";
+                string file = Path.Combine(Path.GetDirectoryName(typeof(AppConfig).Assembly.Location), "TestHost.xml");
+                if (!File.Exists(file))
+                    File.WriteAllText(file, "<TestHost><configuration><database><programs>programs.db</programs></database>" +
+                        "<channel><soapservice/></channel></configuration></TestHost>");
+                AppConfig.GetConfig.WriteValue("TestHost/configuration/channel/soapservice", shared + "ClientService.asmx");
+            }
+            return shared;
+        }
+
+        [Fact]
+        public void SignInTakesAnAccountOfTheServiceAndRefusesOthers()
+        {
+            Shared();
+            LoginManager login = new LoginManager();
+            string nodeId = null;
+            Assert.True(login.SignIn("viewer@example.org", "viewer1", new byte[] { 0, 1, 2, 3, 4, 5 }, ref nodeId));
+            Assert.False(login.SignIn("viewer@example.org", "wrong1", new byte[] { 0, 1, 2, 3, 4, 5 }, ref nodeId));
+            Assert.Equal("Unknown e-mail address or wrong password.", login.LoginMessage);
+        }
+
+        [Fact]
+        public void CatalogueRefreshWritesTheChannelsToTheDatabase()
+        {
+            string url = Shared();
+            File.Delete(Path.Combine(AppConfig.GetConfig.CurrentUserAppDataDir, "programs.db"));
+            ProgramChannelManager channels = ProgramChannelManager.Instance;
+            channels.Load();
+            Assert.DoesNotContain("WMV2", ((ProgramChannel)channels.Channels["news"]).GetMediaProfile);
+            channels.GetAllChannels(url + "channels/1-0-0-0.xml");
+            channels.Reload();
+            Assert.Contains("WMV2", ((ProgramChannel)channels.Channels["news"]).GetMediaProfile);
+        }
+
         private static StripeJunction Junction(Node n) { return (StripeJunction)n.GetApplication(new StripeJunction()); }
 
         [Fact]
         public void PoolNamesARegisteredNodeAsParent()
         {
+            string url = Start();
             TopicId topic = new TopicId("news");
             topic.SetDomainAtLevel(0, 3);
             topic.PoolUrl = url + "pool";
@@ -109,6 +161,7 @@ namespace Cyvidex.Tests
         [Fact]
         public void CdnStripesReassembleIntoTheVideosPackets()
         {
+            string url = Start();
             server.Cdn.EventsPerFile = 2;
             Node node = net.AddNode("30000000000000000000000000000001");
             StripeJunction junction = new StripeJunction();
