@@ -18,8 +18,9 @@ using Xunit;
 namespace Cyvidex.Tests
 {
     /// <summary>
-    /// The overlay's pool and CDN clients (001) on TestNet nodes against the stand-in web server
-    /// (stubs/StandIns) and its data folder.
+    /// The client code that calls the stand-in web server (stubs/StandIns, with its data folder):
+    /// 005's sign-in and catalogue refresh, and the overlay's pool and CDN clients (001) on
+    /// TestNet nodes.
     /// </summary>
     public class StandInsTests : IDisposable
     {
