@@ -31,9 +31,8 @@ namespace Cyvidex
         private static IStatisticsLog videoFrameStats = null;
 
         /// <summary>
-        /// Counts the stats modules that FinalizeStats will upload; each upload decrements it and
-        /// the last one signals refEvent. staticInfoStats is never counted, while stripesStats is
-        /// counted but never queued.
+        /// Counts the stats modules that GetHostInfos and FinalizeStats will upload; each upload
+        /// decrements it and the last one signals refEvent.
         /// </summary>
         private static int refCounter = 0;
         private static AutoResetEvent refEvent = new AutoResetEvent(false);
@@ -82,9 +81,9 @@ namespace Cyvidex
             Pelbeza.SplitStream.ChannelCodec.RingBufferMonitor.StripesStats = stripesStats;
             Pelbeza.SplitStream.LayeredPacketizer.Client.RingBufferMonitor.StripesStats = stripesStats;
 
-            // Increments must match the modules queued in FinalizeStats. Otherwise the counter
-            // never reaches zero and the wait runs to its timeout.
-            if (stripesStats != null) Interlocked.Increment(ref refCounter);
+            // Increments must match the modules queued in GetHostInfos and FinalizeStats.
+            // Otherwise the counter never reaches zero and the wait runs to its timeout.
+            if (staticInfoStats != null) Interlocked.Increment(ref refCounter);
 
             hostInfoStats = StatisticsLog.Create("/system", new StatsXmlConfig());
             MainVideoWindow.HostInfoStats = hostInfoStats;
@@ -214,8 +213,6 @@ namespace Cyvidex
                     {
                         staticInfoStats.Publish("network/teredo", "none");
                     }
-                    // This upload is not counted in refCounter, but its Log2Server still
-                    // decrements it. That can bring the counter to zero early, or below zero.
                     ThreadPool.QueueUserWorkItem(new WaitCallback(ApplicationStats.Log2Server), staticInfoStats);
 
                 }

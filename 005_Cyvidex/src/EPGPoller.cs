@@ -73,10 +73,10 @@ namespace Cyvidex
 				try
 				{
 					int pollInterval = int.Parse(attglobal.Value);
-					// A ttl is only accepted as a multiple of 30, so timestamp % interval in the
-					// callback can ever be zero. For example, 120 is taken (polls every fourth
-					// tick) and 100 is ignored; an unparsable value is also ignored.
-					if (pollInterval % factorPollTime == 0)
+					// A ttl is only accepted as a positive multiple of 30, so timestamp % interval in
+					// the callback can ever be zero. For example, 120 is taken (polls every fourth
+					// tick) and 0 or 100 is ignored; an unparsable value is also ignored.
+					if (pollInterval > 0 && pollInterval % factorPollTime == 0)
 					{
 						channel.EPGPollInterval = pollInterval;
 						Debug.WriteLine(channel.ChannelId+" Got new EPG TTL "+pollInterval);
@@ -231,8 +231,7 @@ namespace Cyvidex
 			for (int i=0; i<chn.Length; i++)
 			{
 				// timestamp counts seconds in steps of 30. For example, with an interval of 90, a
-				// channel polls at 0, 90 and 180. An interval of 0 throws DivideByZeroException
-				// here.
+				// channel polls at 0, 90 and 180.
 				if ((timestamp % chn[i].EPGPollInterval == 0) && chn[i].HasEpg)
 				{
 					System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(this.EPGPollerWorker), chn[i]);

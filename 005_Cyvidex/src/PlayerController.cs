@@ -653,13 +653,12 @@ namespace Cyvidex
 
 		public void OnRemoveChannel(string channelName)
 		{
-			// Removal is matched against ShortName. The name is compared with both the active and
-			// the last-active channel.
-			if(activeChannel != null && channelName == activeChannel.ShortName)
+			// The removed channel's id is compared with both the active and the last-active channel.
+			if(activeChannel != null && channelName == activeChannel.ChannelId)
 			{
 				activeChannel = null;
 			}
-			if(lastactiveChannel != null && channelName == lastactiveChannel.ShortName)
+			if(lastactiveChannel != null && channelName == lastactiveChannel.ChannelId)
 			{
 				lastactiveChannel = null;
 			}

@@ -142,10 +142,10 @@ namespace Cyvidex
 					try
 					{
 						FileStream fs = File.OpenRead(logofilepath);
-						// On a zero-length file this returns without closing the stream.
-						if (fs.Length == 0)
-							return false;
+						long length = fs.Length;
 						fs.Close();
+						if (length == 0)
+							return false;
 					}
 					catch
 					{
@@ -254,7 +254,7 @@ namespace Cyvidex
                 {
                     string exePath = Assembly.GetExecutingAssembly().Location;
                     string baseDir = Directory.GetParent(exePath).FullName;
-                    string demoDir = Path.Combine(baseDir, "Silverlight\\Demo\\RadioBackgrounds");
+                    string demoDir = Path.Combine(baseDir, "Silverlight/Demo/RadioBackgrounds");
                     string path = Path.Combine(demoDir, this.ChannelId + ".xaml");
                     if (!IsInsideFolder(demoDir, path))
                     {

@@ -698,9 +698,7 @@ namespace Cyvidex
             ProgramChannel c = null;
             lock (channels.SyncRoot)
             {
-                // Index 0 is never returned because the check is strictly greater than zero, so
-                // the first sorted channel cannot be fetched this way.
-                if (nChannel > 0 && channels.Count > nChannel)
+                if (nChannel >= 0 && channels.Count > nChannel)
                 {
                     c = (ProgramChannel)channels.GetByIndex(nChannel);
                 }

@@ -101,9 +101,7 @@ namespace Cyvidex
             ChannelId = (string)Row["channelId"];
             ProgramId = (string)Row["programId"];
             ProgramName = (string)Row["programName"];
-            // Unlike the other optional columns, a null description is not mapped to an empty
-            // string here and the cast throws.
-            Description = (string)Row["description"];
+            Description = (string)(Row["description"] != DBNull.Value ? Row["description"] : "");
             Link = (string)(Row["link"] != DBNull.Value ? Row["link"] : "");
             LinkText = (string)(Row["linktext"] != DBNull.Value ? Row["linktext"] : "");
             GUID = (string)(Row["guid"] != DBNull.Value ? Row["guid"] : "");

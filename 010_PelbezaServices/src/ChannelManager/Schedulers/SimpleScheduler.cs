@@ -21,10 +21,11 @@ namespace Pelbeza.Services.ChannelManager.Schedulers
 
                 /// <summary>
                 /// The first tick comes after one second. Adding the same object again replaces its
-                /// map entry without disposing the old timer, which keeps firing.
+                /// timer.
                 /// </summary>
                 public void Add(ISchedulable obj, int pollInterval)
                 {
+                    Remove(obj);
                     log.Debug("SimpleScheduler: An object was added to the schedule - poll interval " + pollInterval.ToString());
                     TimerCallback callback;
                     AutoResetEvent autoEvent = new AutoResetEvent(false);
@@ -37,6 +38,7 @@ namespace Pelbeza.Services.ChannelManager.Schedulers
 
                 public void Add(ISchedulable obj, int dueTime, int pollInterval)
                 {
+                    Remove(obj);
                     log.Debug("SimpleScheduler: An object was added to the schedule - due time " + dueTime.ToString()+" poll interval " + pollInterval.ToString());
                     TimerCallback callback;
                     AutoResetEvent autoEvent = new AutoResetEvent(false);
@@ -49,6 +51,7 @@ namespace Pelbeza.Services.ChannelManager.Schedulers
 
                 public void Add(ISchedulable obj, object stateInfo, int dueTime, int pollInterval)
                 {
+                    Remove(obj);
                     log.Debug("SimpleScheduler: An object was added to the schedule - due time " + dueTime.ToString() + " poll interval " + pollInterval.ToString());
                     TimerCallback callback = new TimerCallback(obj.ISchedulerCallback);
                     Timer stateTimer =
