@@ -1,0 +1,79 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using Cyvidex.Statistics;
+using Cyvidex.Support;
+using Pelbeza.Configuration;
+using Pelbeza.Services.WebService;
+using Xunit;
+
+namespace Cyvidex.Tests
+{
+    /// <summary>What the program sends out: statistics events over SOAP and the support bundle.</summary>
+    public class UploadTests
+    {
+        /// <summary>The program's queue with its sender on a background thread and the given service.</summary>
+        private class Queue : StatisticsQueue
+        {
+            public Queue(string url)
+            {
+                sendThread.IsBackground = true;
+                service.Url = url;
+            }
+        }
+
+        [Fact]
+        public void StatisticsQueueSendsEachEventInOrderAndRetriesARefusedOne()
+        {
+            ChannelTests.Settings();
+            List<string> actions = new List<string>();
+            using (LoopbackHttp server = new LoopbackHttp((context, body) =>
+            {
+                string action = context.Request.Headers["SOAPAction"].Trim('"');
+                action = action.Substring(action.LastIndexOf('/') + 1);
+                bool refuse;
+                lock (actions)
+                {
+                    actions.Add(action);
+                    refuse = actions.Count == 2;
+                }
+                LoopbackHttp.Answer(context, "text/xml; charset=utf-8",
+                    "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body>" +
+                    "<" + action + "Response xmlns=\"http://webservice.quasazo.example/\"><" + action + "Result>" + (refuse ? "false" : "true") +
+                    "</" + action + "Result></" + action + "Response></soap:Body></soap:Envelope>");
+            }))
+            {
+                Queue queue = new Queue(server.Url);
+                queue.Add(new LoginEvent());
+                queue.Add(new StartSessionEvent());
+                queue.Add(new StartChannelEvent());
+                queue.Add(new EndChannelEvent());
+                queue.Add(new EndSessionEvent());
+                queue.Add(new LogoutEvent());
+                queue.SendAll();
+                Assert.Equal(new[] { "SendLoginEvent", "SendStartSessionEvent", "SendStartSessionEvent", "SendStartChannelEvent",
+                    "SendEndChannelEvent", "SendEndSessionEvent", "SendLogoutEvent" }, actions.ToArray());
+            }
+        }
+
+        [Fact]
+        public void SupportBundleHoldsTheLogsSettingsAndDatabase()
+        {
+            string home = AppConfig.GetConfig.CurrentUserAppDataDir;
+            Directory.CreateDirectory(Path.Combine(home, "Logs"));
+            Directory.CreateDirectory(Path.Combine(home, "SettingsStore"));
+            File.WriteAllText(Path.Combine(home, "Logs", "Bundle.log"), "a log line");
+            File.WriteAllText(Path.Combine(home, "SettingsStore", "Bundle.settings"), "<settings/>");
+            if (!File.Exists(Path.Combine(home, "programs.db")))
+                File.Copy(Path.Combine(Path.GetDirectoryName(typeof(AppConfig).Assembly.Location), "programs.db"), Path.Combine(home, "programs.db"));
+            using (ZipArchive archive = new ZipArchive(File.OpenRead(new SupportInfoSender().CollectInfo())))
+            {
+                Func<string, string> text = name => new StreamReader(archive.GetEntry(name).Open()).ReadToEnd();
+                Assert.Equal("a log line", text("Logs/Bundle.log"));
+                Assert.Equal("<settings/>", text("SettingsStore/Bundle.settings"));
+                Assert.Equal(new FileInfo(Path.Combine(home, "programs.db")).Length, archive.GetEntry("programs.db").Length);
+            }
+        }
+    }
+}
