@@ -1321,7 +1321,6 @@ namespace Cyvidex
             tweeter.Tweeted += new Tweeter.TweetedHandler(tweeter_Tweeted);
 
             programChannelManager.AddObserver(trayIcon);
-            programChannelManager.AddObserver(mainChannel);
 
             components.Add("trayIcon", trayIcon);
             Log.Debug("********** End Create Tray Icon **********\n");
@@ -1377,6 +1376,7 @@ namespace Cyvidex
             mainPastryNode.CommsProvider.SetCommsFailedEvent(new EventLoopFailedEvent(OnCommsFailure));
             Log.Debug("********** End Create Main Channel **********\n");
 
+            programChannelManager.AddObserver(mainChannel);
             mainChannel.AddObserver(trayIcon);
             mainChannel.AddObserver(trayMenu);
             mainChannel.AddObserver(mainMenu);
@@ -1557,7 +1557,7 @@ namespace Cyvidex
                         ContentType = "video/x-msvideo";
                         break;
                 }
-                File = File.Replace('/', '\\');
+                File = File.Replace('/', Path.DirectorySeparatorChar);
                 byte[] bFile;
                 string sOut;
                 //Check cache
