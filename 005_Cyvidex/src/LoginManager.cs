@@ -39,13 +39,13 @@ namespace Cyvidex
 			try
 			{
 				Service = new Pelbeza.Services.WebService.ClientService();
+				Service.LoginWithErrorHandlingCompleted += new Pelbeza.Services.WebService.LoginWithErrorHandlingCompletedEventHandler(Service_LoginCompleted);
 				Service.Url = Pelbeza.Configuration.AppConfig.GetConfig.ReadString(Application.Name + "/configuration/channel/soapservice", "");
 			}
 			catch (Exception e)
 			{
 				Application.GetApplication().Log.Error(e.Message, e);
 			}
-            Service.LoginWithErrorHandlingCompleted += new Pelbeza.Services.WebService.LoginWithErrorHandlingCompletedEventHandler(Service_LoginCompleted);
         }
 
         private void Service_LoginCompleted(object sender, Pelbeza.Services.WebService.LoginWithErrorHandlingCompletedEventArgs e)
@@ -116,7 +116,7 @@ namespace Cyvidex
             loginCompleted = false;
             loginResult = false;
             loginResponse = null;
-            Service.LoginWithErrorHandlingAsync(loginInfoUTF8Base64, AlwaysMachineId);
+            Service.LoginWithErrorHandlingAsync(loginInfoUTF8Base64, AlwaysMachineId.ToString());
 
             // wait for response - if timeout, then return false - allowing screen to redraw
             int StartTime = Environment.TickCount;

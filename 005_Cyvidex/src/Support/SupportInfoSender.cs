@@ -201,8 +201,16 @@ namespace Cyvidex.Support
             catch (Exception ex)
             {
                 Application.GetApplication().Log.Error(ex.Message);
-                Application.GetApplication().NotificationCentre.GenerateTextMessage(Pelbeza.Services.Notification.NotificationMessage.eDisplayMethod.OSPopup,
-                    "Support information could not be sent.", "Quasazo", null, DateTime.MinValue, TimeSpan.Zero, 20000);
+                asyncResult.Complete();
+                if (OnSendCompleted == null)
+                {
+                    Application.GetApplication().NotificationCentre.GenerateTextMessage(Pelbeza.Services.Notification.NotificationMessage.eDisplayMethod.OSPopup,
+                        "Support information could not be sent.", "Quasazo", null, DateTime.MinValue, TimeSpan.Zero, 20000);
+                }
+                else
+                {
+                    OnSendCompleted(this, new SupportInfoEventArgs(true, "Support information could not be sent."));
+                }
             }
         }
 
