@@ -9,7 +9,7 @@ namespace Cyvidex.Tests
     /// <summary>
     /// xunit leaves the test domain without an entry assembly; code that reads its name (the
     /// settings paths built from Assembly.GetEntryAssembly()) gets one by running an empty
-    /// TestHost.exe, built once next to the tests, in this domain.
+    /// TestHost.exe, built once next to the tests, in this domain, and its TestHost.xml settings.
     /// </summary>
     public static class EntryAssembly
     {
@@ -28,6 +28,10 @@ namespace Cyvidex.Tests
                     throw new InvalidOperationException(results.Errors[0].ToString());
             }
             AppDomain.CurrentDomain.ExecuteAssembly(exe);
+            // The settings the program's classes read under the entry assembly's name; written
+            // before AppConfig first loads (and caches) the file. Tests set addresses with WriteValue.
+            File.WriteAllText(Path.ChangeExtension(exe, ".xml"), "<TestHost><configuration><database><programs>programs.db</programs></database>" +
+                "<channel><soapservice>http://127.0.0.1/</soapservice></channel></configuration></TestHost>");
         }
     }
 }

@@ -39,9 +39,6 @@ namespace Cyvidex.Tests
         private static Login NewLogin(string soapUrl, string email, string password)
         {
             EntryAssembly.Ensure();
-            string file = Path.Combine(Path.GetDirectoryName(typeof(AppConfig).Assembly.Location), Application.Name + ".xml");
-            if (!File.Exists(file))
-                File.WriteAllText(file, "<" + Application.Name + "><configuration><channel><soapservice/></channel></configuration></" + Application.Name + ">");
             AppConfig.GetConfig.WriteValue(Application.Name + "/configuration/channel/soapservice", soapUrl);
             Login login = new Login();
             login.LoginManager = new LoginManager();

@@ -74,9 +74,6 @@ namespace Cyvidex.Tests
         public void SeedDatabaseAnswersTheProgramsQueries()
         {
             EntryAssembly.Ensure();
-            string settings = Path.Combine(Path.GetDirectoryName(typeof(AppConfig).Assembly.Location), Application.Name + ".xml");
-            if (!File.Exists(settings))
-                File.WriteAllText(settings, "<TestHost><configuration><database><programs>programs.db</programs></database><channel><soapservice/></channel></configuration></TestHost>");
             File.Delete(Path.Combine(AppConfig.GetConfig.CurrentUserAppDataDir, "programs.db"));
             ProgramChannelManager manager = ProgramChannelManager.Instance;
             manager.Load();
