@@ -24,20 +24,10 @@ namespace Cyvidex.Tests
         void IProgramChannelManagerObserver.OnRemoveChannel(string channelName) { }
         void IProgramChannelManagerObserver.OnChannelCurrentProgramChanged(string channelName) { changed.Add(channelName); }
 
-        /// <summary>The test domain's settings file (TestHost.xml), made when missing.</summary>
-        internal static void Settings()
-        {
-            EntryAssembly.Ensure();
-            string settings = Path.Combine(Path.GetDirectoryName(typeof(AppConfig).Assembly.Location), Application.Name + ".xml");
-            if (!File.Exists(settings))
-                File.WriteAllText(settings, "<TestHost><configuration><database><programs>programs.db</programs></database>" +
-                    "<channel><soapservice>http://127.0.0.1/</soapservice></channel></configuration></TestHost>");
-        }
-
         /// <summary>The manager loaded from a fresh working copy of the seed database.</summary>
         private static ProgramChannelManager Manager()
         {
-            Settings();
+            EntryAssembly.Ensure();
             File.Delete(Path.Combine(AppConfig.GetConfig.CurrentUserAppDataDir, "programs.db"));
             ProgramChannelManager.Instance.Load();
             return ProgramChannelManager.Instance;

@@ -26,7 +26,7 @@ namespace Cyvidex.Tests
         [Fact]
         public void StatisticsQueueSendsEachEventInOrderAndRetriesARefusedOne()
         {
-            ChannelTests.Settings();
+            EntryAssembly.Ensure();
             List<string> actions = new List<string>();
             using (LoopbackHttp server = new LoopbackHttp((context, body) =>
             {
@@ -60,6 +60,7 @@ namespace Cyvidex.Tests
         [Fact]
         public void SupportBundleHoldsTheLogsSettingsAndDatabase()
         {
+            EntryAssembly.Ensure();
             string home = AppConfig.GetConfig.CurrentUserAppDataDir;
             Directory.CreateDirectory(Path.Combine(home, "Logs"));
             Directory.CreateDirectory(Path.Combine(home, "SettingsStore"));
