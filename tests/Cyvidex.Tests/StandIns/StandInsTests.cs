@@ -62,8 +62,8 @@ namespace Cyvidex.Tests
         static string shared;
 
         /// <summary>
-        /// One stand-in web server for the program's own settings (TestHost.xml for the test
-        /// domain's entry assembly), which AppConfig keeps once read.
+        /// One stand-in web server that the program's settings (EntryAssembly's TestHost.xml)
+        /// point at, started once.
         /// </summary>
         private static string Shared()
         {
@@ -72,10 +72,6 @@ namespace Cyvidex.Tests
                 int port = LoopbackHttp.FreePort();
                 new WebServer(port, Data, Path.Combine(Data, "channel.wmv"));
                 shared = "http://127.0.0.1:" + port + "/";
-                string file = Path.Combine(Path.GetDirectoryName(typeof(AppConfig).Assembly.Location), "TestHost.xml");
-                if (!File.Exists(file))
-                    File.WriteAllText(file, "<TestHost><configuration><database><programs>programs.db</programs></database>" +
-                        "<channel><soapservice/></channel></configuration></TestHost>");
                 AppConfig.GetConfig.WriteValue("TestHost/configuration/channel/soapservice", shared + "ClientService.asmx");
             }
             return shared;
