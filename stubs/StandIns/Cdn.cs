@@ -4,12 +4,14 @@
 // paced to the file's bitrate; 011's SplitStreamPacketizer turns each block of its ASF packets into
 // 16 stripes, and each stripe becomes a SplitEvent (012) serialized with FastFormatter: a record of
 // HttpCDNClient.defaultMessageSize bytes for 1300-byte packets. Each stripe's records are cut into
-// files of EventsPerFile records, <stripe>/<seq>.bin; b/<stripe>/<seq>.bin holds the same records
-// turned by half a file, so the half-file byte range that HttpCDNClient reads from both gives every
-// record of the file once. GET now answers "<seq> <length> 0": the file being written, the length
-// of one file, and its start. A range not written yet waits for the head-end (a b/ file waits for
-// the whole file), and after RequestWait seconds is answered with a short text/plain body, which
-// HttpCDNClient takes as "ask again"; a file no longer kept (FilesKept per stripe) is 404.
+// files of EventsPerFile records, <stripe>/<seq>.bin, and b/<stripe>/<seq>.bin is the file that
+// starts half a file earlier: HttpCDNClient moves to the next seq after each <seq> request and
+// reads the same half-file byte range from b/<seq> and then <seq>, so it gets the records one
+// after another. GET now answers "<seq> <length> 0": the
+// file being written, the length of one file, and its start. A range not written yet waits
+// RangeWait for the head-end and is then answered with a short text/plain body, which
+// HttpCDNClient takes as "ask again": its requests share two connections, which long waits would
+// hold. A file no longer kept (FilesKept per stripe) is 404.
 using System;
 using System.Collections;
 using System.IO;
@@ -62,9 +64,9 @@ namespace StandIns
 				head.Now(context);
 				return;
 			}
-			bool turned = parts[1] == "b";
-			int n = turned ? 2 : 1;
-			head.Serve(context, int.Parse(parts[n]), int.Parse(Path.GetFileNameWithoutExtension(parts[n + 1])), turned);
+			bool half = parts[1] == "b";
+			int n = half ? 2 : 1;
+			head.Serve(context, int.Parse(parts[n]), int.Parse(Path.GetFileNameWithoutExtension(parts[n + 1])), half);
 		}
 
 		public void Dispose()
@@ -87,9 +89,10 @@ namespace StandIns
 		private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
 		/// <summary>
-		/// Seconds a request waits for records not made yet (HttpCDNClient gives up after 10).
+		/// Milliseconds that "now" waits for the first record (HttpCDNClient and CDNController give
+		/// up after 10 s and 5 s), and that a range waits for its records.
 		/// </summary>
-		public const int RequestWait = 8;
+		public const int NowWait = 4000, RangeWait = 50;
 
 		private string channel;
 		private int eventsPerFile;
@@ -128,7 +131,7 @@ namespace StandIns
 			string now = null;
 			lock (this)
 			{
-				if (Wait(null, 0, false))
+				if (Wait(null, 0, NowWait))
 				{
 					now = made / eventsPerFile + " " + eventsPerFile * recordLength + " 0";
 				}
@@ -142,25 +145,24 @@ namespace StandIns
 			WebServer.SendText(context, "text/plain", now);
 		}
 
-		public void Serve(HttpListenerContext context, int stripe, int seq, bool turned)
+		/// <summary>
+		/// A file of a stripe's records, from record seq * EventsPerFile, or for a b/ file half a
+		/// file earlier (none before the first record: "ask again").
+		/// </summary>
+		public void Serve(HttpListenerContext context, int stripe, int seq, bool half)
 		{
+			long first = (long)seq * eventsPerFile - (half ? eventsPerFile / 2 : 0);
 			byte[] file = null;
 			bool gone;
 			lock (this)
 			{
-				gone = (long)seq * eventsPerFile < dropped;
-				if (!gone && Wait(context, seq, turned))
+				gone = first >= 0 && first < dropped;
+				if (first >= 0 && !gone && Wait(context, first, RangeWait))
 				{
 					file = new byte[eventsPerFile * recordLength];
-					int first = (int)((long)seq * eventsPerFile - dropped);
-					for (int i = 0; i < eventsPerFile; i++)
+					for (int i = 0; i < eventsPerFile && first + i < made; i++)
 					{
-						int at = turned ? (i + eventsPerFile / 2) % eventsPerFile : i;
-						if (first + at >= records[stripe].Count)
-						{
-							continue;
-						}
-						Array.Copy((byte[])records[stripe][first + at], 0, file, i * recordLength, recordLength);
+						Array.Copy((byte[])records[stripe][(int)(first + i - dropped)], 0, file, i * recordLength, recordLength);
 					}
 				}
 			}
@@ -179,23 +181,19 @@ namespace StandIns
 		}
 
 		/// <summary>
-		/// Waits, holding the lock, for at most RequestWait seconds until the records a request
-		/// needs are made: the first record for none (Now), the one its range ends in from a file,
-		/// all of a turned file.
+		/// Waits, holding the lock, for at most wait milliseconds until the records a request
+		/// needs are made: the first one for none (Now), else those of the file from record first
+		/// up to the end of the request's range.
 		/// </summary>
-		private bool Wait(HttpListenerContext context, int seq, bool turned)
+		private bool Wait(HttpListenerContext context, long first, int wait)
 		{
-			DateTime end = DateTime.Now.AddSeconds(RequestWait);
+			DateTime end = DateTime.Now.AddMilliseconds(wait);
 			while (true)
 			{
 				if (recordLength > 0)
 				{
-					long last = ((long)seq + 1) * eventsPerFile - 1;
-					int[] range = context == null || turned ? null : WebServer.Range(context, eventsPerFile * recordLength);
-					if (range != null)
-					{
-						last = (long)seq * eventsPerFile + range[1] / recordLength;
-					}
+					int[] range = context == null ? null : WebServer.Range(context, eventsPerFile * recordLength);
+					long last = first + (range == null ? eventsPerFile - 1 : range[1] / recordLength);
 					if (context == null || made > last)
 					{
 						return true;

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using AnnealingStream;
 using AnnealingStream.AdvertisingStrategy.PoolServer;
@@ -45,13 +46,10 @@ namespace Cyvidex.Tests
             return "http://127.0.0.1:" + port + "/";
         }
 
-        /// <summary>
-        /// Runs the net while HTTP replies come in, until done or 30 s: the stripes' "now"
-        /// requests block pool threads, which Mono adds about two a second.
-        /// </summary>
+        /// <summary>Runs the net while HTTP replies come in, until done or 15 s.</summary>
         private bool Until(Func<bool> done)
         {
-            for (int i = 0; i < 300 && !done(); i++)
+            for (int i = 0; i < 150 && !done(); i++)
             {
                 Thread.Sleep(100);
                 net.Run(0);
@@ -96,7 +94,11 @@ namespace Cyvidex.Tests
             ProgramChannelManager channels = ProgramChannelManager.Instance;
             channels.Load();
             Assert.DoesNotContain("WMV2", ((ProgramChannel)channels.Channels["news"]).GetMediaProfile);
+            // The shared manager fetches as one that has fetched no catalogue yet, and is left so.
+            FieldInfo etag = typeof(ProgramChannelManager).GetField("allChannelEtag", BindingFlags.NonPublic | BindingFlags.Instance);
+            etag.SetValue(channels, String.Empty);
             channels.GetAllChannels(url + "channels/1-0-0-0.xml");
+            etag.SetValue(channels, String.Empty);
             channels.Reload();
             Assert.Contains("WMV2", ((ProgramChannel)channels.Channels["news"]).GetMediaProfile);
         }
@@ -166,15 +168,23 @@ namespace Cyvidex.Tests
             Recorder recorder = new Recorder();
             junction.Provider = recorder;
             ChannelDescriptionEx channel = new ChannelDescriptionEx("news", "", url + "cdn/news/", "", 5.0);
+            // Each stripe's parent search ends POOL_REPLY_NODE_EXPIRY after it is registered; the
+            // stripes come 200 ms apart, so their "now" requests, which block pool threads (Mono
+            // adds some two a second), go one at a time.
             for (int i = 0; i < 16; i++)
             {
                 TopicId stripe = channel.GetStripeId(i);
                 stripe.CDNUrl = channel.CDNUrl;
                 stripe.Exponent = channel.Exponent;
                 junction.RegisterForStripe(stripe);
+                net.Run(200);
             }
-            net.Run(PoolConsts.POOL_REPLY_NODE_EXPIRY);
-            Assert.True(Until(() => ((CDNController)junction.cdnStrategy).CDNclients.Count == 16));
+            net.Run(PoolConsts.POOL_REPLY_NODE_EXPIRY - 16 * 200);
+            for (int i = 1; i <= 16; i++)
+            {
+                Assert.True(Until(() => ((CDNController)junction.cdnStrategy).CDNclients.Count >= i));
+                net.Run(200);
+            }
 
             SplitStreamAssembler assembler = new SplitStreamAssembler(10, 16, 2);
             assembler.AddObserver(recorder);
@@ -191,10 +201,13 @@ namespace Cyvidex.Tests
             // The ASF packets after the 759-byte header and the 50-byte data object header.
             byte[][] packets = Enumerable.Range(0, (video.Length - 809) / 1300).Select(p => video.Skip(809 + 1300 * p).Take(1300).ToArray()).ToArray();
             Assert.True(recorder.Completed.Count >= 3);
-            foreach (object[] block in recorder.Completed)
+            long first = (long)((object[])recorder.Completed[0])[0];
+            for (int n = 0; n < recorder.Completed.Count; n++)
             {
-                long slot = (long)block[0] - 1;
-                Assert.Equal(Enumerable.Range(0, 11).SelectMany(j => packets[(slot * 11 + j) % packets.Length]), (byte[])block[1]);
+                // Slots one after another (both halves of each stripe file) with the file's packets.
+                object[] block = (object[])recorder.Completed[n];
+                Assert.Equal(first + n, (long)block[0]);
+                Assert.Equal(Enumerable.Range(0, 11).SelectMany(j => packets[((first + n - 1) * 11 + j) % packets.Length]), (byte[])block[1]);
             }
         }
     }
