@@ -1639,7 +1639,8 @@ namespace Cyvidex
                 User32.GetCursorPos(ref pt);
 
                 User32.SetForegroundWindow(trayIcon.Handle);
-                User32.TrackPopupMenuEx(trayMenu.Menu.Handle, 0x0040, pt.x, pt.y, trayIcon.Handle, IntPtr.Zero);
+                Control owner = Control.FromHandle(trayIcon.Handle);
+                trayMenu.Menu.Show(owner, owner.PointToClient(new Point(pt.x, pt.y)));
             }
         }
 

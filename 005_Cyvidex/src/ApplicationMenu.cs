@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
 using Pelbeza.SplitStream.StreamPipe;
@@ -145,7 +146,7 @@ namespace Cyvidex
 			// form show and hide events give them.
 			for ( int i = 0; i < m_Menu.MenuItems.Count - 1; i++ )
 			{
-				IntPtr Handle = m_Menu.MenuItems[i].Handle;
+				IntPtr Handle = HandleOf(m_Menu.MenuItems[i]);
 				if( Handle == m_ZoomMenuHandle || Handle == m_FullScreenHandle || Handle == m_AudioMenuHandle )
 				{
 					continue;
@@ -161,10 +162,10 @@ namespace Cyvidex
 		/// <param name="bCheck">true to check, false to uncheck</param>
 		public void CheckMenuItem(IntPtr Id, bool bCheck)
 		{
-			// FindMenuItem with FindHandle searches the whole tree under m_Menu, so the handle may
-			// belong to a nested submenu. It returns null when the item was never added, for
+			// FindMenuItem searches the whole tree under m_Menu, so the handle may belong to a
+			// nested submenu. It returns null when the item was never added, for
 			// example when UIEnabled was false, and then nothing changes.
-			MenuItem menuItem = m_Menu.FindMenuItem( Menu.FindHandle, Id );
+			MenuItem menuItem = FindMenuItem( Id );
 			if( menuItem != null )
 			{
 				menuItem.Checked = bCheck;
@@ -177,7 +178,7 @@ namespace Cyvidex
 		/// <param name="bEnable">true to enable, false to disable</param>
 		public void EnableMenuItem(IntPtr Id, bool bEnable)
 		{
-			MenuItem menuItem = m_Menu.FindMenuItem( Menu.FindHandle, Id );
+			MenuItem menuItem = FindMenuItem( Id );
 			if( menuItem != null )
 			{
 				menuItem.Enabled = bEnable;
@@ -191,7 +192,7 @@ namespace Cyvidex
 		/// <param name="Text">The menu text.</param>
 		public void SetMenuItemText(IntPtr Id, string Text)
 		{
-			MenuItem menuItem = m_Menu.FindMenuItem( Menu.FindHandle, Id );
+			MenuItem menuItem = FindMenuItem( Id );
 			if( menuItem != null )
 			{
 				menuItem.Text = Text;
@@ -210,15 +211,15 @@ namespace Cyvidex
 		public virtual void BuildChannelsMenu(Menu ChannelMenu)
 		{
 			MenuItem TVMenu = new MenuItem("TV");
-			m_TVMenuHandle = TVMenu.Handle;
+			m_TVMenuHandle = HandleOf(TVMenu);
 			ChannelMenu.MenuItems.Add(TVMenu);
 
 			MenuItem RadioMenu = new MenuItem("Radio");
-			m_RadioMenuHandle = RadioMenu.Handle;
+			m_RadioMenuHandle = HandleOf(RadioMenu);
 			ChannelMenu.MenuItems.Add(RadioMenu);
 
 			MenuItem MyFeedsMenu = new MenuItem("My Channels");
-			m_MyFeedsMenuHandle = MyFeedsMenu.Handle;
+			m_MyFeedsMenuHandle = HandleOf(MyFeedsMenu);
 			ChannelMenu.MenuItems.Add(MyFeedsMenu);
 
 			// My Channels always holds these two command items, so its child count never drops to
@@ -247,7 +248,7 @@ namespace Cyvidex
 		public virtual MenuItem BuildZoomMenu()
 		{
             MenuItem ZoomMenu = new MenuItem("Zoom");
-            m_ZoomMenuHandle = ZoomMenu.Handle;
+            m_ZoomMenuHandle = HandleOf(ZoomMenu);
             ZoomMenu.Enabled = false;
 
             // Holds one shortcut per zoom step. The loop below makes 8 steps, from 25 to 200 in
@@ -285,7 +286,7 @@ namespace Cyvidex
 		/// </summary>
 		public void BuildChannelWebsiteMenu(ProgramChannel Channel)
 		{
-			MenuItem theMenuItem = m_Menu.FindMenuItem( Menu.FindHandle, m_ChannelWebsiteHandle );
+			MenuItem theMenuItem = FindMenuItem( m_ChannelWebsiteHandle );
 			if ( theMenuItem != null )
 			{
 				if ( Channel != null )
@@ -324,7 +325,7 @@ namespace Cyvidex
             MenuItem volDownMenu = new MenuItem("Decrease volume", new EventHandler(Application.GetApplication().OnVolumeDecrease));
             volDownMenu.Shortcut = Shortcut.AltDownArrow;
 			MenuItem muteMenu = new MenuItem("Mute", new EventHandler(Application.GetApplication().OnMute));
-			m_MuteMenuHandle = muteMenu.Handle;
+			m_MuteMenuHandle = HandleOf(muteMenu);
 			muteMenu.Shortcut = Shortcut.CtrlM;
 			// The Audio menu starts disabled. It is enabled only when the form is shown
 			// (OnFormShown) and disabled again when it is hidden.
@@ -332,7 +333,7 @@ namespace Cyvidex
 			AudioMenu.MenuItems.Add(muteMenu);
 			AudioMenu.MenuItems.Add(volUpMenu);
 			AudioMenu.MenuItems.Add(volDownMenu);
-            m_AudioMenuHandle = AudioMenu.Handle;
+            m_AudioMenuHandle = HandleOf(AudioMenu);
             AudioMenu.Enabled = false;
 
             return AudioMenu;
@@ -356,29 +357,29 @@ namespace Cyvidex
 		public virtual MenuItem BuildOptionsMenu()
 		{
             MenuItem AlwaysOnTopMenu = new MenuItem("Always on top", new EventHandler(Application.GetApplication().OnChangeAlwaysOnTop));
-            m_AlwaysOnTopHandle = AlwaysOnTopMenu.Handle;
+            m_AlwaysOnTopHandle = HandleOf(AlwaysOnTopMenu);
             AlwaysOnTopMenu.Shortcut = Shortcut.CtrlA;
 
             MenuItem MaintainPlayerSizeMenu = new MenuItem("Fit video to window", new EventHandler(Application.GetApplication().OnChangeMaintainPlayerSize));
-            m_MaintainPlayerSizeHandle = MaintainPlayerSizeMenu.Handle;
+            m_MaintainPlayerSizeHandle = HandleOf(MaintainPlayerSizeMenu);
 
             // Starts disabled, like zoom and audio, and follows the form's show and hide events.
             MenuItem ShowMenuMenu = new MenuItem("Show the menu bar", new EventHandler(Application.GetApplication().OnChangeShowMenuBar));
-            m_ShowMenuBarHandle = ShowMenuMenu.Handle;
+            m_ShowMenuBarHandle = HandleOf(ShowMenuMenu);
             ShowMenuMenu.Enabled = false;
             ShowMenuMenu.Shortcut = Shortcut.CtrlW;
 
             MenuItem AutoSignInMenu = new MenuItem("Sign me in automatically", new EventHandler(Application.GetApplication().OnChangeSignInAutomatically));
-            m_AutoSignInHandle = AutoSignInMenu.Handle;
+            m_AutoSignInHandle = HandleOf(AutoSignInMenu);
 
             MenuItem AutoStartMenu = new MenuItem("Run at system startup", new EventHandler(Application.GetApplication().OnChangeRunAtStartup));
-            m_RunAtStartupHandle = AutoStartMenu.Handle;
+            m_RunAtStartupHandle = HandleOf(AutoStartMenu);
 
 			MenuItem ShowTitleBarMenu = new MenuItem("Show titlebar", new EventHandler(Application.GetApplication().OnChangeShowTitleBar));
-			m_ShowTitleBarHandle = ShowTitleBarMenu.Handle;
+			m_ShowTitleBarHandle = HandleOf(ShowTitleBarMenu);
 			
 			MenuItem ShowClockMenu = new MenuItem("Show clock", new EventHandler(Application.GetApplication().OnChangeShowClock));
-			m_ShowClockHandle = ShowClockMenu.Handle;
+			m_ShowClockHandle = HandleOf(ShowClockMenu);
 
 			// Only these four items are attached. The other items built above still get their
 			// handles recorded, but FindMenuItem returns null for them.
@@ -403,15 +404,15 @@ namespace Cyvidex
 			
 			if( programChannel.IsTV )
 			{
-				theMenu = m_Menu.FindMenuItem(Menu.FindHandle, m_TVMenuHandle );
+				theMenu = FindMenuItem(m_TVMenuHandle );
 			} 
 			else if( programChannel.IsRadio ) 
 			{
-				theMenu = m_Menu.FindMenuItem(Menu.FindHandle, m_RadioMenuHandle );
+				theMenu = FindMenuItem(m_RadioMenuHandle );
 			} 
 			else if( programChannel.IsFeed )
 			{
-				theMenu = m_Menu.FindMenuItem(Menu.FindHandle, m_MyFeedsMenuHandle );
+				theMenu = FindMenuItem(m_MyFeedsMenuHandle );
 			}
 
 			if ( theMenu != null)
@@ -451,7 +452,7 @@ namespace Cyvidex
 		public void OnRemoveChannel(string channelName)
 		{
 			ProgramChannelMenuItem FoundItem = null;
-			MenuItem theMenu = m_Menu.FindMenuItem(Menu.FindHandle, m_TVMenuHandle );
+			MenuItem theMenu = FindMenuItem(m_TVMenuHandle );
 			if ( theMenu != null)
 			{
 				foreach( object item in theMenu.MenuItems )
@@ -472,7 +473,7 @@ namespace Cyvidex
 			
 			if ( FoundItem == null )
 			{
-				theMenu = m_Menu.FindMenuItem(Menu.FindHandle, m_RadioMenuHandle );
+				theMenu = FindMenuItem(m_RadioMenuHandle );
 				if ( theMenu != null)
 				{
 					foreach( object item in theMenu.MenuItems )
@@ -493,7 +494,7 @@ namespace Cyvidex
 			
 			if( FoundItem == null )
 			{
-				theMenu = m_Menu.FindMenuItem(Menu.FindHandle, m_MyFeedsMenuHandle );
+				theMenu = FindMenuItem(m_MyFeedsMenuHandle );
 				if ( theMenu != null )
 				{
 					for ( int i = 0; i < theMenu.MenuItems.Count; i++ )
@@ -545,7 +546,7 @@ namespace Cyvidex
 		/// </summary>
 		public void OnChannelChanged(ProgramChannel programChannel)
 		{
-			MenuItem theMenu = m_Menu.FindMenuItem(Menu.FindHandle, m_TVMenuHandle );
+			MenuItem theMenu = FindMenuItem(m_TVMenuHandle );
 			if ( theMenu != null)
 			{
 				foreach( object item in theMenu.MenuItems )
@@ -566,7 +567,7 @@ namespace Cyvidex
 				}
 			}
 			
-			theMenu = m_Menu.FindMenuItem(Menu.FindHandle, m_RadioMenuHandle );
+			theMenu = FindMenuItem(m_RadioMenuHandle );
 			if ( theMenu != null)
 			{
 				foreach( object item in theMenu.MenuItems )
@@ -587,7 +588,7 @@ namespace Cyvidex
 				}
 			}
 			
-			theMenu = m_Menu.FindMenuItem(Menu.FindHandle, m_MyFeedsMenuHandle );
+			theMenu = FindMenuItem(m_MyFeedsMenuHandle );
 			if ( theMenu != null)
 			{
 				foreach( MenuItem item in theMenu.MenuItems )
@@ -628,36 +629,42 @@ namespace Cyvidex
 		/// </summary>
 		public void OnFormShown(object sender, object state)
 		{
-			MenuItem ZoomMenu = m_Menu.FindMenuItem(Menu.FindHandle, ZoomMenuHandle );
+			MenuItem ZoomMenu = FindMenuItem(ZoomMenuHandle );
             ZoomMenu.Enabled = true;
-            MenuItem ShowMenu = m_Menu.FindMenuItem(Menu.FindHandle, ShowMenuBarHandle );
+            MenuItem ShowMenu = FindMenuItem(ShowMenuBarHandle );
             ShowMenu.Enabled = true;
-			MenuItem FullScreenMenu = m_Menu.FindMenuItem(Menu.FindHandle, FullScreenHandle );
+			MenuItem FullScreenMenu = FindMenuItem(FullScreenHandle );
             FullScreenMenu.Enabled = true;
-			MenuItem Minimize = m_Menu.FindMenuItem(Menu.FindHandle, MinimizeHandle );
-            Minimize.Enabled = true;
+			MenuItem Minimize = FindMenuItem(MinimizeHandle );
+			if ( Minimize != null )
+			{
+				Minimize.Enabled = true;
+			}
 
-            MenuItem AudioMenu = m_Menu.FindMenuItem(Menu.FindHandle, AudioMenuHandle );
+            MenuItem AudioMenu = FindMenuItem(AudioMenuHandle );
             AudioMenu.Enabled = true;
 
-			MenuItem ChannelWebsiteMenu = m_Menu.FindMenuItem( Menu.FindHandle, ChannelWebsiteHandle );
+			MenuItem ChannelWebsiteMenu = FindMenuItem( ChannelWebsiteHandle );
 			ChannelWebsiteMenu.Enabled = true;
 		}
 		public void OnFormHidden(object sender, object state)
 		{
-			MenuItem ZoomMenu = m_Menu.FindMenuItem(Menu.FindHandle, ZoomMenuHandle );
+			MenuItem ZoomMenu = FindMenuItem(ZoomMenuHandle );
             ZoomMenu.Enabled = false;
-            MenuItem ShowMenu = m_Menu.FindMenuItem(Menu.FindHandle, ShowMenuBarHandle );
+            MenuItem ShowMenu = FindMenuItem(ShowMenuBarHandle );
             ShowMenu.Enabled = false;
-			MenuItem FullScreenMenu = m_Menu.FindMenuItem(Menu.FindHandle, FullScreenHandle );
+			MenuItem FullScreenMenu = FindMenuItem(FullScreenHandle );
             FullScreenMenu.Enabled = false;
-			MenuItem Minimize = m_Menu.FindMenuItem(Menu.FindHandle, MinimizeHandle );
-            Minimize.Enabled = false;
+			MenuItem Minimize = FindMenuItem(MinimizeHandle );
+			if ( Minimize != null )
+			{
+				Minimize.Enabled = false;
+			}
 
-            MenuItem AudioMenu = m_Menu.FindMenuItem(Menu.FindHandle, AudioMenuHandle );
+            MenuItem AudioMenu = FindMenuItem(AudioMenuHandle );
             AudioMenu.Enabled = false;
 
-			MenuItem ChannelWebsiteMenu = m_Menu.FindMenuItem( Menu.FindHandle, ChannelWebsiteHandle );
+			MenuItem ChannelWebsiteMenu = FindMenuItem( ChannelWebsiteHandle );
 			ChannelWebsiteMenu.Enabled = false;
 		}
 		public void OnFormZoomed(object sender, object state)
@@ -666,7 +673,7 @@ namespace Cyvidex
 			// other boxed type. The exact equality works because every item's percentage is a
 			// multiple of 25, which a double holds exactly.
 			double zoom = (double)state;
-            MenuItem ZoomMenu = m_Menu.FindMenuItem(Menu.FindHandle, m_ZoomMenuHandle );
+            MenuItem ZoomMenu = FindMenuItem(m_ZoomMenuHandle );
             for (int i = 0; i < ZoomMenu.MenuItems.Count; i++)
             {
                 // Every child of the zoom menu is a ZoomMenuItem, because BuildZoomMenu adds
@@ -687,7 +694,7 @@ namespace Cyvidex
 		{
 			// state must be a boxed bool.
 			bool mute = (bool)state;
-			MenuItem Item = m_Menu.FindMenuItem(Menu.FindHandle, m_MuteMenuHandle );
+			MenuItem Item = FindMenuItem(m_MuteMenuHandle );
 			if ( Item != null )
 			{
 				Item.Checked = mute;
@@ -697,7 +704,7 @@ namespace Cyvidex
 		{
 			// Minimize is offered only while the window is not already minimized.
 			FormWindowState windowState = (FormWindowState)state;
-			MenuItem Item = m_Menu.FindMenuItem(Menu.FindHandle, m_MinimizeHandle );
+			MenuItem Item = FindMenuItem(m_MinimizeHandle );
 			if ( Item != null )
 			{
 				if( windowState == FormWindowState.Minimized )
@@ -716,11 +723,47 @@ namespace Cyvidex
 		#endregion
 
 		/// <summary>
+		/// The handle of an item: an id of this menu's own, given at the first call. It stands in
+		/// for MenuItem.Handle, which Mono leaves at IntPtr.Zero for every item.
+		/// </summary>
+		protected IntPtr HandleOf(MenuItem item)
+		{
+			foreach (DictionaryEntry entry in m_Items)
+			{
+				if (entry.Value == item)
+				{
+					return (IntPtr)entry.Key;
+				}
+			}
+			IntPtr handle = new IntPtr(m_Items.Count + 1);
+			m_Items[handle] = item;
+			return handle;
+		}
+
+		/// <summary>
+		/// The item with that handle while it hangs under m_Menu, else null: what
+		/// m_Menu.FindMenuItem(Menu.FindHandle, handle) does where items have window handles.
+		/// </summary>
+		protected MenuItem FindMenuItem(IntPtr handle)
+		{
+			MenuItem item = (MenuItem)m_Items[handle];
+			for (Menu parent = item; parent != null; parent = parent is MenuItem ? ((MenuItem)parent).Parent : null)
+			{
+				if (parent == m_Menu)
+				{
+					return item;
+				}
+			}
+			return null;
+		}
+
+		/// <summary>
 		/// These are the handles filled in by the Build methods. A handle that stays at
 		/// IntPtr.Zero, or whose item was never attached to m_Menu, makes FindMenuItem find
 		/// nothing.
 		/// </summary>
 		protected Menu m_Menu = null;
+		private Hashtable m_Items = new Hashtable();
 		protected IntPtr m_AlwaysOnTopHandle = IntPtr.Zero;
 		protected IntPtr m_MaintainPlayerSizeHandle = IntPtr.Zero;
 		protected IntPtr m_TVMenuHandle = IntPtr.Zero;
@@ -779,14 +822,14 @@ namespace Cyvidex
 			// the menu is not attached.
 			MenuItem ViewMenu = new MenuItem("&View");
 			MenuItem ChannelWebsiteMenu = new MenuItem("Channel web site");
-			m_ChannelWebsiteHandle = ChannelWebsiteMenu.Handle;
+			m_ChannelWebsiteHandle = HandleOf(ChannelWebsiteMenu);
 			ViewMenu.MenuItems.Add(ChannelWebsiteMenu);
 			// Zoom sits under View in the main menu. In the tray and context menus it is a
 			// top-level entry.
 			ViewMenu.MenuItems.Add( BuildZoomMenu() );
 			MenuItem FullScreenMenu = new MenuItem("Full screen", new EventHandler(Application.GetApplication().OnFullScreen));
 			FullScreenMenu.Enabled = false;
-			m_FullScreenHandle = FullScreenMenu.Handle;
+			m_FullScreenHandle = HandleOf(FullScreenMenu);
 			FullScreenMenu.Shortcut = Shortcut.CtrlF;
 			ViewMenu.MenuItems.Add(FullScreenMenu);
 
@@ -847,7 +890,7 @@ namespace Cyvidex
 			// attached further down only when UIEnabled is true.
 			MenuItem FullScreenMenu = new MenuItem("Full screen", new EventHandler(Application.GetApplication().OnFullScreen));
 			FullScreenMenu.Enabled = false;
-			m_FullScreenHandle = FullScreenMenu.Handle;
+			m_FullScreenHandle = HandleOf(FullScreenMenu);
 			FullScreenMenu.Shortcut = Shortcut.CtrlF;
 			// The channel submenus go straight into the tray menu, not under a "Channels" item as
 			// in the main menu.
@@ -856,7 +899,7 @@ namespace Cyvidex
 			m_Menu.MenuItems.Add("-");
 
 			MenuItem ChannelWebsiteMenu = new MenuItem("Channel web site");
-			m_ChannelWebsiteHandle = ChannelWebsiteMenu.Handle;
+			m_ChannelWebsiteHandle = HandleOf(ChannelWebsiteMenu);
 			m_Menu.MenuItems.Add(ChannelWebsiteMenu);
 
 			m_Menu.MenuItems.Add("-");
@@ -864,7 +907,7 @@ namespace Cyvidex
 			// Starts disabled and follows the form's show and hide events and its window state.
 			MenuItem MinimizeMenu = new MenuItem("Minimize", new EventHandler(Application.GetApplication().OnMinimize));
 			MinimizeMenu.Enabled = false;
-			m_MinimizeHandle = MinimizeMenu.Handle;
+			m_MinimizeHandle = HandleOf(MinimizeMenu);
 			if ( Application.GetApplication().UIEnabled )
 			{
 				m_Menu.MenuItems.Add(MinimizeMenu);
@@ -918,21 +961,21 @@ namespace Cyvidex
 			// ends with "Close", which calls WindowClose.
 			MenuItem FullScreenMenu = new MenuItem("Full screen", new EventHandler(Application.GetApplication().OnFullScreen));
 			FullScreenMenu.Enabled = false;
-			m_FullScreenHandle = FullScreenMenu.Handle;
+			m_FullScreenHandle = HandleOf(FullScreenMenu);
 			FullScreenMenu.Shortcut = Shortcut.CtrlF;
 			BuildChannelsMenu(m_Menu);
 
 			m_Menu.MenuItems.Add("-");
 
 			MenuItem ChannelWebsiteMenu = new MenuItem("Channel web site");
-			m_ChannelWebsiteHandle = ChannelWebsiteMenu.Handle;
+			m_ChannelWebsiteHandle = HandleOf(ChannelWebsiteMenu);
 			m_Menu.MenuItems.Add(ChannelWebsiteMenu);
 
 			m_Menu.MenuItems.Add("-");
 
 			MenuItem MinimizeMenu = new MenuItem("Minimize", new EventHandler(Application.GetApplication().OnMinimize));
 			MinimizeMenu.Enabled = false;
-			m_MinimizeHandle = MinimizeMenu.Handle;
+			m_MinimizeHandle = HandleOf(MinimizeMenu);
 			if ( Application.GetApplication().UIEnabled )
 			{
 				m_Menu.MenuItems.Add(MinimizeMenu);

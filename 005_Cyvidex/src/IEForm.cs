@@ -653,6 +653,8 @@ namespace Cyvidex
 			// Reads the persistent per-user ScreenSaveActive registry value, where "1" means
 			// enabled.
 			RegistryKey key = Registry.CurrentUser.OpenSubKey("Control Panel\\Desktop", true);
+			if (key == null)
+				return false;
 			bool enabled = (string)key.GetValue("ScreenSaveActive") == "1";
 			key.Close();
 			return enabled;
@@ -661,6 +663,8 @@ namespace Cyvidex
 		void EnableScreenSaver(bool bEnable)
 		{
 			RegistryKey key = Registry.CurrentUser.OpenSubKey("Control Panel\\Desktop", true);
+			if (key == null)
+				return;
 			bool enabled = (string)key.GetValue("ScreenSaveActive") == "1";
 			if (enabled != bEnable)
 			{
@@ -1333,7 +1337,8 @@ namespace Cyvidex
 				JsExec("HideWindow", "");
 				return;
 			}
-			else if (m.Msg == WM_TRAY_ICON)
+			// Mono sends its own WM_MOUSE_ENTER under the same number whenever the mouse enters.
+			else if (m.Msg == WM_TRAY_ICON && Environment.OSVersion.Platform != PlatformID.Unix)
 			{
 				if (!Application.GetApplication().ShutdownBegun)
 				{
@@ -1695,7 +1700,7 @@ namespace Cyvidex
 			// The window is brought to the foreground first so the popup menu closes when the user
 			// clicks elsewhere.
 			User32.SetForegroundWindow(Handle);
-			User32.TrackPopupMenuEx(Application.GetApplication().ContextMenu.Menu.Handle, 64, cursorPoint.x, cursorPoint.y, Handle, IntPtr.Zero);
+			Application.GetApplication().ContextMenu.Menu.Show(this, PointToClient(new Point(cursorPoint.x, cursorPoint.y)));
 		}
 
 
@@ -1719,7 +1724,7 @@ namespace Cyvidex
 			User32.GetCursorPos(ref cursorPoint);
 
 			User32.SetForegroundWindow(Handle);
-			User32.TrackPopupMenuEx(Application.GetApplication().ContextMenu.Menu.Handle, 64, cursorPoint.x, cursorPoint.y, Handle, IntPtr.Zero);
+			Application.GetApplication().ContextMenu.Menu.Show(this, PointToClient(new Point(cursorPoint.x, cursorPoint.y)));
 			// The right click is consumed, so the page never receives it.
 			return true;
 		}

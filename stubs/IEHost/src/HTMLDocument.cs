@@ -63,7 +63,8 @@ namespace mshtml
 		/// <summary>
 		/// The page's part of a host call "form_function(args);" where the host waits on the page:
 		/// registerCOMObject('name') keeps the object the host hands over (window.external's
-		/// CurrentCOMObject), and once the player is told to play or that the stream failed, the
+		/// CurrentCOMObject), HideWindow (the host's close) hides the window through
+		/// window.external, and once the player is told to play or that the stream failed, the
 		/// registered Controller hears that the channel change is complete.
 		/// </summary>
 		private void RunScript(string code)
@@ -77,11 +78,18 @@ namespace mshtml
 			}
 			string function = code.Substring(underscore + 1, open - underscore - 1);
 			string args = code.Substring(open + 1, close - open - 1).Trim().Trim('\'');
-			if (function == "registerCOMObject" && uiHandler != null)
+			object external = null;
+			if (uiHandler != null)
 			{
-				object external;
 				uiHandler.GetExternal(out external);
+			}
+			if (function == "registerCOMObject" && external != null)
+			{
 				objects[args] = external.GetType().GetProperty("CurrentCOMObject").GetValue(external, null);
+			}
+			else if (function == "HideWindow" && external != null)
+			{
+				external.GetType().GetMethod("HideWindow").Invoke(external, null);
 			}
 			else if ((function == "play" || function == "StreamFailed") && objects["Controller"] != null)
 			{

@@ -1,0 +1,148 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using log4net;
+using log4net.Appender;
+using log4net.Core;
+using Xunit;
+
+namespace Cyvidex.Tests
+{
+    /// <summary>
+    /// The main window, the tray icon and the menus as Application joins them (needs a display).
+    /// </summary>
+    public class WindowTests
+    {
+        static ProgramChannel Channel(string id)
+        {
+            ProgramChannel channel = new ProgramChannel();
+            channel.ChannelId = id;
+            channel.ShortName = id;
+            channel.ChannelType = "TV";
+            return channel;
+        }
+
+        /// <summary>
+        /// The player window as Init makes it, over the main menu, run from the program's folder.
+        /// </summary>
+        static MainVideoWindow Window(ApplicationMainMenu menu)
+        {
+            EntryAssembly.Ensure();
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(typeof(Application).Assembly.Location));
+            typeof(Application).GetField("mainMenu", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Application.GetApplication(), menu);
+            MainVideoWindow window = new MainVideoWindow("MainVideoWindow");
+            window.AddObserver(menu);
+            return window;
+        }
+
+        [Fact]
+        public void MainMenuHoldsChecksAndEnablesChannels()
+        {
+            ApplicationMainMenu menu = new ApplicationMainMenu();
+            ProgramChannel news = Channel("news");
+            menu.OnNewChannel(Channel("sport"));
+            menu.OnNewChannel(news);
+            MenuItem channels = menu.Menu.MenuItems[0];
+            MenuItem audio = menu.Menu.MenuItems[2];
+            Menu.MenuItemCollection tv = channels.MenuItems[0].MenuItems;
+            Assert.Equal(new[] { "news", "sport" }, tv.Cast<MenuItem>().Select(i => i.Text));
+            menu.OnChannelChanged(news);
+            Assert.True(tv[0].Checked && !tv[1].Checked);
+
+            menu.EnableMenuItems(false);
+            Assert.False(channels.Enabled);
+            menu.EnableMenuItems(true);
+            Assert.True(channels.Enabled);
+            Assert.False(audio.Enabled);
+            menu.OnFormShown(null, null);
+            Assert.True(audio.Enabled);
+            menu.OnFormHidden(null, null);
+            Assert.False(audio.Enabled);
+        }
+
+        [Fact]
+        public void ZoomResizesThePictureAndChecksTheZoomItem()
+        {
+            ApplicationMainMenu menu = new ApplicationMainMenu();
+            using (MainVideoWindow window = Window(menu))
+            {
+                window.Zoom(150);
+                Assert.Equal(new Size(768, 432), window.ClientSize);
+                Menu.MenuItemCollection zoom = menu.Menu.MenuItems[1].MenuItems[1].MenuItems;
+                Assert.Equal(new[] { "1.5x" }, zoom.Cast<MenuItem>().Where(i => i.Checked).Select(i => i.Text));
+            }
+        }
+
+        [Fact]
+        public void PlayWithArgumentsIsOneScriptCallOnThePage()
+        {
+            MemoryAppender calls = new MemoryAppender();
+            log4net.Repository.Hierarchy.Logger page = (log4net.Repository.Hierarchy.Logger)LogManager.GetLogger(typeof(mshtml.HTMLDocumentClass)).Logger;
+            using (MainVideoWindow window = Window(new ApplicationMainMenu()))
+            {
+                window.Navigate("http://127.0.0.1:4445/Silverlight/main.htm");
+                page.Hierarchy.Configured = true;
+                page.Level = Level.All;
+                page.AddAppender(calls);
+                try
+                {
+                    window.JsExec("play", new object[] { "'mms://127.0.0.1/news'", 2 });
+                }
+                finally
+                {
+                    page.RemoveAppender(calls);
+                }
+            }
+            Assert.Equal(new[] { "MainVideoWindow_play('mms://127.0.0.1/news',2);" }, calls.GetEvents().Select(e => e.RenderedMessage));
+        }
+
+        [Fact]
+        public void ClosingTheWindowHidesIt()
+        {
+            using (MainVideoWindow window = Window(new ApplicationMainMenu()))
+            {
+                window.Navigate("http://127.0.0.1:4445/Silverlight/main.htm");
+                window.ShowWindow();
+                window.Close();
+                Assert.False(window.Visible || window.IsDisposed);
+            }
+        }
+
+        [Fact]
+        public void TrayIconShowsItsStateAndTheChannel()
+        {
+            string dir = Path.GetDirectoryName(typeof(Application).Assembly.Location);
+            Icon enabled = new Icon(Path.Combine(dir, "enabled.ico"));
+            Icon disabled = new Icon(Path.Combine(dir, "disabled.ico"));
+            Icon[] loading = { new Icon(Path.Combine(dir, "loading1.ico")), new Icon(Path.Combine(dir, "loading2.ico")) };
+            using (NotifyIconEx icon = new NotifyIconEx())
+            {
+                NotifyIcon shown = (NotifyIcon)typeof(NotifyIconEx).GetField("notifyIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(icon);
+                icon.EnabledIcon = enabled;
+                icon.DisabledIcon = disabled;
+                icon.LoadingIcons = loading;
+                Assert.Same(disabled, shown.Icon);
+                icon.State = NotifyIconEx.eState.LOADING;
+                Assert.Same(loading[0], shown.Icon);
+                for (DateTime end = DateTime.Now.AddSeconds(3); shown.Icon == loading[0] && DateTime.Now < end; Thread.Sleep(10))
+                    System.Windows.Forms.Application.DoEvents();
+                Assert.Same(loading[1], shown.Icon);
+                icon.State = NotifyIconEx.eState.ENABLED;
+                Assert.Same(enabled, shown.Icon);
+
+                ProgramChannel news = Channel("news");
+                icon.OnChannelChanged(news);
+                Assert.Equal("Quasazo - news", icon.Text);
+                news.ShortName = new string('n', 80);
+                icon.OnChannelCurrentProgramChanged("news");
+                Assert.Equal(NotifyIconEx.MaxTextLength, icon.Text.Length);
+                icon.OnRemoveChannel("news");
+                Assert.Equal("Quasazo", icon.Text);
+            }
+        }
+    }
+}
