@@ -1014,7 +1014,15 @@ namespace Cyvidex
                         // Launch updater
                         if (File.Exists(box.UpdateFilename))
                         {
-                            Process.Start(box.UpdateFilename);
+                            try
+                            {
+                                Process.Start(box.UpdateFilename);
+                            }
+                            catch (System.ComponentModel.Win32Exception ex)
+                            {
+                                // No shell here opens the downloaded installer (Mono without a desktop).
+                                log.Error(ex.Message, ex);
+                            }
                         }
 
                         // Exit app
@@ -1240,6 +1248,9 @@ namespace Cyvidex
             System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
             ServicePointManager.DefaultConnectionLimit = 20;
             ServicePointManager.Expect100Continue = false;
+            // The overlay's HTTP requests each hold a pool thread while they wait, and Mono's
+            // pool adds threads slowly, so it keeps enough for all stripes from the start.
+            ThreadPool.SetMinThreads(100, 100);
 
             tips = AppConfig.GetConfig.ReadArrayList(Application.Name + "/configuration/tips");
 
@@ -1282,7 +1293,7 @@ namespace Cyvidex
 
             try
             {
-                uiServer.Start(4445);
+                uiServer.Start(AppConfig.GetConfig.ReadInt32(Application.Name + "/configuration/MainVideoWindow/homePort", 4445));
             }
             catch (Exception ex)
             {
