@@ -110,11 +110,12 @@ namespace Pelbeza.Services.Statistics
 						request.KeepAlive = false;
 						request.ProtocolVersion = HttpVersion.Version10;
 						request.Timeout = 10000; // 10 seconds
-						// The response is never read. Success means only that the body was
-						// written.
+						// The response is closed unread, so its connection is free for the next
+						// request to the same host.
 						Stream stream = request.GetRequestStream();
 						stream.Write(postData,0,postData.Length);
 						stream.Close();
+						request.GetResponse().Close();
 
                         break;
 					
