@@ -1282,7 +1282,7 @@ namespace Cyvidex
 
             try
             {
-                uiServer.Start(4445);
+                uiServer.Start(AppConfig.GetConfig.ReadInt32(Application.Name + "/configuration/MainVideoWindow/homePort", 4445));
             }
             catch (Exception ex)
             {

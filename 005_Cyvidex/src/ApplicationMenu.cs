@@ -346,11 +346,13 @@ namespace Cyvidex
 			MenuItem FeedbackMenu = new MenuItem("Feedback", new EventHandler(Application.GetApplication().OnFeedback));
 			MenuItem SubmitProblemMenu = new MenuItem("Submit problem", new EventHandler(Application.GetApplication().OnSupport));
 			MenuItem SendLogsMenu = new MenuItem("Send logs", new EventHandler(Application.GetApplication().OnSendSupportInfo));
+			MenuItem TestConnectionMenu = new MenuItem("Test connection", new EventHandler(Application.GetApplication().OnTestConnection));
 			MenuItem AboutMenu = new MenuItem("About Quasazo", new EventHandler(Application.GetApplication().OnShowAbout));
 			HelpMenu.MenuItems.Add(HelpSubMenu);
 			HelpMenu.MenuItems.Add(FeedbackMenu);
 			HelpMenu.MenuItems.Add(SubmitProblemMenu);
 			HelpMenu.MenuItems.Add(SendLogsMenu);
+			HelpMenu.MenuItems.Add(TestConnectionMenu);
 			HelpMenu.MenuItems.Add(AboutMenu);
 			return HelpMenu;
 		}

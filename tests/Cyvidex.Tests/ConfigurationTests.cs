@@ -82,6 +82,25 @@ namespace Cyvidex.Tests
         }
 
         [Fact]
+        public void UserFolderFileComesFirstAndTheProgramsFileFillsTheRest()
+        {
+            // As for a second client, whose user folder holds only the ports that must differ.
+            WriteFile("CfgUser.xml", "<CfgUser><node><localPort>22480</localPort><relay>127.0.0.1</relay></node></CfgUser>");
+            string user = Path.Combine(AppConfig.GetConfig.CurrentUserAppDataDir, "CfgUser.xml");
+            Directory.CreateDirectory(Path.GetDirectoryName(user));
+            File.WriteAllText(user, "<CfgUser><node><localPort>22481</localPort></node></CfgUser>");
+            try
+            {
+                Assert.Equal(22481, AppConfig.GetConfig.ReadInt32("CfgUser/node/localPort"));
+                Assert.Equal("127.0.0.1", AppConfig.GetConfig.ReadString("CfgUser/node/relay"));
+            }
+            finally
+            {
+                File.Delete(user);
+            }
+        }
+
+        [Fact]
         public void VerifyRefusesAWrongSignature()
         {
             string signature = Convert.ToBase64String(new byte[128]);

@@ -31,7 +31,7 @@ namespace Cyvidex.Tests
             // The settings the program's classes read under the entry assembly's name; written
             // before AppConfig first loads (and caches) the file. Tests set addresses with WriteValue.
             File.WriteAllText(Path.ChangeExtension(exe, ".xml"), "<TestHost><configuration><database><programs>programs.db</programs></database>" +
-                "<channel><soapservice>http://127.0.0.1/</soapservice></channel></configuration></TestHost>");
+                "<channel><soapservice>http://127.0.0.1/</soapservice><connectionTest/></channel></configuration></TestHost>");
         }
     }
 }

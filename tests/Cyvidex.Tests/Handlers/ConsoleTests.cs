@@ -41,20 +41,28 @@ namespace Cyvidex.Tests
             command.PastryControl = control;
             command.SplitStreamPipe = new SplitStreamPipe(a);
 
+            tcp = new TcpClient("127.0.0.1", Run("command", command));
+            reader = new StreamReader(tcp.GetStream(), Encoding.ASCII);
+            writer = new StreamWriter(tcp.GetStream(), Encoding.ASCII);
+            writer.AutoFlush = true;
+            Read("> ");
+        }
+
+        /// <summary>
+        /// The console as Application.SetupChannelManager joins it, with one handler, on a free
+        /// port, which it returns.
+        /// </summary>
+        internal static int Run(string type, IContentTypeHandler handler)
+        {
             TelnetClient telnet = new TelnetClient();
             telnet.URI = "telnet://127.0.0.1:" + LoopbackHttp.FreePort();
             SyncChannel channel = new SyncChannel();
             channel.Client = telnet;
             ChannelManager manager = new ChannelManager();
             manager.SyncChannels = new ArrayList { channel };
-            manager.ContentTypeHandlers = new Hashtable { { "command", new IContentTypeHandler[] { command } } };
+            manager.ContentTypeHandlers = new Hashtable { { type, new IContentTypeHandler[] { handler } } };
             manager.Run();
-
-            tcp = new TcpClient("127.0.0.1", new Uri(telnet.URI).Port);
-            reader = new StreamReader(tcp.GetStream(), Encoding.ASCII);
-            writer = new StreamWriter(tcp.GetStream(), Encoding.ASCII);
-            writer.AutoFlush = true;
-            Read("> ");
+            return new Uri(telnet.URI).Port;
         }
 
         public void Dispose()

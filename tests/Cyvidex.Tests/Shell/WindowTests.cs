@@ -29,7 +29,7 @@ namespace Cyvidex.Tests
         /// <summary>
         /// The player window as Init makes it, over the main menu, run from the program's folder.
         /// </summary>
-        static MainVideoWindow Window(ApplicationMainMenu menu)
+        internal static MainVideoWindow Window(ApplicationMainMenu menu)
         {
             EntryAssembly.Ensure();
             Directory.SetCurrentDirectory(Path.GetDirectoryName(typeof(Application).Assembly.Location));

@@ -14,7 +14,7 @@ namespace Cyvidex.Tests
     public class UploadTests
     {
         /// <summary>The program's queue with its sender on a background thread and the given service.</summary>
-        private class Queue : StatisticsQueue
+        internal class Queue : StatisticsQueue
         {
             public Queue(string url)
             {
