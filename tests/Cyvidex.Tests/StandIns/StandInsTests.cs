@@ -1,0 +1,214 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using AnnealingStream;
+using AnnealingStream.AdvertisingStrategy.PoolServer;
+using AnnealingStream.CDNStrategy;
+using AnnealingStream.ParentFindingStrategy.BasicCDNPool;
+using Cyvidex;
+using Pelbeza.Configuration;
+using Pelbeza.SplitStream.ChannelCodec;
+using Pelbeza.SplitStream.Provider;
+using Pelbeza.Sys.FastSerializer;
+using StandIns;
+using Xunit;
+
+namespace Cyvidex.Tests
+{
+    /// <summary>
+    /// The client code that calls the stand-in web server (stubs/StandIns, with its data folder):
+    /// 005's sign-in and catalogue refresh, and the overlay's pool and CDN clients (001) on
+    /// TestNet nodes.
+    /// </summary>
+    public class StandInsTests : IDisposable
+    {
+        static readonly string Data = Path.Combine(Path.GetDirectoryName(typeof(WebServer).Assembly.Location), "data");
+        TestNet net = new TestNet();
+        WebServer server;
+
+        public StandInsTests() { EntryAssembly.Ensure(); }
+
+        public void Dispose()
+        {
+            if (server != null)
+                server.Dispose();
+            net.Dispose();
+        }
+
+        /// <summary>A stand-in web server of the test's own, stopped at its end; its URL.</summary>
+        private string Start()
+        {
+            int port = LoopbackHttp.FreePort();
+            server = new WebServer(port, Data, Path.Combine(Data, "channel.wmv"));
+            return "http://127.0.0.1:" + port + "/";
+        }
+
+        /// <summary>Runs the net while HTTP replies come in, until done or 15 s.</summary>
+        private bool Until(Func<bool> done)
+        {
+            for (int i = 0; i < 150 && !done(); i++)
+            {
+                Thread.Sleep(100);
+                net.Run(0);
+            }
+            return done();
+        }
+
+        static string shared;
+
+        /// <summary>
+        /// One stand-in web server that the program's settings (EntryAssembly's TestHost.xml)
+        /// point at, started once.
+        /// </summary>
+        private static string Shared()
+        {
+            if (shared == null)
+            {
+                int port = LoopbackHttp.FreePort();
+                new WebServer(port, Data, Path.Combine(Data, "channel.wmv"));
+                shared = "http://127.0.0.1:" + port + "/";
+                AppConfig.GetConfig.WriteValue("TestHost/configuration/channel/soapservice", shared + "ClientService.asmx");
+            }
+            return shared;
+        }
+
+        [Fact]
+        public void SignInTakesAnAccountOfTheServiceAndRefusesOthers()
+        {
+            Shared();
+            LoginManager login = new LoginManager();
+            string nodeId = null;
+            Assert.True(login.SignIn("viewer@example.org", "viewer1", new byte[] { 0, 1, 2, 3, 4, 5 }, ref nodeId));
+            Assert.False(login.SignIn("viewer@example.org", "wrong1", new byte[] { 0, 1, 2, 3, 4, 5 }, ref nodeId));
+            Assert.Equal("Unknown e-mail address or wrong password.", login.LoginMessage);
+        }
+
+        [Fact]
+        public void CatalogueRefreshWritesTheChannelsToTheDatabase()
+        {
+            string url = Shared();
+            File.Delete(Path.Combine(AppConfig.GetConfig.CurrentUserAppDataDir, "programs.db"));
+            ProgramChannelManager channels = ProgramChannelManager.Instance;
+            channels.Load();
+            Assert.DoesNotContain("WMV2", ((ProgramChannel)channels.Channels["news"]).GetMediaProfile);
+            // The shared manager fetches as one that has fetched no catalogue yet, and is left so.
+            FieldInfo etag = typeof(ProgramChannelManager).GetField("allChannelEtag", BindingFlags.NonPublic | BindingFlags.Instance);
+            etag.SetValue(channels, String.Empty);
+            channels.GetAllChannels(url + "channels/1-0-0-0.xml");
+            etag.SetValue(channels, String.Empty);
+            channels.Reload();
+            Assert.Contains("WMV2", ((ProgramChannel)channels.Channels["news"]).GetMediaProfile);
+        }
+
+        private static StripeJunction Junction(Node n) { return (StripeJunction)n.GetApplication(new StripeJunction()); }
+
+        [Fact]
+        public void PoolNamesARegisteredNodeAsParent()
+        {
+            string url = Start();
+            TopicId topic = new TopicId("news");
+            topic.SetDomainAtLevel(0, 3);
+            topic.PoolUrl = url + "pool";
+            Node parent = Peer("30000000000000000000000000000001", topic);
+            // The registration that PoolServerStrategy would post 5 s on, awaited.
+            CapactityRegistrationEvent registration = new CapactityRegistrationEvent();
+            ManualResetEvent registered = new ManualResetEvent(false);
+            registration.client.onReplyEvent += delegate { registered.Set(); };
+            parent.InternalEventDelay(registration, 0, Junction(parent));
+            net.Run(0);
+            Assert.True(registered.WaitOne(15000));
+
+            Node child = Peer("50000000000000000000000000000001", topic);
+            Assert.True(Until(() => Junction(child).Topics.GetTopic(topic).CurrentParent != null));
+            Assert.Equal(parent.NodeIdAddressBind, Junction(child).Topics.GetTopic(topic).CurrentParent);
+        }
+
+        private Node Peer(string id, TopicId topic)
+        {
+            Node node = net.AddNode(id);
+            node.RegisterApplication(new StripeJunction());
+            Junction(node).RegisterForStripe(topic);
+            net.Run(0);
+            return node;
+        }
+
+        private class Recorder : ISSProvider, ISplitStreamAssemblerSink
+        {
+            public Queue Events = Queue.Synchronized(new Queue());
+            public ArrayList Completed = new ArrayList();
+
+            public void ReceivedSplitEvent(byte[] serializedSplitEvent, TopicId topicId, string appName)
+            {
+                Events.Enqueue(new FastFormatter().Deserialize(new MemoryStream(serializedSplitEvent)));
+            }
+
+            public void OnPacketCompleted(SplitStreamAssembler source, PacketBuffer packetBuffer, bool checkStream)
+            {
+                byte[] data = new byte[packetBuffer.GetPayloadSize()];
+                packetBuffer.GetPayload(data, 0);
+                Completed.Add(new object[] { packetBuffer.Timestamp, data });
+            }
+
+            public void OnPacketReady(SplitStreamAssembler source, PacketBuffer packetBuffer, bool checkStream) { }
+            public void OnChannelChanged(string newMediaProfile) { }
+            public void OnError(object sender, string message) { }
+        }
+
+        [Fact]
+        public void CdnStripesReassembleIntoTheVideosPackets()
+        {
+            string url = Start();
+            server.Cdn.EventsPerFile = 2;
+            Node node = net.AddNode("30000000000000000000000000000001");
+            StripeJunction junction = new StripeJunction();
+            node.RegisterApplication(junction);
+            Recorder recorder = new Recorder();
+            junction.Provider = recorder;
+            ChannelDescriptionEx channel = new ChannelDescriptionEx("news", "", url + "cdn/news/", "", 5.0);
+            // Each stripe's parent search ends POOL_REPLY_NODE_EXPIRY after it is registered; the
+            // stripes come 200 ms apart, so their "now" requests, which block pool threads (Mono
+            // adds some two a second), go one at a time.
+            for (int i = 0; i < 16; i++)
+            {
+                TopicId stripe = channel.GetStripeId(i);
+                stripe.CDNUrl = channel.CDNUrl;
+                stripe.Exponent = channel.Exponent;
+                junction.RegisterForStripe(stripe);
+                net.Run(200);
+            }
+            net.Run(PoolConsts.POOL_REPLY_NODE_EXPIRY - 16 * 200);
+            for (int i = 1; i <= 16; i++)
+            {
+                Assert.True(Until(() => ((CDNController)junction.cdnStrategy).CDNclients.Count >= i));
+                net.Run(200);
+            }
+
+            SplitStreamAssembler assembler = new SplitStreamAssembler(10, 16, 2);
+            assembler.AddObserver(recorder);
+            for (int i = 0; i < 150 && recorder.Completed.Count < 3; i++)
+            {
+                Thread.Sleep(100);
+                while (recorder.Events.Count > 0)
+                {
+                    SplitEvent e = (SplitEvent)recorder.Events.Dequeue();
+                    assembler.StripePacketReceived(e.stripenum, e.priority, e.time, e.payload);
+                }
+            }
+            byte[] video = File.ReadAllBytes(Path.Combine(Data, "channel.wmv"));
+            // The ASF packets after the 759-byte header and the 50-byte data object header.
+            byte[][] packets = Enumerable.Range(0, (video.Length - 809) / 1300).Select(p => video.Skip(809 + 1300 * p).Take(1300).ToArray()).ToArray();
+            Assert.True(recorder.Completed.Count >= 3);
+            long first = (long)((object[])recorder.Completed[0])[0];
+            for (int n = 0; n < recorder.Completed.Count; n++)
+            {
+                // Slots one after another (both halves of each stripe file) with the file's packets.
+                object[] block = (object[])recorder.Completed[n];
+                Assert.Equal(first + n, (long)block[0]);
+                Assert.Equal(Enumerable.Range(0, 11).SelectMany(j => packets[((first + n - 1) * 11 + j) % packets.Length]), (byte[])block[1]);
+            }
+        }
+    }
+}
