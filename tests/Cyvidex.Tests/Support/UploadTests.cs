@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Threading;
 using Cyvidex.Statistics;
 using Cyvidex.Support;
 using Pelbeza.Configuration;
@@ -54,6 +55,33 @@ namespace Cyvidex.Tests
                 queue.SendAll();
                 Assert.Equal(new[] { "SendLoginEvent", "SendStartSessionEvent", "SendStartSessionEvent", "SendStartChannelEvent",
                     "SendEndChannelEvent", "SendEndSessionEvent", "SendLogoutEvent" }, actions.ToArray());
+            }
+        }
+
+        [Fact]
+        public void SendLogsPostsTheCommentAndTheBundleToTheService()
+        {
+            EntryAssembly.Ensure();
+            string file = Path.GetTempFileName(), posted = null;
+            File.WriteAllText(file, "bundle");
+            using (LoopbackHttp server = new LoopbackHttp((context, body) =>
+            {
+                posted = body;
+                LoopbackHttp.Answer(context, "text/xml; charset=utf-8", "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\">" +
+                    "<soap:Body><SendSupportLogResponse xmlns=\"http://webservice.quasazo.example/\" /></soap:Body></soap:Envelope>");
+            }))
+            {
+                AppConfig.GetConfig.WriteValue(Application.Name + "/configuration/channel/soapservice", server.Url);
+                SupportInfoSender sender = new SupportInfoSender();
+                sender.Comment = "it stalls";
+                object error = null;
+                ManualResetEvent done = new ManualResetEvent(false);
+                sender.OnSendCompleted += (s, e) => { error = e.GetType().GetProperty("IsError").GetValue(e); done.Set(); };
+                sender.SendAsync(file);
+                Assert.True(done.WaitOne(10000));
+                Assert.Equal(false, error);
+                Assert.Contains("<message>it stalls</message>", posted);
+                Assert.Contains(Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(Convert.ToBase64String(File.ReadAllBytes(file)))), posted);
             }
         }
 
