@@ -7,11 +7,6 @@ namespace Pelbeza.Sys.OS.Interop
 		/// </summary>
 		public enum SYSTEM_INFORMATION_CLASS
 		{
-			SystemBasicInformation = 0,
-			SystemPerformanceInformation = 2,
-			SystemTimeOfDayInformation = 3,
-			SystemProcessInformation = 5,
-			SystemProcessorPerformanceInformation = 8
 		}
 	}
 }

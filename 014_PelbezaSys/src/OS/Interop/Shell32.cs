@@ -7,10 +7,7 @@ namespace Pelbeza.Sys.OS.Interop
 		/// </summary>
 		public enum NotifyInfoFlags
 		{
-			NIIF_NONE = 0,
-			NIIF_INFO = 1,
-			NIIF_WARNING = 2,
-			NIIF_ERROR = 3
+			NIIF_INFO = 1
 		}
 	}
 }
