@@ -13,11 +13,8 @@ namespace MediaLib
 	/// </summary>
 	public abstract class MMSH
 	{
-		protected MMSHType mmshType;
-
 		protected MMSH(MMSHType mmshType)
 		{
-			this.mmshType = mmshType;
 		}
 	}
 
