@@ -198,7 +198,6 @@ namespace WindowsMediaLib
     internal class AsfHeaderInfo : IWMProfile, IWMPacketSize, IWMHeaderInfo3
     {
         public const int DefaultPacketSize = 1300;
-        private static readonly int[] metadataTypes = { 3, 0, 1, 2, 4, 5, 6 };
 
         protected ArrayList streams = new ArrayList();
         protected ArrayList codecs = new ArrayList();
@@ -258,7 +257,8 @@ namespace WindowsMediaLib
             w.Write((ushort)0);
             w.Write(wStreamNum);
             w.Write((ushort)name.Length);
-            w.Write((ushort)metadataTypes[(int)Type]);
+            // ASF metadata value types: 2 BOOL, 3 DWORD.
+            w.Write((ushort)(Type == AttrDataType.BOOL ? 2 : 3));
             w.Write(value.Length);
             w.Write(name);
             w.Write(value);

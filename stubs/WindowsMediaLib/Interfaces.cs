@@ -17,19 +17,13 @@ namespace WindowsMediaLib
 
     public enum Status
     {
-        Error = 0,
         Opened = 1
     }
 
     public enum AttrDataType
     {
         DWORD = 0,
-        STRING,
-        BINARY,
-        BOOL = 3,
-        QWORD,
-        WORD,
-        GUID
+        BOOL = 3
     }
 
     public enum CodecInfoType
@@ -49,15 +43,11 @@ namespace WindowsMediaLib
     {
         None = 0,
         CleanPoint = 1,
-        Discontinuity = 2,
-        DataLoss = 4
+        Discontinuity = 2
     }
 
     public enum StreamSelection
     {
-        Off = 0,
-        CleanPointOnly = 1,
-        On = 2
     }
 
     public interface INSSBuffer

@@ -13,9 +13,6 @@ namespace SHDocVw
 	public enum tagREADYSTATE
 	{
 		READYSTATE_UNINITIALIZED = 0,
-		READYSTATE_LOADING = 1,
-		READYSTATE_LOADED = 2,
-		READYSTATE_INTERACTIVE = 3,
 		READYSTATE_COMPLETE = 4
 	}
 }
@@ -24,14 +21,6 @@ namespace AxSHDocVw
 {
 	public class DWebBrowserEvents2_DocumentCompleteEvent
 	{
-		public object pDisp;
-		public object uRL;
-
-		public DWebBrowserEvents2_DocumentCompleteEvent(object pDisp, object uRL)
-		{
-			this.pDisp = pDisp;
-			this.uRL = uRL;
-		}
 	}
 
 	public delegate void DWebBrowserEvents2_DocumentCompleteEventHandler(object sender, DWebBrowserEvents2_DocumentCompleteEvent e);
@@ -72,7 +61,7 @@ namespace AxSHDocVw
 			readyState = SHDocVw.tagREADYSTATE.READYSTATE_COMPLETE;
 			if (DocumentComplete != null)
 			{
-				DocumentComplete(this, new DWebBrowserEvents2_DocumentCompleteEvent(this, URL));
+				DocumentComplete(this, new DWebBrowserEvents2_DocumentCompleteEvent());
 			}
 		}
 
