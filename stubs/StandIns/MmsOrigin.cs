@@ -2,7 +2,6 @@
 // the client streams from in StreamMode or when a channel has no tree builder nor CDN: 006's
 // MMSHServer serves the video's ASF header and then its packets as $D chunks, played in a loop by
 // 015's FileProvider, paced to the file's bitrate; every path gets the same stream.
-using System;
 using System.IO;
 using System.Reflection;
 using log4net;
@@ -12,7 +11,7 @@ using Pelbeza.SplitStream.StreamPipe;
 
 namespace StandIns
 {
-	public class MmsOrigin : ISplitStreamAssemblerSink, IDisposable
+	public class MmsOrigin : ISplitStreamAssemblerSink
 	{
 		private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
@@ -34,14 +33,9 @@ namespace StandIns
 			log.Info("MMS origin on port " + server.ListenPort + " plays " + video);
 		}
 
-		public int ListenPort
-		{
-			get { return server.ListenPort; }
-		}
-
 		public void OnPacketReady(SplitStreamAssembler source, byte[] packetBuffer, bool checkStream)
 		{
-			server.ServeClients(ChunkInfo.CreateChunk(0x4424, ++sequence, packetBuffer));
+			server.ServeClients(ChunkInfo.CreateChunk((ushort)AsfChunkType.ChunkTypeData, ++sequence, packetBuffer));
 		}
 
 		public void OnPacketCompleted(SplitStreamAssembler source, Pelbeza.SplitStream.LayeredPacketizer.PacketBuffer packetBuffer, bool checkStream)
@@ -55,13 +49,6 @@ namespace StandIns
 		public void OnError(object sender, string message)
 		{
 			log.Error("MMS origin: " + message);
-		}
-
-		public void Dispose()
-		{
-			provider.LeaveChannel();
-			provider.Dispose();
-			server.Stop();
 		}
 	}
 }
