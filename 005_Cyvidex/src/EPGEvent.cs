@@ -66,10 +66,5 @@ namespace Cyvidex
 		{
 			return (string)headers[name];
 		}
-
-		public void SetHeaderValue(string name, string value)
-		{
-			headers[name] = value;
-		}
 	}
 }
