@@ -17,7 +17,6 @@ namespace Cyvidex.Tests
     /// </summary>
     public class DialogTests
     {
-        private const string Ns = "http://webservice.quasazo.example/";
         private static readonly byte[] Mac = { 1, 2, 3, 4, 5, 6 };
 
         private static object Call(object target, string method, params object[] args)
@@ -55,10 +54,7 @@ namespace Cyvidex.Tests
             return new LoopbackHttp((context, body) =>
             {
                 request(body);
-                LoopbackHttp.Answer(context, "text/xml; charset=utf-8",
-                    "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body>" +
-                    "<LoginWithErrorHandlingResponse xmlns=\"" + Ns + "\"><LoginWithErrorHandlingResult>" + result +
-                    "</LoginWithErrorHandlingResult></LoginWithErrorHandlingResponse></soap:Body></soap:Envelope>");
+                LoopbackHttp.AnswerSoap(context, result);
             });
         }
 

@@ -8,19 +8,13 @@ namespace Cyvidex.Tests
 {
     public class ClientServiceTests
     {
-        private const string Ns = "http://webservice.quasazo.example/";
-
         /// <summary>Answers each SOAP action with the result element given for it.</summary>
         private static LoopbackHttp SoapServer(Dictionary<string, string> results, List<string> requests)
         {
             return new LoopbackHttp((context, body) =>
             {
-                string action = context.Request.Headers["SOAPAction"].Trim('"').Substring(Ns.Length);
                 lock (requests) requests.Add(body);
-                LoopbackHttp.Answer(context, "text/xml; charset=utf-8",
-                    "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body>" +
-                    "<" + action + "Response xmlns=\"" + Ns + "\"><" + action + "Result>" + results[action] + "</" + action + "Result></" + action + "Response>" +
-                    "</soap:Body></soap:Envelope>");
+                LoopbackHttp.AnswerSoap(context, results[LoopbackHttp.SoapAction(context)]);
             });
         }
 

@@ -53,6 +53,23 @@ namespace Cyvidex.Tests
             context.Response.OutputStream.Write(data, 0, data.Length);
         }
 
+        /// <summary>The operation named by a web service call's SOAPAction header.</summary>
+        public static string SoapAction(HttpListenerContext context)
+        {
+            string action = context.Request.Headers["SOAPAction"].Trim('"');
+            return action.Substring(action.LastIndexOf('/') + 1);
+        }
+
+        /// <summary>Answers a web service call with result as the content of its Result element.</summary>
+        public static void AnswerSoap(HttpListenerContext context, string result)
+        {
+            string action = SoapAction(context);
+            Answer(context, "text/xml; charset=utf-8",
+                "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body>" +
+                "<" + action + "Response xmlns=\"http://webservice.quasazo.example/\"><" + action + "Result>" + result + "</" + action + "Result></" + action + "Response>" +
+                "</soap:Body></soap:Envelope>");
+        }
+
         public void Dispose()
         {
             listener.Close();

@@ -31,18 +31,13 @@ namespace Cyvidex.Tests
             List<string> actions = new List<string>();
             using (LoopbackHttp server = new LoopbackHttp((context, body) =>
             {
-                string action = context.Request.Headers["SOAPAction"].Trim('"');
-                action = action.Substring(action.LastIndexOf('/') + 1);
                 bool refuse;
                 lock (actions)
                 {
-                    actions.Add(action);
+                    actions.Add(LoopbackHttp.SoapAction(context));
                     refuse = actions.Count == 2;
                 }
-                LoopbackHttp.Answer(context, "text/xml; charset=utf-8",
-                    "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body>" +
-                    "<" + action + "Response xmlns=\"http://webservice.quasazo.example/\"><" + action + "Result>" + (refuse ? "false" : "true") +
-                    "</" + action + "Result></" + action + "Response></soap:Body></soap:Envelope>");
+                LoopbackHttp.AnswerSoap(context, refuse ? "false" : "true");
             }))
             {
                 Queue queue = new Queue(server.Url);
@@ -67,8 +62,7 @@ namespace Cyvidex.Tests
             using (LoopbackHttp server = new LoopbackHttp((context, body) =>
             {
                 posted = body;
-                LoopbackHttp.Answer(context, "text/xml; charset=utf-8", "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\">" +
-                    "<soap:Body><SendSupportLogResponse xmlns=\"http://webservice.quasazo.example/\" /></soap:Body></soap:Envelope>");
+                LoopbackHttp.AnswerSoap(context, "");
             }))
             {
                 AppConfig.GetConfig.WriteValue(Application.Name + "/configuration/channel/soapservice", server.Url);
