@@ -25,7 +25,7 @@ namespace Cyvidex.Tests
         void IProgramChannelManagerObserver.OnChannelCurrentProgramChanged(string channelName) { changed.Add(channelName); }
 
         /// <summary>The manager loaded from a fresh working copy of the seed database.</summary>
-        private static ProgramChannelManager Manager()
+        internal static ProgramChannelManager Manager()
         {
             EntryAssembly.Ensure();
             File.Delete(Path.Combine(AppConfig.GetConfig.CurrentUserAppDataDir, "programs.db"));

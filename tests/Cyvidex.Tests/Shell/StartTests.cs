@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
@@ -73,10 +72,7 @@ namespace Cyvidex.Tests
         [Fact]
         public void SeedDatabaseAnswersTheProgramsQueries()
         {
-            EntryAssembly.Ensure();
-            File.Delete(Path.Combine(AppConfig.GetConfig.CurrentUserAppDataDir, "programs.db"));
-            ProgramChannelManager manager = ProgramChannelManager.Instance;
-            manager.Load();
+            ProgramChannelManager manager = ChannelTests.Manager();
 
             ProgramChannel news = (ProgramChannel)manager.Channels["news"];
             ProgramChannel radio = (ProgramChannel)manager.Channels["radio"];

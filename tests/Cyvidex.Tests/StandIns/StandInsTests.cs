@@ -90,9 +90,7 @@ namespace Cyvidex.Tests
         public void CatalogueRefreshWritesTheChannelsToTheDatabase()
         {
             string url = Shared();
-            File.Delete(Path.Combine(AppConfig.GetConfig.CurrentUserAppDataDir, "programs.db"));
-            ProgramChannelManager channels = ProgramChannelManager.Instance;
-            channels.Load();
+            ProgramChannelManager channels = ChannelTests.Manager();
             Assert.DoesNotContain("WMV2", ((ProgramChannel)channels.Channels["news"]).GetMediaProfile);
             // The shared manager fetches as one that has fetched no catalogue yet, and is left so.
             FieldInfo etag = typeof(ProgramChannelManager).GetField("allChannelEtag", BindingFlags.NonPublic | BindingFlags.Instance);
