@@ -24,24 +24,9 @@ namespace Cyvidex.Tests
         public OverlayTests() { topic.SetDomainAtLevel(0, 3); }
         public void Dispose() { net.Dispose(); }
 
-        StripeJunction Junction(Node n) { return (StripeJunction)n.GetApplication(new StripeJunction()); }
-        Topic T(Node n) { return Junction(n).Topics.GetTopic(topic); }
-
-        Node Peer(string id)
-        {
-            Node n = net.AddNode(id);
-            n.RegisterApplication(new StripeJunction());
-            Junction(n).RegisterForStripe(topic);
-            net.Run(0);
-            return n;
-        }
-
-        /// <summary>The pool server's answer naming parent, queued as the parent finder does.</summary>
-        void PoolAnswers(Node child, Node parent)
-        {
-            child.InternalEventDelay(new PossibleParentReplyEvent(0, parent.NodeIdAddressBind, topic), 0, Junction(child));
-            net.Run(0);
-        }
+        Topic T(Node n) { return TestNet.Junction(n).Topics.GetTopic(topic); }
+        Node Peer(string id) { return net.Peer(id, topic); }
+        void PoolAnswers(Node child, Node parent) { net.PoolAnswers(child, parent, topic); }
 
         [Fact]
         public void ChildSubscribesGetsHeartbeatsAndDropsASilentParent()
@@ -75,7 +60,7 @@ namespace Cyvidex.Tests
             }
             PastryControlMessageEvent data = new PastryControlMessageEvent();
             data.Message = new PastryControlMessage("count");
-            Junction(p).Forward(new PastryControl(p, net), topic, data);
+            TestNet.Junction(p).Forward(new PastryControl(p, net), topic, data);
             net.Run(0);
             Assert.Equal(2, got.Count);
             Assert.True(got.Contains(NodeId.Parse(C1)) && got.Contains(NodeId.Parse(C2)));

@@ -4,6 +4,7 @@ using System.IO;
 using System.Runtime.Serialization;
 using System.Threading;
 using AnnealingStream;
+using AnnealingStream.ParentFindingStrategy.BasicCDNPool;
 using Pelbeza.Sys.FastSerializer;
 
 namespace Cyvidex.Tests
@@ -46,6 +47,26 @@ namespace Cyvidex.Tests
             Node node = new NodeFactory().CreateSimNode(NodeId.Parse(id), this);
             nodes[node.NodeId] = node;
             return node;
+        }
+
+        /// <summary>A node's stripe tree application.</summary>
+        public static StripeJunction Junction(Node n) { return (StripeJunction)n.GetApplication(new StripeJunction()); }
+
+        /// <summary>A node whose StripeJunction receives topic.</summary>
+        public Node Peer(string id, TopicId topic)
+        {
+            Node n = AddNode(id);
+            n.RegisterApplication(new StripeJunction());
+            Junction(n).RegisterForStripe(topic);
+            Run(0);
+            return n;
+        }
+
+        /// <summary>The pool server's answer naming parent for topic, queued as the parent finder does.</summary>
+        public void PoolAnswers(Node child, Node parent, TopicId topic)
+        {
+            child.InternalEventDelay(new PossibleParentReplyEvent(0, parent.NodeIdAddressBind, topic), 0, Junction(child));
+            Run(0);
         }
 
         /// <summary>Runs the wake-ups due in the next ms milliseconds in time order.</summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using AnnealingStream;
-using AnnealingStream.ParentFindingStrategy.BasicCDNPool;
 using Pelbeza.SplitStream.Provider;
 using Pelbeza.SplitStream.StreamPipe;
 using Xunit;
@@ -26,9 +25,7 @@ namespace Cyvidex.Tests
             node.RegisterApplication(provider);
             provider.JoinChannel("news", "", "", "", "<mediaProfile/>", 1.0);
             net.Run(0);
-            StripeJunction junction = (StripeJunction)node.GetApplication(new StripeJunction());
-            node.InternalEventDelay(new PossibleParentReplyEvent(0, parent.NodeIdAddressBind, provider.channel.GetStripeId(3)), 0, junction);
-            net.Run(0);
+            net.PoolAnswers(node, parent, provider.channel.GetStripeId(3));
             return provider;
         }
 

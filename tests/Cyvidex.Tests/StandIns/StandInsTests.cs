@@ -101,8 +101,6 @@ namespace Cyvidex.Tests
             Assert.Contains("WMV2", ((ProgramChannel)channels.Channels["news"]).GetMediaProfile);
         }
 
-        private static StripeJunction Junction(Node n) { return (StripeJunction)n.GetApplication(new StripeJunction()); }
-
         [Fact]
         public void PoolNamesARegisteredNodeAsParent()
         {
@@ -110,27 +108,18 @@ namespace Cyvidex.Tests
             TopicId topic = new TopicId("news");
             topic.SetDomainAtLevel(0, 3);
             topic.PoolUrl = url + "pool";
-            Node parent = Peer("30000000000000000000000000000001", topic);
+            Node parent = net.Peer("30000000000000000000000000000001", topic);
             // The registration that PoolServerStrategy would post 5 s on, awaited.
             CapactityRegistrationEvent registration = new CapactityRegistrationEvent();
             ManualResetEvent registered = new ManualResetEvent(false);
             registration.client.onReplyEvent += delegate { registered.Set(); };
-            parent.InternalEventDelay(registration, 0, Junction(parent));
+            parent.InternalEventDelay(registration, 0, TestNet.Junction(parent));
             net.Run(0);
             Assert.True(registered.WaitOne(15000));
 
-            Node child = Peer("50000000000000000000000000000001", topic);
-            Assert.True(Until(() => Junction(child).Topics.GetTopic(topic).CurrentParent != null));
-            Assert.Equal(parent.NodeIdAddressBind, Junction(child).Topics.GetTopic(topic).CurrentParent);
-        }
-
-        private Node Peer(string id, TopicId topic)
-        {
-            Node node = net.AddNode(id);
-            node.RegisterApplication(new StripeJunction());
-            Junction(node).RegisterForStripe(topic);
-            net.Run(0);
-            return node;
+            Node child = net.Peer("50000000000000000000000000000001", topic);
+            Assert.True(Until(() => TestNet.Junction(child).Topics.GetTopic(topic).CurrentParent != null));
+            Assert.Equal(parent.NodeIdAddressBind, TestNet.Junction(child).Topics.GetTopic(topic).CurrentParent);
         }
 
         private class Recorder : ISSProvider, ISplitStreamAssemblerSink
