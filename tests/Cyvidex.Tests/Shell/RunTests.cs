@@ -41,14 +41,8 @@ namespace Cyvidex.Tests
         /// <summary>The ASF header that the local MMSH server gives a player.</summary>
         static ASFHeader Header(int port)
         {
-            using (TcpClient client = new TcpClient("127.0.0.1", port))
+            using (NetworkStream stream = StreamPipeTests.Request("mms://127.0.0.1:" + port, "no-cache,rate=1.000000,stream-time=0"))
             {
-                NetworkStream stream = client.GetStream();
-                stream.ReadTimeout = 10000;
-                byte[] request = Encoding.ASCII.GetBytes("GET / HTTP/1.0\r\nUser-Agent: NSPlayer/11.0\r\nPragma: no-cache,rate=1.000000,stream-time=0\r\n\r\n");
-                stream.Write(request, 0, request.Length);
-                for (int n = 0; n < 4; )
-                    n = stream.ReadByte() == "\r\n\r\n"[n] ? n + 1 : (n == 2 ? 1 : 0);
                 ASFHeader header = new ASFHeader();
                 header.ParseHeader(ChunkInfo.ParseChunk(stream).data);
                 return header;

@@ -68,7 +68,8 @@ namespace Cyvidex.Tests
         public StreamPipeTests() { EntryAssembly.Ensure(); }
         public void Dispose() { net.Dispose(); }
 
-        private static NetworkStream Request(string url, string pragma)
+        /// <summary>An MMSH request to url, read up to the body of its answer.</summary>
+        internal static NetworkStream Request(string url, string pragma)
         {
             Uri uri = new Uri(url);
             NetworkStream stream = new TcpClient(uri.Host, uri.Port).GetStream();
