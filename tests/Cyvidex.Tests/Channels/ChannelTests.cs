@@ -38,13 +38,6 @@ namespace Cyvidex.Tests
             return manager.CopyChannels().Select(c => c.ChannelId).OrderBy(id => id).ToArray();
         }
 
-        private static bool Until(Func<bool> done)
-        {
-            for (int i = 0; i < 100 && !done(); i++)
-                Thread.Sleep(100);
-            return done();
-        }
-
         [Fact]
         public void CatalogueUpdatesAndAddsChannelsAndTheEntitlementPicksThem()
         {
@@ -116,7 +109,7 @@ namespace Cyvidex.Tests
                 ProgramChannel news = (ProgramChannel)manager.Channels["news"];
                 EPGPoller poller = new EPGPoller();
                 poller.ISchedulerCallback(null);
-                Assert.True(Until(() => manager.GetChannelETag(news.EpgUrl) == "e1"));
+                Assert.True(Wait.Until(() => manager.GetChannelETag(news.EpgUrl) == "e1"));
                 Assert.Equal(new[] { "Morning", "Noon" }, news.Programs.Select(p => p.ProgramName).ToArray());
                 Assert.Equal("Lunch", news.Programs[1].Description);
                 Assert.Equal("maintenance", news.Status);
@@ -124,7 +117,7 @@ namespace Cyvidex.Tests
 
                 poller.ISchedulerCallback(null);
                 poller.ISchedulerCallback(null);
-                Assert.True(Until(() => tags.Count == 2));
+                Assert.True(Wait.Until(() => tags.Count == 2));
                 Thread.Sleep(300);
                 Assert.Equal("e1", tags[1]);
                 Assert.Equal("e1", manager.GetChannelETag(news.EpgUrl));
@@ -159,7 +152,7 @@ namespace Cyvidex.Tests
                 manager.UpdateChannelCurrentProgram(null);
                 Assert.Equal("Now", news.CurrentProgramName);
                 Assert.Equal("Next", news.NextProgramName);
-                Assert.True(Until(() => DateTime.UtcNow >= t0.AddSeconds(2)));
+                Assert.True(Wait.Until(() => DateTime.UtcNow >= t0.AddSeconds(2)));
                 manager.UpdateChannelCurrentProgram(null);
                 Assert.Equal("Next", news.CurrentProgramName);
                 Assert.Equal("Later", news.NextProgramName);

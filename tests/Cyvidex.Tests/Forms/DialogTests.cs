@@ -124,11 +124,7 @@ namespace Cyvidex.Tests
                     box.Show();
                     Button update = Field<Button>(box, "UpdateButton");
                     update.PerformClick();
-                    for (int i = 0; i < 200 && !update.Enabled && box.DialogResult != DialogResult.OK; i++)
-                    {
-                        System.Windows.Forms.Application.DoEvents();
-                        System.Threading.Thread.Sleep(50);
-                    }
+                    Wait.Until(() => update.Enabled || box.DialogResult == DialogResult.OK);
                     if (answer == md5)
                     {
                         Assert.Equal(DialogResult.OK, box.DialogResult);

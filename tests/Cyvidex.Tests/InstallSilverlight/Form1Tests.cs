@@ -46,9 +46,7 @@ namespace Cyvidex.Tests
                     Button install = (Button)form.Controls["Install"];
                     Click(form, "Install_Click");
                     Assert.False(install.Enabled);
-                    DateTime end = DateTime.Now.AddSeconds(10);
-                    while (!install.Enabled && DateTime.Now < end)
-                        Application.DoEvents();
+                    Wait.Until(() => install.Enabled);
 
                     Assert.True(install.Enabled);
                     Assert.NotEqual("status", status.Text);

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
-using System.Threading;
 using System.Xml;
 using MediaLib;
 using Xunit;
@@ -104,8 +103,7 @@ namespace Cyvidex.Tests
                 Exchange(server.ListenPort, "no-cache,rate=1.000000,stream-time=0", Encoding.ASCII.GetBytes(string.Format(MMSHServer.successResponse2, headerChunk.Length, "Close")).Concat(headerChunk).ToArray(), null);
                 Exchange(server.ListenPort, "no-cache,xPlayStrm=1", Encoding.ASCII.GetBytes(MMSHServer.successResponse).Concat(headerChunk).Concat(data.ToArray()).ToArray(), delegate
                 {
-                    for (int i = 0; i < 50 && server.NumberOfClients == 0; i++)
-                        Thread.Sleep(100);
+                    Wait.Until(() => server.NumberOfClients > 0, 5);
                     server.ServeClients(data);
                 });
             }

@@ -79,13 +79,6 @@ namespace Cyvidex.Tests
             return n;
         }
 
-        static bool Until(Func<bool> done)
-        {
-            for (int i = 0; i < 300 && !done(); i++)
-                Thread.Sleep(100);
-            return done();
-        }
-
         [Fact]
         public void NodesRegisterWithTheRelayAndTalkThroughItThenDirectly()
         {
@@ -96,17 +89,17 @@ namespace Cyvidex.Tests
             string ida = a.NodeId.ToString(), idb = b.NodeId.ToString();
             Assert.True(a.CommsProvider.HasRelayServer(a.NodeId) && b.CommsProvider.HasRelayServer(b.NodeId));
             Assert.True(seen.Contains("Request:" + idb + ":"));
-            Assert.True(Until(() => seen.Contains("Heartbeat:" + ida + ":") && seen.Contains("Heartbeat:" + idb + ":")));
+            Assert.True(Wait.Until(() => seen.Contains("Heartbeat:" + ida + ":") && seen.Contains("Heartbeat:" + idb + ":"), 30));
 
             a.SendEventNode(b.NodeIdAddressBind, new Note("through the relay"), inA);
-            Assert.True(Until(() => inB.got.Contains("through the relay")));
+            Assert.True(Wait.Until(() => inB.got.Contains("through the relay"), 30));
             Assert.False(a.CommsProvider.IsDirectConnection(b.NodeId));
 
             b.SendEventNode(a.NodeIdAddressBind, new Note("reply"), inB);
-            Assert.True(Until(() => inA.got.Contains("reply") && a.CommsProvider.IsDirectConnection(b.NodeId)));
+            Assert.True(Wait.Until(() => inA.got.Contains("reply") && a.CommsProvider.IsDirectConnection(b.NodeId), 30));
             int relayed = seen.Count;
             a.SendEventNode(b.NodeIdAddressBind, new Note("directly"), inA);
-            Assert.True(Until(() => inB.got.Contains("directly")));
+            Assert.True(Wait.Until(() => inB.got.Contains("directly"), 30));
             Assert.False(seen.GetRange(relayed, seen.Count - relayed).Contains("Other:" + ida + ":" + idb));
         }
 
@@ -117,7 +110,7 @@ namespace Cyvidex.Tests
             Inbox inA = new Inbox(), inB = new Inbox();
             Node a = Join(22594, 22595, inA, true), b = Join(22594, 22596, inB, true);
             b.SendEventNode(a.NodeIdAddressBind, new Note("join"), inB);
-            Assert.True(Until(() => inA.got.Contains("join")));
+            Assert.True(Wait.Until(() => inA.got.Contains("join"), 30));
 
             object got = null;
             CommsManager mb = (CommsManager)b.CommsProvider.GetSendMessage();
@@ -127,7 +120,7 @@ namespace Cyvidex.Tests
             new Random(1).NextBytes(se.payload);
             a.SendEventNode(b.NodeIdAddressBind, new PublishEvent(new TopicId("channel"), se), inA);
 
-            Assert.True(Until(() => got != null));
+            Assert.True(Wait.Until(() => got != null, 30));
             SplitEvent arrived = (SplitEvent)((PublishEvent)got).Payload;
             Assert.Equal(se.payload, arrived.payload);
             Assert.Equal(7L, arrived.time);

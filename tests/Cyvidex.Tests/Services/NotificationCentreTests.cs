@@ -20,8 +20,7 @@ namespace Cyvidex.Tests
         /// <summary>The centre's timer raises messages too, so wait a little for the count.</summary>
         private static void WaitFor(ArrayList shown, int count)
         {
-            for (int i = 0; i < 40 && shown.Count < count; i++)
-                Thread.Sleep(50);
+            Wait.Until(() => shown.Count >= count, 2);
             Assert.Equal(count, shown.Count);
         }
 

@@ -31,13 +31,6 @@ namespace Cyvidex.Tests
             typeof(Application).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(app, value);
         }
 
-        static bool Until(Func<bool> done)
-        {
-            for (DateTime end = DateTime.Now.AddSeconds(10); !done() && DateTime.Now < end; Thread.Sleep(10))
-                System.Windows.Forms.Application.DoEvents();
-            return done();
-        }
-
         /// <summary>The ASF header that the local MMSH server gives a player.</summary>
         static ASFHeader Header(int port)
         {
@@ -68,7 +61,7 @@ namespace Cyvidex.Tests
                 ProgramChannelManager.Instance.Load();
                 StreamSourceController.DecideStreamingSource(pipe);
                 pipe.TuneChannel((ProgramChannel)ProgramChannelManager.Instance.Channels["news"]);
-                Assert.True(Until(() => typeof(MMSSeverSink).GetField("currentMediaProfile", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(sink) != null));
+                Assert.True(Wait.Until(() => typeof(MMSSeverSink).GetField("currentMediaProfile", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(sink) != null));
                 Assert.Equal(64000u, Header(sink.ListenPort).MaxBitrate);
 
                 pipe.HasChannelChangeCompleted = true;
@@ -113,7 +106,7 @@ namespace Cyvidex.Tests
                         writer.Write("<message><header name=\"type\">notification</header><header name=\"notification_type\">text</header>" +
                             "<header name=\"notification_displaymethod\">" + method + "</header><header name=\"notification_title\">" + method +
                             "</header><header name=\"notification_displayduration\">5000</header><body>from the console</body></message>\r\n");
-                    Assert.True(Until(() => popup.Visible && System.Windows.Forms.Application.OpenForms.Cast<Form>().Any(f => f != popup && f.Text == "from the console")));
+                    Assert.True(Wait.Until(() => popup.Visible && System.Windows.Forms.Application.OpenForms.Cast<Form>().Any(f => f != popup && f.Text == "from the console")));
                     Assert.Equal("notify", popup.Title);
                 }
             }
@@ -142,7 +135,7 @@ namespace Cyvidex.Tests
                 {
                     ((Button)tester.Controls.Find("TestButton", true)[0]).PerformClick();
                     Control label = tester.Controls.Find("label1", true)[0];
-                    Assert.True(Until(() => label.Text.StartsWith("Download rate was ")), label.Text);
+                    Assert.True(Wait.Until(() => label.Text.StartsWith("Download rate was ")), label.Text);
                 }
                 finally
                 {
@@ -164,7 +157,7 @@ namespace Cyvidex.Tests
                 for (int i = 0; i < 3; i++)
                     new StatsHttpLogger().Log(collector.Url, "<statistics/>");
                 Assert.InRange((DateTime.Now - start).TotalSeconds, 0, 5);
-                Assert.True(Until(() => posts == 3));
+                Assert.True(Wait.Until(() => posts == 3));
             }
         }
     }

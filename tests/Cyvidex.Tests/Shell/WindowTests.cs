@@ -3,7 +3,6 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using log4net;
 using log4net.Appender;
@@ -128,8 +127,7 @@ namespace Cyvidex.Tests
                 Assert.Same(disabled, shown.Icon);
                 icon.State = NotifyIconEx.eState.LOADING;
                 Assert.Same(loading[0], shown.Icon);
-                for (DateTime end = DateTime.Now.AddSeconds(3); shown.Icon == loading[0] && DateTime.Now < end; Thread.Sleep(10))
-                    System.Windows.Forms.Application.DoEvents();
+                Wait.Until(() => shown.Icon != loading[0], 3);
                 Assert.Same(loading[1], shown.Icon);
                 icon.State = NotifyIconEx.eState.ENABLED;
                 Assert.Same(enabled, shown.Icon);

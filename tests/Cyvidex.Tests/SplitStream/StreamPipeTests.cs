@@ -6,7 +6,6 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Threading;
 using MediaLib;
 using Pelbeza.SplitStream.LayeredPacketizer.Client;
 using Pelbeza.SplitStream.LayeredPacketizer.Server;
@@ -92,8 +91,7 @@ namespace Cyvidex.Tests
 
             public object[] WaitFor(int count)
             {
-                for (int i = 0; i < 100 && Events.Count < count; i++)
-                    Thread.Sleep(100);
+                Wait.Until(() => Events.Count >= count);
                 lock (Events) return Events.ToArray();
             }
         }
@@ -122,8 +120,7 @@ namespace Cyvidex.Tests
                 asf.ParseHeader(header.data);
                 Assert.Equal(1300u, asf.MaxPacketSize);
                 MMSHServer server = (MMSHServer)typeof(MMSSeverSink).GetField("mmsServer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(sink);
-                for (int i = 0; i < 50 && server.NumberOfClients == 0; i++)
-                    Thread.Sleep(100);
+                Wait.Until(() => server.NumberOfClients > 0, 5);
 
                 // One ASF packet a slot: a slot goes out when the ring of 10 is full.
                 for (int ts = 1; ts <= 13; ts++)
@@ -206,8 +203,7 @@ namespace Cyvidex.Tests
             try
             {
                 pipe.TuneChannel(new Tune("news", "", "mms://127.0.0.1:" + origin.ListenPort + "/live"));
-                for (int i = 0; i < 100 && origin.NumberOfClients == 0; i++)
-                    Thread.Sleep(100);
+                Wait.Until(() => origin.NumberOfClients > 0);
                 for (int n = 0; n < 3; n++)
                     origin.ServeClients(ChunkInfo.CreateChunk(0x4424, (uint)n, Packet(n)));
                 object[] got = sink.WaitFor(5);
