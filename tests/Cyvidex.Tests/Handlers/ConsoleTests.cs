@@ -45,7 +45,7 @@ namespace Cyvidex.Tests
             reader = new StreamReader(tcp.GetStream(), Encoding.ASCII);
             writer = new StreamWriter(tcp.GetStream(), Encoding.ASCII);
             writer.AutoFlush = true;
-            Read("> ");
+            Read(reader, "> ");
         }
 
         /// <summary>
@@ -54,13 +54,19 @@ namespace Cyvidex.Tests
         /// </summary>
         internal static int Run(string type, IContentTypeHandler handler)
         {
+            ChannelManager manager = new ChannelManager();
+            manager.ContentTypeHandlers = new Hashtable { { type, new IContentTypeHandler[] { handler } } };
+            return Run(manager);
+        }
+
+        /// <summary>The console as the manager's one sync channel, on a free port, which it returns.</summary>
+        internal static int Run(ChannelManager manager)
+        {
             TelnetClient telnet = new TelnetClient();
             telnet.URI = "telnet://127.0.0.1:" + LoopbackHttp.FreePort();
             SyncChannel channel = new SyncChannel();
             channel.Client = telnet;
-            ChannelManager manager = new ChannelManager();
             manager.SyncChannels = new ArrayList { channel };
-            manager.ContentTypeHandlers = new Hashtable { { type, new IContentTypeHandler[] { handler } } };
             manager.Run();
             return new Uri(telnet.URI).Port;
         }
@@ -71,7 +77,8 @@ namespace Cyvidex.Tests
             net.Dispose();
         }
 
-        private string Read(string end)
+        /// <summary>The console's output up to and with end.</summary>
+        internal static string Read(StreamReader reader, string end)
         {
             StringBuilder text = new StringBuilder();
             while (!text.ToString().EndsWith(end))
@@ -82,7 +89,7 @@ namespace Cyvidex.Tests
         private string Command(string line)
         {
             writer.Write(line + "\r\n");
-            return Read("> ");
+            return Read(reader, "> ");
         }
 
         /// <summary>
@@ -92,10 +99,10 @@ namespace Cyvidex.Tests
         private string AcrossTheNet(string line, string firstReply)
         {
             writer.Write(line + "\r\n");
-            Read(firstReply);
+            Read(reader, firstReply);
             Thread.Sleep(300);
             net.Run(0);
-            return Read("> ");
+            return Read(reader, "> ");
         }
 
         [Fact]

@@ -1,4 +1,3 @@
-using System;
 using System.Collections;
 using System.IO;
 using System.Net.Sockets;
@@ -7,7 +6,6 @@ using Pelbeza.Services.ChannelManager;
 using Pelbeza.Services.ChannelManager.Channels;
 using Pelbeza.Services.ChannelManager.Interfaces;
 using Pelbeza.Services.ChannelManager.MessageFindingStrategies;
-using Pelbeza.Services.ChannelManager.Protocols;
 using Xunit;
 
 namespace Cyvidex.Tests
@@ -55,36 +53,20 @@ namespace Cyvidex.Tests
             return manager;
         }
 
-        private static string ReadUntil(StreamReader reader, string end)
-        {
-            StringBuilder text = new StringBuilder();
-            while (!text.ToString().EndsWith(end))
-                text.Append((char)reader.Read());
-            return text.ToString();
-        }
-
         [Fact]
         public void ConsoleLinesReachTheHandlersAndRepliesComeBack()
         {
             EchoHandler command = new EchoHandler(), javascript = new EchoHandler();
-            TelnetClient telnet = new TelnetClient();
-            telnet.URI = "telnet://127.0.0.1:" + LoopbackHttp.FreePort();
-            SyncChannel channel = new SyncChannel();
-            channel.Client = telnet;
-            ChannelManager manager = Manager(command, javascript);
-            manager.SyncChannels = new ArrayList { channel };
-            manager.Run();
-
-            using (TcpClient tcp = new TcpClient("127.0.0.1", new Uri(telnet.URI).Port))
+            using (TcpClient tcp = new TcpClient("127.0.0.1", ConsoleTests.Run(Manager(command, javascript))))
             {
                 StreamReader reader = new StreamReader(tcp.GetStream(), Encoding.ASCII);
                 StreamWriter writer = new StreamWriter(tcp.GetStream(), Encoding.ASCII);
                 writer.AutoFlush = true;
-                ReadUntil(reader, "> ");
+                ConsoleTests.Read(reader, "> ");
                 writer.Write("show stripes\r\n");
-                Assert.Equal("got show stripes\r\n> ", ReadUntil(reader, "> "));
+                Assert.Equal("got show stripes\r\n> ", ConsoleTests.Read(reader, "> "));
                 writer.Write("javascript\r\nplay();\r\nstop();\r\n.\r\n");
-                Assert.Equal("got play();|stop();|\r\n> ", ReadUntil(reader, "> "));
+                Assert.Equal("got play();|stop();|\r\n> ", ConsoleTests.Read(reader, "> "));
                 writer.Write("quit\r\n");
                 Assert.Equal(-1, reader.Read());
             }
