@@ -70,11 +70,6 @@ namespace Cyvidex.Tests
         [Fact]
         public void UpdateMessageDownloadsTheZipAndUnpacksItOnlyWithTheRightMd5()
         {
-            // The program's version is read from Cyvidex.exe beside it; until the tests reference
-            // the program, any assembly stands in for it.
-            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Cyvidex.exe");
-            if (!File.Exists(exe))
-                File.Copy(typeof(UpdateTests).Assembly.Location, exe);
             string name = "U" + Guid.NewGuid().ToString("N") + ".99.0.1";
             WriteZip(name + ".zip", "new.txt", "v99");
             byte[] zip = File.ReadAllBytes(name + ".zip");
