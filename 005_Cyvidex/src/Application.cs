@@ -448,6 +448,7 @@ namespace Cyvidex
                 {
                     if (Settings.AutoTwitter == false)
                     {
+                        Settings.AutoTwitter = true;
                         AutoTweet();
                     }
                 }
@@ -1255,6 +1256,9 @@ namespace Cyvidex
             tips = AppConfig.GetConfig.ReadArrayList(Application.Name + "/configuration/tips");
 
             sm = StatisticsRecordManager.Instance;
+            Thread statsServer = new Thread(new ThreadStart(new Pelbeza.Services.Statistics.HttpServer().listen));
+            statsServer.IsBackground = true;
+            statsServer.Start();
             ApplicationStats.InitializeStats();
 
             programChannelManager = ProgramChannelManager.Instance;

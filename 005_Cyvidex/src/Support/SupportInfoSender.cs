@@ -204,7 +204,7 @@ namespace Cyvidex.Support
                 asyncResult.Complete();
                 if (OnSendCompleted == null)
                 {
-                    Application.GetApplication().NotificationCentre.GenerateTextMessage(Pelbeza.Services.Notification.NotificationMessage.eDisplayMethod.OSPopup,
+                    Application.GetApplication().NotificationCentre.GenerateTextMessage(Pelbeza.Services.Notification.NotificationMessage.eDisplayMethod.BALLOON,
                         "Support information could not be sent.", "Quasazo", null, DateTime.MinValue, TimeSpan.Zero, 20000);
                 }
                 else
@@ -223,10 +223,10 @@ namespace Cyvidex.Support
             {
                 Application.GetApplication().Log.Error(e.Error.Message);
 
-                // With no subscriber, the user gets an OS popup instead of the event.
+                // With no subscriber, the user gets a balloon instead of the event.
                 if (OnSendCompleted == null)
                 {
-                    Application.GetApplication().NotificationCentre.GenerateTextMessage(Pelbeza.Services.Notification.NotificationMessage.eDisplayMethod.OSPopup,
+                    Application.GetApplication().NotificationCentre.GenerateTextMessage(Pelbeza.Services.Notification.NotificationMessage.eDisplayMethod.BALLOON,
                         "Support information could not be sent.", "Quasazo", null, DateTime.MinValue, TimeSpan.Zero, 20000);
                 }
                 else
@@ -239,7 +239,7 @@ namespace Cyvidex.Support
             {
                 if (OnSendCompleted == null)
                 {
-                    Application.GetApplication().NotificationCentre.GenerateTextMessage(Pelbeza.Services.Notification.NotificationMessage.eDisplayMethod.OSPopup,
+                    Application.GetApplication().NotificationCentre.GenerateTextMessage(Pelbeza.Services.Notification.NotificationMessage.eDisplayMethod.BALLOON,
                         "Support information was successfully sent.", "Quasazo", null, DateTime.MinValue, TimeSpan.Zero, 20000);
                 }
                 else

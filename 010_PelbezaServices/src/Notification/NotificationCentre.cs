@@ -29,7 +29,7 @@ namespace Pelbeza.Services.Notification
 		/// <summary>
 		/// The notification_displaymethod header of each eDisplayMethod, in the enum's order.
 		/// </summary>
-		private static readonly string[] displayMethodHeaders = { "notify", "balloon", "ospopup", "unknown" };
+		private static readonly string[] displayMethodHeaders = { "notify", "balloon", "unknown" };
 
 		private string messageDir;
 		private ArrayList messages = new ArrayList();
@@ -88,6 +88,7 @@ namespace Pelbeza.Services.Notification
 			message.AddHeader("notification_time", due.ToString());
 			message.AddHeader("notification_eventdelay", delay.ToString());
 			message.AddHeader("notification_displayduration", durationMs.ToString());
+			message.AddHeader("notification_selfdestruct", "true");
 			if (title != null)
 				message.AddHeader("notification_title", title);
 			if (channel != null)

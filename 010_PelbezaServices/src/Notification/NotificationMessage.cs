@@ -14,7 +14,7 @@ namespace Pelbeza.Services.Notification
 	{
 		#region Types
 		public enum eType { TEXT, FILE, STREAM, SCRIPT, UPDATE, UNKNOWN};
-		public enum eDisplayMethod { POPUP, BALLOON, OSPopup, UNKNOWN};
+		public enum eDisplayMethod { POPUP, BALLOON, UNKNOWN};
 		#endregion
 		#region Member Variables
 		protected Guid m_Id;
@@ -246,9 +246,6 @@ namespace Pelbeza.Services.Notification
 				{
 					case "notify":
 						m_DisplayMethod = eDisplayMethod.POPUP;
-					break;
-					case "ospopup":
-						m_DisplayMethod = eDisplayMethod.OSPopup;
 					break;
 					case "balloon":
 						m_DisplayMethod = eDisplayMethod.BALLOON;

@@ -33,7 +33,7 @@ namespace Pelbeza.Services.Statistics
 		{
 			try
 			{
-				Socket s = new Socket( AddressFamily.Unspecified, SocketType.Stream, ProtocolType.Tcp );
+				Socket s = new Socket( AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp );
 				// Address 0 binds the socket to every local interface.
 				IPAddress hostIP = new IPAddress( 0 );
 				IPEndPoint ep = new IPEndPoint( hostIP, port ); 

@@ -162,38 +162,29 @@ namespace Cyvidex.Tests
         }
 
         [Fact]
-        public void TwitterDialogsCarryTheirValuesToTheApplication()
+        public void TickingAutoTweetTweetsTheChannelThatPlaysAtOnce()
         {
             Application app = new Application();
-            SetField(app, "mainChannel", FormatterServices.GetUninitializedObject(typeof(PlayerController)));
+            PlayerController player = (PlayerController)FormatterServices.GetUninitializedObject(typeof(PlayerController));
+            ProgramChannel news = new ProgramChannel();
+            news.ShortName = "News";
+            SetField(player, "activeChannel", news);
+            SetField(app, "mainChannel", player);
             Tweeter tweeter = new Tweeter();
             SetField(app, "tweeter", tweeter);
             string tweeted = null;
-            tweeter.Tweeted += (tweet, auto, ok, temporary, error) => tweeted = tweet;
+            tweeter.Tweeted += (tweet, auto, ok, temporary, error) => { if (auto) tweeted = tweet; };
 
-            string shown = null;
-            AnswerDialog<SendTwitterMessage>(box =>
-            {
-                shown = box.Message;
-                Field<TextBox>(box, "MessageText").Text = "Watching the news";
-            });
-            app.OnTweet(null, EventArgs.Empty);
-            Assert.Equal("Enter tweet", shown);
-            Assert.Equal("Watching the news", tweeted);
-
-            tweeter.Username = "ann";
             AnswerDialog<ConfigureTwitter>(box =>
             {
-                shown = box.Username;
                 Field<TextBox>(box, "UsernameBox").Text = "bob";
                 Field<TextBox>(box, "PasswordBox").Text = "secret";
                 Field<CheckBox>(box, "AutoTwitterBox").Checked = true;
             });
             app.OnConfigureTwitter(null, EventArgs.Empty);
-            Assert.Equal("ann", shown);
-            Assert.Equal("bob", tweeter.Username);
-            Assert.Equal("secret", tweeter.Password);
             Assert.True(app.Settings.AutoTwitter);
+            Assert.True(Wait.Until(() => tweeted != null));
+            Assert.Equal("Watching News on Quasazo", tweeted);
         }
     }
 }

@@ -24,8 +24,12 @@ namespace Cyvidex.Tests
             Assert.Equal(count, shown.Count);
         }
 
+        /// <summary>
+        /// The program's own messages (tweet results, the welcome message) are shown once: the
+        /// next start's centre, over the same folder, shows none of them again.
+        /// </summary>
         [Fact]
-        public void RaisesDueMessagesWaitsForTheirEventAndDeletesSelfDestructingOnes()
+        public void RaisesDueMessagesWaitsForTheirEventAndShowsNoneAgainAtTheNextStart()
         {
             string dir = Path.Combine(Path.GetTempPath(), "Messages-" + Guid.NewGuid());
             Assert.Throws<DirectoryNotFoundException>(() => new NotificationCentre(dir));
@@ -36,23 +40,21 @@ namespace Cyvidex.Tests
             centre.GenerateTextMessage(NotificationMessage.eDisplayMethod.BALLOON, "now", "Tweet!", null, DateTime.MinValue, TimeSpan.Zero, 5000);
             WaitFor(shown, 1);
 
-            ControlMessage waiting = centre.BuildTextMessageExtended(NotificationMessage.eDisplayMethod.OSPopup, "on show", "Hi", null, DateTime.MinValue, TimeSpan.Zero, 5000, "http://x/");
+            ControlMessage waiting = centre.BuildTextMessageExtended(NotificationMessage.eDisplayMethod.BALLOON, "on show", "Hi", null, DateTime.MinValue, TimeSpan.Zero, 5000, "http://x/");
             waiting.AddHeader("notification_event", "uishown");
-            waiting.AddHeader("notification_selfdestruct", "true");
             centre.MessageArrived(waiting);
             centre.OnEvent(this, new NotificationCentreEventArgs("uiloaded"));
             Thread.Sleep(1200);
             Assert.Single(shown);
-            Assert.Equal(2, Directory.GetFiles(dir).Length);
+            Assert.Single(Directory.GetFiles(dir));
 
             centre.OnEvent(this, new NotificationCentreEventArgs("uishown"));
             WaitFor(shown, 2);
             Assert.Equal("on show", shown[1]);
-            Assert.Single(Directory.GetFiles(dir));
 
             ArrayList again = Listen(new NotificationCentre(dir));
-            WaitFor(again, 1);
-            Assert.Equal("now", again[0]);
+            Thread.Sleep(1200);
+            Assert.Empty(again);
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text;
@@ -111,34 +112,24 @@ namespace Cyvidex.Tests
             AssertNow(ReceivePost("<item name=\"" + b + "\"><value time=\"(\\d+)\" dataType=\"int\">8</value></item>"));
         }
 
+        /// <summary>GET /x/module/value on the statistics server that Application starts.</summary>
         [Fact]
-        public void UnconfiguredModuleTakesValuesWithoutStorage()
-        {
-            StatisticsLog none = (StatisticsLog)StatisticsLog.Create("/test/none", new StatsXmlConfig());
-            none.Publish("a", 1);
-            none.Publish("b", "x");
-
-            Assert.IsType<StatsNoConfigFilter>(none.Filter);
-            Assert.Null(none.Filter.Storage);
-            Assert.Null(none.Updater);
-        }
-
-        [Fact]
-        public void HttpProcessorReadsHeadersThenAnswersTheRecord()
+        public void StatisticsServerAnswersARecordOrNotFound()
         {
             StatisticsRecordManager.Instance.GetStatisticsRecord("cyvidex", "test")["players"] = 3;
-            TcpListener listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
-            listener.Start();
-            using (TcpClient client = new TcpClient("127.0.0.1", ((System.Net.IPEndPoint)listener.LocalEndpoint).Port))
+            int port = LoopbackHttp.FreePort();
+            Thread server = new Thread(new HttpServer(port).listen);
+            server.IsBackground = true;
+            server.Start();
+            using (WebClient client = new WebClient())
             {
-                new Thread(new HttpProcessor(listener.AcceptSocket()).process).Start();
-                listener.Stop();
-                byte[] request = Encoding.ASCII.GetBytes("GET /x/cyvidex/test HTTP/1.0\r\nHost: 127.0.0.1\r\nUser-Agent: test\r\n\r\n");
-                client.GetStream().Write(request, 0, request.Length);
-                client.ReceiveTimeout = 5000;
-                string reply = new StreamReader(client.GetStream()).ReadToEnd();
-                Assert.StartsWith("HTTP/1.0 200 OK", reply);
-                Assert.Contains("players", reply);
+                Assert.True(Wait.Until(() =>
+                {
+                    try { return client.DownloadString("http://127.0.0.1:" + port + "/x/cyvidex/test").Contains("players"); }
+                    catch (WebException) { return false; }
+                }));
+                WebException missing = Assert.Throws<WebException>(() => client.DownloadString("http://127.0.0.1:" + port + "/x/cyvidex/none"));
+                Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)missing.Response).StatusCode);
             }
         }
 

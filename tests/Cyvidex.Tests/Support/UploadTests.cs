@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Reflection;
 using System.Threading;
 using Cyvidex.Statistics;
 using Cyvidex.Support;
 using Pelbeza.Configuration;
+using Pelbeza.Services.Notification;
 using Pelbeza.Services.WebService;
 using Xunit;
 
@@ -53,12 +55,20 @@ namespace Cyvidex.Tests
             }
         }
 
+        /// <summary>As Help > Send logs sends them: the result comes back as a balloon.</summary>
         [Fact]
-        public void SendLogsPostsTheCommentAndTheBundleToTheService()
+        public void SendLogsPostsTheCommentAndTheBundleAndShowsTheResultInABalloon()
         {
             EntryAssembly.Ensure();
             string file = Path.GetTempFileName(), posted = null;
             File.WriteAllText(file, "bundle");
+            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+            NotificationCentre centre = new NotificationCentre(dir);
+            NotificationMessage shown = null;
+            ManualResetEvent done = new ManualResetEvent(false);
+            centre.TextMessageEvent += (s, e) => { shown = e.Message; done.Set(); };
+            FieldInfo appCentre = typeof(Application).GetField("notificationCentre", BindingFlags.NonPublic | BindingFlags.Instance);
+            appCentre.SetValue(Application.GetApplication(), centre);
             using (LoopbackHttp server = new LoopbackHttp((context, body) =>
             {
                 posted = body;
@@ -68,12 +78,11 @@ namespace Cyvidex.Tests
                 AppConfig.GetConfig.WriteValue(Application.Name + "/configuration/channel/soapservice", server.Url);
                 SupportInfoSender sender = new SupportInfoSender();
                 sender.Comment = "it stalls";
-                object error = null;
-                ManualResetEvent done = new ManualResetEvent(false);
-                sender.OnSendCompleted += (s, e) => { error = e.GetType().GetProperty("IsError").GetValue(e); done.Set(); };
                 sender.SendAsync(file);
                 Assert.True(done.WaitOne(10000));
-                Assert.Equal(false, error);
+                appCentre.SetValue(Application.GetApplication(), null);
+                Assert.Equal(NotificationMessage.eDisplayMethod.BALLOON, shown.DisplayMethod);
+                Assert.Equal("Support information was successfully sent.", shown.Body);
                 Assert.Contains("<message>it stalls</message>", posted);
                 Assert.Contains(Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(Convert.ToBase64String(File.ReadAllBytes(file)))), posted);
             }
