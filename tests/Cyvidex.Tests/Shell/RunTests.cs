@@ -4,12 +4,10 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using MediaLib;
 using Pelbeza.Configuration;
-using Pelbeza.Handlers.Notification;
 using Pelbeza.Services.Notification;
 using Pelbeza.Services.Statistics;
 using Pelbeza.SplitStream.StreamPipe;
@@ -19,8 +17,8 @@ namespace Cyvidex.Tests
 {
     /// <summary>
     /// Jobs of the running program, each through the parts that Application joins: demo play,
-    /// a notification from the developer console, the connection test and the statistics
-    /// uploads that shutdown waits for.
+    /// the program's notifications, the connection test and the statistics uploads that
+    /// shutdown waits for.
     /// </summary>
     public class RunTests
     {
@@ -83,7 +81,7 @@ namespace Cyvidex.Tests
         }
 
         [Fact]
-        public void ConsoleNotificationIsShownAsPopupAndBalloon()
+        public void NotificationsAreShownAsPopupAndBalloon()
         {
             string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
             MainVideoWindow window = WindowTests.Window(new ApplicationMainMenu());
@@ -92,23 +90,17 @@ namespace Cyvidex.Tests
             Set("mainPlayerUI", window);
             Set("trayNotifier", popup);
             Set("trayIcon", icon);
-            NotificationContentTypeHandler handler = new NotificationContentTypeHandler();
-            handler.NotificationCentre = new NotificationCentre(dir);
-            handler.NotificationCentre.TextMessageEvent += (NotificationCentre.MessageHandler)Delegate.CreateDelegate(
+            NotificationCentre centre = new NotificationCentre(dir);
+            centre.TextMessageEvent += (NotificationCentre.MessageHandler)Delegate.CreateDelegate(
                 typeof(NotificationCentre.MessageHandler), app, "NotificationCentre_TextMessageEvent");
             try
             {
-                using (TcpClient tcp = new TcpClient("127.0.0.1", ConsoleTests.Run("notification", handler)))
-                {
-                    StreamWriter writer = new StreamWriter(tcp.GetStream(), Encoding.ASCII);
-                    writer.AutoFlush = true;
-                    foreach (string method in new[] { "notify", "balloon" })
-                        writer.Write("<message><header name=\"type\">notification</header><header name=\"notification_type\">text</header>" +
-                            "<header name=\"notification_displaymethod\">" + method + "</header><header name=\"notification_title\">" + method +
-                            "</header><header name=\"notification_displayduration\">5000</header><body>from the console</body></message>\r\n");
-                    Assert.True(Wait.Until(() => popup.Visible && System.Windows.Forms.Application.OpenForms.Cast<Form>().Any(f => f != popup && f.Text == "from the console")));
-                    Assert.Equal("notify", popup.Title);
-                }
+                // As the program raises its own (tweet and support results), behind the check
+                // that messages from the service pass.
+                centre.GenerateTextMessage(NotificationMessage.eDisplayMethod.POPUP, "from the program", "notify", null, DateTime.MinValue, TimeSpan.Zero, 5000);
+                centre.GenerateTextMessage(NotificationMessage.eDisplayMethod.BALLOON, "from the program", "balloon", null, DateTime.MinValue, TimeSpan.Zero, 5000);
+                Assert.True(Wait.Until(() => popup.Visible && System.Windows.Forms.Application.OpenForms.Cast<Form>().Any(f => f != popup && f.Text == "from the program")));
+                Assert.Equal("notify", popup.Title);
             }
             finally
             {

@@ -14,10 +14,8 @@ namespace Pelbeza.Services.ChannelManager.Protocols
 	/// The developer console: a line-based TCP listener on 127.0.0.1 at the port of URI (for
 	/// example telnet://127.0.0.1:2323), one session at a time. Each line becomes a "command"
 	/// message; "javascript" starts a script that a line holding "." ends, sent as a "javascript"
-	/// message; a line holding a whole message in the web service's XML (&lt;message&gt; with its
-	/// headers and body, e.g. a notification) is sent as it is; "quit" ends the session. Being
-	/// local, it is the trusted channel: its messages are marked with SecureChannel. Replies are
-	/// written back on the socket.
+	/// message; "quit" ends the session. Being local, it is the trusted channel: its messages are
+	/// marked with SecureChannel. Replies are written back on the socket.
 	/// </summary>
 	public class TelnetClient : ISyncProtocolClient
 	{
@@ -105,10 +103,6 @@ namespace Pelbeza.Services.ChannelManager.Protocols
 					script = new StringBuilder();
 					continue;
 				}
-				else if (line.StartsWith("<message"))
-				{
-					RaiseXml(line);
-				}
 				else if (line.Length > 0)
 				{
 					Raise("command", line);
@@ -123,26 +117,6 @@ namespace Pelbeza.Services.ChannelManager.Protocols
 			ControlMessage message = new ControlMessage();
 			message.AddHeader("type", type);
 			message.Body = body;
-			Raise(message);
-		}
-
-		private void RaiseXml(string xml)
-		{
-			ControlMessage message;
-			try
-			{
-				message = ControlMessage.FromXmlByteArray(Encoding.UTF8.GetBytes(xml));
-			}
-			catch (InvalidOperationException ex)
-			{
-				ReplyString("Error: " + ex.Message + "\r\n");
-				return;
-			}
-			Raise(message);
-		}
-
-		private void Raise(ControlMessage message)
-		{
 			message.SecureChannel();
 			try
 			{
@@ -151,7 +125,7 @@ namespace Pelbeza.Services.ChannelManager.Protocols
 			}
 			catch (Exception ex)
 			{
-				log.Warn("TelnetClient: " + message.GetHeader("type") + " failed: " + ex.Message, ex);
+				log.Warn("TelnetClient: " + type + " failed: " + ex.Message, ex);
 				ReplyString("Error: " + ex.Message + "\r\n");
 			}
 		}
