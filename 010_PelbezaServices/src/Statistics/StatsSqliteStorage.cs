@@ -190,7 +190,7 @@ namespace Pelbeza.Services.Statistics
 
         public DataSet QueryModule()
         {
-            return db.ExecuteDataSet("SELECT * FROM Statistics WHERE module='" + EscapeSql(ModuleName) + "' ORDER BY valueName;");
+            return db.ExecuteDataSet("SELECT * FROM Statistics WHERE module='" + EscapeSql(ModuleName) + "';");
         }
         // Properties
         public string ModuleName

@@ -119,7 +119,11 @@ namespace Pelbeza.Services.Statistics
         public void ISchedulerCallback(Object stateInfo)
         {
             
-            DataSet ds = storage.QueryModule();
+            // Rows are grouped by consecutive valueName below, so they are ordered by it here.
+            DataView rows = storage.QueryModule().Tables[0].DefaultView;
+            rows.Sort = "valueName";
+            DataSet ds = new DataSet();
+            ds.Tables.Add(rows.ToTable());
             ReadMainNode();
 
             StringBuilder sb = new StringBuilder();
@@ -131,8 +135,7 @@ namespace Pelbeza.Services.Statistics
                 sb.Append("<module name=\"" + (string)ds.Tables[0].Rows[0]["module"] + "\">");
             else
                 return;
-            // Rows are grouped by consecutive valueName, so they must arrive ordered by it; the
-            // module name comes from the first row only.
+            // The module name comes from the first row only.
             string valueName = string.Empty;
             bool itemOpen = false;
             for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
