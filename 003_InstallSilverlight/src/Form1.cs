@@ -187,11 +187,11 @@ namespace InstallSilverlight
       else
       {
         Downloading = false;
-        StatusLabel.Text = client.DownloadError;
-        StatusLabel.Visible = true;
+        StatusLabel.Visible = false;
         BytesLabel.Visible = false;
         progressBar1.Visible = false;
         Install.Enabled = true;
+        MessageBox.Show(client.DownloadError, "Microsoft Silverlight download failed");
       }
     }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -25,7 +26,7 @@ namespace Cyvidex.Tests
         }
 
         [Fact]
-        public void InstallEndsInTheErrorTextWhenTheDownloadFails()
+        public void InstallEndsInTheErrorBoxWhenTheDownloadFails()
         {
             HttpServer proxy = new HttpServer();
             string asked = null;
@@ -41,15 +42,24 @@ namespace Cyvidex.Tests
             try
             {
                 using (Form1 form = new Form1())
+                using (Timer closer = new Timer())
                 {
-                    Label status = (Label)form.Controls["StatusLabel"];
                     Button install = (Button)form.Controls["Install"];
+                    Form box = null;
+                    // The error box is modal: closed from its own message loop once it shows.
+                    closer.Interval = 50;
+                    closer.Tick += delegate
+                    {
+                        box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Microsoft Silverlight download failed");
+                        if (box != null)
+                            box.Close();
+                    };
+                    closer.Start();
                     Click(form, "Install_Click");
                     Assert.False(install.Enabled);
-                    Wait.Until(() => install.Enabled);
+                    Assert.True(Wait.Until(() => box != null));
 
                     Assert.True(install.Enabled);
-                    Assert.NotEqual("status", status.Text);
                     Assert.Equal("CONNECT www.microsoft.com:443", asked);
                 }
             }
