@@ -75,15 +75,6 @@ namespace Pelbeza.Sys.OS.Interop
 		}
 
 		/// <summary>
-		/// Stand-in for the Windows call: under Mono a menu has no handle to show it by, so
-		/// nothing is shown.
-		/// </summary>
-		public static bool TrackPopupMenuEx(IntPtr hmenu, int fuFlags, int x, int y, IntPtr hwnd, IntPtr lptpm)
-		{
-			return false;
-		}
-
-		/// <summary>
 		/// Stand-in for the Windows call: Mono has no window messages to send; returns 0.
 		/// </summary>
 		public static int SendMessage(IntPtr hWnd, int Msg, int wParam, int lParam)
