@@ -12,8 +12,13 @@ namespace Cyvidex
     {
         private string name = "passwords";
         private Hashtable passwords = new Hashtable();
+        private string lastEmail = string.Empty;
 
-        public string LastEmail { get; set; } = string.Empty;
+        public string LastEmail
+        {
+            get { return lastEmail; }
+            set { lastEmail = value; }
+        }
 
         public void Load(string name)
         {

@@ -7,10 +7,15 @@ namespace Cyvidex
     /// </summary>
     public class QuasaZoApplicationException : Exception
     {
+        private bool isSendLog = true;
+
         public QuasaZoApplicationException(string message) : base(message)
         {
         }
 
-        public bool IsSendLog { get; } = true;
+        public bool IsSendLog
+        {
+            get { return isSendLog; }
+        }
     }
 }

@@ -14,15 +14,28 @@ namespace Cyvidex
         public bool AutoTwitter { get; set; }
         public bool FirstRunMessageShown { get; set; }
         public bool KeepOnTop { get; set; }
-        public bool ShowMenuBar { get; set; } = true;
-        public bool ShowTitleBar { get; set; } = true;
-        public string DefaultChannelId { get; set; } = string.Empty;
-        public string TwitterUserName { get; set; } = string.Empty;
-        public string TwitterPassword { get; set; } = string.Empty;
-        public int WindowX { get; set; } = 100;
-        public int WindowY { get; set; } = 100;
-        public int WindowWidth { get; set; } = 512;
-        public int WindowHeight { get; set; } = 288;
+        public bool ShowMenuBar { get; set; }
+        public bool ShowTitleBar { get; set; }
+        public string DefaultChannelId { get; set; }
+        public string TwitterUserName { get; set; }
+        public string TwitterPassword { get; set; }
+        public int WindowX { get; set; }
+        public int WindowY { get; set; }
+        public int WindowWidth { get; set; }
+        public int WindowHeight { get; set; }
+
+        public UserSettings()
+        {
+            ShowMenuBar = true;
+            ShowTitleBar = true;
+            DefaultChannelId = string.Empty;
+            TwitterUserName = string.Empty;
+            TwitterPassword = string.Empty;
+            WindowX = 100;
+            WindowY = 100;
+            WindowWidth = 512;
+            WindowHeight = 288;
+        }
 
         public void Load(string email)
         {
