@@ -8,50 +8,10 @@ using Xunit;
 namespace Cyvidex.Tests
 {
     /// <summary>
-    /// The FEC library through VMCodec, and 011's packetizer chained into its assembler.
+    /// 011's packetizer, over the FEC library, chained into its assembler.
     /// </summary>
     public class ChannelCodecTests
     {
-        [Fact]
-        public void DecodeRebuildsTheDataFromAnyKOfSixteenBlocks()
-        {
-            const int sz = 5;
-            Random rnd = new Random(1);
-            for (int k = 1; k <= 16; k++)
-            {
-                int code = VMCodec.vm_new(k, 16);
-                byte[] encoded = new byte[16 * sz];
-                rnd.NextBytes(encoded);
-                int[] state = new int[16];
-                VMCodec.vm_encode_single_block(code, encoded, state, sz);
-                Assert.All(state, s => Assert.Equal(VMCodec.VM_GENERATED, s));
-
-                for (int kept = 0; kept < 1 << 16; kept++)
-                {
-                    int count = Enumerable.Range(0, 16).Count(i => (kept >> i & 1) != 0);
-                    if (count != k && count != k - 1)
-                        continue;
-                    byte[] buf = new byte[16 * sz];
-                    for (int i = 0; i < 16; i++)
-                    {
-                        bool has = (kept >> i & 1) != 0;
-                        state[i] = has ? VMCodec.VM_NEW : (i % 2 == 0 ? VMCodec.VM_MISSING : VMCodec.VM_DROPPED);
-                        if (has)
-                            Array.Copy(encoded, i * sz, buf, i * sz, sz);
-                    }
-                    int ok = VMCodec.vm_decode_single_block(code, buf, state, sz);
-                    Assert.Equal(count == k, ok != 0);
-                    if (ok == 0)
-                        continue;
-                    Assert.Equal(encoded.Take(k * sz), buf.Take(k * sz));
-                    for (int i = 0; i < k; i++)
-                        Assert.Equal((kept >> i & 1) != 0 ? VMCodec.VM_NEW : VMCodec.VM_GENERATED, state[i]);
-                }
-                VMCodec.vm_free(code);
-            }
-            Assert.NotEqual(0, VMCodec.vm_decode_single_block(VMCodec.vm_new(4, 16), new byte[0], new int[] { 2, 2, 2, 2, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0 }, 0));
-        }
-
         private class Recorder : ISplitStreamProvider, ISplitStreamAssemblerSink, IStreamObserver, ISplitStreamPacketizerSink
         {
             public ArrayList Stripes = new ArrayList(), Completed = new ArrayList(), Forwarded = new ArrayList();

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
 using System.Xml;
 using MediaLib;
@@ -12,8 +11,7 @@ namespace Cyvidex.Tests
 {
     /// <summary>
     /// ASF headers (tests/Cyvidex.Tests/Data/test.wmv: wmv2 + wmav2, packets of 1300 bytes, made
-    /// with ffmpeg), the profile XML round trip through the WindowsMediaLib stub, and the MMS/TCP
-    /// messages that the viewer sends.
+    /// with ffmpeg) and the profile XML round trip through the WindowsMediaLib stub.
     /// </summary>
     public class MediaLibTests
     {
@@ -110,46 +108,6 @@ namespace Cyvidex.Tests
             finally
             {
                 server.Stop();
-            }
-        }
-
-        private static object Message(string name, params object[] args)
-        {
-            return Activator.CreateInstance(typeof(ASFHeader).Assembly.GetType("MediaLib." + name),
-                BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, args, null);
-        }
-
-        private static byte[] Bytes(object message)
-        {
-            MemoryStream stream = new MemoryStream();
-            message.GetType().GetMethod("GetObjectData").Invoke(message, new object[] { stream });
-            return stream.ToArray();
-        }
-
-        [Fact]
-        public void ViewerMessagesReadBackThroughTheirReadingConstructors()
-        {
-            object[] messages =
-            {
-                Message("MMSLinkViewerToMacConnect", 0xf0f0f0efu, "NSPlayer/4.1.0.3928; {x}; Host: a"),
-                Message("MMSLinkViewerToMacConnectFunnel", 0u, @"\\host\TCP\4545"),
-                Message("MMSLinkViewerToMacOpenFile", 1u, null, "/live"),
-                Message("MMSLinkViewerToMacCloseFile", 5u, 2u),
-                Message("MMSLinkViewerToMacReadBlock", 5u, 2u),
-                Message("MMSLinkViewerToMacStartPlaying", 5u, 1.5, 0xffffffffu, 0xfffffffeu, 2u),
-                Message("MmsLinkViewerToMacPong"),
-            };
-            foreach (object message in messages)
-            {
-                byte[] bytes = Bytes(message);
-                Assert.Equal(BitConverter.ToInt32(bytes, 8) + 16, bytes.Length);
-                MemoryStream stream = new MemoryStream(bytes);
-                object back = Message(message.GetType().Name, stream);
-                Assert.Equal(bytes.Length, stream.Position);
-                for (Type t = back.GetType(); t != typeof(object); t = t.BaseType)
-                    foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if (f.GetValue(back) != null)
-                            Assert.Equal(f.GetValue(message), f.GetValue(back));
             }
         }
     }

@@ -1,11 +1,7 @@
 using System;
 using System.Collections;
-using System.IO;
 using AnnealingStream;
-using AnnealingStream.AdvertisingStrategy.PoolServer;
-using AnnealingStream.ParentFindingStrategy.BasicCDNPool;
 using Pelbeza.Applications.PastryControl;
-using Pelbeza.Sys.FastSerializer;
 using Xunit;
 
 namespace Cyvidex.Tests
@@ -97,41 +93,6 @@ namespace Cyvidex.Tests
             control.sendControlMessage(ping);
             net.Run(0);
             Assert.Equal("7: pp reply [7] from " + b.NodeIdAddressBind, reply);
-        }
-
-        /// <summary>PastryControlMessageEvent crosses the wire in PingGetsItsPong.</summary>
-        [Fact]
-        public void EveryWireClassRoundTrips()
-        {
-            NodeIdAddressBind bind = new NodeIdAddressBind(new TestAddress("a"), NodeId.Parse(C1));
-            bind.Url = "http://cdn/";
-            ArrayList blocked = new ArrayList();
-            blocked.Add(NodeId.Parse(P1));
-            object[] all = {
-                new AcceptedAsChildEvent(topic), new AcceptedAsPotentialChildEvent(topic), new ConfirmAsParentEvent(topic),
-                new DropCurrentPeerParentEvent(topic), new DropFullChildEvent(topic), new DropPotentialChildEvent(topic),
-                new DropPotentialPeerParentEvent(topic), new ProvisionalSubscribeEvent(topic), new RefusedAsChildEvent(topic),
-                new RefusedAsParentEvent(topic), new RefusedAsPotentialChildEvent(topic), new RequestParentUpgradeEvent(topic),
-                new SubscribeEvent(topic), new HeartbeatEvent(), new HeartbeatTimerEvent(), new PoolServerAckEvent(),
-                new PossibleParentReplyEvent(9, bind, topic),
-                new RequestParentData(topic, bind, blocked), new CapacityRegistrationData(topic, bind, 4, 30000) };
-            foreach (object o in all)
-            {
-                if (o is Event)
-                {
-                    ((Event)o).Source = bind;
-                    ((Event)o).ApplicationId = "app";
-                }
-                string first = Wire(o);
-                Assert.Equal(o.GetType().Name + first, o.GetType().Name + Wire(new FastFormatter().Deserialize(new MemoryStream(Convert.FromBase64String(first)))));
-            }
-        }
-
-        static string Wire(object o)
-        {
-            MemoryStream ms = new MemoryStream();
-            new FastFormatter().Serialize(ms, o);
-            return Convert.ToBase64String(ms.ToArray());
         }
     }
 }

@@ -53,8 +53,9 @@ namespace Cyvidex.Tests
             return manager;
         }
 
+        /// <summary>The console's script input; its command lines are ConsoleTests'.</summary>
         [Fact]
-        public void ConsoleLinesReachTheHandlersAndRepliesComeBack()
+        public void ConsoleScriptReachesTheJavascriptHandlerAndItsReplyComesBack()
         {
             EchoHandler command = new EchoHandler(), javascript = new EchoHandler();
             using (TcpClient tcp = new TcpClient("127.0.0.1", ConsoleTests.Run(Manager(command, javascript))))
@@ -63,14 +64,12 @@ namespace Cyvidex.Tests
                 StreamWriter writer = new StreamWriter(tcp.GetStream(), Encoding.ASCII);
                 writer.AutoFlush = true;
                 ConsoleTests.Read(reader, "> ");
-                writer.Write("show stripes\r\n");
-                Assert.Equal("got show stripes\r\n> ", ConsoleTests.Read(reader, "> "));
                 writer.Write("javascript\r\nplay();\r\nstop();\r\n.\r\n");
                 Assert.Equal("got play();|stop();|\r\n> ", ConsoleTests.Read(reader, "> "));
                 writer.Write("quit\r\n");
                 Assert.Equal(-1, reader.Read());
             }
-            Assert.Equal(new object[] { "show stripes" }, command.Bodies.ToArray());
+            Assert.Empty(command.Bodies);
         }
 
         [Fact]

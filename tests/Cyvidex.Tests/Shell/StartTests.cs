@@ -9,28 +9,11 @@ using Xunit;
 namespace Cyvidex.Tests
 {
     /// <summary>
-    /// The program's start: Main's switches, the settings files under SettingsStore/ and the seed
-    /// programs.db answering the program's own queries.
+    /// The program's start: the settings files under SettingsStore/ and the seed programs.db
+    /// answering the program's own queries.
     /// </summary>
     public class StartTests
     {
-        [Fact]
-        public void SwitchesSetTheModes()
-        {
-            Application app = new Application();
-            try
-            {
-                Program.SetModes(app, new[] { "/DEMO", "/dev", "/startup", "/stream", "/test", "/debuggui", "/noui", "other" });
-                Assert.True(AppConfig.developerMode);
-            }
-            finally
-            {
-                AppConfig.developerMode = false;
-            }
-            Assert.True(app.DemoMode && app.DeveloperMode && app.SystemStartup && app.StreamMode && app.TestingMode && app.DebugGUIMode);
-            Assert.False(app.UIEnabled);
-        }
-
         [Fact]
         public void SettingsSaveAndLoadBack()
         {

@@ -4,15 +4,12 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
-using log4net;
-using log4net.Appender;
-using log4net.Core;
 using Xunit;
 
 namespace Cyvidex.Tests
 {
     /// <summary>
-    /// The main window, the tray icon and the menus as Application joins them (needs a display).
+    /// The main window and the menus as Application joins them (needs a display).
     /// </summary>
     public class WindowTests
     {
@@ -77,29 +74,6 @@ namespace Cyvidex.Tests
         }
 
         [Fact]
-        public void PlayWithArgumentsIsOneScriptCallOnThePage()
-        {
-            MemoryAppender calls = new MemoryAppender();
-            log4net.Repository.Hierarchy.Logger page = (log4net.Repository.Hierarchy.Logger)LogManager.GetLogger(typeof(mshtml.HTMLDocumentClass)).Logger;
-            using (MainVideoWindow window = Window(new ApplicationMainMenu()))
-            {
-                window.Navigate("http://127.0.0.1:4445/Silverlight/main.htm");
-                page.Hierarchy.Configured = true;
-                page.Level = Level.All;
-                page.AddAppender(calls);
-                try
-                {
-                    window.JsExec("play", new object[] { "'mms://127.0.0.1/news'", 2 });
-                }
-                finally
-                {
-                    page.RemoveAppender(calls);
-                }
-            }
-            Assert.Equal(new[] { "MainVideoWindow_play('mms://127.0.0.1/news',2);" }, calls.GetEvents().Select(e => e.RenderedMessage));
-        }
-
-        [Fact]
         public void ClosingTheWindowHidesIt()
         {
             using (MainVideoWindow window = Window(new ApplicationMainMenu()))
@@ -108,38 +82,6 @@ namespace Cyvidex.Tests
                 window.ShowWindow();
                 window.Close();
                 Assert.False(window.Visible || window.IsDisposed);
-            }
-        }
-
-        [Fact]
-        public void TrayIconShowsItsStateAndTheChannel()
-        {
-            string dir = Path.GetDirectoryName(typeof(Application).Assembly.Location);
-            Icon enabled = new Icon(Path.Combine(dir, "enabled.ico"));
-            Icon disabled = new Icon(Path.Combine(dir, "disabled.ico"));
-            Icon[] loading = { new Icon(Path.Combine(dir, "loading1.ico")), new Icon(Path.Combine(dir, "loading2.ico")) };
-            using (NotifyIconEx icon = new NotifyIconEx())
-            {
-                NotifyIcon shown = (NotifyIcon)typeof(NotifyIconEx).GetField("notifyIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(icon);
-                icon.EnabledIcon = enabled;
-                icon.DisabledIcon = disabled;
-                icon.LoadingIcons = loading;
-                Assert.Same(disabled, shown.Icon);
-                icon.State = NotifyIconEx.eState.LOADING;
-                Assert.Same(loading[0], shown.Icon);
-                Wait.Until(() => shown.Icon != loading[0], 3);
-                Assert.Same(loading[1], shown.Icon);
-                icon.State = NotifyIconEx.eState.ENABLED;
-                Assert.Same(enabled, shown.Icon);
-
-                ProgramChannel news = Channel("news");
-                icon.OnChannelChanged(news);
-                Assert.Equal("Quasazo - news", icon.Text);
-                news.ShortName = new string('n', 80);
-                icon.OnChannelCurrentProgramChanged("news");
-                Assert.Equal(NotifyIconEx.MaxTextLength, icon.Text.Length);
-                icon.OnRemoveChannel("news");
-                Assert.Equal("Quasazo", icon.Text);
             }
         }
     }

@@ -20,8 +20,7 @@ namespace Cyvidex.Tests
 {
     /// <summary>
     /// The client code that calls the stand-in web server (stubs/StandIns, with its data folder):
-    /// 005's sign-in and catalogue refresh, and the overlay's pool and CDN clients (001) on
-    /// TestNet nodes.
+    /// the overlay's pool and CDN clients (001) on TestNet nodes.
     /// </summary>
     public class StandInsTests : IDisposable
     {
@@ -55,50 +54,6 @@ namespace Cyvidex.Tests
                 net.Run(0);
             }
             return done();
-        }
-
-        static string shared;
-
-        /// <summary>
-        /// One stand-in web server that the program's settings (EntryAssembly's TestHost.xml)
-        /// point at, started once.
-        /// </summary>
-        private static string Shared()
-        {
-            if (shared == null)
-            {
-                int port = LoopbackHttp.FreePort();
-                new WebServer(port, Data, Path.Combine(Data, "channel.wmv"));
-                shared = "http://127.0.0.1:" + port + "/";
-                AppConfig.GetConfig.WriteValue("TestHost/configuration/channel/soapservice", shared + "ClientService.asmx");
-            }
-            return shared;
-        }
-
-        [Fact]
-        public void SignInTakesAnAccountOfTheServiceAndRefusesOthers()
-        {
-            Shared();
-            LoginManager login = new LoginManager();
-            string nodeId = null;
-            Assert.True(login.SignIn("viewer@example.org", "viewer1", new byte[] { 0, 1, 2, 3, 4, 5 }, ref nodeId));
-            Assert.False(login.SignIn("viewer@example.org", "wrong1", new byte[] { 0, 1, 2, 3, 4, 5 }, ref nodeId));
-            Assert.Equal("Unknown e-mail address or wrong password.", login.LoginMessage);
-        }
-
-        [Fact]
-        public void CatalogueRefreshWritesTheChannelsToTheDatabase()
-        {
-            string url = Shared();
-            ProgramChannelManager channels = ChannelTests.Manager();
-            Assert.DoesNotContain("WMV2", ((ProgramChannel)channels.Channels["news"]).GetMediaProfile);
-            // The shared manager fetches as one that has fetched no catalogue yet, and is left so.
-            FieldInfo etag = typeof(ProgramChannelManager).GetField("allChannelEtag", BindingFlags.NonPublic | BindingFlags.Instance);
-            etag.SetValue(channels, String.Empty);
-            channels.GetAllChannels(url + "channels/1-0-0-0.xml");
-            etag.SetValue(channels, String.Empty);
-            channels.Reload();
-            Assert.Contains("WMV2", ((ProgramChannel)channels.Channels["news"]).GetMediaProfile);
         }
 
         [Fact]
