@@ -2110,6 +2110,13 @@ namespace Cyvidex
 
 		public bool PreFilterMessage(ref Message m)
 		{
+			// Only this form's messages and its children's: under Mono the tray icon's clicks
+			// come to this thread's filters as button messages of the icon's own window.
+			Control target = Control.FromChildHandle(m.HWnd);
+			if (target != this && !Contains(target))
+			{
+				return false;
+			}
 			switch (m.Msg)
 			{
 				case WM_LBUTTONDOWN:

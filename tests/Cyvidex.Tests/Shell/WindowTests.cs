@@ -112,6 +112,17 @@ namespace Cyvidex.Tests
         }
 
         [Fact]
+        public void RightButtonDownOfAnotherWindowPassesTheFilter()
+        {
+            using (MainVideoWindow window = Window(new ApplicationMainMenu()))
+            using (Control other = new Control())
+            {
+                Message down = Message.Create(other.Handle, 0x204, IntPtr.Zero, IntPtr.Zero); // WM_RBUTTONDOWN
+                Assert.False(window.PreFilterMessage(ref down));
+            }
+        }
+
+        [Fact]
         public void TrayIconShowsItsStateAndTheChannel()
         {
             string dir = Path.GetDirectoryName(typeof(Application).Assembly.Location);
