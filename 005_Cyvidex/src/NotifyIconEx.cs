@@ -49,6 +49,11 @@ namespace Cyvidex
             notifyIcon.MouseClick += new MouseEventHandler(notifyIcon_MouseClick);
             notifyIcon.MouseDoubleClick += new MouseEventHandler(notifyIcon_MouseDoubleClick);
             notifyIcon.BalloonTipClicked += new EventHandler(notifyIcon_BalloonTipClicked);
+            // Mono's NotifyIcon would take a shown icon down from its finalizer, which runs on the
+            // finalizer thread at an exit with the icon shown (Environment.Exit) and there hangs in
+            // X or throws from the X connection's objects, already finalized. The icon goes with
+            // the program's windows when it ends; Dispose still takes it down.
+            GC.SuppressFinalize(notifyIcon);
         }
 
         public IntPtr Handle
