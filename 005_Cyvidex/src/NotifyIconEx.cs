@@ -32,6 +32,7 @@ namespace Cyvidex
         private NotifyIcon notifyIcon = new NotifyIcon();
         private Control owner = new Control();
         private Timer loadingTimer = new Timer();
+        private Timer clickTimer = new Timer();
         private Icon enabledIcon = null;
         private Icon disabledIcon = null;
         private Icon[] loadingIcons = new Icon[0];
@@ -46,8 +47,9 @@ namespace Cyvidex
             IntPtr handle = owner.Handle;
             loadingTimer.Interval = 150;
             loadingTimer.Tick += new EventHandler(loadingTimer_Tick);
-            notifyIcon.MouseClick += new MouseEventHandler(notifyIcon_MouseClick);
-            notifyIcon.MouseDoubleClick += new MouseEventHandler(notifyIcon_MouseDoubleClick);
+            clickTimer.Interval = SystemInformation.DoubleClickTime;
+            clickTimer.Tick += new EventHandler(clickTimer_Tick);
+            notifyIcon.MouseUp += new MouseEventHandler(notifyIcon_MouseUp);
             notifyIcon.BalloonTipClicked += new EventHandler(notifyIcon_BalloonTipClicked);
             // Mono's NotifyIcon would take a shown icon down from its finalizer, which runs on the
             // finalizer thread at an exit with the icon shown (Environment.Exit) and there hangs in
@@ -140,6 +142,7 @@ namespace Cyvidex
         {
             Remove();
             loadingTimer.Dispose();
+            clickTimer.Dispose();
             notifyIcon.Dispose();
             owner.Dispose();
         }
@@ -166,20 +169,41 @@ namespace Cyvidex
             ShowStateIcon();
         }
 
-        private void notifyIcon_MouseClick(object sender, MouseEventArgs e)
+        /// <summary>
+        /// A left click is raised as Click only when no second one follows within the system's
+        /// double-click time, and as DoubleClick when one does: the tray menu that Click opens
+        /// would take the second click. MouseUp, since Mono's NotifyIcon raises no MouseClick
+        /// after its first double click.
+        /// </summary>
+        private void notifyIcon_MouseUp(object sender, MouseEventArgs e)
         {
-            EventHandler handler = e.Button == MouseButtons.Right ? RightClick : Click;
-            if (handler != null)
+            if (e.Button == MouseButtons.Right)
             {
-                handler(this, EventArgs.Empty);
+                if (RightClick != null)
+                {
+                    RightClick(this, EventArgs.Empty);
+                }
+            }
+            else if (clickTimer.Enabled)
+            {
+                clickTimer.Stop();
+                if (DoubleClick != null)
+                {
+                    DoubleClick(this, EventArgs.Empty);
+                }
+            }
+            else
+            {
+                clickTimer.Start();
             }
         }
 
-        private void notifyIcon_MouseDoubleClick(object sender, MouseEventArgs e)
+        private void clickTimer_Tick(object sender, EventArgs e)
         {
-            if (DoubleClick != null)
+            clickTimer.Stop();
+            if (Click != null)
             {
-                DoubleClick(this, EventArgs.Empty);
+                Click(this, EventArgs.Empty);
             }
         }
 
