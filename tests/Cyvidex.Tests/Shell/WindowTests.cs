@@ -84,5 +84,16 @@ namespace Cyvidex.Tests
                 Assert.False(window.Visible || window.IsDisposed);
             }
         }
+
+        [Fact]
+        public void RightButtonDownOfAnotherWindowPassesTheFilter()
+        {
+            using (MainVideoWindow window = Window(new ApplicationMainMenu()))
+            using (Control other = new Control())
+            {
+                Message down = Message.Create(other.Handle, 0x204, IntPtr.Zero, IntPtr.Zero); // WM_RBUTTONDOWN
+                Assert.False(window.PreFilterMessage(ref down));
+            }
+        }
     }
 }
