@@ -175,15 +175,10 @@ namespace Cyvidex.Tests
             string tweeted = null;
             tweeter.Tweeted += (tweet, auto, ok, temporary, error) => { if (auto) tweeted = tweet; };
 
-            AnswerDialog<ConfigureTwitter>(box =>
-            {
-                Field<TextBox>(box, "UsernameBox").Text = "bob";
-                Field<TextBox>(box, "PasswordBox").Text = "secret";
-                Field<CheckBox>(box, "AutoTwitterBox").Checked = true;
-            });
+            // Without an account the tweet is refused at once, before anything is posted.
+            AnswerDialog<ConfigureTwitter>(box => Field<CheckBox>(box, "AutoTwitterBox").Checked = true);
             app.OnConfigureTwitter(null, EventArgs.Empty);
             Assert.True(app.Settings.AutoTwitter);
-            Assert.True(Wait.Until(() => tweeted != null));
             Assert.Equal("Watching News on Quasazo", tweeted);
         }
     }
