@@ -24,7 +24,8 @@ namespace Cyvidex.Tests
     {
         static readonly Application app = Application.GetApplication();
 
-        static void Set(string field, object value)
+        /// <summary>Sets one of the application's own fields, as its Init would.</summary>
+        internal static void Set(string field, object value)
         {
             typeof(Application).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(app, value);
         }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
-using System.Reflection;
 using System.Threading;
 using Cyvidex.Statistics;
 using Cyvidex.Support;
@@ -67,8 +66,7 @@ namespace Cyvidex.Tests
             NotificationMessage shown = null;
             ManualResetEvent done = new ManualResetEvent(false);
             centre.TextMessageEvent += (s, e) => { shown = e.Message; done.Set(); };
-            FieldInfo appCentre = typeof(Application).GetField("notificationCentre", BindingFlags.NonPublic | BindingFlags.Instance);
-            appCentre.SetValue(Application.GetApplication(), centre);
+            RunTests.Set("notificationCentre", centre);
             using (LoopbackHttp server = new LoopbackHttp((context, body) =>
             {
                 posted = body;
@@ -80,7 +78,7 @@ namespace Cyvidex.Tests
                 sender.Comment = "it stalls";
                 sender.SendAsync(file);
                 Assert.True(done.WaitOne(10000));
-                appCentre.SetValue(Application.GetApplication(), null);
+                RunTests.Set("notificationCentre", null);
                 Assert.Equal(NotificationMessage.eDisplayMethod.BALLOON, shown.DisplayMethod);
                 Assert.Equal("Support information was successfully sent.", shown.Body);
                 Assert.Contains("<message>it stalls</message>", posted);
