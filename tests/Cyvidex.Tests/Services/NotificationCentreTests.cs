@@ -55,6 +55,7 @@ namespace Cyvidex.Tests
             ArrayList again = Listen(new NotificationCentre(dir));
             Thread.Sleep(1200);
             Assert.Empty(again);
+            Directory.Delete(dir, true);
         }
     }
 }

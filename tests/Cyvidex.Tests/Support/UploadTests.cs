@@ -84,6 +84,9 @@ namespace Cyvidex.Tests
                 Assert.Contains("<message>it stalls</message>", posted);
                 Assert.Contains(Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(Convert.ToBase64String(File.ReadAllBytes(file)))), posted);
             }
+            File.Delete(file);
+            Assert.True(Wait.Until(() => Directory.GetFiles(dir).Length == 0));
+            Directory.Delete(dir, true);
         }
 
         [Fact]
