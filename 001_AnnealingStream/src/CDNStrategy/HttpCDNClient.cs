@@ -95,8 +95,9 @@ namespace AnnealingStream.CDNStrategy
 					if(stripe != null)
 					{
 						url = "";
-						// Alternates between the primary path and the "b/" path. seq advances only
-						// after a "b/" request, so each seq is fetched from both paths.
+						// Alternates between the primary path and the "b/" path. seq advances after
+						// each primary request, so the "b/" request reads the next seq's file, which
+						// starts half a file earlier and continues where the primary range ended.
 						if(aStripe)
 						{
 							url = defaultUrl + stripe.stripeId.ToString() + "/" + stripe.seq + ".bin";
@@ -166,7 +167,7 @@ namespace AnnealingStream.CDNStrategy
 								// nothing is left over.
 								for(tempSize = 0; tempSize <= bOffset - defaultMessageSize; tempSize += eSize)
 								{
-									MemoryStream theStream = new MemoryStream(buffer);
+									MemoryStream theStream = new MemoryStream(buffer, tempSize, eSize);
 									byte[] sbytes = theStream.ToArray();
 									if(active) 
 									{
