@@ -5,6 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Xml;
+using System.Globalization;
 
 using log4net;
 
@@ -109,12 +110,11 @@ namespace Pelbeza.Configuration
             XmlDocument xml = null;
             XmlNodeList nodes = null;
 
-            // The user file is tried first and the installed file only when the user lookup
-            // returned null. A user file that exists but lacks the node still returns an empty
-            // list, so the installed file is never written in that case.
-            nodes = GetNodes(homeDir, path, out xml);
-            if (null == nodes) {
-                nodes = GetNodes(exeDir, path, out xml);
+            // The user file is tried first and the installed file when the user lookup
+            // returned null or an empty list.
+            nodes = GetNodes(homeDir, path.TrimStart('/'), out xml);
+            if (null == nodes || nodes.Count == 0) {
+                nodes = GetNodes(exeDir, path.TrimStart('/'), out xml);
             }
             if (nodes != null && nodes.Count > 0 && xml != null) {
                 // Only the first match changes; the value is set as markup, so characters such as
@@ -128,9 +128,9 @@ namespace Pelbeza.Configuration
             XmlDocument xml = null;
             XmlNodeList nodes = null;
 
-            nodes = GetNodes(homeDir, path, out xml);
-            if (null == nodes) {
-                nodes = GetNodes(exeDir, path, out xml);
+            nodes = GetNodes(homeDir, path.TrimStart('/'), out xml);
+            if (null == nodes || nodes.Count == 0) {
+                nodes = GetNodes(exeDir, path.TrimStart('/'), out xml);
             }
             if (nodes != null && nodes.Count > 0 && xml != null) {
                 // Adds the attribute if it is absent, or overwrites it otherwise; only the first
@@ -256,9 +256,8 @@ namespace Pelbeza.Configuration
             double d = defaultValue;
             try
             {
-                // double.Parse follows the current culture, so "1.5" may fail or read differently
-                // where the comma is the decimal mark; failures log and keep the default.
-                d = double.Parse(obj as string);
+                // The value is parsed with the invariant culture; failures log and keep the default.
+                d = double.Parse(obj as string, CultureInfo.InvariantCulture);
             }
             catch (Exception ex)
             {
@@ -277,7 +276,7 @@ namespace Pelbeza.Configuration
             object obj = ReadValue(path);
             if (obj == null)
                 throw new Exception("Path doesn't exist: " + path);
-            return double.Parse(obj as string);
+            return double.Parse(obj as string, CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -319,8 +318,8 @@ namespace Pelbeza.Configuration
                 nodes = GetNodes(exeDir, path.TrimStart('/'));
             }
 
-			// An empty match still gives an empty list, not null, so the overload without a base
-			// does not fall back to the installed file.
+			// An empty match still gives an empty list, not null; the overload without a base
+			// falls back to the installed file on either.
 			if (nodes != null)
 			{
                 ArrayList array = new ArrayList();
@@ -342,7 +341,7 @@ namespace Pelbeza.Configuration
         {
             // 用户级配置优先
             ArrayList array = ReadArrayList(ConfigBasePath.UserConfig, path);
-            if (array == null)
+            if (array == null || array.Count == 0)
                 return ReadArrayList(ConfigBasePath.MainConfig, path);
             return array;
         }
@@ -481,7 +480,7 @@ namespace Pelbeza.Configuration
             double d = defaultValue;
             try
             {
-                d = double.Parse(obj as string);
+                d = double.Parse(obj as string, CultureInfo.InvariantCulture);
             }
             catch (Exception ex)
             {
@@ -500,7 +499,7 @@ namespace Pelbeza.Configuration
             object obj = ReadAttributeValue(path, attribute);
             if (obj == null)
                 throw new Exception("Path doesn't exist: " + path);
-            return double.Parse(obj as string);
+            return double.Parse(obj as string, CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -535,9 +534,9 @@ namespace Pelbeza.Configuration
             XmlDocument xml = null;
             XmlNodeList nodes = null;
 
-            nodes = GetNodes(homeDir, path, out xml);
-            if (nodes == null) {
-                nodes = GetNodes(exeDir, path, out xml);
+            nodes = GetNodes(homeDir, path.TrimStart('/'), out xml);
+            if (nodes == null || nodes.Count == 0) {
+                nodes = GetNodes(exeDir, path.TrimStart('/'), out xml);
             }
             if (nodes != null && nodes.Count > 0 && xml != null) {
                 // The node is rebuilt in this document from its name and inner markup, because a
@@ -559,9 +558,9 @@ namespace Pelbeza.Configuration
             XmlDocument xml = null;
             XmlNodeList nodes = null;
 
-            nodes = GetNodes(homeDir, path, out xml);
-            if (nodes == null) {
-                nodes = GetNodes(exeDir, path, out xml);
+            nodes = GetNodes(homeDir, path.TrimStart('/'), out xml);
+            if (nodes == null || nodes.Count == 0) {
+                nodes = GetNodes(exeDir, path.TrimStart('/'), out xml);
             }
             if (nodes != null && nodes.Count > 0 && xml != null) {
                 // A node with no parent, such as the document itself, is left in place and nothing
