@@ -16,7 +16,7 @@ namespace InstallSilverlight
       if (sk1 != null)
       {
         String s = (String)sk1.GetValue("Version", "");
-        if (s != null && s.Length >= 3 && float.Parse(s.Substring(0, 3)) >= 1.0)
+        if (s != null && s.Length >= 3 && float.Parse(s.Substring(0, 3), System.Globalization.CultureInfo.InvariantCulture) >= 1.0)
           return;
       }
       Application.EnableVisualStyles();
