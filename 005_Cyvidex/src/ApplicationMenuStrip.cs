@@ -196,7 +196,7 @@ namespace Cyvidex
 			showTitleBarMenuItem.Name = m_ShowClockHandle;
 
 			ToolStripMenuItem optionMenu = new ToolStripMenuItem("&Options");
-			optionMenu.DropDownItems.AddRange(new ToolStripItem[] {alwaysOnTopMenuItem, showMenuBarMenuItem});
+			optionMenu.DropDownItems.AddRange(new ToolStripItem[] {alwaysOnTopMenuItem, maintainPlayerSizeMenuItem, showMenuBarMenuItem, showClockMenuItem, showTitleBarMenuItem});
 			return optionMenu;
 		}
 		#region IProgramChannelManagerObserver Members
