@@ -47,13 +47,17 @@ namespace Cyvidex
 				return;
 			
 			IsRunning = true;
-
-			foreach (IEPGObserver observer in observers)
+			try
 			{
-				observer.ProcessOPML(message);
+				foreach (IEPGObserver observer in observers)
+				{
+					observer.ProcessOPML(message);
+				}
 			}
-			
-			IsRunning = false;
+			finally
+			{
+				IsRunning = false;
+			}
 		}
 
 		public void GetLatestEPG(string epgChannel)
