@@ -27,9 +27,11 @@ namespace Cyvidex
 
 			foreach (XmlNode epg in outline)
 			{
-				// Every outline must have xmlUrl and text attributes; a missing one throws and
-				// aborts the whole update.
-				epgUrls.Add(epg.Attributes["xmlUrl"].Value);
+				// Outlines without an xmlUrl attribute are dropped; a missing text attribute throws
+				// and aborts the whole update.
+				XmlAttribute xmlUrl = epg.Attributes["xmlUrl"];
+				if (xmlUrl != null)
+					epgUrls.Add(xmlUrl.Value);
 			}
 
 			// Removal runs before any fetch, so channels that have been dropped disappear even if
@@ -38,6 +40,8 @@ namespace Cyvidex
 
 			foreach (XmlNode ulink in outline)
 			{
+				if (ulink.Attributes["xmlUrl"] == null)
+					continue;
 				ChannelRSSRequest state = new ChannelRSSRequest();
 
 				state.channel = ulink.Attributes["text"].Value;
