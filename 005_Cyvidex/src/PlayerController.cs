@@ -302,6 +302,8 @@ namespace Cyvidex
 			// SetHasChannelChangeCompleted.
 			if((activeChannel != null && activeChannel.ChannelId.Equals(channelName)) || !HasChannelChangeCompleted)
 				return;
+			if(ProgramChannelManager.Instance.Channels[channelName] == null)
+				return;
 
 			// Re-arms the OnPlayerIsOpened / OnPlayerIsPlaying pair, so the "playingState"
 			// statistic is published once for each tune.
