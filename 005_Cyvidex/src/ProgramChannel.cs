@@ -5,6 +5,7 @@ using System.Net;
 using System.Xml;
 using System.Web;
 using System.Collections.Generic;
+using System.Globalization;
 using System.ComponentModel;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -519,7 +520,7 @@ namespace Cyvidex
             { double tmpVal;
               // A value that fails to parse keeps the exponent already set, which is the default 5
               // for a new channel.
-              if (double.TryParse(HttpUtility.HtmlDecode(node.InnerXml).Trim(), out tmpVal))
+              if (double.TryParse(HttpUtility.HtmlDecode(node.InnerXml).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out tmpVal))
                   this.Exponent = tmpVal;
             }
 			node = doc.SelectSingleNode("/channel/poolServerUrl");
@@ -586,8 +587,8 @@ namespace Cyvidex
 			writer.WriteStartElement("channel");
 
 			writer.WriteElementString("title", ShortName);				// RSS required
-			writer.WriteElementString("link", HttpUtility.HtmlEncode(Link));
-			writer.WriteElementString("linktext", HttpUtility.HtmlEncode(LinkText));
+			writer.WriteElementString("link", Link);
+			writer.WriteElementString("linktext", LinkText);
 			writer.WriteElementString("cid", ChannelId);
 			writer.WriteElementString("videoThumbnail", VideoThumbnail);
 			writer.WriteElementString("status", Status);
@@ -598,8 +599,8 @@ namespace Cyvidex
 				writer.WriteStartElement("item");
 				writer.WriteElementString("title", item.ProgramName);
 				writer.WriteElementString("description", item.Description);
-				writer.WriteElementString("link", HttpUtility.HtmlEncode(item.Link));
-				writer.WriteElementString("linktext", HttpUtility.HtmlEncode(item.LinkText));
+				writer.WriteElementString("link", item.Link);
+				writer.WriteElementString("linktext", item.LinkText);
 				// "u" writes the sortable universal format, which DateTime.Parse reads back in
 				// AddProgram.
 				writer.WriteElementString("start", item.StartTime.ToString("u"));
@@ -654,9 +655,13 @@ namespace Cyvidex
 						// slightly during a long load.
 						DateTime dtTimeNow = NTPClockSingleton.Instance.Clock.UTC;
 						DateTime nextDay = dtTimeNow.AddHours(24);
-						// Select programs for past, present and future 24h
-						if ((dtTimeNow >= program.StartTime && dtTimeNow < program.StartTime.AddSeconds(program.Duration))
-							|| (program.StartTime >= dtTimeNow && program.StartTime <= nextDay))
+						// Select programs for past, present and future 24h. At most 30 entries,
+						// fillers included, go into the partial list; rows come ordered by
+						// startDate, so it is cut at the latest programs, while every row still
+						// goes into the full list.
+						if (partialProgramItems.Count < 30 &&
+							((dtTimeNow >= program.StartTime && dtTimeNow < program.StartTime.AddSeconds(program.Duration))
+							|| (program.StartTime >= dtTimeNow && program.StartTime <= nextDay)))
 						{
 							if (partialProgramItems.Count > 0)
 							{
@@ -676,11 +681,6 @@ namespace Cyvidex
 								}
 							}
 							partialProgramItems.Add(program);
-							// At most 30 entries, fillers included, go into the partial list. Rows
-							// come ordered by startDate, so the list is cut at the latest
-							// programs.
-							if (partialProgramItems.Count >= 30)
-								break;
 						}
 					}
 				}
@@ -773,7 +773,7 @@ namespace Cyvidex
 
 			try 
 			{			
-				program.StartTime = DateTime.Parse(startTime);
+				program.StartTime = DateTime.Parse(startTime, CultureInfo.CurrentCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
 			} 
 			catch 
 			{ 
