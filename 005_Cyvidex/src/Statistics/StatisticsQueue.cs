@@ -23,6 +23,7 @@ namespace Cyvidex.Statistics
 
             sendThread = new Thread(new ThreadStart(Send));
             sendThread.Name = "StatisticsQueue";
+            sendThread.IsBackground = true;
             sendThread.Start();
 
         }
@@ -54,8 +55,8 @@ namespace Cyvidex.Statistics
         protected void Send()
         {
             int retries = 0;
-            // Checks the queue every 200 ms, without end; the thread is not a background thread,
-            // so it keeps the process alive unless the application exits it some other way.
+            // Checks the queue every 200 ms, without end; the thread is a background thread,
+            // so it does not keep the process alive when the application exits.
             while (true)
             {
                 if (list.Count > 0) try
