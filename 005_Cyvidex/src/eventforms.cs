@@ -60,6 +60,7 @@ namespace Cyvidex
             IntPtr oldBM = IntPtr.Zero;
             IntPtr newBMVB = IntPtr.Zero;
             IntPtr oldBMVB = IntPtr.Zero;
+            Bitmap nbmVB = null;
 
             try
             {
@@ -68,7 +69,7 @@ namespace Cyvidex
 
                 // The destination canvas is the window's current size, so a 400x300 window gets a
                 // top edge stretched from 30 to 340 pixels wide.
-                Bitmap nbmVB = new Bitmap(this.Width, this.Height, bitmap.PixelFormat);
+                nbmVB = new Bitmap(this.Width, this.Height, bitmap.PixelFormat);
                 newBMVB = nbmVB.GetHbitmap(Color.FromArgb(0));
                 oldBMVB = Gdi32.SelectObject(hdcDst, newBMVB);
 
@@ -119,6 +120,8 @@ namespace Cyvidex
                 }
                 Gdi32.DeleteDC(hdcMem);
                 Gdi32.DeleteDC(hdcDst);
+                if (nbmVB != null)
+                    nbmVB.Dispose();
             }
         }
 
