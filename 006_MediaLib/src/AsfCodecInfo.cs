@@ -26,10 +26,9 @@ namespace MediaLib
 			{
 				// Slashes in names are stored as dashes and turned back on load, so a name that
 				// already holds a dash comes back with a slash.
-				strBuilder.Append("<codec name=\"" + info.codecName.Replace('/', '-'));
-				// Values are inserted without XML escaping, so a quote or angle bracket in them
-				// makes the output unreadable by FromString.
-				strBuilder.Append("\" description=\"" + info.codecDesc);
+				strBuilder.Append("<codec name=\"" + System.Security.SecurityElement.Escape(info.codecName.Replace('/', '-')));
+				// The name and description are escaped so that FromString can read them back.
+				strBuilder.Append("\" description=\"" + System.Security.SecurityElement.Escape(info.codecDesc));
 				strBuilder.Append("\" type=\"" + info.codecType);
 				strBuilder.Append("\" data=\"" + Convert.ToBase64String(info.codecData) + "\" />\r\n");
 			}
