@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Security;
 using System.Text;
 using System.Xml;
 
@@ -23,10 +24,9 @@ namespace MediaLib
 
 			foreach(AsfScript.ScriptInfo info in asfScript.scripts)
 			{
-				// Text is written unescaped; a quote in the type or command breaks the XML read
-				// back by FromString.
-				strBuilder.Append("<script type=\"" + info.scriptType);
-				strBuilder.Append("\" cmd=\"" + info.scriptCmd);
+				// Text is escaped so that the type and command can be read back by FromString.
+				strBuilder.Append("<script type=\"" + SecurityElement.Escape(info.scriptType));
+				strBuilder.Append("\" cmd=\"" + SecurityElement.Escape(info.scriptCmd));
 				strBuilder.Append("\" time=\"" + info.scriptTime + "\" />\r\n");
 			}
 
