@@ -215,7 +215,11 @@ namespace MediaLib
         public void Stop()
         {
 			if(!isStarted)
+			{
+				if (proxySocket.IsBound)
+					proxySocket.Close();
 				return;
+			}
 
             isStarted = false;            
             // Gives in-flight request workers and sends a moment to observe the cleared flag
@@ -409,12 +413,13 @@ namespace MediaLib
                     if(errorOccured)
                     {                      
                         // Disconnect client.
-                        http.RemoveClient(clients[i]);
+                        object failedClient = clients[i];
+                        http.RemoveClient(failedClient);
                         // RemoveClient may already have raised the disconnect event and shrunk the
-                        // list, so the index is checked again before removing.
-                        if (i < clients.Count && clients.Contains(clients[i]))
+                        // list, so the client is looked up again before removing.
+                        if (clients.Contains(failedClient))
                         {
-                            clients.Remove(clients[i]);                            
+                            clients.Remove(failedClient);                            
                         }
                     }
                 }
@@ -461,10 +466,11 @@ namespace MediaLib
                     if(errorOccured)
                     {                  
                         // Disconnect client.
-                        http.RemoveClient(clients[i]);                        
-                        if (i < clients.Count && clients.Contains(clients[i]))
+                        object failedClient = clients[i];
+                        http.RemoveClient(failedClient);                        
+                        if (clients.Contains(failedClient))
                         {
-                            clients.Remove(clients[i]);                            
+                            clients.Remove(failedClient);                            
                         }
                     }
                 }
