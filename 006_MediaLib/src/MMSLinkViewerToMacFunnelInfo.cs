@@ -8,7 +8,7 @@ namespace MediaLib
 	internal class MMSLinkViewerToMacFunnelInfo : MMSTcpMessageHeader
 	{
 		/// <summary>
-		/// Only three fields are read; padding after them is not skipped.
+		/// Three fields are read; padding after them up to chunkLen 8-byte units is skipped.
 		/// </summary>
 		public MMSLinkViewerToMacFunnelInfo(Stream stream) :  base(stream)
 		{
@@ -16,6 +16,9 @@ namespace MediaLib
 			chunkLen = br.ReadInt32();
 			MID = br.ReadInt32();
 			playIncarnation = br.ReadUInt32();
+			int padding = chunkLen * 8 - 12;
+			if (padding > 0)
+				br.ReadBytes(padding);
 		}
 	
 		protected int chunkLen;
