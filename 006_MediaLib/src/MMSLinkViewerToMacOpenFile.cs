@@ -47,9 +47,8 @@ namespace MediaLib
 
 		public override void GetObjectData(Stream stream)
 		{
-			// A nonzero token is used as the path size in bytes; otherwise the size is the UTF-16
-			// name plus its terminator.
-			Int32 pathSize = token > 0 ? (Int32)token : (fileName.Length + 1) * 2;
+			// The path size is the UTF-16 name plus its terminator.
+			Int32 pathSize = (fileName.Length + 1) * 2;
 			Int32 tokenDataSize = tokenData == null ? 0 : tokenData.Length;
 
 			// Six DWORDs plus path and token data, padded to 8. For a 5-char name with no token:
