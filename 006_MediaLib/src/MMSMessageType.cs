@@ -19,7 +19,7 @@ namespace MediaLib
         MMSLinkMacToViewerReportOpenFileType = 262150,
         MMSLinkMacToViewerReportStartStridingType = 262154,
         MMSLinkMacToViewerReportReadBlockType = 262161,
-        MMSLinkMacToViewerReportFunnelInfoType = 4194325,
+        MMSLinkMacToViewerReportFunnelInfoType = 262165,
         MMSLinkMacToViewerPingType = 262171,
         MMSLinkMacToViewerReportEndOfStreamType = 262174,
         MMSLinkMacToViewerReportStreamChangeType = 262176,
