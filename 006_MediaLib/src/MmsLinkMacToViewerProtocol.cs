@@ -413,7 +413,7 @@ namespace MediaLib
             // The extra packet is written only when every bit of this mask is set in
             // playIncarnation.
             const UInt32 c_packetPair = 0xF0F0F0F0;
-            if ((playIncarnation & c_packetPair) == c_packetPair)
+            if ((playIncarnation & c_packetPair) == c_packetPair && packetPairPacket != null)
             {
                 bw.Write(packetPairPacket);
             }
