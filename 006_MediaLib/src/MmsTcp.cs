@@ -285,6 +285,8 @@ namespace MediaLib
 				transport = null;
 			}
 
+			ResetSession();
+
 			log.Debug("Streaming stopped");
 		}
 
