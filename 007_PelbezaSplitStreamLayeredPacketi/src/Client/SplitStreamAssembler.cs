@@ -227,6 +227,7 @@ namespace Pelbeza.SplitStream.LayeredPacketizer.Client
                     Debug.WriteLine("The jitter is " + currentJitter + " and Collector size in ms is " + collectorSize);
 
                     collectorOffset++;
+                    buffer.CollectorOffset = collectorOffset;
                     last_modification_ttl = 20;
                     Debug.WriteLine("New collector is " + collectorOffset);
 
@@ -237,6 +238,7 @@ namespace Pelbeza.SplitStream.LayeredPacketizer.Client
                 {
                     Debug.WriteLine("The jitter is " + currentJitter + " and and Collector size in ms is " + collectorSize);
                     collectorOffset--;
+                    buffer.CollectorOffset = collectorOffset;
                     // push the oldest packet out of the buffer
                     PushLastPacket();
 
@@ -895,6 +897,7 @@ namespace Pelbeza.SplitStream.LayeredPacketizer.Client
                 xmlNodes = xmlTest.GetElementsByTagName("profile");
             }
             CloseWriter();
+            WriteHeader = 1;
             int hr;
             hr = WMUtils.WMCreateWriter(IntPtr.Zero, out asfWriter);
             s = WMError.GetErrorText(hr);
@@ -1092,14 +1095,22 @@ namespace Pelbeza.SplitStream.LayeredPacketizer.Client
             if (WriteHeader == 1)
             {
                 WriteHeader = 0;
-                headerBuffer = (WMBuffer)pHeader;
 
                 IntPtr buffer;
                 int size = 0;
-                headerBuffer.GetBufferAndLength(out buffer, out size);
+                pHeader.GetBufferAndLength(out buffer, out size);
 
                 byte[] data = new byte[size];
                 Marshal.Copy(buffer, data, 0, size);
+
+                WMBuffer headerCopy = new WMBuffer(size);
+                IntPtr copyPtr;
+                headerCopy.GetBuffer(out copyPtr);
+                Marshal.Copy(data, 0, copyPtr, size);
+                headerCopy.SetLength(size);
+                if (headerBuffer != null)
+                    headerBuffer.Dispose();
+                headerBuffer = headerCopy;
 
                 foreach (ISplitStreamAssemblerSink observer in Observers)
                 {
