@@ -61,12 +61,15 @@ namespace Pelbeza.SplitStream.LayeredPacketizer.Client
         }
 
         /// <summary>
-        /// Frees the block but leaves the pointer set, so a second Dispose frees it again.
+        /// Frees the block and clears the pointer, so a second Dispose does nothing.
         /// </summary>
         public void Dispose()
         {
             if (buffer != IntPtr.Zero)
+            {
                 Marshal.FreeHGlobal(buffer);
+                buffer = IntPtr.Zero;
+            }
         }
     }
 }
