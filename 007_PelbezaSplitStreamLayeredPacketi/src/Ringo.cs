@@ -149,12 +149,15 @@ namespace Pelbeza.SplitStream.LayeredPacketizer
 				if(i.tag == tag)
 					return i;
 
-				// An older tag lands between two existing items by stealing the oldest node
-				// (tail.prev), whose data is cleaned before reuse.
+				// An older tag lands between two existing items in the free slot after head
+				// (tail.prev), cleaned before reuse; a full ring is drained first, as in Add.
 				if(i.tag < tag)
 				{
 					if(tail.prev == head)
+					{
 						FireOnBufferFull();
+						if(tail.prev == head) Get();
+					}
 
 					RingoItem moved = Relocate(tail.prev, i);
 					moved.Clean();
