@@ -28,9 +28,19 @@ namespace Pelbeza.Handlers.Command
 		{
 			client.StartingMultiReply();
 			client.ReplyString("\r\nTraceroute to " + target + "\r\n");
-			pastryControl.ControlWatcherMap.Add("traceend", new PastryControlWatcher(EndCallback));
-			pastryControl.ControlWatcherMap.Add("traceenroute", new PastryControlWatcher(EnrouteCallback));
-			pastryControl.sendControlMessage(makeTrace());
+			pastryControl.ControlWatcherMap["traceend"] = new PastryControlWatcher(EndCallback);
+			pastryControl.ControlWatcherMap["traceenroute"] = new PastryControlWatcher(EnrouteCallback);
+			try
+			{
+				pastryControl.sendControlMessage(makeTrace());
+			}
+			catch
+			{
+				pastryControl.ControlWatcherMap.Remove("traceend");
+				pastryControl.ControlWatcherMap.Remove("traceenroute");
+				client.FinishedMultiReply();
+				throw;
+			}
 		}
 		
 		private void EndCallback(string data, string foo)
