@@ -59,7 +59,13 @@ namespace Pelbeza.Handlers.Update
                 log.Warn("File already exists: " + file);
                 offset = new FileInfo(file).Length;
 
-                if (offset != size) 
+                if (offset > size)
+                {
+                    // The local file cannot be a part of the remote one, so start over
+                    File.Delete(file);
+                    offset = 0;
+                }
+                else if (offset != size) 
                 {
                     log.Info("Restarting from " + offset);
                 	isResumeDownload = true;
