@@ -138,8 +138,7 @@ namespace Pelbeza.Services.ChannelManager
                         {
                             // forNode comes from the message and is used as the pattern, so the
                             // one-second timeout bounds a costly pattern. A timeout counts as no
-                            // match. An invalid pattern throws ArgumentException, which is not
-                            // caught here.
+                            // match. An invalid pattern also counts as no match.
                             Match m = Regex.Match(this.PastryNodeId, val, RegexOptions.None, TimeSpan.FromSeconds(1));
                             if (m.Success)
                             {
@@ -150,6 +149,10 @@ namespace Pelbeza.Services.ChannelManager
                         catch (RegexMatchTimeoutException)
                         {
                             log.Debug("A message arrived and matching the forNode regex timed out");
+                        }
+                        catch (ArgumentException)
+                        {
+                            log.Debug("A message arrived with a forNode value that is not a valid regex");
                         }
                     }
                 }
