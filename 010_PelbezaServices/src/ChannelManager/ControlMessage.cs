@@ -87,7 +87,7 @@ namespace Pelbeza.Services.ChannelManager {
 			XmlTextWriter writer = new XmlTextWriter(stream, Encoding.UTF8);
 			writer.Formatting = Formatting.Indented;
 			
-			XmlSerializer serializer = new XmlSerializer(GetType());
+			XmlSerializer serializer = new XmlSerializer(GetType(), new XmlRootAttribute("message"));
 			serializer.Serialize(writer, this);
 			
 			return (stream as MemoryStream).ToArray();
@@ -165,8 +165,7 @@ namespace Pelbeza.Services.ChannelManager {
 
 		public void WriteXml(XmlWriter writer) 
 		{				
-			writer.WriteStartElement("message");
-
+			// The serializer writes and closes the "message" root element around this content.
 			DictionaryEntry entry;
 			IDictionaryEnumerator enumerator = GetEnumeratorForHeaders();
 			
