@@ -111,6 +111,11 @@ namespace Pelbeza.Services
                 // Drops the oldest characters so the result is exactly full, e.g. 31990 buffered
                 // plus 20 new cuts 10 and leaves 32000.
                 int cut = buffer.Length + value.Length - MAX_BUFFER_SIZE;
+                if (cut > buffer.Length)
+                {
+                    value = value.Substring(cut - buffer.Length);
+                    cut = buffer.Length;
+                }
                 buffer.Remove(0, cut);
             }
             buffer.Append(value);  // We know there is space, so add 
