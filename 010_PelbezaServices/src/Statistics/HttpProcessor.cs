@@ -64,21 +64,21 @@ namespace Pelbeza.Services.Statistics
 		{
 			string request = sr.ReadLine();
 			log.Debug("Parsing request: "+request);
-			// Expects "METHOD URL PROTOCOL". A line with fewer than three tokens throws, and a
-			// closed stream gives null.
-			string[] tokens = request.Split(' ');
+			// Expects "METHOD URL PROTOCOL". Missing tokens, or a closed stream, leave empty fields.
+			string[] tokens = (request ?? "").Split(' ');
 
 			method = tokens[0];
-			url = tokens[1];
-			protocol = tokens[2];
+			url = tokens.Length > 1 ? tokens[1] : "";
+			protocol = tokens.Length > 2 ? tokens[2] : "";
 		}
 
 		public void writeData()
 		{
-			log.DebugFormat("URL substring is {0}", url.Substring(1));
+			string path = url.Length > 0 ? url.Substring(1) : url;
+			log.DebugFormat("URL substring is {0}", path);
 			// A leading slash is dropped, so "/s/mod/val" gives three tokens. The first token is
 			// ignored, the second is the module and the third is the value name.
-			string[] url_tokens = url.Substring(1).Split(new char[]{'/'});
+			string[] url_tokens = path.Split(new char[]{'/'});
 			if( url_tokens.Length == 3 )
 			{
 			StatisticsRecordManager statsManager = StatisticsRecordManager.Instance;
