@@ -41,16 +41,19 @@ namespace Pelbeza.Services.Statistics
         {
             string lookupKey = statisticsType + ":" + statisticsId;
 
-            if (recordsThatExist.ContainsKey(lookupKey))
+            lock (recordsThatExist.SyncRoot)
             {
-                return ((StatisticsRecord)recordsThatExist[lookupKey]);
-            }
-            else
-            {
-                StatisticsRecord sr = new StatisticsRecord(statisticsType, statisticsId);
-                recordsThatExist[lookupKey] = sr;
-                log.DebugFormat("Returning new StatisticsRecord ({0})", lookupKey);
-                return sr;
+                if (recordsThatExist.ContainsKey(lookupKey))
+                {
+                    return ((StatisticsRecord)recordsThatExist[lookupKey]);
+                }
+                else
+                {
+                    StatisticsRecord sr = new StatisticsRecord(statisticsType, statisticsId);
+                    recordsThatExist[lookupKey] = sr;
+                    log.DebugFormat("Returning new StatisticsRecord ({0})", lookupKey);
+                    return sr;
+                }
             }
                 
         }
