@@ -52,9 +52,12 @@ namespace Pelbeza.Services.Statistics
 				}
 			}
 			// If no matching row was found, the cached value is still null and this cast throws.
-			int newValue = value + (int)lastIntValues[valueName];
-			storage.Update(valueName, newValue);
-			lastIntValues[valueName] = newValue;
+			lock(storage)
+			{
+				int newValue = value + (int)lastIntValues[valueName];
+				storage.Update(valueName, newValue);
+				lastIntValues[valueName] = newValue;
+			}
 		}
 
 		/// <summary>
