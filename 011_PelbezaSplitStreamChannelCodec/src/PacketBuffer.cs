@@ -35,7 +35,8 @@ namespace Pelbeza.SplitStream.ChannelCodec {
 				throw new Exception("Invalid number of stripes specified. Current value: " + stripesCount + " Must be at least 1");
 			
 			//Codecs are created on demand by Recover and Encode
-			priorityVMCodecs = new int[stripesCount];
+			if (priorityVMCodecs == null || priorityVMCodecs.Length != stripesCount)
+				priorityVMCodecs = new int[stripesCount];
 			pktIndex = new int[stripesCount];
 			pktArrivalTime = new DateTime[stripesCount];
 			
@@ -317,7 +318,7 @@ namespace Pelbeza.SplitStream.ChannelCodec {
 			}
 
 			// Codecs are cached per priority in a static array, so every PacketBuffer shares them.
-			// Each constructor replaces the array, which drops the codecs cached before it.
+			// A constructor replaces the array only when the number of stripes changes.
 			code = priorityVMCodecs[priority];
 			if (code == 0)
 				priorityVMCodecs[priority] = code = VMCodec.vm_new(priority, stripesCount);
