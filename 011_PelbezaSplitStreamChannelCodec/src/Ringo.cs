@@ -122,7 +122,11 @@ namespace Pelbeza.SplitStream.ChannelCodec
 					if (i.tag < tag) 
 					{   
 						if (tail.prev == head) 
+						{
 							FireOnBufferFull();
+							if (tail.prev == head) 
+								Get();
+						}
 						// Takes the free slot after head and moves it behind i, so tag order
 						// holds.
 						i = Relocate (tail.prev, i);
