@@ -64,7 +64,8 @@ namespace Pelbeza.SplitStream.Provider
 			SplitEvent ev = (SplitEvent)obj;
 			if (time != ev.time || priority != ev.priority ||
 				stripenum != ev.stripenum) return false;
-			if (ev.payload == null || payload.Length != ev.payload.Length) return false;
+			if (payload == null || ev.payload == null) return payload == ev.payload;
+			if (payload.Length != ev.payload.Length) return false;
 			for (int i=0; i < payload.Length; i++)
 			{
 				if (payload[i] != ev.payload[i]) return false;
@@ -78,7 +79,8 @@ namespace Pelbeza.SplitStream.Provider
 			h ^= time.GetHashCode();
 			h ^= priority.GetHashCode();
 			h ^= stripenum.GetHashCode();
-			h ^= payload.GetHashCode();
+			if (payload != null)
+				foreach (byte b in payload) h = h * 31 + b;
 
 			return h;
 		}
