@@ -31,17 +31,22 @@ namespace Pelbeza.Storage.JetDB
         public void Dispose()
         {
             // perform some self check and auto recovery
-            if (ConnectionState.Closed == connection.State)
+            try
             {
-                string connString = connection.ConnectionString;
-                connection = new OleDbConnection();
-                connection.ConnectionString = connString;
-                // If opening fails, the exception escapes and the connection is never enqueued,
-                // shrinking the pool.
-                connection.Open();
+                if (ConnectionState.Closed == connection.State)
+                {
+                    string connString = connection.ConnectionString;
+                    connection = new OleDbConnection();
+                    connection.ConnectionString = connString;
+                    // If opening fails, the exception escapes, but the connection is still enqueued,
+                    // keeping the pool size.
+                    connection.Open();
+                }
             }
-
-            connectionQueue.Enqueue(connection);
+            finally
+            {
+                connectionQueue.Enqueue(connection);
+            }
         }
         #endregion
 
