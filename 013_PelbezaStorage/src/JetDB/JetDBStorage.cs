@@ -241,7 +241,7 @@ namespace Pelbeza.Storage.JetDB
 				conn.Dispose();
 			}
 
-			for (int i = 0 ; i < defaultNumberOfReadConnections ; i ++)
+			while (readConnectionQueue.Count > 0)
 			{
 				OleDbConnection conn = (OleDbConnection)readConnectionQueue.Dequeue();
 				conn.Dispose();
