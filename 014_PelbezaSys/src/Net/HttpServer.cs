@@ -70,8 +70,9 @@ namespace Pelbeza.Sys.Net
 
 			//parse from first line
 			string firstLine = stm.ReadLine();
-			// An empty request gets a 400 reply and is not handed to listeners.
-			if( null == firstLine )
+			// An empty request, or one whose first line has fewer than three parts, gets a 400
+			// reply and is not handed to listeners.
+			if( null == firstLine || firstLine.Split(' ').Length < 3 )
 			{
 				//should return a bad request when parsing the first line
 				socket.BeginSend(Encoding.UTF8.GetBytes(badRequest), 0, Encoding.UTF8.GetBytes(badRequest).Length, SocketFlags.None,
@@ -79,8 +80,7 @@ namespace Pelbeza.Sys.Net
 			}
 			else
 			{
-				// A first line with fewer than three parts throws out of this method instead of
-				// getting a 400.
+				// The first line has at least three parts here.
 				HttpHeader header = new HttpHeader(firstLine);
 				string tmp = stm.ReadLine();
 				while(tmp!=null)
