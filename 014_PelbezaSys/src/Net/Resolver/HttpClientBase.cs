@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Reflection;
 using System.Collections;
+using System.Threading;
 using log4net;
 
 namespace Pelbeza.Sys.Net.Resolver
@@ -55,7 +56,8 @@ namespace Pelbeza.Sys.Net.Resolver
 
 
 				// the reply is handled in HttpRequestCallback
-				req.BeginGetResponse(new AsyncCallback(HttpRequestCallback), req);
+				IAsyncResult ar = req.BeginGetResponse(new AsyncCallback(HttpRequestCallback), req);
+				ThreadPool.RegisterWaitForSingleObject(ar.AsyncWaitHandle, new WaitOrTimerCallback(TimeoutCallback), req, req.Timeout, true);
 				
 				// close the request stream
 				stream.Close();
@@ -70,6 +72,14 @@ namespace Pelbeza.Sys.Net.Resolver
 			}
 		}
 
+		private static void TimeoutCallback(object state, bool timedOut)
+		{
+			if (timedOut)
+			{
+				((HttpWebRequest)state).Abort();
+			}
+		}
+
 		/// <summary>
 		/// Receives any responses asynchronously from the remote UCF dns,
 		/// translates the content into a byte string, and then signals the ucf 
@@ -78,13 +88,14 @@ namespace Pelbeza.Sys.Net.Resolver
 		/// <param name="result">an IAsyncResult containing the reply from the remote server</param>
 		private void HttpRequestCallback(IAsyncResult result)
 		{
-			
+			HttpWebResponse response	= null;
+			Stream resStream			= null;
 			try
 			{
 				// get the http request and response
 				HttpWebRequest request		= (HttpWebRequest)result.AsyncState;
-				HttpWebResponse response	= (HttpWebResponse)request.EndGetResponse(result);
-				Stream resStream			= response.GetResponseStream();
+				response					= (HttpWebResponse)request.EndGetResponse(result);
+				resStream					= response.GetResponseStream();
 
 				// convert the response stream into a byte array.
 				byte[] receiveBuffer		= null;
@@ -101,9 +112,6 @@ namespace Pelbeza.Sys.Net.Resolver
 				{
 					handler.OnReceived(request.RequestUri.ToString(), receiveBuffer);	
 				}
-
-				resStream.Close();
-				response.Close();
 			}
 			catch(Exception e)
 			{
@@ -112,6 +120,11 @@ namespace Pelbeza.Sys.Net.Resolver
 				{
 					handler.OnError("Exception while trying to send the message: " + e.Message);
 				}
+			}
+			finally
+			{
+				if (resStream != null) resStream.Close();
+				if (response != null) response.Close();
 			}
 		}
 
