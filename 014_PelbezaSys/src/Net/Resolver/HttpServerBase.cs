@@ -62,7 +62,8 @@ namespace Pelbeza.Sys.Net.Resolver
 				// just continue in this case. The presence of at least one HTTP/TCP destination
 				// alle we to test the system on 1 box, without the need the patch HTTP13 patch.
 			}
-			httpListener.BeginGetContext(new AsyncCallback(HttpServerCallback), null);
+			if (httpListener.IsListening)
+				httpListener.BeginGetContext(new AsyncCallback(HttpServerCallback), null);
 		}
 
 		/// <summary>
@@ -95,7 +96,8 @@ namespace Pelbeza.Sys.Net.Resolver
 				// just continue in this case. The presence of at least one HTTP/TCP destination
 				// alle we to test the system on 1 box, without the need the patch HTTP13 patch.
 			}
-			httpListener.BeginGetContext(new AsyncCallback(HttpServerCallback), null);
+			if (httpListener.IsListening)
+				httpListener.BeginGetContext(new AsyncCallback(HttpServerCallback), null);
 		}
 		#region IDNSTransport Members
 
