@@ -208,7 +208,7 @@ namespace Pelbeza.Sys.Net.Resolver
 			}
 			finally
 			{
-				if (!asyncListening)
+				if (!asyncListening && !isDisposing)
 					tcpSock.BeginAccept( new AsyncCallback(AcceptCallback), null);
 			}
 		}
@@ -413,17 +413,22 @@ namespace Pelbeza.Sys.Net.Resolver
 		public void Dispose()
 		{
 			isDisposing		= true;
-			foreach(SocketData s in remoteMap.Values)
+			List<SocketData> openSockets;
+			lock(remoteMap)
+				openSockets = new List<SocketData>(remoteMap.Values);
+			foreach(SocketData s in openSockets)
 			{
 				s.sock.Close();
 			}
 			if (tcpSock != null)
 			{
-				tcpSock.Shutdown( SocketShutdown.Both );
+				if (tcpSock.Connected)
+					tcpSock.Shutdown( SocketShutdown.Both );
 				tcpSock.Close();
 			}
 			tcpSock = null;
-			remoteMap.Clear();
+			lock(remoteMap)
+				remoteMap.Clear();
 			handlers.Clear();
 		}
 
