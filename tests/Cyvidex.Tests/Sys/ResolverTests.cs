@@ -25,7 +25,7 @@ namespace Cyvidex.Tests
 
             AssertSameRequest(request, new TextParser().Parse(new TextFormatter().Format(request)));
             AssertSameRequest(request, new BinaryParser().Parse(new Pelbeza.Sys.Net.Resolver.BinaryFormatter().Format(request)));
-            Assert.Null(new TextFormatter().Format(new DNSMessage()));
+            Assert.Empty(new TextParser().Parse(new TextFormatter().Format(new DNSMessage())).additionals);
         }
 
         [Fact]

@@ -9,10 +9,6 @@ namespace Pelbeza.Sys.Net.Resolver
 
 		public object Format(DNSMessage input)
 		{
-			// Messages with no additional records produce null, not an empty document.
-			if(input.additionals.Count == 0)
-				return null;
-
 			// Serializes the whole message to XML and returns the bytes.
 			XmlSerializer serializer = new XmlSerializer(typeof(DNSMessage));
 			MemoryStream stm = new MemoryStream();
