@@ -67,6 +67,7 @@ namespace Pelbeza.Sys.Net.Resolver
 
 		public void ReceiveCallback( IAsyncResult result )
 		{
+			bool listening = false;
 			try
 			{
 				IPEndPoint ipep = new IPEndPoint(IPAddress.Any, 0);
@@ -81,6 +82,7 @@ namespace Pelbeza.Sys.Net.Resolver
 
 				// listen again!
 				udpSock.BeginReceiveFrom(buffer, 0, buffer.Length, SocketFlags.None, ref newep, new AsyncCallback(ReceiveCallback), buffer);
+				listening = true;
 
 
 				string source = "udp://" + 
@@ -96,6 +98,19 @@ namespace Pelbeza.Sys.Net.Resolver
 			catch( Exception e )
 			{
 				log.Error( e );	
+				if( !listening && !(e is ObjectDisposedException) )
+				{
+					try
+					{
+						byte[] nextBuffer = new byte[2048]; // 2KB (should be enough for UDP)
+						EndPoint nextep = (EndPoint)new IPEndPoint(IPAddress.Any, 0);
+						udpSock.BeginReceiveFrom(nextBuffer, 0, nextBuffer.Length, SocketFlags.None, ref nextep, new AsyncCallback(ReceiveCallback), nextBuffer);
+					}
+					catch( Exception ex )
+					{
+						log.Error( ex );
+					}
+				}
 				foreach( object o in handlers )
 				{
 					IDNSTransportHandler handler = (IDNSTransportHandler)o;
