@@ -78,7 +78,8 @@ namespace Pelbeza.Sys.Net
             {
                 lock (readSocketList)
                 {
-                    readSocketList.Add(socket);
+                    if (!readSocketList.Contains(socket))
+                        readSocketList.Add(socket);
                 }
             }
 
@@ -86,7 +87,8 @@ namespace Pelbeza.Sys.Net
             {
                 lock (writeSocketList)
                 {
-                    writeSocketList.Add(socket);
+                    if (!writeSocketList.Contains(socket))
+                        writeSocketList.Add(socket);
                 }
             }
 
@@ -94,7 +96,8 @@ namespace Pelbeza.Sys.Net
             {
                 lock (errorSocketList)
                 {
-                    errorSocketList.Add(socket);
+                    if (!errorSocketList.Contains(socket))
+                        errorSocketList.Add(socket);
                 }
             }
 
