@@ -72,9 +72,13 @@ namespace Pelbeza.Sys.OS
         }
         public bool TryAcquire()
         {
-            if (count == 0)
-                return false;
-            return Acquire();
+            lock (lockObject)
+            {
+                if (count == 0)
+                    return false;
+                count--;
+            }
+            return true;
         }
         public int Release(int count)
         {
@@ -117,7 +121,8 @@ namespace Pelbeza.Sys.OS
       
         public bool Acquire(int timeout)
         {
-                Kernel32.WaitForSingleObject(handle, timeout);
+                if (Kernel32.WaitForSingleObject(handle, timeout) != Kernel32.WAIT_OBJECT_0)
+                    return false;
                 Interlocked.Decrement(ref count);
                 return true;
         }
