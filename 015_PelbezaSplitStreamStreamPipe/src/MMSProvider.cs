@@ -385,13 +385,13 @@ namespace Pelbeza.SplitStream.StreamPipe
                     MMSProviderFileDownloader downloader = new MMSProviderFileDownloader(playlistItem.url, tempFile);
                     downloader.StartDownloading();
 					
-					// Gives the download a one second head start before the file provider opens
-					// the partly written file.
-					Thread.Sleep(1000);
-					
-					FileProvider fileProvider = new FileProvider();
+					FileProvider fileProvider = null;
 					try
 					{						
+						// Gives the download a one second head start before the file provider opens
+						// the partly written file.
+						Thread.Sleep(1000);
+						fileProvider = new FileProvider();
 	                    foreach (ISplitStreamAssemblerSink sink in sinks)
 		                    fileProvider.AddObserver(sink);
 	
@@ -411,13 +411,11 @@ namespace Pelbeza.SplitStream.StreamPipe
 					{
 						if(fileProvider != null)
 							fileProvider.Dispose();
+						downloader.StopDownloading();
+						// Do not delete complete files since they might be used again
+						if (!downloader.IsCompleted)
+							File.Delete(tempFile);
 					}
-					
-                    downloader.StopDownloading();
-
-                    // Do not delete complete files since they might be used again
-                    if (!downloader.IsCompleted)
-                        File.Delete(tempFile);					
 				}
 				else
 				{
@@ -609,14 +607,15 @@ namespace Pelbeza.SplitStream.StreamPipe
 		{												
 			ContentType contentType = ContentType.NoContent;
 			long fileDuration = -1;
+			string probeUrl = url;
 			// The MMS scheme is probed over HTTP on the same host and path.
 			if(url.StartsWith("mms://"))
 			{
-				url = "http://" + url.Substring(6);
+				probeUrl = "http://" + url.Substring(6);
 			}				
 			try
 			{
-				HttpWebRequest webReq = (HttpWebRequest)WebRequest.Create(url);
+				HttpWebRequest webReq = (HttpWebRequest)WebRequest.Create(probeUrl);
 
 				webReq.Method = "GET";
 				webReq.Accept = "*/*";
@@ -645,7 +644,6 @@ namespace Pelbeza.SplitStream.StreamPipe
                 Guid guid = new Guid(guidbin);
 				if(guid.CompareTo(MMSHConstants.asfHeaderGuid)== 0)
 				{
-					contentType = ContentType.AudioVideoFileContent;				
                     ulong headerSize = reader.ReadUInt64();
                     // Caps the size so that the size plus the 16-byte GUID, 8-byte length and 2
                     // extra bytes still fits in an int buffer.
@@ -674,6 +672,7 @@ namespace Pelbeza.SplitStream.StreamPipe
 					// PlayDuration is in 100-nanosecond units, and dividing by 10,000 gives
 					// milliseconds. For example, 600,000,000 becomes 60,000 ms.
 					fileDuration = asfHeader.PlayDuration / 10000; // convert to milliseconds
+					contentType = ContentType.AudioVideoFileContent;
 				}
 				else
 				{					                    					
