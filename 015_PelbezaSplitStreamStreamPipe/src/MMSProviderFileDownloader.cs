@@ -41,8 +41,8 @@ namespace Pelbeza.SplitStream.StreamPipe
             else if (webClient != null)
                 return;
 
-            // A second call while a download is running returns above, so only one WebClient is
-            // ever created per instance.
+            // A second call while a download is running returns above, so only one WebClient
+            // runs at a time per instance.
             webClient = new WebClient();
             webClient.DownloadFileCompleted += new AsyncCompletedEventHandler(OnDownloadFileCompleted);
             webClient.DownloadFileAsync(new Uri(url), filePathDestination);       
@@ -63,7 +63,15 @@ namespace Pelbeza.SplitStream.StreamPipe
         {
             // A cancelled download leaves completed false.
             if (args.Cancelled)
+            {
                 log.Debug("Downloading " + args.UserState + " has been cancelled");
+                webClient = null;
+            }
+            else if (args.Error != null)
+            {
+                log.Error("Downloading " + url + " failed", args.Error);
+                webClient = null;
+            }
             else
             {
                 //File has been downloaded completely
