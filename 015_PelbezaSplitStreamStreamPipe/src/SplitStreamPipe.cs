@@ -418,7 +418,7 @@ namespace Pelbeza.SplitStream.StreamPipe
 
                     // MMS mode sets IsClientStreaming on the StripeJunction; the file-streaming
                     // setter does not change it.
-                    StripeJunction stripeJunction = (StripeJunction)pastryNode.GetApplication(new StripeJunction());
+                    StripeJunction stripeJunction = pastryNode != null ? (StripeJunction)pastryNode.GetApplication(new StripeJunction()) : null;
                     if (stripeJunction != null)
                     {
                         stripeJunction.IsClientStreaming = true;
