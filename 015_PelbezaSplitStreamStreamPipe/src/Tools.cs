@@ -294,21 +294,18 @@ namespace Pelbeza.SplitStream.StreamPipe
 					lock(queue)
 					{
 						peek = (ByteBuffer)queue.Peek();
-					}
-					// The skip ends inside this buffer, so the buffer is trimmed rather than
-					// dequeued.
-					if (skip - peek.length <= 0)
-					{
-						peek.position += skip;
-						peek.length -= skip;
-						readed += skip;
-						currentPtr += readed;
-						break;
-					}
-					readed += peek.length;
-					skip -= peek.length;
-					lock(queue)
-					{
+						// The skip ends inside this buffer, so the buffer is trimmed rather than
+						// dequeued.
+						if (skip - peek.length <= 0)
+						{
+							peek.position += skip;
+							peek.length -= skip;
+							readed += skip;
+							currentPtr += readed;
+							break;
+						}
+						readed += peek.length;
+						skip -= peek.length;
 						bufferPool.PutBuffer((ByteBuffer)(queue.Dequeue()));
 					}
 				}
@@ -338,22 +335,19 @@ namespace Pelbeza.SplitStream.StreamPipe
 					lock(queue)
 					{
 						peek = (ByteBuffer)queue.Peek();
-					}
-					// A partly read buffer stays at the head of the queue with its position
-					// advanced, so the next Read continues from it.
-					if (read - peek.length <= 0)
-					{
-						Array.Copy (peek.buffer, peek.position, buffer, readed, read);
-						peek.position += read;
-						peek.length -= read;
-						readed += read;
-						break;
-					}
-					 Array.Copy(peek.buffer, peek.position, buffer, readed, peek.length);
-					readed += peek.length;
-					read -= peek.length;
-					lock(queue)
-					{
+						// A partly read buffer stays at the head of the queue with its position
+						// advanced, so the next Read continues from it.
+						if (read - peek.length <= 0)
+						{
+							Array.Copy (peek.buffer, peek.position, buffer, readed, read);
+							peek.position += read;
+							peek.length -= read;
+							readed += read;
+							break;
+						}
+						Array.Copy(peek.buffer, peek.position, buffer, readed, peek.length);
+						readed += peek.length;
+						read -= peek.length;
 						bufferPool.PutBuffer((ByteBuffer)(queue.Dequeue()));
 					}
 				} // else
@@ -399,8 +393,8 @@ namespace Pelbeza.SplitStream.StreamPipe
 					if(dlibMove < 0)
 						throw new COMException("Wrong position. Cannot move backwards",  unchecked((int)0x80070057));
 					// A relative seek is not checked against maxSize.
-					seekPtr = currentPtr + (int)dlibMove;
-					pos = currentPtr + dlibMove;
+					pos = seekPtr + dlibMove;
+					seekPtr = (int)pos;
 					break;
 				// The end of a live stream is unknown, so seeking from the end is always rejected.
 				case StreamConsts.STREAM_SEEK_END:
@@ -473,6 +467,9 @@ namespace Pelbeza.SplitStream.StreamPipe
 				{
 					buf = bufferPool.GetBuffer();
 				}
+				int n = Math.Min(written, buf.buffer.Length);
+				Array.Copy (pv, dumped, buf.buffer, 0, n);
+				buf.length = n;
 				lock(queue)
 				{
 					// Drops the oldest buffer to keep the count at queueLimit.
@@ -483,18 +480,8 @@ namespace Pelbeza.SplitStream.StreamPipe
 					}
 					queue.Enqueue(buf);
 				}
-
-				if (written - buf.buffer.Length <= 0)
-				{
-					Array.Copy (pv, dumped, buf.buffer, 0, written);
-					buf.length = written;
-					dumped += written;
-					break;
-				}
-				Array.Copy (pv, dumped, buf.buffer, 0, buf.buffer.Length);
-				buf.length = buf.buffer.Length;
-				dumped += buf.buffer.Length;
-				written -= buf.buffer.Length;
+				dumped += n;
+				written -= n;
 			}
 			pcbWritten = dumped;
 			// Wakes a reader blocked on an empty queue once all of pv has been queued.
