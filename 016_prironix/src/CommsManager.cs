@@ -107,6 +107,10 @@ namespace prironix
         /// </summary>
         private IPEndPoint relayIPv4EP, relayIPv6EP;
         /// <summary>
+        /// The relay currently being contacted during registration.
+        /// </summary>
+        private IPEndPoint relayContacted;
+        /// <summary>
         /// For NATed nodes to calibrate themselves.
         /// </summary>
         private IPEndPoint publicIPv4EP;
@@ -718,6 +722,7 @@ namespace prironix
             for (int n = 0; n < relayServers.Count && !found; n++)
             {
                 retval = (IPEndPoint)relayServers[n];
+                relayContacted = retval;
                 relayAgreed = false;
 
                 byte[] helloHeader = PacketHelper.CreateCommonHeader(localNode.NodeId.ToString(), null, CommsConsts.RS_TYPE_CLIENT_HELLO, false);
@@ -1126,6 +1131,8 @@ namespace prironix
                         /*Uncodes the salient details of a successful registration with a traffic relay*/
                         case PacketHelper.TYPE_RS_HELLOREPLY:
                             {
+                                if (relayContacted == null || !relayContacted.Equals(from))
+                                    break;
                                 MemoryStream msgStream = new MemoryStream(packet);
                                 BinaryReader msgReader = new BinaryReader(msgStream);
                                 msgStream.Seek(CommsConsts.LENGTH_COMMON_PACKET_HEADER, SeekOrigin.Begin);
