@@ -175,7 +175,8 @@ namespace prironix
     }
 
     /// <summary>
-    /// Runs the comms EventLoop on the forked thread and logs any exception it throws.
+    /// Runs the comms EventLoop on the forked thread; an exception it throws is logged and
+    /// raises the comms-failed event, as in Run.
     /// </summary>
     private void ThreadWorker()
     {
@@ -186,6 +187,8 @@ namespace prironix
       catch (Exception ex)
       {
         log.Error(ex);
+        if (s != null)
+          s();
       }
     }
 
