@@ -103,8 +103,9 @@ namespace prironix
 
 						if (constructedMessage.Count > 0)
 						{
+							if (constructedMessage[0] == null)
+								blanksToFill--;
 							constructedMessage[0] = payload;
-							blanksToFill--;
 						}
 						else
 							constructedMessage.Add(payload);
@@ -116,8 +117,9 @@ namespace prironix
 							constructedMessage.Add(payload);
 						else if (constructedMessage.Count > currPos)
 						{
+							if (constructedMessage[currPos] == null)
+								blanksToFill--;
 							constructedMessage[currPos] = payload;
-							blanksToFill--;
 						}
 						else
 						{
