@@ -455,8 +455,12 @@ namespace prironix
 							int iPort = brf.ReadInt32();
 							IPEndPoint dest_ep = new IPEndPoint( dest_addr, iPort );
 							byte[] outBuf = brf.ReadBytes( packetLength-COMMON_HEADER_SIZE-8 );
-							myIPv4SocketServer.Send( outBuf, dest_ep );
-							log.Debug("TEMP: Sending forward packet to: "+dest_ep.ToString());
+							RelayServer forwarder = (RelayServer)mapNodesIRelayForToChannel[fromAddres];
+							if( forwarder != null && forwarder.clientEP.Equals( from ) )
+							{
+								myIPv4SocketServer.Send( outBuf, dest_ep );
+								log.Debug("TEMP: Sending forward packet to: "+dest_ep.ToString());
+							}
                             if (PacketRecieved != null)
                             {
                                 PacketRecieved(this, new RelayManagerEventArgs(packetType, packetLength, fromAddres, from.ToString(), myAddress));
