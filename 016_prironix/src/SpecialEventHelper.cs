@@ -138,16 +138,20 @@ namespace prironix
         // This function returns the packet to send for the given topic and service combination.
         public byte[] CreatePacket(PublishEvent obj)
         {
-            int refNum = GetSpecialReferenceNumber(obj.topic, obj.ApplicationId);
+            int refNum;
             bool agreed = false;
-            if (refNum != 0)
+            lock (OUTnumbersInUse)
             {
-                agreed = CheckIfAgreed(refNum);
-                if (agreed)
+                refNum = GetSpecialReferenceNumber(obj.topic, obj.ApplicationId);
+                if (refNum != 0)
                 {
-                    // Refreshes the timestamp on every use, so a stream with steady traffic keeps
-                    // its agreement alive.
-                    OUTnumbersLastUsed[refNum] = DateTime.Now;
+                    agreed = CheckIfAgreed(refNum);
+                    if (agreed)
+                    {
+                        // Refreshes the timestamp on every use, so a stream with steady traffic keeps
+                        // its agreement alive.
+                        OUTnumbersLastUsed[refNum] = DateTime.Now;
+                    }
                 }
             }
             return CreatePacket(refNum, agreed, obj);
@@ -313,8 +317,9 @@ namespace prironix
         // so assume that sending has been completed at this point
         public void ACKReceived(byte[] packet, int packetLength)
         {
-            // Locks on the packet buffer, not on this helper's tables.
-            Monitor.Enter(packet);
+            // Locks on the same list as the number allocator, so all of this helper's tables
+            // change under one lock.
+            Monitor.Enter(OUTnumbersInUse);
             try
             {
                 MemoryStream ms = new MemoryStream(packet, 36, packetLength - 36, false);
@@ -345,7 +350,7 @@ namespace prironix
             }
             finally
             {
-                Monitor.Exit(packet);
+                Monitor.Exit(OUTnumbersInUse);
             }
         }
 
@@ -362,6 +367,7 @@ namespace prironix
         // Therefore, this will request to use this again
         public void ReceivedUnknownError(byte[] packet, int packetLength)
         {
+            Monitor.Enter(OUTnumbersInUse);
             try
             {
                 MemoryStream ms = new MemoryStream(packet, 36, packetLength - 36, false);
@@ -385,6 +391,10 @@ namespace prironix
             catch (Exception e)
             {
                 log.Error("Problem with Splitstream publish special channel unknown reference packet.", e);
+            }
+            finally
+            {
+                Monitor.Exit(OUTnumbersInUse);
             }
         }
     }
