@@ -22,8 +22,12 @@ namespace prironix
             URIAddress currentAddress = null;
             string currentNodeId = null;
 
-            while (read.Read())
+            bool advanced = false;
+
+            while (advanced || read.Read())
             {
+                advanced = false;
+
                 switch (read.LocalName)
                 {
                     case "URIAddress":
@@ -41,11 +45,13 @@ namespace prironix
                     case "AddressURI":
                         {
                             currentAddress.AddressURI = read.ReadInnerXml();
+                            advanced = true;
                         }
                         break;
                     case "NodeID":
                         {
                             currentNodeId = read.ReadInnerXml();
+                            advanced = true;
                         }
                         break;
                     case "IPv4LocalEndPoint":
@@ -59,15 +65,21 @@ namespace prironix
                                      
                                 while (i < 2 && i >= 0)
                                 {
-                                    read.Read();
+                                    if (!advanced && !read.Read())
+                                    {
+                                        break;
+                                    }
+                                    advanced = false;
 
                                     if (read.LocalName == "Address")
                                     {
                                         add = System.Net.IPAddress.Parse(read.ReadInnerXml());
+                                        advanced = true;
                                     }
                                     else if (read.LocalName == "Port")
                                     {
                                         port = Int32.Parse(read.ReadInnerXml());
+                                        advanced = true;
                                     }
                                     else
                                     {
@@ -92,15 +104,21 @@ namespace prironix
 
                                 while (i < 2 && i >= 0)
                                 {
-                                    read.Read();
+                                    if (!advanced && !read.Read())
+                                    {
+                                        break;
+                                    }
+                                    advanced = false;
 
                                     if (read.LocalName == "Address")
                                     {
                                         add = System.Net.IPAddress.Parse(read.ReadInnerXml());
+                                        advanced = true;
                                     }
                                     else if (read.LocalName == "Port")
                                     {
                                         port = Int32.Parse(read.ReadInnerXml());
+                                        advanced = true;
                                     }
                                     else
                                     {
@@ -124,15 +142,21 @@ namespace prironix
 
                                 while (i < 2 && i >= 0)
                                 {
-                                    read.Read();
+                                    if (!advanced && !read.Read())
+                                    {
+                                        break;
+                                    }
+                                    advanced = false;
 
                                     if (read.LocalName == "Address")
                                     {
                                         add = System.Net.IPAddress.Parse(read.ReadInnerXml());
+                                        advanced = true;
                                     }
                                     else if (read.LocalName == "Port")
                                     {
                                         port = Int32.Parse(read.ReadInnerXml());
+                                        advanced = true;
                                     }
                                     else
                                     {
