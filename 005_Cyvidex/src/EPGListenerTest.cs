@@ -60,7 +60,9 @@ namespace Cyvidex
 					ArrayList epgUrls = new ArrayList();
 					foreach (XmlNode epg in outline)
 					{
-						epgUrls.Add(epg.Attributes["xmlUrl"].Value);
+						XmlAttribute xmlUrl = epg.Attributes["xmlUrl"];
+						if (xmlUrl != null)
+							epgUrls.Add(xmlUrl.Value);
 					}
 					ProgramChannelManager.Instance.RemoveOldChannel(epgUrls);
 					break;
