@@ -85,7 +85,7 @@ namespace Cyvidex.Tests
         public void UserFolderFileComesFirstAndTheProgramsFileFillsTheRest()
         {
             // As for a second client, whose user folder holds only the ports that must differ.
-            WriteFile("CfgUser.xml", "<CfgUser><node><localPort>22480</localPort><relay>127.0.0.1</relay></node></CfgUser>");
+            WriteFile("CfgUser.xml", "<CfgUser><node><localPort>22480</localPort><relay>127.0.0.1</relay></node><tips><tip>one</tip></tips></CfgUser>");
             string user = Path.Combine(AppConfig.GetConfig.CurrentUserAppDataDir, "CfgUser.xml");
             Directory.CreateDirectory(Path.GetDirectoryName(user));
             File.WriteAllText(user, "<CfgUser><node><localPort>22481</localPort></node></CfgUser>");
@@ -93,6 +93,7 @@ namespace Cyvidex.Tests
             {
                 Assert.Equal(22481, AppConfig.GetConfig.ReadInt32("CfgUser/node/localPort"));
                 Assert.Equal("127.0.0.1", AppConfig.GetConfig.ReadString("CfgUser/node/relay"));
+                Assert.Equal(new object[] { "one" }, AppConfig.GetConfig.ReadArrayList("CfgUser/tips/tip").ToArray());
             }
             finally
             {

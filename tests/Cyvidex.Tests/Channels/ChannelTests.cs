@@ -165,6 +165,20 @@ namespace Cyvidex.Tests
         }
 
         [Fact]
+        public void AnEpgOfMoreThanThirtyProgrammesIsKeptWhole()
+        {
+            ProgramChannelManager manager = Manager();
+            ProgramChannel news = (ProgramChannel)manager.Channels["news"];
+            DateTime t0 = DateTime.UtcNow;
+            t0 = t0.AddTicks(-(t0.Ticks % TimeSpan.TicksPerSecond));
+            List<ProgramItem> day = new List<ProgramItem>();
+            for (int i = 0; i < 48; i++)
+                day.Add(Item(i.ToString(), "Half hour " + i, t0.AddMinutes(30 * i), 1800));
+            manager.UpdateProgram(news, day);
+            Assert.Equal(48, news.Programs.Count);
+        }
+
+        [Fact]
         public void SourceIsP2PWithATreeOrCdnElseMmsAndAFileInDemoMode()
         {
             Application app = Application.GetApplication();

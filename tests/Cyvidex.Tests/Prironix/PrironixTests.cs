@@ -124,6 +124,14 @@ namespace Cyvidex.Tests
             SplitEvent arrived = (SplitEvent)((PublishEvent)got).Payload;
             Assert.Equal(se.payload, arrived.payload);
             Assert.Equal(7L, arrived.time);
+
+            // A piece that comes twice, as after a lost acknowledgement, fills its place once.
+            MessageAssembler assembler = new MessageAssembler();
+            Assert.Null(assembler.Reconstruct(0, 1, new byte[] { 1 }));
+            Assert.Null(assembler.Reconstruct(2, 3, new byte[] { 3 }));
+            Assert.Null(assembler.Reconstruct(2, 3, new byte[] { 3 }));
+            Assert.Null(assembler.Reconstruct(3, 2, new byte[] { 4 }));
+            Assert.Equal(new byte[] { 1, 2, 3, 4 }, assembler.Reconstruct(1, 3, new byte[] { 2 }));
         }
 
         [Fact]

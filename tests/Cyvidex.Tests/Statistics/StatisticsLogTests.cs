@@ -131,6 +131,14 @@ namespace Cyvidex.Tests
                 WebException missing = Assert.Throws<WebException>(() => client.DownloadString("http://127.0.0.1:" + port + "/x/cyvidex/none"));
                 Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)missing.Response).StatusCode);
             }
+            // A request line without a URL is not found either, and the server goes on.
+            using (TcpClient bare = new TcpClient("127.0.0.1", port))
+            {
+                bare.ReceiveTimeout = 10000;
+                byte[] request = Encoding.ASCII.GetBytes("GET\r\n\r\n");
+                bare.GetStream().Write(request, 0, request.Length);
+                Assert.StartsWith("HTTP/1.0 404", new StreamReader(bare.GetStream()).ReadLine());
+            }
         }
 
         /// <summary>
