@@ -27,19 +27,19 @@ namespace Cyvidex
         private static ProgramChannelManager instance;
 
         public delegate void FilterChannel();
-        private FilterChannel s;
+        private FilterChannel filterChannelHandlers;
 
         private event FilterChannel filterChannel
         {
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             add
             {
-                s += value;
+                filterChannelHandlers += value;
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             remove
             {
-                s -= value;
+                filterChannelHandlers -= value;
             }
         }
 
@@ -239,7 +239,7 @@ namespace Cyvidex
 
         public void ScheduleGetAllChannel(FilterChannel filterChannelDelegate)
         {            
-            s += new Cyvidex.ProgramChannelManager.FilterChannel(filterChannelDelegate);
+            filterChannelHandlers += new Cyvidex.ProgramChannelManager.FilterChannel(filterChannelDelegate);
             // The first tick fires one full poll period after scheduling, not at once; each call
             // replaces the timer field but adds the delegate again, so the delegate list grows.
             this.allChannelTimer = new Timer(new TimerCallback(AllChannelTimerCallback), null, allChannelPollTime, allChannelPollTime);
@@ -263,8 +263,8 @@ namespace Cyvidex
         }       
         private void AllChannelTimerCallback(Object obj)
         {             
-            if (s != null)
-                s();
+            if (filterChannelHandlers != null)
+                filterChannelHandlers();
         }
 
         // send a HttpWebRequest to the param url. 

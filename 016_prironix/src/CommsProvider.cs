@@ -57,7 +57,7 @@ namespace prironix
     /// This private event is used to tell the application that the internal threads
     /// have failed.
     /// </summary>
-    private EventLoopFailedEvent s;
+    private EventLoopFailedEvent failedHandlers;
     /// <summary>
     /// used to implement the event which is fired to tell the application that the internal threads
     /// have failed.
@@ -66,11 +66,11 @@ namespace prironix
     {
       [MethodImpl(MethodImplOptions.Synchronized)]
       add 
-      {s = (EventLoopFailedEvent)System.Delegate.Combine(s, value);}
+      {failedHandlers = (EventLoopFailedEvent)System.Delegate.Combine(failedHandlers, value);}
 
       [MethodImpl(MethodImplOptions.Synchronized)]
       remove 
-      {s = (EventLoopFailedEvent)System.Delegate.Remove(s, value);}
+      {failedHandlers = (EventLoopFailedEvent)System.Delegate.Remove(failedHandlers, value);}
     }
     
     //enables p2panneal to tell prironix that it is trying to exchange a SeederNodeHandle with the seeder
@@ -140,7 +140,7 @@ namespace prironix
     /// the threads have failed.</param>
     public void SetCommsFailedEvent(EventLoopFailedEvent he)
     {
-      s = (EventLoopFailedEvent)System.Delegate.Combine(s, he);
+      failedHandlers = (EventLoopFailedEvent)System.Delegate.Combine(failedHandlers, he);
     }
 
     /// <summary>
@@ -156,8 +156,8 @@ namespace prironix
       catch (Exception exc) // not only socket exceptions...
       {
           log.Fatal("Fatal exception in EventLoop.", exc);
-          if (s != null)
-            s();
+          if (failedHandlers != null)
+            failedHandlers();
       }
       comms.Dispose();
     }
@@ -187,8 +187,8 @@ namespace prironix
       catch (Exception ex)
       {
         log.Error(ex);
-        if (s != null)
-          s();
+        if (failedHandlers != null)
+          failedHandlers();
       }
     }
 

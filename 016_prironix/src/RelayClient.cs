@@ -25,14 +25,14 @@ namespace prironix
     private int awaitingReply;
     private bool shutdown;
 
-    private RelayFailedEventHandler u;
+    private RelayFailedEventHandler relayServerFailedHandlers;
 		
     private event RelayFailedEventHandler OnRelayServerFailed {
       [MethodImpl(MethodImplOptions.Synchronized)]
-      add { u+= value; }
+      add { relayServerFailedHandlers+= value; }
 
       [MethodImpl(MethodImplOptions.Synchronized)]
-      remove { u-= value; }
+      remove { relayServerFailedHandlers-= value; }
     }
 
     protected static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
@@ -53,7 +53,7 @@ namespace prironix
         log.Warn("No delegate has been specified for when the relay server this client needs stops responding.");
       }
       // Attach the delegate called when the relay client fails..
-      u += callIfFailed;
+      relayServerFailedHandlers += callIfFailed;
       
       // We need the client to send keep alive packets once every 5 seconds, so put a task
       // in the message queue to do this
@@ -90,10 +90,10 @@ namespace prironix
         if (shutdown)
         {// My channel has emptied. The comms manager will have logged a message earlier. don't
           // schedule another relay heartbeat.
-        }else if (awaitingReply >= 12 && u != null)
+        }else if (awaitingReply >= 12 && relayServerFailedHandlers != null)
         {
           // Relay server has not responded; exit
-          u(myNodeID);
+          relayServerFailedHandlers(myNodeID);
         }else {
         // Type 8 is the keepalive, and a null recipient sets the broadcast bit in the header.
         byte[] header = PacketHelper.CreateCommonHeader(myNodeID, null, 8, false);

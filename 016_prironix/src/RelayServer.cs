@@ -30,7 +30,7 @@ namespace prironix
     private int allowedMisses;            // How many misses can I have before quitting
     private DateTime heartbeatTimesoutAt; // How long until this client shuts down
 
-    private RelayFailedEventHandler t;
+    private RelayFailedEventHandler relayClientFailedHandlers;
 
     /// <summary>
     /// The event is private and only the constructor attaches to it, so the handler passed in there
@@ -38,10 +38,10 @@ namespace prironix
     /// </summary>
     private event RelayFailedEventHandler OnRelayClientFailed {
       [MethodImpl(MethodImplOptions.Synchronized)]
-      add { t +=value; }
+      add { relayClientFailedHandlers +=value; }
 
       [MethodImpl(MethodImplOptions.Synchronized)]
-      remove { t -=value; }
+      remove { relayClientFailedHandlers -=value; }
     }
 
     protected static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
@@ -67,7 +67,7 @@ namespace prironix
         log.Warn("No delegate has been specified for when the relay server this client needs stops responding.");
       }
       // Attach the delegate called when the relay server this client is using fails..
-      t += callIfFailed;
+      relayClientFailedHandlers += callIfFailed;
 
       // Add the first task to message queue; a task to timeout if this relay server doesn't respond
       msgQueue.Add(new RelayHeartbeatMessage(nodeIdOfMyClient, heartbeatInterval*allowedMisses, true));
@@ -113,8 +113,8 @@ namespace prironix
       // Once the deadline has passed, no further check is queued, so the failure handler fires at
       // most once per expiry.
       if(DateTime.Now > heartbeatTimesoutAt) {
-        if(t != null) 
-          t(nodeIdOfMyClient);
+        if(relayClientFailedHandlers != null) 
+          relayClientFailedHandlers(nodeIdOfMyClient);
       }
       else {
         // While the client is alive, each check queues the next one, which keeps the chain of
