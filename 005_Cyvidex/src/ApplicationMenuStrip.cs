@@ -187,16 +187,16 @@ namespace Cyvidex
 				new EventHandler(Application.GetApplication().OnChangeShowMenuBar));
 			showMenuBarMenuItem.Name = m_ShowMenuBarHandle;
 
-			ToolStripMenuItem showClockMenuItem = new ToolStripMenuItem("Show Titlebar", null,
+			ToolStripMenuItem showTitleBarMenuItem = new ToolStripMenuItem("Show Titlebar", null,
 				new EventHandler(Application.GetApplication().OnChangeShowTitleBar));
-			showClockMenuItem.Name = m_ShowTitleBarHandle;
+			showTitleBarMenuItem.Name = m_ShowTitleBarHandle;
 
-			ToolStripMenuItem showTitleBarMenuItem = new ToolStripMenuItem("Show Clock", null,
+			ToolStripMenuItem showClockMenuItem = new ToolStripMenuItem("Show Clock", null,
 				new EventHandler(Application.GetApplication().OnChangeShowClock));
-			showTitleBarMenuItem.Name = m_ShowClockHandle;
+			showClockMenuItem.Name = m_ShowClockHandle;
 
 			ToolStripMenuItem optionMenu = new ToolStripMenuItem("&Options");
-			optionMenu.DropDownItems.AddRange(new ToolStripItem[] {alwaysOnTopMenuItem, maintainPlayerSizeMenuItem, showMenuBarMenuItem, showClockMenuItem, showTitleBarMenuItem});
+			optionMenu.DropDownItems.AddRange(new ToolStripItem[] {alwaysOnTopMenuItem, maintainPlayerSizeMenuItem, showMenuBarMenuItem, showTitleBarMenuItem, showClockMenuItem});
 			return optionMenu;
 		}
 		#region IProgramChannelManagerObserver Members
