@@ -47,9 +47,9 @@ namespace Cyvidex
             String statsConfigPath = Path.Combine(AppConfig.GetConfig.CurrentUserAppDataDir, Application.GetApplication().DeveloperMode ? "StatsConfig.developer.xml" : "StatsConfig.xml");
             if (File.Exists(statsConfigPath))
             {
-                // StatsXmlConfig.Version is the built-in version; the file loaded below uses a
-                // relative path from the working directory, not the copy under the app data
-                // folder.
+                // StatsXmlConfig.Version is the version of the user's copy; the file loaded below
+                // is the installed one, by a path relative to the working directory, which is the
+                // program's folder.
                 Version nVersion = new Version(StatsXmlConfig.Version);
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
@@ -58,8 +58,7 @@ namespace Cyvidex
                 if (nodeVersion != null)
                 {
                     Version oVersion = new Version(nodeVersion.InnerXml);
-                    // Overwrites the user copy when the version read from the working-directory
-                    // file is newer than the built-in version.
+                    // Overwrites the user copy when the installed file's version is newer.
                     if (oVersion.CompareTo(nVersion) > 0)
                     {
                         // Override StatsConfig by new one
