@@ -1,8 +1,8 @@
 // Stand-in for a channel's CDN (cdnUrl, /cdn/<channel>/ on the web stand-in), which is also the
-// channel's head-end; the exchange is the one written at the top of 001's CDNController and read
-// by its HttpCDNClient. The head-end (HeadEnd) plays the video in a loop with 015's FileProvider,
-// paced to the file's bitrate; 011's SplitStreamPacketizer turns each block of its ASF packets into
-// 16 stripes, and each stripe becomes a SplitEvent (012) serialized with FastFormatter: a record of
+// channel's head-end; the exchange is the one written at the top of AnnealingStream's CDNController and read
+// by its HttpCDNClient. The head-end (HeadEnd) plays the video in a loop with StreamPipe's FileProvider,
+// paced to the file's bitrate; ChannelCodec's SplitStreamPacketizer turns each block of its ASF packets into
+// 16 stripes, and each stripe becomes a SplitEvent (Pelbeza.SplitStream.Provider) serialized with FastFormatter: a record of
 // HttpCDNClient.defaultMessageSize bytes for 1300-byte packets. Each stripe's records are cut into
 // files of EventsPerFile records, <stripe>/<seq>.bin, and b/<stripe>/<seq>.bin is the file that
 // starts half a file earlier: HttpCDNClient moves to the next seq after each <seq> request and

@@ -1,7 +1,7 @@
 // Stand-in for the MMS origin of the channels' serverUrl (mms://127.0.0.1:8091/<channel>), which
-// the client streams from in StreamMode or when a channel has no tree builder nor CDN: 006's
+// the client streams from in StreamMode or when a channel has no tree builder nor CDN: MediaLib's
 // MMSHServer serves the video's ASF header and then its packets as $D chunks, played in a loop by
-// 015's FileProvider, paced to the file's bitrate; every path gets the same stream.
+// StreamPipe's FileProvider, paced to the file's bitrate; every path gets the same stream.
 using System.IO;
 using System.Reflection;
 using log4net;

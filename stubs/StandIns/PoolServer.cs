@@ -1,6 +1,6 @@
-// Stand-in for the channels' pool server (poolServerUrl, /pool on the web stand-in's port): 014's
+// Stand-in for the channels' pool server (poolServerUrl, /pool on the web stand-in's port): Pelbeza.Sys's
 // DNS-over-HTTP server (DNSServer over HttpServerBase, TextParser and TextFormatter), the exchange
-// written at the top of 001's BasicCDNPoolParentFinder and CapactityRegistrationEvent. It records
+// written at the top of AnnealingStream's BasicCDNPoolParentFinder and CapactityRegistrationEvent. It records
 // each CapacityRegistrationData until its expiry (the registration interval, from its arrival) and
 // answers it with a PoolServerAckEvent; it answers a RequestParentData with a
 // PossibleParentReplyEvent naming the registered node with the most spare capacity for the topic

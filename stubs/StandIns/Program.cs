@@ -19,7 +19,7 @@ namespace StandIns
 		public static void Main(string[] args)
 		{
 			BasicConfigurator.Configure();
-			// Node addresses in the pool's records are prironix URIAddresses, as 016's
+			// Node addresses in the pool's records are prironix URIAddresses, as prironix's
 			// CommsManager reads them in the client.
 			FastFormatter.typeFilterHelperCallback += delegate(Type type)
 			{

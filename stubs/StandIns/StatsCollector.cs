@@ -1,5 +1,5 @@
 // Stand-in for the statistics collector (StatsConfig.xml's logger url, /stats): logs each
-// statistics document that 010's StatsHttpLogger posts, inflating a deflate or gzip body.
+// statistics document that Pelbeza.Services' StatsHttpLogger posts, inflating a deflate or gzip body.
 using System.IO;
 using System.IO.Compression;
 using System.Net;

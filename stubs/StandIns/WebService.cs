@@ -1,5 +1,5 @@
 // Stand-in for the product's web service (/ClientService.asmx; SOAP 1.1 document/literal in the
-// namespace of 010's ClientService proxy). LoginWithErrorHandling signs in the accounts of the
+// namespace of Pelbeza.Services' ClientService proxy). LoginWithErrorHandling signs in the accounts of the
 // accounts file (with the update an account offers) and refuses others with a message;
 // AllowedChannels answers the channels and user streams of the account a node signed in with;
 // GetMessages answers the control messages in the messages folder, one per file (the client's RSA

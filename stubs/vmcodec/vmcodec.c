@@ -1,5 +1,5 @@
 /*
- * Stub: replacement for the native FEC library vmcodec.dll that VMCodec.cs (parts 007 and 011)
+ * Stub: replacement for the native FEC library vmcodec.dll that VMCodec.cs (LayeredPacketizer and ChannelCodec)
  * call. Built with gcc into libvmcodec.so next to the programs; Mono loads it for
  * DllImport("vmcodec.dll").
  *

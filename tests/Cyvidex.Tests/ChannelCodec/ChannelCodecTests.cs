@@ -8,7 +8,7 @@ using Xunit;
 namespace Cyvidex.Tests
 {
     /// <summary>
-    /// 011's packetizer, over the FEC library, chained into its assembler.
+    /// ChannelCodec's packetizer, over the FEC library, chained into its assembler.
     /// </summary>
     public class ChannelCodecTests
     {

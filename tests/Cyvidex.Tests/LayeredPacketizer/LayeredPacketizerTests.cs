@@ -11,7 +11,7 @@ using Xunit;
 namespace Cyvidex.Tests
 {
     /// <summary>
-    /// 007's packetizer chained into its assembler, whose writer (the WindowsMediaLib stub) muxes
+    /// LayeredPacketizer's packetizer chained into its assembler, whose writer (the WindowsMediaLib stub) muxes
     /// the rebuilt frames into ASF.
     /// </summary>
     public class LayeredPacketizerTests

@@ -20,7 +20,7 @@ namespace Cyvidex.Tests
 {
     /// <summary>
     /// The client code that calls the stand-in web server (stubs/StandIns, with its data folder):
-    /// the overlay's pool and CDN clients (001) on TestNet nodes.
+    /// the overlay's pool and CDN clients (AnnealingStream) on TestNet nodes.
     /// </summary>
     public class StandInsTests : IDisposable
     {
