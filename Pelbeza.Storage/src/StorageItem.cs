@@ -379,9 +379,9 @@ namespace Pelbeza.Storage
 			StringBuilder s = new StringBuilder();
 			s.Append("DELETE FROM "+item.Name+" WHERE ");
 
-			// Unlike update, delete prefers the first index over the primary key, and it ignores
-			// whether that index is unique, so it may delete several rows.
-			if ( item.Indexes.Count > 0 )
+			// The primary key comes first; only without one is the first index used, and that
+			// index may match several rows.
+			if ( item.PrimaryKey == null && item.Indexes.Count > 0 )
 			{
 				/* 使用第一个索引来定位 */
 				ArrayList index = ( ArrayList ) item.Indexes[ 0 ];

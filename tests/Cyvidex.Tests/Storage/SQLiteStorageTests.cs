@@ -23,6 +23,16 @@ namespace Cyvidex.Tests
         public string Note;
     }
 
+    [Storage("Show")]
+    [StorageIndex(false, "ShowIndex1", "channel")]
+    public class ShowItem : StorageItem
+    {
+        [StorageMember(1, "id", "CHAR(8)", false, true)]
+        public string Id;
+        [StorageMember(2, "channel", "CHAR(8)", false, false)]
+        public string Channel;
+    }
+
     /// <summary>
     /// SQLiteStorage over the Finisar.SQLite stub: the table, the insert that turns into an update on
     /// the unique index, the typed read-back, and the malformed-database event.
@@ -74,6 +84,28 @@ namespace Cyvidex.Tests
 
                 db.InsertItem(Item(false, 0.1, "abcdef"));
                 Assert.Equal("abcd", db.ExecuteDataSet("SELECT note FROM [Tune];").Tables[0].Rows[0]["note"]);
+            }
+        }
+
+        [Fact]
+        public void DeleteTakesOnlyTheRecordOfItsPrimaryKey()
+        {
+            using (SQLiteStorage db = new SQLiteStorage())
+            {
+                Assert.True(db.Load(path));
+                db.CreateTableFromItem(new ShowItem());
+                ShowItem first = new ShowItem();
+                first.Id = "1";
+                first.Channel = "news";
+                ShowItem second = new ShowItem();
+                second.Id = "2";
+                second.Channel = "news";
+                db.InsertItem(first);
+                db.InsertItem(second);
+
+                db.Execute(SQLCommandHelper.DeleteItemTableSQL(first));
+                Assert.Equal("2", db.ExecuteDataSet("SELECT id FROM [Show];").Tables[0].Rows[0]["id"]);
+                Assert.Equal(1, db.ExecuteDataSet("SELECT id FROM [Show];").Tables[0].Rows.Count);
             }
         }
 
