@@ -301,6 +301,7 @@ namespace Cyvidex
 		protected int windowX;
 		protected int windowY;
 		protected int windowWidth;
+		private bool closing;
 		protected int windowHeight;
 
 		protected bool PreFullScreenShowTitleBar = true;
@@ -784,11 +785,12 @@ namespace Cyvidex
         #region CleaUp code
 		protected override void Dispose(bool disposing)
 		{
-			// Position and client size are written to settings on both dispose paths.
+			// Position and window size are written to settings on both dispose paths. The size is
+			// restored as the window size, and ShowMenuBar adds the menu bar to it again.
 			Application.GetApplication().Settings.WindowX = Left;
 			Application.GetApplication().Settings.WindowY = Top;
-			Application.GetApplication().Settings.WindowWidth = ClientSize.Width;
-			Application.GetApplication().Settings.WindowHeight = ClientSize.Height;
+			Application.GetApplication().Settings.WindowWidth = Width;
+			Application.GetApplication().Settings.WindowHeight = Height - (Menu != null ? SystemInformation.MenuHeight : 0);
 
 			if (disposing && (components != null))
 			{
@@ -1298,6 +1300,7 @@ namespace Cyvidex
 					UIClosedEventHandler(this, null);
 				}
 			
+			closing = true;
 			Close();
 		}
 
@@ -1329,9 +1332,9 @@ namespace Cyvidex
 
 		protected override void WndProc(ref Message m)
 		{
-			// WM_CLOSE never reaches the base handler. The page is asked to hide the window
-			// instead.
-			if (m.Msg == WM_CLOSE)
+			// WM_CLOSE reaches the base handler only from CloseWindow. Otherwise the page is asked
+			// to hide the window instead.
+			if (m.Msg == WM_CLOSE && !closing)
 			{
 				log.Debug("IEForm was closed");
 				JsExec("HideWindow", "");

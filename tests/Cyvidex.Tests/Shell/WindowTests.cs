@@ -82,6 +82,20 @@ namespace Cyvidex.Tests
                 window.ShowWindow();
                 window.Close();
                 Assert.False(window.Visible || window.IsDisposed);
+                window.CloseWindow();
+                Assert.True(window.IsDisposed);
+            }
+        }
+
+        [Fact]
+        public void TheSavedWindowSizeComesBackOnTheNextStart()
+        {
+            MainVideoWindow first = Window(new ApplicationMainMenu());
+            Size saved = first.Size;
+            first.Dispose();
+            using (MainVideoWindow window = Window(new ApplicationMainMenu()))
+            {
+                Assert.Equal(saved, window.Size);
             }
         }
 
