@@ -159,7 +159,7 @@ namespace Cyvidex
 						req.Accept = "text/*";
 						req.Headers.Add("If-None-Match: "+channel.ETag);
 						HttpWebResponse response = (HttpWebResponse)req.GetResponse();
-						if (response.StatusCode == HttpStatusCode.OK && response.ContentLength > 0)
+						if (response.StatusCode == HttpStatusCode.OK && response.ContentLength != 0)
 						{
 							string etag = response.Headers["ETag"];
 							// An unchanged ETag skips parsing, even on a 200 response.

@@ -91,9 +91,9 @@ namespace Cyvidex
 				req.Accept = "text/*";
 				req.Headers.Add("user_email", Application.GetApplication().ActiveEmailHash);
 				HttpWebResponse response = (HttpWebResponse)req.GetResponse();
-				// A response without a Content-Length header reports -1 and is skipped, as is an
-				// empty body.
-				if (response.StatusCode == HttpStatusCode.OK && response.ContentLength > 0)
+				// An empty body is skipped. A response without a Content-Length header reports -1
+				// and is read.
+				if (response.StatusCode == HttpStatusCode.OK && response.ContentLength != 0)
 				{
 					string etag = response.Headers["ETag"];
 					StreamReader reader = new StreamReader(response.GetResponseStream());

@@ -296,9 +296,9 @@ namespace Cyvidex
 
                     // A 304 Not Modified answer is thrown by GetResponse as a ProtocolError and
                     // never reaches this line. A body without a Content-Length reports -1 and is
-                    // skipped here.
+                    // read; only an empty one is skipped.
                     if (response.StatusCode == HttpStatusCode.OK &&
-                        response.ContentLength > 0)
+                        response.ContentLength != 0)
                     {
                         // The ETag is replaced only after a full 200 response, so the next request
                         // is conditional on this list.

@@ -89,6 +89,13 @@ namespace Cyvidex.Tests
             ArrayList tags = ArrayList.Synchronized(new ArrayList());
             using (LoopbackHttp server = new LoopbackHttp((context, body) =>
             {
+                if (context.Request.Url.AbsolutePath == "/music")
+                {
+                    // Sent chunked, so the response has no Content-Length.
+                    byte[] data = System.Text.Encoding.UTF8.GetBytes("<channel><items><item><title>Match</title><start>20090601150000</start><duration>5400</duration></item></items></channel>");
+                    context.Response.SendChunked = true;
+                    context.Response.OutputStream.Write(data, 0, data.Length);
+                }
                 if (context.Request.Url.AbsolutePath != "/news")
                     return;
                 tags.Add(context.Request.Headers["If-None-Match"]);
@@ -114,6 +121,7 @@ namespace Cyvidex.Tests
                 Assert.Equal("Lunch", news.Programs[1].Description);
                 Assert.Equal("maintenance", news.Status);
                 Assert.Equal(60, news.EPGPollInterval);
+                Assert.True(Wait.Until(() => ((ProgramChannel)manager.Channels["music"]).Programs.Select(p => p.ProgramName).Contains("Match")));
 
                 poller.ISchedulerCallback(null);
                 poller.ISchedulerCallback(null);
