@@ -140,7 +140,7 @@ namespace MediaLib
         {
             BinaryReader reader = new BinaryReader(stream);
 
-            // Skips five bytes. Only bit 0x04 of the sixth byte is used, as the interlace flag.
+            // Skips five bytes. Only bit 0x40 of the sixth byte is used, as the interlace flag.
             reader.ReadByte();
             reader.ReadByte();
             reader.ReadByte();
@@ -149,7 +149,7 @@ namespace MediaLib
             reader.ReadByte();
 
             byte oneByte = reader.ReadByte();
-            if ((oneByte & 0x04) == 0x04)
+            if ((oneByte & 0x40) == 0x40)
             {
                 interlacedFlag = true;
             }
@@ -185,8 +185,8 @@ namespace MediaLib
         /// <summary>
         /// Only buffer[offset] is read, so length is not checked. Interlaced streams first skip one
         /// field-mode bit, or two when that bit is 1. Frame type is then given by the count of 1
-        /// bits before the next 0. For example, 0 gives P, 10 gives B, 110 gives I, and 1111 gives
-        /// BI. A count of 3 gives INVALID_FRAME.
+        /// bits before the next 0. For example, 0 gives P, 10 gives B, 110 gives I, and 1110 gives
+        /// BI. A count of 4 (skipped) gives INVALID_FRAME.
         /// </summary>
         private WMV9FrameType GetFrameTypeInternalAdvanced(byte[] buffer, int offset, int length)
         {
@@ -218,7 +218,7 @@ namespace MediaLib
                     return WMV9FrameType.B_FRAME;
                 case 2:
                     return WMV9FrameType.I_FRAME;
-                case 4:
+                case 3:
                     return WMV9FrameType.BI_FRAME;
             }
             return WMV9FrameType.INVALID_FRAME;

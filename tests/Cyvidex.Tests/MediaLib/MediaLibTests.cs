@@ -85,6 +85,25 @@ namespace Cyvidex.Tests
         }
 
         [Fact]
+        public void Wmv9ParserReadsTheAdvancedProfilePictureTypeAfterTheInterlaceFlag()
+        {
+            // PTYPE 110 is I, 1110 is BI and 1111 (skipped) has no frame type.
+            WMV9Parser parser = new WMV9Parser(0, 0, 0, 0, null, "WVC1");
+            Assert.Equal(WMV9FrameType.I_FRAME, parser.GetFrameType(new byte[] { 0xC0 }, 0, 1));
+            Assert.Equal(WMV9FrameType.BI_FRAME, parser.GetFrameType(new byte[] { 0xE0 }, 0, 1));
+            Assert.Equal(WMV9FrameType.INVALID_FRAME, parser.GetFrameType(new byte[] { 0xF0 }, 0, 1));
+
+            // Byte 5 after 00 00 01 0F: 0x40 is INTERLACE, so FCM 0 comes before PTYPE 110; 0x04
+            // is PSF alone, so the stream is progressive.
+            WMV9Parser interlaced = new WMV9Parser(0, 0, 0, 0,
+                new byte[] { 0x00, 0x00, 0x01, 0x0F, 0xC8, 0x00, 0x00, 0x00, 0x00, 0x40, 0x00, 0x00 }, "WVC1");
+            Assert.Equal(WMV9FrameType.I_FRAME, interlaced.GetFrameType(new byte[] { 0x60 }, 0, 1));
+            WMV9Parser progressive = new WMV9Parser(0, 0, 0, 0,
+                new byte[] { 0x00, 0x00, 0x01, 0x0F, 0xC8, 0x00, 0x00, 0x00, 0x00, 0x04, 0x00, 0x00 }, "WVC1");
+            Assert.Equal(WMV9FrameType.I_FRAME, progressive.GetFrameType(new byte[] { 0xC0 }, 0, 1));
+        }
+
+        [Fact]
         public void MmshServerAnswersHeaderRequestsAndStreamsToPlayers()
         {
             byte[] file = File.ReadAllBytes(TestFile);
