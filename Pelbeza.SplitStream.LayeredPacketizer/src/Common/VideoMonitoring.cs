@@ -50,8 +50,8 @@ namespace Pelbeza.SplitStream.LayeredPacketizer.Common
         }
 
         /// <summary>
-        /// Waits 1 s before each attempt and tries at most 10 times; only VideoMonitorException
-        /// triggers a retry, so COM errors end the thread.
+        /// Waits 1 s before each attempt and tries at most 10 times; any failed attempt, COM errors
+        /// included, triggers a retry.
         /// </summary>
         private void WmStartThread() { 
             bool fail = true;
@@ -65,7 +65,7 @@ namespace Pelbeza.SplitStream.LayeredPacketizer.Common
                     TryStartVideoMonitor();
                     fail = false;
                 }
-                catch (VideoMonitorException e)
+                catch (Exception e)
                 {
                     fail = true;
                     log.Info("Startup try number " + tries + " of VideoMonitoring failed with exception: ", e);
