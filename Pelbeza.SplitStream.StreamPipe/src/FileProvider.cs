@@ -199,6 +199,7 @@ namespace Pelbeza.SplitStream.StreamPipe
             currentFilePath = filePath;
             currentMediaProfile = mediaProfile;
             currentChannel = channelName;
+            notServing = false;
             isServing = true;
             joinEvent.Set();
         }
