@@ -301,8 +301,8 @@ namespace Cyvidex
 		protected int windowX;
 		protected int windowY;
 		protected int windowWidth;
-		private bool closing;
 		protected int windowHeight;
+		private bool closing;
 
 		protected bool PreFullScreenShowTitleBar = true;
 		protected bool PreFullScreenShowMenuBar = true;

@@ -90,9 +90,8 @@ namespace Cyvidex.Tests
         [Fact]
         public void DeleteTakesOnlyTheRecordOfItsPrimaryKey()
         {
-            using (SQLiteStorage db = new SQLiteStorage())
+            using (SQLiteStorage db = Create())
             {
-                Assert.True(db.Load(path));
                 db.CreateTableFromItem(new ShowItem());
                 ShowItem first = new ShowItem();
                 first.Id = "1";
@@ -104,8 +103,9 @@ namespace Cyvidex.Tests
                 db.InsertItem(second);
 
                 db.Execute(SQLCommandHelper.DeleteItemTableSQL(first));
-                Assert.Equal("2", db.ExecuteDataSet("SELECT id FROM [Show];").Tables[0].Rows[0]["id"]);
-                Assert.Equal(1, db.ExecuteDataSet("SELECT id FROM [Show];").Tables[0].Rows.Count);
+                DataTable table = db.ExecuteDataSet("SELECT id FROM [Show];").Tables[0];
+                Assert.Equal(1, table.Rows.Count);
+                Assert.Equal("2", table.Rows[0]["id"]);
             }
         }
 
