@@ -87,32 +87,50 @@ namespace Pelbeza.SplitStream.StreamPipe
                             // new join.
                             continue;
                         }
-                        string mediaProfileXml
-                            = WMAsf.HeaderToXml(currentFilePath);
-                        stream = new FileStream(currentFilePath,
-                            FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-
-                        hdr = new ASFHeader();
-                        hdr.ParseHeader(stream);
-                        this.maxBitrate = (int)hdr.MaxBitrate;
-                        this.maxPacketSize = (int)hdr.MaxPacketSize;
-                        this.minPacketSize = (int)hdr.MinPacketSize;
-                        this.currentBitrate = (int)hdr.MaxBitrate;
-
-                        lastBitrateCheck = DateTime.Now;
-                        currentMediaProfile = "<mediaProfile>" + mediaProfileXml
-                            + "<packetSize>" + maxPacketSize + "</packetSize></mediaProfile>";
-                        foreach (ISplitStreamAssemblerSink sink in sinks)
+                        try
                         {
-                            sink.OnChannelChanged(currentMediaProfile);
-                        }
-                        nextbit = 0;
-                        totalBytesSent = 0;
-                        lastSend = DateTime.MinValue;
+                            string mediaProfileXml
+                                = WMAsf.HeaderToXml(currentFilePath);
+                            stream = new FileStream(currentFilePath,
+                                FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 
-                        // Milliseconds per packet: 1300-byte packets at 392000 bps give
-                        // 1300 * 8000 / 392000 = 26 ms.
-                        interval = (int)((long)maxPacketSize * 8000 / maxBitrate);
+                            hdr = new ASFHeader();
+                            hdr.ParseHeader(stream);
+                            this.maxBitrate = (int)hdr.MaxBitrate;
+                            this.maxPacketSize = (int)hdr.MaxPacketSize;
+                            this.minPacketSize = (int)hdr.MinPacketSize;
+                            this.currentBitrate = (int)hdr.MaxBitrate;
+
+                            lastBitrateCheck = DateTime.Now;
+                            currentMediaProfile = "<mediaProfile>" + mediaProfileXml
+                                + "<packetSize>" + maxPacketSize + "</packetSize></mediaProfile>";
+                            foreach (ISplitStreamAssemblerSink sink in sinks)
+                            {
+                                sink.OnChannelChanged(currentMediaProfile);
+                            }
+                            nextbit = 0;
+                            totalBytesSent = 0;
+                            lastSend = DateTime.MinValue;
+
+                            // Milliseconds per packet: 1300-byte packets at 392000 bps give
+                            // 1300 * 8000 / 392000 = 26 ms.
+                            interval = (int)((long)maxPacketSize * 8000 / maxBitrate);
+                        }
+                        catch (Exception e)
+                        {
+                            // A file that cannot be read or parsed is reported like a missing one.
+                            if (stream != null)
+                            {
+                                stream.Dispose();
+                                stream = null;
+                            }
+                            isServing = false;
+                            foreach (ISplitStreamAssemblerSink sink in sinks)
+                            {
+                                sink.OnError(this, e.Message);
+                            }
+                            continue;
+                        }
                     }
                     byte[] buffer = new byte[maxPacketSize];
                     int bytesRead = stream.Read(buffer, 0, maxPacketSize);

@@ -87,7 +87,8 @@ namespace Cyvidex.Tests
             public void OnPacketReady(SplitStreamAssembler source, byte[] packetBuffer, bool checkStream) { lock (Events) Events.Add(new object[] { DateTime.Now, packetBuffer }); }
             public void OnChannelChanged(string newMediaProfile) { lock (Events) Events.Add(newMediaProfile); }
             public void OnPacketCompleted(SplitStreamAssembler source, Pelbeza.SplitStream.LayeredPacketizer.PacketBuffer packetBuffer, bool checkStream) { }
-            public void OnError(object sender, string message) { }
+            public ArrayList Errors = ArrayList.Synchronized(new ArrayList());
+            public void OnError(object sender, string message) { Errors.Add(message); }
 
             public object[] WaitFor(int count)
             {
@@ -178,6 +179,12 @@ namespace Cyvidex.Tests
             provider.JoinChannel("news", MediaLibTests.TestFile, "");
             object[] got = sink.WaitFor(17);
             provider.LeaveChannel();
+            // A file that is not ASF is reported to the sinks instead of ending the program.
+            string notAsf = Path.GetTempFileName();
+            System.IO.File.WriteAllBytes(notAsf, new byte[100]);
+            provider.JoinChannel("news", notAsf, "");
+            Assert.True(Wait.Until(() => sink.Errors.Count > 0));
+            System.IO.File.Delete(notAsf);
             provider.Dispose();
 
             Assert.Equal(Profile, got[0]);
