@@ -753,11 +753,14 @@ namespace prironix
                 OnChannelClosed(myNodeId + epNodeId);
             
             //Reset the packet size samples once enough have been gathered
-            if (failedPackets.Count + successPackets.Count >= 50)
+            lock (awaitingACK)
             {
-                //Reset samples
-                failedPackets.Clear();
-                successPackets.Clear();
+                if (failedPackets.Count + successPackets.Count >= 50)
+                {
+                    //Reset samples
+                    failedPackets.Clear();
+                    successPackets.Clear();
+                }
             }
             //Queue a maintenance messages
             msgQueue.Add(new prironix.Messages.ChannelMaintenanceMessage(String.Concat(myNodeId, epNodeId), CHANNEL_MAINTENANCE));
@@ -1075,6 +1078,11 @@ namespace prironix
                         {
                             currentState = STATE_DUAL_TUNNEL_IPV6;
                         }
+                        else //The direct ipv6 path still works, only the ipv4 one failed
+                        {
+                            currentState = SENDEP.Equals(ipv6EP) ? STATE_DUAL_IMPROVED_IPV6 : STATE_DUAL_IMPROVED_IPV6_REVERSE;
+                            break;
+                        }
                         //Try to backpedal
                         NotifyNatFailed();
                     }
@@ -1106,6 +1114,11 @@ namespace prironix
                         {
                             currentState = STATE_DUAL_TUNNEL_IPV6;
                         }
+                        else //The direct ipv6 path still works, only the ipv4 one failed
+                        {
+                            currentState = SENDEP.Equals(ipv6EP) ? STATE_DUAL_IMPROVED_IPV6 : STATE_DUAL_IMPROVED_IPV6_REVERSE;
+                            break;
+                        }
                         //Try to backpedal
                         NotifyNatFailed();
                     }
@@ -1129,6 +1142,11 @@ namespace prironix
                         else if (SENDEP.Equals(relayIPv6EP))
                         {
                             currentState = STATE_DUAL_TUNNEL_IPV6;
+                        }
+                        else //The direct ipv6 path still works, only the ipv4 one failed
+                        {
+                            currentState = SENDEP.Equals(ipv6EP) ? STATE_DUAL_IMPROVED_IPV6 : STATE_DUAL_IMPROVED_IPV6_REVERSE;
+                            break;
                         }
                         //Try to backpedal
                         NotifyNatFailed();
@@ -1334,11 +1352,15 @@ namespace prironix
                     {
                         //Calculate the packet key (using the message number and the packet number) for storage of this packet incase it needs to be resent
                         int packetKey = messageNumber * 100000 + i;
-                        //Remove a message with an existing ID if it exists
-                        if (awaitingACK.Contains(packetKey))
-                            awaitingACK.Remove(packetKey);
-                        //Add message for resending
-                        awaitingACK.Add(packetKey, packet.ToArray());
+                        //Lock the hashtable as the ACK handling does
+                        lock (awaitingACK)
+                        {
+                            //Remove a message with an existing ID if it exists
+                            if (awaitingACK.Contains(packetKey))
+                                awaitingACK.Remove(packetKey);
+                            //Add message for resending
+                            awaitingACK.Add(packetKey, packet.ToArray());
+                        }
                         //Begin checking to see if we need to resend this packet (if an ACK has not been received)
                         msgQueue.Add(new prironix.Messages.ChannelCheckPacketACK(String.Concat(myNodeId, epNodeId), packetKey, VERIFY_ACK));
                     }
@@ -1585,8 +1607,8 @@ namespace prironix
         /// <param name="key">The hashkey to the packet stored to resend.</param>
         public void CheckPacketACK(int key)
         {
-            //Lock the channel incase another thread is modifying it right now
-            lock (this)
+            //Lock the hashtable incase another thread is modifying it right now
+            lock (awaitingACK)
             {
                 //Check the hashtable for this message
                 if (awaitingACK.Contains(key))
