@@ -494,16 +494,13 @@ namespace MediaLib
 
             if (streamEntry.Count > 0)
             {
-                // Stream numbers 1 through Count are listed, and a number without an entry gets
-                // offset 0. For two streams this gives "ffff:1:o1 ffff:2:o2 ".
-                for (int i = 1; i <= streamEntry.Count; ++i)
+                // Each stream number with an entry is listed in order. For streams 1 and 3 this
+                // gives "ffff:1:o1 ffff:3:o3 ".
+                ArrayList numbers = new ArrayList(streamEntry.Keys);
+                numbers.Sort();
+                foreach (int i in numbers)
                 {
-                    int offset = 0;
-
-                    if (streamEntry.ContainsKey(i))
-                    {
-                        offset = (int)streamEntry[i];
-                    }
+                    int offset = (int)streamEntry[i];
 
                     entry.Append("ffff:" + i + ":" + offset + " ");
                 }

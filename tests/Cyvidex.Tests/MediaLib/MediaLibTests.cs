@@ -63,6 +63,32 @@ namespace Cyvidex.Tests
             File.Delete(path);
         }
 
+        [Fact]
+        public void MmshClientAsksForEachStreamOfTheHeaderByItsNumber()
+        {
+            // The test file's profile with its audio stream numbered 3 instead of 2.
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml("<mediaProfile>" + WMAsf.HeaderToXml(TestFile) + "</mediaProfile>");
+            byte[] header = WMAsf.XmlToHeader(doc.GetElementsByTagName("profile")[0].OuterXml.Replace("streamnumber=\"2\"", "streamnumber=\"3\""),
+                "<Metadata><AspectRatioX>4</AspectRatioX><AspectRatioY>3</AspectRatioY></Metadata>", doc.GetElementsByTagName("codecInfo")[0].OuterXml, 1300);
+            byte[] chunk = ChunkInfo.CreateChunk(0x4824, 0, header).ToArray();
+            string play = null;
+            using (LoopbackHttp server = new LoopbackHttp((context, body) =>
+            {
+                string pragma = string.Join(",", context.Request.Headers.GetValues("Pragma"));
+                if (pragma.Contains("xPlayStrm=1"))
+                    play = pragma;
+                else
+                    context.Response.OutputStream.Write(chunk, 0, chunk.Length);
+            }))
+            {
+                MMSHClient client = new MMSHClient(null);
+                Assert.NotNull(client.GetMediaHeader(server.Url));
+                client.StreamMedia();
+            }
+            Assert.Contains("stream-switch-entry=ffff:1:0 ffff:3:0", play);
+        }
+
         private static void Exchange(int port, string pragma, byte[] expected, Action whileOpen)
         {
             using (TcpClient client = new TcpClient("127.0.0.1", port))
