@@ -204,9 +204,9 @@ namespace Pelbeza.SplitStream.LayeredPacketizer.Common
         public SplitStreamAssembler AssemblerParent = null;
         public string CurrentMediaProfile = null;
         public VideoMonitoring MonitorParents = null;
-        private int NbIframeLostEstimated = 0;
-        private int NbPframeLostEstimated = 0;
-        private int NbBframeLostEstimated = 0;
+        private static int NbIframeLostEstimated = 0;
+        private static int NbPframeLostEstimated = 0;
+        private static int NbBframeLostEstimated = 0;
         DateTime LastGoodFrameReceivedTime = DateTime.Now;
 
         private int LastIPosition = -1;
@@ -384,7 +384,8 @@ namespace Pelbeza.SplitStream.LayeredPacketizer.Common
 
         public int OnStreamSample(short wStreamNum, long cnsSampleTime, long cnsSampleDuration, int dwFlags, INSSBuffer pSample, IntPtr pvContext)
         {
-            // Static flag, so only the first callback instance ever subscribes its estimators.
+            // Static flag, so the estimators are subscribed once; the counts they report are
+            // static too, so a callback made by a restart still reaches them.
             if( null != statsLog && !isStatsSubscribed )
             {
                 statsLog.Subscribe(new StatsGetDataDelegate(ReportIframeLostEstimated),
