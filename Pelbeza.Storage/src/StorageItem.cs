@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.Xml.Serialization;
 using System.Reflection;
 using System.Collections;
@@ -230,13 +231,13 @@ namespace Pelbeza.Storage
 							else
 							{
 								// DATETIME is string-format but not a string DbType, so the value
-								// is quoted using its default ToString with no length cut.
-								s.Append(attributes[0].Name+"='"+field.GetValue(item)+"',");
+								// is quoted as invariant ISO 8601 text with no length cut.
+								s.Append(attributes[0].Name+"='"+string.Format(CultureInfo.InvariantCulture,"{0:yyyy-MM-dd HH:mm:ss.FFFFFFF}",field.GetValue(item))+"',");
 							}
 						}
 						else
 						{
-							s.Append(attributes[0].Name+"="+field.GetValue(item)+",");
+							s.Append(attributes[0].Name+"="+Convert.ToString(field.GetValue(item) ?? "NULL",CultureInfo.InvariantCulture)+",");
 						}
 					}
 				}
@@ -484,14 +485,14 @@ namespace Pelbeza.Storage
 						}
 						else
 						{
-							s.Append("'"+field.GetValue(item)+"',");
+							s.Append("'"+string.Format(CultureInfo.InvariantCulture,"{0:yyyy-MM-dd HH:mm:ss.FFFFFFF}",field.GetValue(item))+"',");
 						}
 					}
 					else
 					{
-						// Non-string values are written with ToString, so a null value gives an
-						// empty slot, and a bool gives True or False.
-						s.Append(field.GetValue(item)+",");
+						// Non-string values are written as invariant text, so a null value gives
+						// NULL, and a bool gives True or False.
+						s.Append(Convert.ToString(field.GetValue(item) ?? "NULL",CultureInfo.InvariantCulture)+",");
 					}
 				}
 			}

@@ -1,6 +1,9 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.IO;
+using System.Threading;
+using Pelbeza.Services.Statistics;
 using Pelbeza.Storage;
 using Pelbeza.Storage.SQLite;
 using Xunit;
@@ -106,6 +109,37 @@ namespace Cyvidex.Tests
                 DataTable table = db.ExecuteDataSet("SELECT id FROM [Show];").Tables[0];
                 Assert.Equal(1, table.Rows.Count);
                 Assert.Equal("2", table.Rows[0]["id"]);
+            }
+        }
+
+        [Fact]
+        public void LiteralSqlWritesNullsAndInvariantNumbersAndDatesUnderAnyCulture()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                using (SQLiteStorage db = Create())
+                {
+                    db.Execute(SQLCommandHelper.InsertItemTableSQL(Item(true, 1.5, null)));
+                    Assert.Equal(1.5, (double)db.ExecuteDataSet("SELECT exponent FROM [Tune];").Tables[0].Rows[0]["exponent"]);
+
+                    db.CreateTableFromItem(new StatsSqliteLogItem());
+                    StatsSqliteLogItem item = new StatsSqliteLogItem();
+                    item.ModuleName = "ui";
+                    item.ValueName = "clicks";
+                    item.Timestamp = new DateTime(2009, 3, 4, 5, 6, 7);
+                    db.Execute(SQLCommandHelper.InsertItemTableSQL(item));
+                    item.Timestamp = item.Timestamp.AddDays(1);
+                    db.Execute(SQLCommandHelper.UpdateItemTableSQL(item));
+                    DataRow row = db.ExecuteDataSet("SELECT * FROM [Statistics];").Tables[0].Rows[0];
+                    Assert.Equal(new DateTime(2009, 3, 5, 5, 6, 7), (DateTime)row["timestamp"]);
+                    Assert.Equal(DBNull.Value, row["binValue"]);
+                }
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
             }
         }
 
